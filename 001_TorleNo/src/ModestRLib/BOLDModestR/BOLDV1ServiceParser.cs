@@ -1,0 +1,115 @@
+using System.Runtime.Serialization.Json;
+using System.Windows.Forms;
+using TorleNo;
+using System.Runtime.Serialization;
+
+
+
+namespace ModestRLib.BOLDModestR
+{
+    [DataContract]
+    public struct BOLDTaxonimage
+    {
+        [DataMember(Name = "copyright_institution")]
+        public string copyright_institution { get; set; }
+        [DataMember(Name = "specimenid")]
+        public int specimenid { get; set; }
+        [DataMember(Name = "copyright")]
+        public string copyright { get; set; }
+        [DataMember(Name = "imagequality")]
+        public int imagequality { get; set; }
+        [DataMember(Name = "photographer")]
+        public string photographer { get; set; }
+        [DataMember(Name = "image")]
+        public string image { get; set; }
+        [DataMember(Name = "fieldnum")]
+        public string fieldnum { get; set; }
+        [DataMember(Name = "sampleid")]
+        public string sampleid { get; set; }
+        [DataMember(Name = "mam_uri")]
+        public string mam_uri { get; set; }
+        [DataMember(Name = "copyright_license")]
+        public string copyright_license { get; set; }
+        [DataMember(Name = "meta")]
+        public string meta { get; set; }
+        [DataMember(Name = "copyright_holder")]
+        public string copyright_holder { get; set; }
+        [DataMember(Name = "catalognum")]
+        public string catalognum { get; set; }
+        [DataMember(Name = "copyright_contact")]
+        public string copyright_contact { get; set; }
+        [DataMember(Name = "copyright_year")]
+        public string copyright_year { get; set; }
+        [DataMember(Name = "taxonrep")]
+        public string taxonrep { get; set; }
+        [DataMember(Name = "aspectratio")]
+        public double aspectratio { get; set; }
+        [DataMember(Name = "original")]
+        public bool original { get; set; }
+        [DataMember(Name = "external")]
+        public object external { get; set; }
+
+        public string ImageURL
+        {
+            get
+            {
+                return @"http://v4.boldsystems.org/pics//" + this.image;
+            }            
+        }
+    }
+    [DataContract]
+    public class BOLDTaxonInfoResponse
+    {
+        [DataMember(Name = "taxid")]
+        public int taxid { get; set; }
+        [DataMember(Name = "taxon")]
+        public string taxon { get; set; }
+        [DataMember(Name = "tax_rank")]
+        public string tax_rank { get; set; }
+        [DataMember(Name = "tax_division")]
+        public string tax_division { get; set; }
+        [DataMember(Name = "parentid")]
+        public int parentid { get; set; }
+        [DataMember(Name = "parentname")]
+        public string parentname { get; set; }
+        [DataMember(Name = "taxonrep")]
+        public string taxonrep { get; set; }
+        [DataMember(Name = "images")]
+        public BOLDTaxonimage[] images { get; set; }
+
+    }
+    [DataContract]
+    public class BOLDSpeciesDataResponse
+    {
+        [DataMember(Name = "bold_records")]
+        public object bold_records { get; set; }
+    }
+
+       public class BOLDV1ServiceParser
+    {
+        public const string URLBOLDPics = @"http://v4.boldsystems.org/pics/";
+ 
+        public static BOLDSpeciesSearchResponse GetBOLDNameSearchResults(string BOLDData)
+        {
+            var serializer = new DataContractJsonSerializer(typeof(BOLDSpeciesSearchResponse));
+            BOLDSpeciesSearchResponse BOLDResponse = (BOLDSpeciesSearchResponse)serializer.ReadObject(StringUtils.GenerateStreamFromString(BOLDData));
+            return BOLDResponse;
+        }
+
+        public static BOLDTaxonInfoResponse GetBOLDTaxonInfoResponse(string BOLDData)
+        {
+            var serializer = new DataContractJsonSerializer(typeof(BOLDTaxonInfoResponse));
+            BOLDTaxonInfoResponse BOLDResponse = (BOLDTaxonInfoResponse)serializer.ReadObject(StringUtils.GenerateStreamFromString(BOLDData));
+            return BOLDResponse;
+        }
+
+        public static BOLDSpeciesDataResponse GetBOLDSpeciesDataResponse(string BOLDData)
+        {
+            var serializer = new DataContractJsonSerializer(typeof(BOLDSpeciesDataResponse));
+            BOLDSpeciesDataResponse BOLDResponse = (BOLDSpeciesDataResponse)serializer.ReadObject(StringUtils.GenerateStreamFromString(BOLDData));
+            return BOLDResponse;
+        }
+
+
+    }
+}

@@ -1,0 +1,9 @@
+namespace ModestRLib.Clustering
+{
+	public enum ClusterDistMode
+	{
+		Mean,
+		Min,
+		Max
+	}
+}

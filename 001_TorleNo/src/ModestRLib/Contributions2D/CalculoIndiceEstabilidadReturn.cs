@@ -1,0 +1,25 @@
+using Basics;
+using TorleNo;
+using ModestRLib.EnvLayers;
+using System.Windows.Forms;
+using ModestRLib.EnvLayer2D;
+using ModestRLib.Geometry;
+using ModestRLib.MathUtils;
+using Accord.MachineLearning;
+using ModestRLib.Clustering;
+using MathUtils;
+
+namespace ModestRLib.Contributions2D
+{
+	public enum CalculoIndiceEstabilidadReturn
+	{
+		OK,
+		CannotHull,
+		EmptyPresenceRanges,
+		AllVarsRangeNull,
+		NoRiverBasinsFound,
+		CannotClipSomeVars,
+		AllContribZeros
+	}
+
+}

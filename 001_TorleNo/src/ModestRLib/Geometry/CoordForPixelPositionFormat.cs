@@ -1,0 +1,12 @@
+using System;
+
+namespace ModestRLib.Geometry
+{
+	[Serializable]
+	public enum CoordForPixelPositionFormat
+	{
+		ShowCoordOfPixelStart,
+		ShowCoordOfPixelMiddle,
+		ShowCoordOfPixelEnd
+	}
+}

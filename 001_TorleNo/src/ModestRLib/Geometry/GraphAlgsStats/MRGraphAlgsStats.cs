@@ -1,0 +1,9 @@
+using Basics;
+using TorleNo;
+using ModestRLib.Geometry;
+using ModestRLib.MRGrapherJSON;
+using Xurxo;
+
+namespace ModestRLib.Geometry.GraphAlgsStats
+{
+}

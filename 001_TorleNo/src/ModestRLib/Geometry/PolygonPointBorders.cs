@@ -1,0 +1,5 @@
+using TorleNo;
+using Xurxo;
+
+namespace ModestRLib.Geometry
+{}

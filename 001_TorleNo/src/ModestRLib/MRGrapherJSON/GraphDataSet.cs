@@ -1,0 +1,11 @@
+namespace ModestRLib.MRGrapherJSON
+{
+	public enum GraphDataSet
+	{
+		Tree,
+		Graph,
+		Matrix,
+		Clusters,
+		DistanceMatrix
+	}
+}

@@ -1,0 +1,4 @@
+using MathUtils;
+
+namespace ModestRLib.MRGrapherJSON
+{}

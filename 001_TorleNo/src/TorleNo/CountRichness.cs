@@ -1,0 +1,8 @@
+namespace TorleNo
+{
+	public enum CountRichness
+	{
+		IfSpeciesIsPresentInCell,
+		IfSpeciesOcuppiesAtLeast1x1Cells
+	}
+}

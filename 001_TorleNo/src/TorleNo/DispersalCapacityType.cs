@@ -1,0 +1,9 @@
+namespace TorleNo
+{
+	public enum DispersalCapacityType
+	{
+		MeanDistanceBetweenSamples,
+		LatitudinalDispersion,
+		LongitudinalDispersion
+	}
+}

@@ -1,0 +1,12 @@
+namespace TorleNo
+{
+	public enum EndemicCriteriaStyle
+	{
+		LimitedRectangleOLD,
+		AbsoluteEOO,
+		AbsoluteAOO,
+		LowerAOOPercent,
+		LowerEOOAreaPercent,
+		LowerRectanglePercentOLD,
+	}
+}

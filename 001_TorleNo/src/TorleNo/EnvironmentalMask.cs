@@ -1,0 +1,14 @@
+namespace TorleNo
+{
+	public enum ValidationEffectsOp 
+	{
+		Real,
+		Simulated
+	};
+
+	public enum AreasToCheckEnvironmentVars
+	{
+		All,
+		None
+	}
+}

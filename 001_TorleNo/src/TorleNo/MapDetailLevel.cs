@@ -1,0 +1,12 @@
+namespace TorleNo
+{
+	public enum MapDetailLevel
+	{
+		Auto,
+		Low,
+		Medium,
+		High,
+		Highest,
+		ForceHigh
+	}
+}

@@ -1,0 +1,9 @@
+using Basics;
+
+namespace TorleNo
+{
+	public enum MapsOrderType
+	{
+		NoOrder, SpeciesAlpha, SpeciesCod, TaxoCod, TaxoAlpha
+	};
+}

@@ -1,0 +1,10 @@
+namespace TorleNo
+{
+	public enum SamplesToCheckEnvironmentVars
+	{
+		All,
+		OnlyValid,
+		OnlyInvalid,
+		None
+	}
+}
