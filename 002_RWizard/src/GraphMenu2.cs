@@ -36,7 +36,7 @@ namespace RWizard
                 // reset to the left margin and y moved down one image height.
                 if (c > GM.MinimumNumberOfColumns)
                 {
-                    c = 0;
+                    c = 1;
                     x = 5;
                     y += GM.ImageHeight;
                 }
@@ -46,7 +46,10 @@ namespace RWizard
                 GraphicEntry en2 = (GraphicEntry)en;
                 // The image file is read from a Graphs folder under the application start-up path,
                 // and new Bitmap throws if the file cannot be opened, which stops construction.
-                n.Image = new Bitmap(Application.StartupPath + "/Graphs/" + en2.ImagePath);
+                // The box shows a copy: Mono's PictureBox does not paint a file-backed image, and the
+                // file is not kept locked.
+                using (Bitmap file = new Bitmap(Application.StartupPath + "/Graphs/" + en2.ImagePath))
+                    n.Image = new Bitmap(file);
                 n.SizeMode = PictureBoxSizeMode.StretchImage;
                 // The Tag carries the entry's Function so that the single click handler can tell
                 // which chart was chosen.

@@ -8,13 +8,10 @@ using System.Xml;
 using ModestRLib.Geometry;
 using System.Collections.Generic;
 using System.Text;
-using ModestRLib.Extension.Tools;
-using ModestRCustomControls;
 using System.Threading;
 using System.Globalization;
 using RDotNet;
 using ModestRLib;
-using Basics;
 
 namespace RWizard
 {
@@ -181,7 +178,7 @@ namespace RWizard
                 for (int i = 0; i < X; i++)
                 {
                     Result.Add(sr.ReadLine());
-                    if (sr.EndOfStream) return Result;
+                    if (sr.EndOfStream) { sr.Close(); return Result; }
                 }
                 sr.Close();
             }
@@ -197,7 +194,7 @@ namespace RWizard
                     for (int i = 0; i < X; i++)
                     {
                         Result.Add(sr.ReadLine());
-                        if (sr.EndOfStream) return Result;
+                        if (sr.EndOfStream) { sr.Close(); return Result; }
                     }
                     sr.Close();
                 }
@@ -353,7 +350,7 @@ namespace RWizard
             OpenFileDialog openFileDialog1 = new OpenFileDialog();
             openFileDialog1.Filter = Filter;
             openFileDialog1.RestoreDirectory = true;
-            Directory = Directory.Replace("/", "\\");
+            Directory = Directory.Replace('/', Path.DirectorySeparatorChar);
             openFileDialog1.InitialDirectory = Directory;
             if (openFileDialog1.ShowDialog() == DialogResult.OK)
                 return openFileDialog1.FileName;
@@ -366,7 +363,7 @@ namespace RWizard
             SaveFileDialog saveFileDialog1 = new SaveFileDialog();
             saveFileDialog1.FileName = FileName;
             saveFileDialog1.Filter = Filter;
-            Directory = Directory.Replace("/", "\\");
+            Directory = Directory.Replace('/', Path.DirectorySeparatorChar);
             saveFileDialog1.InitialDirectory = Directory;
             if (saveFileDialog1.ShowDialog() == DialogResult.OK)
                 return saveFileDialog1.FileName;
@@ -448,7 +445,7 @@ namespace RWizard
         {
             FolderBrowserDialog folderBrowserDialog1 = new FolderBrowserDialog();
             folderBrowserDialog1.Description = Description;
-            folderBrowserDialog1.SelectedPath = StartFolder.Replace('/', '\\');
+            folderBrowserDialog1.SelectedPath = StartFolder.Replace('/', Path.DirectorySeparatorChar);
             folderBrowserDialog1.ShowNewFolderButton = true;
             if (folderBrowserDialog1.ShowDialog() == DialogResult.OK)
                 return folderBrowserDialog1.SelectedPath;
@@ -509,7 +506,7 @@ namespace RWizard
                             {
                                 if (theEntry.Name != String.Empty)
                                 {
-                                    string Name = directoryName + "\\" + theEntry.Name;
+                                    string Name = Path.Combine(directoryName, theEntry.Name);
                                     if (!IsInsideFolder(directoryName, Name))
                                     {
                                         continue;
@@ -535,7 +532,7 @@ namespace RWizard
                             }
                             else if (theEntry.IsDirectory)
                             {
-                                string path = directoryName + "\\" + theEntry.Name;
+                                string path = Path.Combine(directoryName, theEntry.Name);
                                 if (!IsInsideFolder(directoryName, path))
                                 {
                                     continue;
@@ -1150,6 +1147,9 @@ namespace RWizard
         /// <param name="cDecSeparator"></param>
         /// <param name="cSeparator"></param>
         /// <returns>True if rows or columns were cut off</returns>
+        /// <summary>Numbers written with a decimal comma (whatever the culture of the machine).</summary>
+        private static readonly NumberFormatInfo CommaDecimal = new NumberFormatInfo { NumberDecimalSeparator = ",", NumberGroupSeparator = "." };
+
         public static bool LoadCSVDataFile(DataGridView dataGridView1, string FileName, char cDecSeparator, char cSeparator, int StartColumn, int EndColumn, out System.Collections.ArrayList DataColumNames, out List<HashSet<string>> ColumnValues, out List<bool> IsNumeric)
         {
             bool LimitReached = false;
@@ -1242,7 +1242,7 @@ namespace RWizard
 
                     #region isnumeric
                     // has to be done differenty for first line because we do not know the IsNumeric Array information
-                    if (j == 1)
+                    if (IsNumeric.Count <= i)
                     {
                         string X = an[i];
                         if (X != "")
@@ -1252,7 +1252,7 @@ namespace RWizard
                                 double d = 0;
                                 string st = cDecSeparator.ToString();
                                 if (st == ",")
-                                    d = double.Parse(X); // use standard setting. At least on my PC this should be more stable. 
+                                    d = double.Parse(X, CommaDecimal);
                                 else
                                     d = double.Parse(an[i], System.Globalization.CultureInfo.InvariantCulture);
                                 obj[i - Subtract] = d;
@@ -1282,9 +1282,9 @@ namespace RWizard
                                 double d = 0;
                                 string st = cDecSeparator.ToString();
                                 if (st == ",")
-                                    d = double.Parse(X); // use standard setting. At least on my PC this should be more stable. 
+                                    d = double.Parse(X, CommaDecimal);
                                 else
-                                    d = double.Parse(an[i], System.Globalization.CultureInfo.InvariantCulture);
+                                    d = double.Parse(X, System.Globalization.CultureInfo.InvariantCulture);
                                 obj[i - Subtract] = d;
                                 IsNumeric.Add(true);
                                 obj[i - Subtract] = double.NaN;
@@ -1309,7 +1309,7 @@ namespace RWizard
                                 if (string.IsNullOrWhiteSpace(s)) 
                                     s = double.NaN.ToString();
                                 if (st == ",")
-                                    d = double.Parse(s); // use standard setting. At least on my PC this should be more stable. 
+                                    d = double.Parse(s, CommaDecimal);
                                 else
                                     d = double.Parse(an[i], System.Globalization.CultureInfo.InvariantCulture);
                                 obj[i - Subtract] = d;

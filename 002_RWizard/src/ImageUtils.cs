@@ -33,7 +33,7 @@ namespace RWizard
         public static System.Drawing.Imaging.ImageCodecInfo GetEncoder(System.Drawing.Imaging.ImageFormat format)
         {
             //Gets all the codecs
-            ImageCodecInfo[] codecs = ImageCodecInfo.GetImageDecoders();
+            ImageCodecInfo[] codecs = ImageCodecInfo.GetImageEncoders();
 
             //Find the correct image codec
             foreach (ImageCodecInfo codec in codecs)

@@ -77,6 +77,9 @@ namespace RWizard
             process.StartInfo.RedirectStandardError = true;
 
             process.Start();
+            // both pipes are read while the process runs, so that a verbose process cannot fill them and block
+            System.Threading.Tasks.Task<string> outputTask = process.StandardOutput.ReadToEndAsync();
+            System.Threading.Tasks.Task<string> errorTask = process.StandardError.ReadToEndAsync();
 
             //Waits for the process to finish
             process.WaitForExit(timeOut);
@@ -97,8 +100,8 @@ namespace RWizard
             }
             else
             {
-                returnedOutput = process.StandardOutput.ReadToEnd();
-                returnedError = process.StandardError.ReadToEnd();
+                returnedOutput = outputTask.Result;
+                returnedError = errorTask.Result;
                 return true;
             }
         }

@@ -14,7 +14,7 @@ namespace RWizard
         {
             get
             {
-                return (ManualBasePath + @"\BasePackages").Replace('\\', '/');
+                return Path.Combine(ManualBasePath, "BasePackages").Replace('\\', '/');
             }
         }
 
@@ -22,7 +22,7 @@ namespace RWizard
         {
             get
             {
-                return (ManualBasePath + @"\ExtensionPackages").Replace('\\', '/');
+                return Path.Combine(ManualBasePath, "ExtensionPackages").Replace('\\', '/');
             }
         }
 
@@ -30,7 +30,7 @@ namespace RWizard
         {
             get
             {
-                return (ManualBasePath + @"\ManualExtensions").Replace('\\', '/');
+                return Path.Combine(ManualBasePath, "ManualExtensions").Replace('\\', '/');
             }
         }
 
@@ -103,7 +103,7 @@ namespace RWizard
             get
             {
                 string APath = "";
-                APath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\RWizard";
+                APath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RWizard");
                 if (!Directory.Exists(APath)) Directory.CreateDirectory(APath);
                 return APath;
             }
@@ -115,7 +115,7 @@ namespace RWizard
             get
             {
                 if (_ManualBasePath == "")
-                    return ApplicationStartupPath + @"\PackageManuals";
+                    return Path.Combine(ApplicationStartupPath, "PackageManuals");
                 else
                     return _ManualBasePath;
             }
@@ -132,7 +132,7 @@ namespace RWizard
             get
             {
                 if (_DataPath == "")
-                    return ApplicationStartupPath + @"\Data";
+                    return Path.Combine(ApplicationStartupPath, "Data");
                 else
                     return _DataPath;
             }
@@ -146,7 +146,7 @@ namespace RWizard
         {
             get
             {
-                return ApplicationStartupPath + @"\ADWorldData\ModestRPreSelections.BD";
+                return Path.Combine(ApplicationStartupPath, "ADWorldData", "ModestRPreSelections.BD");
             }
         }
 
@@ -154,7 +154,7 @@ namespace RWizard
         {
             get
             {
-                return ApplicationStartupPath + @"\ADWorldData\PreSelections.BD";
+                return Path.Combine(ApplicationStartupPath, "ADWorldData", "PreSelections.BD");
             }
         }
 
@@ -162,7 +162,7 @@ namespace RWizard
         {
             get
             {
-                return ApplicationStartupPath + @"\ADWorldData\PreSelectionsTMP.BD";
+                return Path.Combine(ApplicationStartupPath, "ADWorldData", "PreSelectionsTMP.BD");
             }
         }
 
@@ -202,6 +202,9 @@ namespace RWizard
         public static bool RequiredPackagesInstalled = false;
 
         public static bool CheckNewVersions = true;
+
+        /// <summary>The update catalogue checked when CheckNewVersions is set: a file (relative to the program folder) or a URL on this machine.</summary>
+        public static string UpdateInfoURL = "_Config/UpdateInfo.xml";
 
         public static bool CheckNewApplications = true;
 
@@ -268,7 +271,7 @@ namespace RWizard
                 {
                     uPath = uPath + s + System.Environment.NewLine;
                 }
-                uPath = uPath + ApplicationStartupPath + @"\_Config\UserPaths.dat" + System.Environment.NewLine;
+                uPath = uPath + Path.Combine(ApplicationStartupPath, "_Config", "UserPaths.dat") + System.Environment.NewLine;
                 if (File.Exists(ApplicationStartupPath + "/Rlapack.dll"))
                 {
                     uPath = uPath + ApplicationStartupPath + @"/Rlapack.dll" + System.Environment.NewLine;

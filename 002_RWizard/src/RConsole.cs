@@ -2,7 +2,6 @@ using RDotNet;
 using RDotNet.Devices;
 using RDotNet.Internals;
 using System.Windows.Forms;
-using ModestRLibrary;
 
 namespace RWizard
 {
@@ -54,6 +53,12 @@ namespace RWizard
                 {
                     MessagesTemporalOff = false;
                     WaitTwo = -3;
+                }
+                else if (output.EndsWith(" FALSE\n"))
+                {
+                    // R's console text comes as whole lines ("[1] FALSE\n"): skip the blank line after it
+                    MessagesTemporalOff = false;
+                    WaitTwo = -2;
                 }
             }
 

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
-using ModestRLibrary;
 using System.IO;
 using System.Drawing.Imaging;
 
@@ -291,15 +290,15 @@ namespace RWizard
         }
 
         /// <summary>
-        /// The plain Save chooses the format itself and ignores Codec. Only if it throws is the
-        /// image copied into a new Bitmap, the original disposed, and the copy saved with the given
-        /// codec and parameters. Through ref, the caller's variable then points to the copy.
+        /// Saves with the given codec and parameters. Only if that throws is the image copied into a
+        /// new Bitmap, the original disposed, and the copy saved with the codec. Through ref, the
+        /// caller's variable then points to the copy.
         /// </summary>
         private void SaveBMP(ref Image bmp, string FileName, ImageCodecInfo Codec, EncoderParameters Parameters)
         {
             try
             {
-                bmp.Save(FileName);
+                bmp.Save(FileName, Codec, Parameters);
             }
             catch
             {
@@ -369,10 +368,10 @@ namespace RWizard
             
                 int curr_dev = int.Parse(answer[0]);
 
-                string output_file = ProgramProperties.AppDataPath + "\\plot1.png";
+                string output_file = Path.Combine(ProgramProperties.AppDataPath, "plot1.png");
                 // A random file name gives each refresh a fresh file; any file already at that
                 // path is deleted first, and delete errors are ignored.
-                output_file = ProgramProperties.AppDataPath + "\\" + Path.GetRandomFileName() + ".png";
+                output_file = Path.Combine(ProgramProperties.AppDataPath, Path.GetRandomFileName() + ".png");
                 output_file = output_file.Replace('\\', '/');
 
                 if (File.Exists(output_file))
@@ -426,7 +425,7 @@ namespace RWizard
                 if (empty_Copy)
                 {
                     string tmp = output_file;
-                    output_file = ProgramProperties.AppDataPath + "\\" + Path.GetRandomFileName() + ".png";
+                    output_file = Path.Combine(ProgramProperties.AppDataPath, Path.GetRandomFileName() + ".png");
                                       
                     File.Copy(tmp, output_file);
                     
@@ -533,7 +532,7 @@ namespace RWizard
                 {
                     // One fixed file name is reused on every pass and deleted both before and
                     // after each copy.
-                    string output_file = ProgramProperties.AppDataPath + "\\plot1.png";
+                    string output_file = Path.Combine(ProgramProperties.AppDataPath, "plot1.png");
                     output_file = output_file.Replace('\\', '/');
 
                     if (File.Exists(output_file))

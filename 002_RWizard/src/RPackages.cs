@@ -15,9 +15,10 @@ namespace RWizard
         public List<System.Windows.Forms.CheckBox> CB1s = new List<System.Windows.Forms.CheckBox>();
         public List<System.Windows.Forms.CheckBox> CB2s = new List<System.Windows.Forms.CheckBox>();
 
-        public static string CranBaseURL = "https://cran.r-project.org/src/contrib";
-        public static string CranBaseURL2 = "https://cran.r-project.org/web/packages";
-        public static string CranBaseURL3 = "https://cran.r-project.org/bin/windows/contrib";
+        // The CRAN folders follow the repository setting (ProgramProperties.Repository, e.g. a local file:// repository)
+        public static string CranBaseURL { get { return ProgramProperties.Repository.TrimEnd('/') + "/src/contrib"; } }
+        public static string CranBaseURL2 { get { return ProgramProperties.Repository.TrimEnd('/') + "/web/packages"; } }
+        public static string CranBaseURL3 { get { return ProgramProperties.Repository.TrimEnd('/') + "/bin/windows/contrib"; } }
 
         public static string ZipFolder = ProgramProperties.RExtensionPackagesFolder;
         private static void EnableTls12()
@@ -43,14 +44,18 @@ namespace RWizard
         }
         public void installToolStripMenuItem_Click()
         {
+            ShowInstallPackagesDialogCRAN(RScripts.MainForm, new List<string>(), new System.Collections.Hashtable());
         }
         public void updateToolStripMenuItem_Click()
         {
-            Engine.Evaluate("update.packages()", true, true, ROut);
+            if (ProgramProperties.AutoRepository)
+                Engine.Evaluate("update.packages(repos=\"" + ProgramProperties.Repository + "\")", true, true, ROut);
+            else
+                Engine.Evaluate("update.packages()", true, true, ROut);
         }
         public void LoadToolStripMenuItem_Click()
         {
-            Engine.Evaluate("local({pkg <- select.list(sort(.packages(all.available = TRUE)),graphics=TRUE) + if(nchar(pkg)) library(pkg, character.only=TRUE)})", true, true, ROut);
+            Engine.Evaluate("local({pkg <- select.list(sort(.packages(all.available = TRUE)),graphics=TRUE); if(nchar(pkg)) library(pkg, character.only=TRUE)})", true, true, ROut);
         }
         public void UnloadLibrary()
         {
@@ -616,7 +621,8 @@ namespace RWizard
             }
             List<string> librariesToInstall = new List<string>();
             foreach(string ss in Libraries)
-                librariesToInstall.Add(ss);
+                if (overwrite || !installedpackages.Contains(ss.Trim(new char[] { '\"' })))
+                    librariesToInstall.Add(ss);
 
             foreach (string s in librariesToInstall)
             {
@@ -941,7 +947,7 @@ namespace RWizard
         }
         public static List<string> GetPackagesRequiredByRWizard()
         {
-            string path = System.Windows.Forms.Application.StartupPath + "\\_Config\\RequiredPackages.txt";
+            string path = System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, "_Config", "RequiredPackages.txt");
             if (!System.IO.File.Exists(path))
                 return new List<string>();
             List<string> packages = Helper.ReadTextFile2(path);

@@ -19,7 +19,7 @@ namespace RWizard
             List<string> lst = Engine.EvaluateIntern("ls()");
             foreach (string s in lst)
             {
-                if (s == "adworld")
+                if (s == "adworld1")
                 {
                     adworldExists = true;
                     break;
@@ -102,8 +102,9 @@ namespace RWizard
                                 return;
                             file = rol.FileName;
                         }
-                        TorleNo.ModestRSelectionsDB MRSel = new TorleNo.ModestRSelectionsDB(file, TorleNo.ModestRSelectionsDB.ModestRSelectionsDBType.ProviasPreSelections);
+                        TorleNo.ModestRSelectionsDB MRSel = new TorleNo.ModestRSelectionsDB(file, TorleNo.ModestRSelectionsDB.ModestRSelectionsDBType.IntegratedModestRDB);
                         List<TorleNo.MRSelectionNode> tod = MRSel.ListaCompletaNodos();
+                        if (tod == null) tod = new List<TorleNo.MRSelectionNode>();
                         List<AdWorldEntry2> awc = new List<AdWorldEntry2>();
                         foreach (string s in values)
                         {
@@ -227,8 +228,9 @@ namespace RWizard
                         string file2 = ProgramProperties.ModestRPreSelectionsPath2;
                         if (File.Exists(file2))
                         {
-                            MRSel = new TorleNo.ModestRSelectionsDB(file2, TorleNo.ModestRSelectionsDB.ModestRSelectionsDBType.ProviasPreSelections);
+                            MRSel = new TorleNo.ModestRSelectionsDB(file2, TorleNo.ModestRSelectionsDB.ModestRSelectionsDBType.IntegratedModestRDB);
                             tod = MRSel.ListaCompletaNodos();
+                            if (tod == null) tod = new List<TorleNo.MRSelectionNode>();
                             foreach (string s in values)
                             {
                                 if (!notFound.Contains(s))
@@ -458,8 +460,9 @@ namespace RWizard
                             return;
                         file = rol.FileName;
                     }
-                    TorleNo.ModestRSelectionsDB MRSel = new TorleNo.ModestRSelectionsDB(file, TorleNo.ModestRSelectionsDB.ModestRSelectionsDBType.ProviasPreSelections);
+                    TorleNo.ModestRSelectionsDB MRSel = new TorleNo.ModestRSelectionsDB(file, TorleNo.ModestRSelectionsDB.ModestRSelectionsDBType.IntegratedModestRDB);
                     List<TorleNo.MRSelectionNode> tod = MRSel.ListaCompletaNodos();
+                    if (tod == null) tod = new List<TorleNo.MRSelectionNode>();
                     List<TorleNo.MRSelectionNode> awc = new List<TorleNo.MRSelectionNode>();
                     foreach (string s in values)
                     {
@@ -586,6 +589,7 @@ namespace RWizard
                     {
                         awm.Add(new KeyValuePair<string, List<ExPolygonF>>(n.Nombre, n.GetSelectionData()));
                     }
+                    Helper.BuildAdworld(Engine, awm, "adworld2");
                     bool adworldexists2 = false;
                     bool adworld1exists2 = false;
                     List<string> vlst2 = Engine.EvaluateIntern("ls()");
@@ -636,8 +640,9 @@ namespace RWizard
             if (ScriptText.StartsWith("install.packages("))
             {
                 string pkg = ScriptText.Substring("install.packages(".Length);
+                if (pkg.Contains(",")) pkg = pkg.Substring(0, pkg.IndexOf(','));
                 pkg = pkg.Trim(' ', '\n', '\r', ')', '"');
-                if (!Helper.PackageExistsOnCran(Engine, pkg))
+                if (!pkg.StartsWith("c(") && !Helper.PackageExistsOnCran(Engine, pkg))
                 {
                     System.Windows.Forms.MessageBox.Show("The package " + pkg + " seems not to be available on the CRAN. Please check if the package name is spelled correctly.", 
                                                         "Package not found", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);

@@ -9,9 +9,7 @@ using System.Drawing;
 
 using RDotNet;
 using RDotNet.Internals;
-using RDotNet.NativeLibrary;
 
-using ModestRLibrary;
 
 namespace RWizard
 {
@@ -226,7 +224,7 @@ namespace RWizard
             }
             else
             {
-                if (rem == "Repeat")
+                if (rem == "repeat")
                 {
                     throw new Exception("{ missing in Repeat");
                 }

@@ -4,12 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Forms;
-using ModestR_Core;
-using ModestR;
-using RCommands;
-using ModestRCControls_Core;
 using RDotNet;
-using ModestRLibrary.Remote;
 
 namespace RWizard
 {
@@ -911,7 +906,7 @@ namespace RWizard
         {
             if (this.RCommandReference == null) return true;
             System.Collections.ArrayList p = new System.Collections.ArrayList();
-            RCommands.RFunctionMan f = this.RCommandReference.SearchCommand2(fn, ref p);
+            RFunctionMan f = this.RCommandReference.SearchCommand2(fn, ref p);
             return f != null;
         }
 
@@ -1042,18 +1037,18 @@ namespace RWizard
                 // or if it's a typo
                 PM = new RFunctionMan("", "", new RPackage());
                 PM.NameSection = sCommandName;
-                RCommands.RFunctionVariant RFV = new RFunctionVariant();
+                RFunctionVariant RFV = new RFunctionVariant();
                 RFV.Name = sCommandName;
-                RFV.Arguments = new List<RCommands.RFunctionArg>();
+                RFV.Arguments = new List<RFunctionArg>();
                 PM.FunctionVariants[0] = RFV;
             }
             // the arguments might be a list of comma separated values
             // this must be set before we fill the arguments hashtable
             // because that checks for possibly missing values of
             // required arguments
-            foreach (RCommands.RFunctionVariant RFV in PM.FunctionVariants)
+            foreach (RFunctionVariant RFV in PM.FunctionVariants)
             {
-                foreach (RCommands.RFunctionArg arg in RFV.Arguments)
+                foreach (RFunctionArg arg in RFV.Arguments)
                 {
                     arg.CurrentValue = arg.DefaultValue;
                 }

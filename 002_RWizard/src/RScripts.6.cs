@@ -640,6 +640,8 @@ namespace RWizard
         #region Update
         private void tabControlScripts_SelectedIndexChanged_1(object sender, EventArgs e)
         {
+            // A tab being added (AddNewScript) has no text box yet: Mono selects it while it is added.
+            if (ScriptTextBoxes.Count < tabControlScripts.TabPages.Count) return;
             FnTreeNeedsUpdate = true;
             UpdateUndoRedButtonState();
             UpdateFnTree();
@@ -687,10 +689,19 @@ namespace RWizard
             Helper.WriteToTextFile(AppDataPath, ScriptText);
 
             List<string> Result2 = Engine.EvaluateIntern("parseinfo <- parse(file = \"" + AppDataPath + "\", keep.source = TRUE)");
+            List<string> ParseResult = Result2;
             Result2 = Engine.EvaluateIntern("parseinfo2 <- getParseData(parseinfo)");
             Result2 = Engine.EvaluateIntern("write.table(parseinfo2,\"" + AppDataPath2 + "\",quote = FALSE)");
 
             Result2 = Engine.EvaluateIntern("dim(parseinfo2)");
+            int Rows;
+            if (Result2.Count < 2 || !int.TryParse(Result2[0], out Rows))
+            {
+                // R could not parse the script: its message names the line as "<file>:<line>:<column>:".
+                string Reason = string.Join(Environment.NewLine, ParseResult.ToArray());
+                System.Text.RegularExpressions.Match M = System.Text.RegularExpressions.Regex.Match(Reason, @"Scipt2Parse\.r:(\d+):");
+                throw new ParserException(Reason, M.Success ? int.Parse(M.Groups[1].Value) - 1 + DeltaLineNr : DeltaLineNr);
+            }
             int I1 = int.Parse(Result2[0]);
             int I2 = int.Parse(Result2[1]);
 
@@ -720,8 +731,8 @@ namespace RWizard
                 int X6 = 1;
                 Passed = int.TryParse(splittedLine[6], out X6);
                 bool X7;
-                X7 = bool.TryParse(splittedLine[7], out X7);
-                ParseInfoRow PIRow = new ParseInfoRow(X1, X2, X3, X4, X5, X6, splittedLine[7], X7, splittedLine[9]);
+                bool.TryParse(splittedLine[8], out X7);
+                ParseInfoRow PIRow = new ParseInfoRow(X1, X2, X3, X4, X5, X6, splittedLine[7], X7, string.Join(" ", splittedLine.GetRange(9, splittedLine.Count - 9)));
                 PIR.Add(PIRow);
                 SB.AppendLine(PIRow.ToString());
             }

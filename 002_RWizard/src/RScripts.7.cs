@@ -15,8 +15,6 @@ using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
 using RDotNet;
-using ModestRCustomControls;
-using ModestRLibrary;
 using System.Xml.Linq;
 
 
@@ -36,7 +34,7 @@ namespace RWizard
         {
             if (CurrentFnNodeNew == null) return;
             // Saved so the view can be scrolled back after the text box is refilled at the end.
-            int OldPosition = CurrentScriptTextBox.VerticalPosition;
+            int OldPosition = this.CurrentScriptTextBox.VerticalPosition;
             TreeNode node = CurrentFnNodeNew;
             TreeNode parentNode = node.Parent;
             TreeNode updateNode = node;
@@ -93,7 +91,7 @@ namespace RWizard
             {
                 TreeNode newtn = newtree.Nodes[i];
                 int fn = 0;
-                bool loadfound = TreeNodeIsDataLoad(newtn, out fn);
+                bool loadfound = TreeNodeIsDataLoad(newtn, ref fn);
                 int fa = 0;
 
                 //Look for the load file
@@ -107,7 +105,7 @@ namespace RWizard
                     {
                         if (pi2 < 0) break;
                         var tnold = replaceNode.Nodes[pi2];
-                        bool loadfoundold = TreeNodeIsDataLoad(tnold, out fa);
+                        bool loadfoundold = TreeNodeIsDataLoad(tnold, ref fa);
                         if (loadfoundold)
                         {
                             replaceall = pi2;
@@ -142,8 +140,8 @@ namespace RWizard
                 }
                 else
                 {
-                    bool loaded;
-                    bool loadfoundF = TreeNodeIsDataFilter(newtn, out fn, out loaded);
+                    bool loaded = false;
+                    bool loadfoundF = TreeNodeIsDataFilter(newtn, ref fn, ref loaded);
                     if (loadfoundF)
                     {
                         //Look for the filter
@@ -153,8 +151,8 @@ namespace RWizard
                         {
                             if (pi2 < 0) break;
                             var tnold = replaceNode.Nodes[pi2];
-                            bool oldloaded;
-                            bool loadfoundold = TreeNodeIsDataFilter(tnold, out fa, out oldloaded);
+                            bool oldloaded = false;
+                            bool loadfoundold = TreeNodeIsDataFilter(tnold, ref fa, ref oldloaded);
                             if (loadfoundold)
                             {
                                 replaceall = pi2;
@@ -643,13 +641,26 @@ namespace RWizard
 
         private void splitContainer2_Panel2_MouseEnter(object sender, EventArgs e)
         {
-            // Refreshes only when the list is marked stale, and always through the R-parser path.
-            if (FnTreeNeedsUpdate) UpdateRParseTree();
+            // Refreshes only when the list is marked stale, following the parser mode.
+            if (FnTreeNeedsUpdate) treeViewRParser_MouseEnter(sender, e);
         }
         public void UpdateRParseTree()
         {
             String Text = CurrentScriptTextBox.Text;
-            TreeNode RParseTree = ParseScriptRParser(Text, false, 0);
+            TreeNode RParseTree;
+            try
+            {
+                RParseTree = ParseScriptRParser(Text, false, 0);
+            }
+            catch (ParserException PEx)
+            {
+                // Not retried on every mouse-enter; the next change of the text marks the tree stale again.
+                FnTreeNeedsUpdate = false;
+                this.SelectLine(PEx.LineNumber, System.Drawing.Color.Red);
+                MessageBox.Show("Line number " + (PEx.LineNumber + 1) + Environment.NewLine + PEx.Reason, "Parse error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                this.ResetSelections();
+                return;
+            }
             TreeNode RParseTreeClone = CopyTreeNode(RParseTree);
 
             Simplify(RParseTreeClone);
@@ -710,10 +721,15 @@ namespace RWizard
 
         }
 
+        /// <summary>Text last parsed on a mouse-enter: a script with a parse error is reported once, not on every mouse-enter.</summary>
+        private string MouseEnterParsedText = null;
+
         private void treeViewRParser_MouseEnter(object sender, EventArgs e)
         {
             // Same on-demand refresh as the panel handler, but following the parser mode.
             if (!FnTreeNeedsUpdate) return;
+            if (MouseEnterParsedText == CurrentScriptTextBox.Text) return;
+            MouseEnterParsedText = CurrentScriptTextBox.Text;
             if (ProgramProperties.UseRParser)
                 UpdateRParseTree();
             else toolStripButtonParseTreeReload_Click(this, new EventArgs());

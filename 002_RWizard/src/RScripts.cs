@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Collections;
 using System.IO;
-using ModestRAdminTools;
 using RDotNet;
 using System.Collections.Concurrent;
 
@@ -13,7 +12,6 @@ namespace RWizard
     public partial class RScripts : UserControl
     {
 
-        public delegate void ShowVIFDialogDel(string VIFCommand);
         public ShowVIFDialogDel ShowVIFDialogDelegate;
         public RWizardEngine Engine;
         public RDataUserControl rDataUC;
@@ -29,42 +27,13 @@ namespace RWizard
         bool IsExecutingScript = false;
         Queue<AutoExectueScript> AutoExecuteScriptQueue = new Queue<AutoExectueScript>();
 
-        public System.Windows.Forms.SplitContainer splitContainer2;
-        private System.Windows.Forms.TabControl tabControlScripts;
-        private System.Windows.Forms.Panel panelParseTreePanel;
-        private System.Windows.Forms.Panel panelUp;
-        private System.Windows.Forms.Label labelFunctions;
-        private System.Windows.Forms.TreeView treeViewParseTree;
-        private System.Windows.Forms.Panel panel1;
-        private System.Windows.Forms.ToolStripButton toolStripButtonNewScript;
-        private System.Windows.Forms.ToolStripButton toolStripButtonLoadScript;
-        private System.Windows.Forms.ToolStripButton toolStripButtonSaveScript;
-        private System.Windows.Forms.ToolStripButton toolStripButtonSaveScriptAs;
-        public System.Windows.Forms.ToolStripButton toolStripButtonUndo;
-        public System.Windows.Forms.ToolStripButton toolStripButtonRedo;
-        public System.Windows.Forms.ToolStripButton toolStripButtonSearchReplace;
-        private System.Windows.Forms.ToolStripButton toolStripButtonCommandoRef;
-        private System.Windows.Forms.ToolStripButton toolStripButtonShowHideParseTree;
-        private System.Windows.Forms.ToolStripButton toolStripButtonShowHideData;
-        public System.Windows.Forms.ToolStripButton toolStripButtonSelectAll;
-        private System.Windows.Forms.ToolStripButton toolStripButtonExe;
-        public System.Windows.Forms.ToolStrip toolStrip2;
-        public System.Windows.Forms.ToolStripComboBox toolStripComboBoxEvalMethod;
-        private System.Windows.Forms.ToolStripLabel toolStripLabel1;
-        private System.Windows.Forms.ToolStripLabel toolStripLabel2;
-        private System.Windows.Forms.ToolStripLabel toolStripLabel3;
-        private System.Windows.Forms.ToolStripButton toolStripButtonClose;
-        private System.Windows.Forms.ToolStripLabel toolStripLabel4;
-        private System.Windows.Forms.ToolStripLabel toolStripLabel5;
-        private System.Windows.Forms.ToolStripLabel toolStripLabel6;
-        private System.Windows.Forms.TreeView treeViewRParser;
-        private System.Windows.Forms.TreeView treeViewRParseFns;
-        private System.Windows.Forms.ToolStripButton toolStripButtonShowHideWorkingDirectoryBrowsesr;
         private System.ComponentModel.IContainer components = null;
 
         public RScripts()
         {
             InitializeComponent();
+            // The combo shows the evaluation mode in use (Eager by default).
+            toolStripComboBoxEvalMethod.SelectedIndex = (int)EvaluationMethod;
             this.ShowVIFDialogDelegate = new ShowVIFDialogDel(ShowVIFDialog2);
             this.CMS.Items.Add("Close script", null, CloseScriptTab_Click);
             tabControlScripts.ContextMenuStrip = CMS;
@@ -99,7 +68,6 @@ namespace RWizard
             IsExecutingScript = false;
         }
 
-        public delegate void NewScriptDel(string Path, string Name, string Text);
         public NewScriptDel NewScriptDelegate;
         public void NewScriptD(string Path, string Name, string Text)
         {

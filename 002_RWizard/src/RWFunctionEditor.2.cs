@@ -4,9 +4,6 @@ using System.Collections;
 using System.Drawing;
 using System.Windows.Forms;
 
-using DataGridViewColumnDataGenerator;
-using RDotNetDll;
-using ModestRCustomControls;
 
 namespace RWizard
 {
@@ -673,7 +670,7 @@ namespace RWizard
 
 
                             List<LatexElement> latexElements = new List<LatexElement>();
-                            description = Helper.LatexToRtf(description, out latexElements);
+                            description = Helper.LatexToRtf(description, ref latexElements);
 
                             RichTextBox rtb = new RichTextBox();
                             rtb.Rtf = description;
@@ -1559,7 +1556,7 @@ namespace RWizard
 
 
                                 List<LatexElement> latexElements = new List<LatexElement>();
-                                description = Helper.LatexToRtf(description, out latexElements);
+                                description = Helper.LatexToRtf(description, ref latexElements);
 
                                 RichTextBoxLinks rtb = new RichTextBoxLinks();
                                 rtb.Rtf = description;
@@ -1800,7 +1797,7 @@ namespace RWizard
                                     }
 
 
-                                    object[] oaInfo = new object[] { RA, arrl };
+                                    object[] oaInfo = new object[] { RA, arrl, rwf };
 
                                     T1.Tag = oaInfo;
 

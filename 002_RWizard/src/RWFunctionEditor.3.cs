@@ -7,7 +7,6 @@ using System.IO;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using RDotNet;
-using CSharpControls;
 using TorleNo;
 using System.Linq;
 
@@ -93,7 +92,7 @@ namespace RWizard
                         string[] tt = tagg.Split('$');
 
                         System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(acrobat,
-                        "/A \"page=" + tt[1] + "\" " + Application.StartupPath + "\\PDF\\" + tt[0]);
+                        "/A \"page=" + tt[1] + "\" " + Path.Combine(Application.StartupPath, "PDF", tt[0]));
                         psi.ErrorDialog = true;
                         System.Diagnostics.Process.Start(psi);
                     }
@@ -102,7 +101,7 @@ namespace RWizard
                         string[] tt = tagg.Split('$');
 
 
-                        System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(Application.StartupPath + "\\PDF\\" + tt[0], "");
+                        System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(Path.Combine(Application.StartupPath, "PDF", tt[0]), "");
                         psi.ErrorDialog = true;
                         System.Diagnostics.Process.Start(psi);
 
@@ -110,7 +109,7 @@ namespace RWizard
                 }
                 else
                 {
-                    System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(Application.StartupPath + "\\PDF\\" + tagg, "");
+                    System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(Path.Combine(Application.StartupPath, "PDF", tagg), "");
                     psi.ErrorDialog = true;
                     System.Diagnostics.Process.Start(psi);
                 }
@@ -207,7 +206,7 @@ namespace RWizard
                 {
                     OpenFileDialog of = new OpenFileDialog();
                     of.Filter = "*.csv|*.csv";
-                    string dinit = ProgramProperties.Workfolder.Replace('/', '\\');
+                    string dinit = ProgramProperties.Workfolder.Replace('/', Path.DirectorySeparatorChar);
                     of.InitialDirectory = dinit;
                     of.FileName = tocheck;
                     DialogResult rr = of.ShowDialog();

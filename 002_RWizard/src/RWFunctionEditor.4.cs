@@ -25,7 +25,7 @@ namespace RWizard
                 f.Filter = "*.csv|*.csv|*.rdata|*.rdata|*.txt|*.txt|*.asc|*.asc|*.shp|*.shp";
 
                 string m_pathRWorkingFolder = ProgramProperties.Workfolder;
-                m_pathRWorkingFolder = m_pathRWorkingFolder.Replace('/', '\\');
+                m_pathRWorkingFolder = m_pathRWorkingFolder.Replace('/', Path.DirectorySeparatorChar);
                 f.InitialDirectory = m_pathRWorkingFolder;
 
                 DialogResult Result = f.ShowDialog();
@@ -114,12 +114,12 @@ namespace RWizard
                                 string tempDir = System.IO.Path.GetTempPath();
                                 string TmpPaht = System.IO.Path.GetRandomFileName();
 
-                                tempDir = tempDir + TmpPaht + "\\";
+                                tempDir = Path.Combine(tempDir, TmpPaht) + Path.DirectorySeparatorChar;
 
                                 string TmpSelNamedDB = tempDir + "TmpDB";
 
                                 if (!Directory.Exists(TmpSelNamedDB)) Directory.CreateDirectory(TmpSelNamedDB);
-                                TmpSelNamedDB += "\\Shapes.bd";
+                                TmpSelNamedDB = Path.Combine(TmpSelNamedDB, "Shapes.bd");
 
                                 AddSelectionsPWForm ImportShapeFileForm = new AddSelectionsPWForm(TmpSelNamedDB, "", this.RWizard);
 
@@ -209,12 +209,12 @@ namespace RWizard
                         string tempDir2 = System.IO.Path.GetTempPath();
                         string TmpPath2 = System.IO.Path.GetRandomFileName();
 
-                        tempDir2 = tempDir2 + TmpPath2 + "\\";
+                        tempDir2 = Path.Combine(tempDir2, TmpPath2) + Path.DirectorySeparatorChar;
 
                         string TmpSelNamedDB2 = tempDir2 + "TmpDB";
 
                         if (!Directory.Exists(TmpSelNamedDB2)) Directory.CreateDirectory(TmpSelNamedDB2);
-                        TmpSelNamedDB2 += "\\Shapes.bd";
+                        TmpSelNamedDB2 = Path.Combine(TmpSelNamedDB2, "Shapes.bd");
 
                         AddSelectionsPWForm ImportShapeFileForm2 = new AddSelectionsPWForm(TmpSelNamedDB2, "", this.RWizard);
                         ImportShapeFileForm2.Text = "Please select countries or regions";
@@ -420,8 +420,6 @@ namespace RWizard
             if (ls.Count > 1) command += "c(";
 
 
-            TorleNo.ModestRSelectionsDB db = new TorleNo.ModestRSelectionsDB(ProgramProperties.ModestRPreSelectionsPath, TorleNo.ModestRSelectionsDB.ModestRSelectionsDBType.FULL);
-
             HashSet<string> hs = new HashSet<string>();
 
             for (int i = 0; i < ls.Count; i++)
@@ -534,7 +532,7 @@ namespace RWizard
 
             if (Rfunction.FunctionVariants.Count == 1)
             {
-                if (Rfunction.Doctype == RFunctionMan.DocType.FUNCTION)
+                if (Rfunction.Doctype == RfuncDocType.function)
                 {
                     if (Rfunction.FunctionVariants[0].Arguments.Count > 0)
                     {
@@ -555,7 +553,7 @@ namespace RWizard
                 foreach (RFunctionVariant rfv in Rfunction.FunctionVariants)
                 {
                     TreeNode argOftn = new TreeNode(rfv.Name);
-                    if (Rfunction.Doctype == RFunctionMan.DocType.FUNCTION)
+                    if (Rfunction.Doctype == RfuncDocType.function)
                     {
                         if (rfv.Arguments.Count > 0)
                         {

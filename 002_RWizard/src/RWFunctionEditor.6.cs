@@ -3,14 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using RDotNet;
-using RTerminate;
-using RWizard.Applications;
-using RWizard.AutoUpdater;
-using RWizard.Settings;
-using RWizard.Types;
-using Basics.Enums;
-using Environment = Basics.Enums.Environment;
-using DataFormat = Basics.Enums.DataFormat;
 
 namespace RWizard
 {
@@ -306,7 +298,7 @@ namespace RWizard
             string escapedASC = ASC.Replace("\\", "\\\\").Replace("\"", "\\\"");
             List<string> result = this.RWizard.EvaluateIntern("rasterdata <- raster(\"" + escapedASC + "\")");
 
-            string S = this.RWizard.ExecuteSummaryScript("Summary(rasterdata)");
+            string S = this.RWizard.ExecuteSummaryScript("rasterdata");
             string[] LinesInFile = S.Split(new char[] { '\r', '\n' });
 
 
@@ -319,7 +311,7 @@ namespace RWizard
             col.Name = "Property";
 
             DataGridViewColumn col1 = new DataGridViewTextBoxColumn();
-            col.FillWeight = 1;
+            col1.FillWeight = 1;
             col1.HeaderText = "Value";
             col1.Name = "Value";
 
@@ -333,6 +325,7 @@ namespace RWizard
                     continue;
                 }
                 int ind = s.IndexOf(':');
+                if (ind < 0) continue;
                 string val1 = s.Substring(0, ind);
                 string val2 = s.Substring(ind+1);
                 DataGridViewRow row = new DataGridViewRow();

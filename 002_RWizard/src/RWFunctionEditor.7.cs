@@ -103,7 +103,7 @@ namespace RWizard
 						if (rfa.Name==s1)
 						{
 							tb.Text=NamesAndValues2.DataValue;
-                            AssigneNewValue(tb.Text, NamesAndValues2.DataValue);
+                            AssigneNewValue(rfa.Name, NamesAndValues2.DataValue);
 							VariableNameFound=true;
 							break;
 						}
@@ -141,7 +141,7 @@ namespace RWizard
 				else
 				{
 					labelDataIncomplete.Hide();
-					toolStripButtonSave.Enabled=false;
+					toolStripButtonSave.Enabled=true;
 				}
 				if (GeneratePreCommand2) CommandPre=NamesAndValues2.PreCommand;
 			}
@@ -641,6 +641,7 @@ namespace RWizard
 							labelDataIncomplete.Hide();
 							toolStripButtonSave.Enabled=true;
 							toolStripButtonSaveAs.Enabled=true;
+							dataGridView111.Tag=DataFileName;
 						}
 						if (GeneratePreCommand2)
 						{

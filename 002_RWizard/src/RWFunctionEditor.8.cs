@@ -19,12 +19,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using Basic;
-using ModestR.Statistics;
 using RDotNet;
-using RWABuilder;
-using RWizard.Properties;
-using Teltatro;
 
 namespace RWizard
 {
@@ -43,7 +38,7 @@ namespace RWizard
                            "*.xlsx|*.xlsx";
             // The work folder is stored with forward slashes, but the Windows dialog expects
             // backslashes.
-            string initialDatafolder = ProgramProperties.Workfolder.Replace('/', '\\');
+            string initialDatafolder = ProgramProperties.Workfolder.Replace('/', Path.DirectorySeparatorChar);
             openFileDialog1.InitialDirectory = initialDatafolder;
             DialogResult result = openFileDialog1.ShowDialog();
             if (result == DialogResult.Cancel)
@@ -288,11 +283,11 @@ namespace RWizard
                             break;
                         }
                     }
-                    // Decimal mark recorded in the cache entry so that the data can be re-read
-                    // with the same settings.
-                    char sep = '.';
+                    // Field separator recorded in the cache entry so that the data can be re-read
+                    // with the same settings (";" for read.csv2 when the decimal mark is a comma).
+                    char sep = ',';
                     if (ProgramProperties.DecimalSeparator == ",")
-                        sep = ',';
+                        sep = ';';
                     if (Replaced)
                     {
                         FilterDataFile = tag;
@@ -364,7 +359,7 @@ namespace RWizard
                     OpenFileDialog of = new OpenFileDialog();
                     of.Filter = "*.csv|*.csv"; 
 
-                    string initialDatafolder = ProgramProperties.Workfolder.Replace('/', '\\');
+                    string initialDatafolder = ProgramProperties.Workfolder.Replace('/', Path.DirectorySeparatorChar);
                     of.InitialDirectory = initialDatafolder;
 
                     of.FileName = tag;
@@ -528,7 +523,7 @@ namespace RWizard
                 saveFileDialog1.Filter = "*.txt|*.txt";
                 FileInfo fi = new FileInfo(Filename);
                 saveFileDialog1.FileName = fi.Name;
-                string initialResultsfolder = ProgramProperties.Workfolder.Replace('/', '\\');
+                string initialResultsfolder = ProgramProperties.Workfolder.Replace('/', Path.DirectorySeparatorChar);
                 saveFileDialog1.InitialDirectory = initialResultsfolder;
                 DialogResult result = saveFileDialog1.ShowDialog();
                 if (result == DialogResult.Cancel)
@@ -537,7 +532,7 @@ namespace RWizard
                 {
                     // Errors from the write, including the inner exception, are shown in a message
                     // box and leave the displayed path unchanged.
-                    JFile.WriteToTextFile(saveFileDialog1.FileName, this.RTBTxtData.Text);
+                    Helper.WriteToTextFile(saveFileDialog1.FileName, this.RTBTxtData.Text);
                     textBoxDataFile.Text = saveFileDialog1.FileName;
                 }
                 catch (Exception ex)
@@ -551,7 +546,7 @@ namespace RWizard
                 // CSV or RData output from that extension.
                 SaveFileDialog saveFileDialog1 = new SaveFileDialog();
                 saveFileDialog1.Filter = "*.csv|*.csv|*.RData|*.RData";
-                string initialResultsfolder = ProgramProperties.Workfolder.Replace('/', '\\');
+                string initialResultsfolder = ProgramProperties.Workfolder.Replace('/', Path.DirectorySeparatorChar);
                 saveFileDialog1.InitialDirectory = initialResultsfolder;
                 DialogResult result = saveFileDialog1.ShowDialog();
                 if (result == DialogResult.Cancel)
@@ -560,6 +555,7 @@ namespace RWizard
                 {
                     SaveCSV(saveFileDialog1.FileName);
                     textBoxDataFile.Text = saveFileDialog1.FileName;
+                    dataGridView111.Tag = saveFileDialog1.FileName;
                 }
                 catch (Exception ex)
                 {
@@ -845,7 +841,7 @@ namespace RWizard
                             else
                                 Command += "header=FALSE";
                             if (FilterDataFill == false)
-                                Command += ",Fill=FALSE";
+                                Command += ",fill=FALSE";
                             if (FilterLatin)
                                 Command += ",encoding=\"latin1\"";
                             Command += ")";
@@ -858,7 +854,7 @@ namespace RWizard
                             else
                                 Command += "header=FALSE";
                             if (FilterDataFill == false)
-                                Command += ",Fill=FALSE";
+                                Command += ",fill=FALSE";
                             if (FilterLatin)
                                 Command += ",encoding=\"latin1\"";
                             Command += ")";
@@ -920,7 +916,7 @@ namespace RWizard
                             else
                                 Command += "header=FALSE";
                             if (FilterDataFill == false)
-                                Command += ",Fill=FALSE";
+                                Command += ",fill=FALSE";
                             if (FilterLatin)
                                 Command += ",encoding=\"latin1\"";
                             // The backslash is doubled so that R receives the escape sequence for
@@ -1016,7 +1012,7 @@ namespace RWizard
                         // Snapshot of the current entry's settings, bound to the grid, stored
                         // under the filter-specific key. The current entry itself is left in
                         // place.
-                        VariableNamesAndValues var = new VariableNamesAndValues(old.FileName, old.DataColumNames, old.ColumnValues, old.IsNumeric, dataGridView111, old.FileName, old.DataValue, old.FilterDataFile, old.FilterSeparator, old.FilterDataHeader, old.FilterDataFill, old.FilterLatin, old.FilterDataTxtIsTab, old.PreCommand, old.LastModified, old.DATAName, old.IsCSVData);
+                        VariableNamesAndValues var = new VariableNamesAndValues(old.FileName, old.DataColumNames, old.ColumnValues, old.IsNumeric, dataGridView111, old.DataField, old.DataValue, old.FilterDataFile, old.FilterSeparator, old.FilterDataHeader, old.FilterDataFill, old.FilterLatin, old.FilterDataTxtIsTab, old.PreCommand, old.LastModified, old.DATAName, old.IsCSVData);
                         var.TooLarge = old.TooLarge;
                         NamesAndValuesHT[key] = var;
                     }
@@ -1044,14 +1040,14 @@ namespace RWizard
                 saveFileDialog1.Filter = "*.txt|*.txt";
                 FileInfo fi = new FileInfo(file);
                 saveFileDialog1.FileName = fi.Name;
-                string initialResultsfolder = ProgramProperties.Workfolder.Replace('/', '\\');
+                string initialResultsfolder = ProgramProperties.Workfolder.Replace('/', Path.DirectorySeparatorChar);
                 saveFileDialog1.InitialDirectory = initialResultsfolder;
                 DialogResult result = saveFileDialog1.ShowDialog();
                 if (result == DialogResult.Cancel)
                     return;
                 try
                 {
-                    JFile.WriteToTextFile(saveFileDialog1.FileName, this.RTBTxtData.Text);
+                    Helper.WriteToTextFile(saveFileDialog1.FileName, this.RTBTxtData.Text);
                 }
                 catch (Exception ex)
                 {

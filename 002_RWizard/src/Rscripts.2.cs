@@ -12,8 +12,6 @@ using TorleNo;
 
 using RDotNet;
 
-using RWABuilder;
-using Basics;
 
 namespace RWizard
 {
@@ -207,7 +205,10 @@ namespace RWizard
 				|| l.Type == ScriptLineType.IfClause
 				|| l.Type == ScriptLineType.BeginData
 				|| l.Type == ScriptLineType.EndData
-				|| l.Type == ScriptLineType.IfElse)
+				|| l.Type == ScriptLineType.IfElse
+				|| l.Type == ScriptLineType.Statement
+				|| l.Type == ScriptLineType.Block
+				|| l.Type == ScriptLineType.FunctionDefinition)
 				.Select(l => l.Type == ScriptLineType.IfElse ? l.LineText + l.LineTextElse : l.LineText)
 				.ToList();
 			

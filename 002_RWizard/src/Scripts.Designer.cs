@@ -7,7 +7,6 @@ using System.IO.Compression;
 using System.Windows.Forms;
 using System.Xml.Schema;
 
-using ModestRLibrary;
 
 namespace RWizard
 {

@@ -77,7 +77,7 @@ namespace RWizard
                 EvaluateIntern("library(extrafont)");
              
              
-                NewPlotPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/RWizard/NewPlot.txt";
+                NewPlotPath = Path.Combine(ProgramProperties.AppDataPath, "NewPlot.txt");
 
                 NewPlotPath = NewPlotPath.Replace('\\', '/');
 
@@ -90,7 +90,7 @@ namespace RWizard
                 EvaluateIntern(ES3);
 
 
-                string ErrorFile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/RWizard/ErrorFile.txt";
+                string ErrorFile = Path.Combine(ProgramProperties.AppDataPath, "ErrorFile.txt");
                 ErrorFile = ErrorFile.Replace('\\', '/');
                 string ES4 = "options(error = function() { ErrorMessageRW1 <- geterrmessage();  write( ErrorMessageRW1, \""+ ErrorFile + "\"  ) })";
               
@@ -288,7 +288,9 @@ namespace RWizard
                     if (c == '/') break;
                     s1 += c.ToString();
                 }
-                Version V = new Version(s1);
+                Version V;
+                if (RPath.IndexOf("R-") < 0) GetRPath(out V); // R's folder has no R-x.y.z name (Linux): ask R
+                else V = new Version(s1);
                 if (V < new Version(3, 5))
                 {
                     Version VersionHigh;
@@ -306,6 +308,7 @@ namespace RWizard
                 }
                 string MyDocs = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                 string MyRUserLibrary = MyDocs + "/R/win-library/" + V.Major + "." + V.Minor;
+                if (Environment.OSVersion.Platform == PlatformID.Unix) MyRUserLibrary = GetRUserLibraryUnix(V);
                 ProgramProperties.RUserLibraryPath = MyRUserLibrary;
                 if (!Directory.Exists(MyRUserLibrary))
                 {
@@ -317,9 +320,10 @@ namespace RWizard
                 }
             }
             catch (Exception) { };
-            string currPath = System.Environment.GetEnvironmentVariable("Path");
-            currPath = RPath + ";" + currPath;
-            System.Environment.SetEnvironmentVariable("Path", currPath);
+            string PathVariable = Environment.OSVersion.Platform == PlatformID.Unix ? "PATH" : "Path";
+            string currPath = System.Environment.GetEnvironmentVariable(PathVariable);
+            currPath = RPath + System.IO.Path.PathSeparator + currPath;
+            System.Environment.SetEnvironmentVariable(PathVariable, currPath);
             RConsole Cons = new RConsole(ROut);
             try
             {
@@ -329,7 +333,7 @@ namespace RWizard
             {
                 MessageBox.Show(E.Message);
             }
-            if (!engine.IsRunning) MessageBox.Show("R Engine not running");
+            if (engine == null || !engine.IsRunning) MessageBox.Show("R Engine not running");
             return engine;
         }
 
@@ -491,6 +495,8 @@ namespace RWizard
             string OutPutFile = ProgramProperties.AppDataPath + "/ScriptMode/" + FileName;
             OutPutFile = OutPutFile.Replace('\\', '/');
             App = App.Replace('\\', '/');
+            // the output of the script goes to OutPutFile, which is read back below
+            ScriptString = "sink(\"" + OutPutFile + "\")" + Environment.NewLine + ScriptString + Environment.NewLine + "sink()" + Environment.NewLine;
 
             StreamWriter sw = new StreamWriter(App, false, Encoding.Default);
             sw.Write(ScriptString);
@@ -681,6 +687,12 @@ namespace RWizard
                     {
                         ReadyForEvaluation = true;
                         return true;
+                    }
+                    if (ESS.StartsWith("_BLOCKED_FILE_ERROR"))
+                    {
+                        // source() has already run the command: do not run it a second time
+                        ReadyForEvaluation = true;
+                        return false;
                     }
                     bool B = Evaluate(c, false, PrintToConsole, ROutput);
                     return B;
@@ -1236,6 +1248,12 @@ namespace RWizard
             try
             {
                 RegistryKey localMachine = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\R-core");
+                if (localMachine == null)
+                {
+                    // No Windows registry entry (Linux/Mono): R_HOME, or `R RHOME` of the R on the PATH
+                    string RBin = GetRPathFromRHome(out Version);
+                    if (RBin != "") return RBin;
+                }
                 bool is64BitProcess = (IntPtr.Size == 8);
                 RegistryKey r = localMachine.OpenSubKey(is64BitProcess ? "R64" : "R");
                 if (r == null) { throw new ApplicationException("Registry key is not found."); }
@@ -1269,6 +1287,52 @@ namespace RWizard
                 Version = new Version(0, 0);
                 return "";
             }
+        }
+
+        /// <summary>
+        /// R's bin folder found without the registry: $R_HOME, or what `R RHOME` prints; the version is
+        /// read from `R --version`. Returns "" when R is not found.
+        /// </summary>
+        private static string GetRPathFromRHome(out Version Version)
+        {
+            Version = new Version(0, 0);
+            string RHome = Environment.GetEnvironmentVariable("R_HOME");
+            if (String.IsNullOrEmpty(RHome) || !Directory.Exists(RHome)) RHome = RunR("RHOME").Trim();
+            if (RHome == "" || !Directory.Exists(RHome)) return "";
+            string RBin = Path.Combine(RHome, "bin");
+            string VersionText = RunR("--version");
+            System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(VersionText, @"R version (\d+\.\d+(\.\d+)?)");
+            if (m.Success) Version = new Version(m.Groups[1].Value);
+            return Directory.Exists(RBin) ? RBin : RHome;
+        }
+
+        private static string RunR(string Arguments)
+        {
+            try
+            {
+                string R = "R";
+                string RHome = Environment.GetEnvironmentVariable("R_HOME");
+                if (!String.IsNullOrEmpty(RHome) && File.Exists(Path.Combine(Path.Combine(RHome, "bin"), "R"))) R = Path.Combine(Path.Combine(RHome, "bin"), "R");
+                System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(R, Arguments);
+                psi.UseShellExecute = false;
+                psi.RedirectStandardOutput = true;
+                psi.CreateNoWindow = true;
+                using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi))
+                {
+                    string Output = p.StandardOutput.ReadToEnd();
+                    p.WaitForExit(10000);
+                    return Output;
+                }
+            }
+            catch (Exception) { return ""; }
+        }
+
+        /// <summary>R's user library on Linux: R_LIBS_USER as R itself expands it (Debian's default ~/R/&lt;platform&gt;-library/x.y).</summary>
+        private static string GetRUserLibraryUnix(Version V)
+        {
+            string Lib = RunR("--no-save --no-restore -s -e \"cat(path.expand(Sys.getenv('R_LIBS_USER')))\"").Trim();
+            if (Lib == "") Lib = Path.Combine(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "R"), "library"), V.Major + "." + V.Minor);
+            return Lib;
         }
 
         public static List<OpenWindowInfo> GetRGraphicsWindow(RGraphicWindow GW)

@@ -45,7 +45,7 @@ namespace MathUtils
                 value = Math.Max(value, minOriginalVal);
                 value = Math.Min(value, maxOriginalVal);
             }
-            var ret = ((value - minOriginalVal) * GetRatio());
+            var ret = ((value - minOriginalVal) * GetRatio()) + minTargetVal;
             if (excludeMaxTargetVal && ret == maxTargetVal)
             {
                 ret--;
@@ -61,7 +61,7 @@ namespace MathUtils
             {
                 throw new Exception("error GetTargetValueFor out of limites");
             }
-            var ret = ((value - minOriginalVal) * GetRatio());
+            var ret = ((value - minOriginalVal) * GetRatio()) + minTargetVal;
             return ret;
         }
     }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using TorleNo.Utils;
+using static TorleNo.Utils;
 using System.Numerics;
 
 namespace MathUtils
@@ -207,6 +207,7 @@ namespace MathUtils
                 {
                     tmp_p_value = new_p_values[key + 1].Second;
                 }
+                new_p_values[key].Second = tmp_p_value;
                 new_p_values_no_sorted.Add(new_p_values[key].First, tmp_p_value);
             }
             return new_p_values_no_sorted;
@@ -425,7 +426,10 @@ namespace MathUtils
             {
                 if (OneSidedProbLeft > 0.99999)
                 {
-                    OneSidedProbLeft = 1;
+                    lock (locker)
+                    {
+                        OneSidedProbLeft = 1;
+                    }
                 }
                 else
                 {

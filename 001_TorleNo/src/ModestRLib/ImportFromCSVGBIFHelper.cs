@@ -304,13 +304,14 @@ namespace ModestRLib
                     string retVal = "";
                     if (StartDate == DateTime.MinValue && EndDate == DateTime.MinValue)
                         return "";
-                    if (StartDate == DateTime.MinValue)
-                        StartDate = DateTime.Parse("1000-01-01");
-                    if (EndDate == DateTime.MinValue)
-                        EndDate = DateTime.Parse("3000-01-01");
+                    DateTime startDate = StartDate, endDate = EndDate;
+                    if (startDate == DateTime.MinValue)
+                        startDate = DateTime.Parse("1000-01-01");
+                    if (endDate == DateTime.MinValue)
+                        endDate = DateTime.Parse("3000-01-01");
 
-                    retVal = "&eventDate=" + String.Format("{0:yyyy-MM-dd}", StartDate);
-                    retVal = retVal + "," + String.Format("{0:yyyy-MM-dd}", EndDate);
+                    retVal = "&eventDate=" + String.Format("{0:yyyy-MM-dd}", startDate);
+                    retVal = retVal + "," + String.Format("{0:yyyy-MM-dd}", endDate);
                     return retVal;
                 }
             }
@@ -355,8 +356,7 @@ namespace ModestRLib
                     if (ModifiedSince != DateTime.MinValue)
                     {
                         retVal = "&lastInterpreted=" + String.Format("{0:yyyy-MM-dd}", ModifiedSince);
-                        EndDate = DateTime.Parse("3000-01-01");
-                        retVal = retVal + "," + String.Format("{0:yyyy-MM-dd}", EndDate);
+                        retVal = retVal + "," + String.Format("{0:yyyy-MM-dd}", DateTime.Parse("3000-01-01"));
                     }
                     return retVal;
                 }

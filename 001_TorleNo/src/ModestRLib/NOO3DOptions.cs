@@ -532,7 +532,7 @@ namespace ModestRLib
         private bool CheckSamplesWithZExist(bool setAsZange, NOOContrib3DCalcParams.ZMeaning zMeaning, MathUtils.NumericRangeD tZRange, bool showError, bool resetOptions = true)
         {
             string errmsg;
-            return CheckSamplesWithZExist(_operationList, setAsZange, zMeaning, tZRange, showError, out errmsg, resetOptions = true);
+            return CheckSamplesWithZExist(_operationList, setAsZange, zMeaning, tZRange, showError, out errmsg, resetOptions);
         }
 
         /// <summary>
@@ -659,7 +659,7 @@ namespace ModestRLib
                     case NOOContrib3DCalcParams.ZMeaning.OtherZValue:
                         return (double)nudZDMinZ.Value;
                     case NOOContrib3DCalcParams.ZMeaning.Date_Time:
-                        return DateTime.Parse(tbZMinDate.Text).Ticks ;
+                        return DateTime.Parse(tbZMinDate.Text, System.Globalization.CultureInfo.InvariantCulture).Ticks ;
                     case NOOContrib3DCalcParams.ZMeaning.Custom:
                         return (double)nudZCustomMinZ.Value;
                 }
@@ -705,7 +705,7 @@ namespace ModestRLib
                     case NOOContrib3DCalcParams.ZMeaning.OtherZValue:
                         return (double)nudZDMaxZ.Value;
                     case NOOContrib3DCalcParams.ZMeaning.Date_Time:
-                        return DateTime.Parse(tbZMaxDate.Text).Ticks ;
+                        return DateTime.Parse(tbZMaxDate.Text, System.Globalization.CultureInfo.InvariantCulture).Ticks ;
                     case NOOContrib3DCalcParams.ZMeaning.Custom:
                         return (double)nudZCustomMaxZ.Value;
                 }
@@ -922,7 +922,7 @@ namespace ModestRLib
                     case NOOContrib3DCalcParams.ZMeaning.OtherZValue:
                         return (double)nudZDZCustomValue.Value;
                     case NOOContrib3DCalcParams.ZMeaning.Date_Time:
-                        return DateTime.Parse(tbCustomZValueAsDate.Text).Ticks;
+                        return DateTime.Parse(tbCustomZValueAsDate.Text, System.Globalization.CultureInfo.InvariantCulture).Ticks;
                     case NOOContrib3DCalcParams.ZMeaning.Custom:
                         return (double)nudZCustomZCustomValue.Value;                        
                     default:

@@ -235,7 +235,22 @@ namespace ModestRLib
                 // Recorded before the window exists; the window belongs to this thread and is
                 // pumped only by the Application.DoEvents call in the loop below.
                 currentDPWaitformThread = Thread.CurrentThread;
-                internalShowWaitForm(title, labelText, CallingForm, showCancel, askIfCancel);
+                try
+                {
+                    internalShowWaitForm(title, labelText, CallingForm, showCancel, askIfCancel);
+                }
+                catch
+                {
+                    // The window could not be built: wake the caller (it would wait for ever)
+                    // and end the task without a window.
+                    _WaitformDoubleBar = null;
+                    currentDPWaitformThread = null;
+                    lock (currentWaitformTask)
+                    {
+                        Monitor.PulseAll(currentWaitformTask);
+                    }
+                    return;
+                }
                 lock (currentWaitformTask)
                 {
                     Monitor.PulseAll(currentWaitformTask);
@@ -258,7 +273,12 @@ namespace ModestRLib
                     // trigger form.
                     if (!HideWaitFormFlag)
                     {
-                        if (IsActiveProcess() || IsActiveWindow())
+                        bool active;
+                        // Without user32 (Mono on Linux) the foreground window is unknown: the
+                        // application counts as active.
+                        try { active = IsActiveProcess() || IsActiveWindow(); }
+                        catch { active = true; }
+                        if (active)
                         {
                             newCurrentPosition = CurrentWFStatus.ShowOnTop;
                         }
@@ -301,6 +321,16 @@ namespace ModestRLib
                         }
                         catch
                         {
+                            // No SetWindowPos (Mono on Linux): TopMost gives the same on-top / hidden states.
+                            try
+                            {
+                                _WaitformDoubleBar.TopMost = currentWFStatus == CurrentWFStatus.ShowOnTop;
+                                if (currentWFStatus == CurrentWFStatus.HiddenFlag)
+                                    _WaitformDoubleBar.SendToBack();
+                            }
+                            catch
+                            {
+                            }
                         }
                     }
                 }

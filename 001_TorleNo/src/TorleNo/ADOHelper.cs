@@ -17,7 +17,7 @@ namespace TorleNo
 		//Evitar instancias de la clase
 		private ADOHelper() {}
 		//Diferentes métodos sobrecargados que encapsulan las llamadas a SqlCommand para retornar diferentes objetos
-		public static DataSet ExecuteDataSet (SQLiteConnection cn, String commandText, object[] paramList)
+		public static DataSet ExecuteDataSet (SQLiteConnection cn, String commandText, params object[] paramList)
 		{
 			//Obtenemos nuestro objeto Command
 			SQLiteCommand cmd = cn.CreateCommand();
@@ -28,7 +28,6 @@ namespace TorleNo
 				// deriveParameters adds each parameter to cmd.Parameters itself, since that
 				// collection is passed as its target, and it returns the same collection.
 				SQLiteParameterCollection parms = deriveParameters (commandText, paramList, cmd.Parameters);
-				for (int idx1=0; idx1 < parms.Count; idx1++) cmd.Parameters.Add(parms[idx1]);
 			}
 			DataSet dsTemp = new DataSet();
 			// The caller's connection is opened only when it is closed and is left open
@@ -42,7 +41,7 @@ namespace TorleNo
 			return dsTemp;
 		}
 		
-        public static DataSet ExecuteDataSet(string connectionString, String commandText, object[] paramList)
+        public static DataSet ExecuteDataSet(string connectionString, String commandText, params object[] paramList)
 		{
 			SQLiteConnection cn = new SQLiteConnection (connectionString);
 			SQLiteCommand cmd = cn.CreateCommand();
@@ -50,8 +49,6 @@ namespace TorleNo
 			if (paramList!=null)
 			{
 				SQLiteParameterCollection parms = deriveParameters (commandText, paramList, cmd.Parameters);
-                foreach (SQLiteParameter prm in parms)
-                    cmd.Parameters.Add(prm);
 			}
 			DataSet dsTemp = new DataSet();
 			if (cn.State==ConnectionState.Closed) cn.Open();
@@ -64,7 +61,7 @@ namespace TorleNo
 			cn.Close();
 			return dsTemp;
 		}
-		public static IDataReader ExecuteReader(string connectionString, String commandText, object[] paramList)
+		public static IDataReader ExecuteReader(string connectionString, String commandText, params object[] paramList)
 		{
 			SQLiteConnection cn = new SQLiteConnection (connectionString);
 			SQLiteCommand cmd = cn.CreateCommand();
@@ -72,11 +69,6 @@ namespace TorleNo
 			// Unlike the DataSet overloads, this calls deriveParameters even with a null list; it
 			// then returns null and the command gets no parameters.
 			SQLiteParameterCollection parms = deriveParameters (commandText, paramList, cmd.Parameters);
-			if(parms!=null)
-			{
-				foreach (SQLiteParameter prm in parms)
-					cmd.Parameters.Add(prm);
-			}
 			if (cn.State==ConnectionState.Closed) cn.Open();
 			// CommandBehavior.CloseConnection ties the connection's lifetime to the reader: the
 			// connection created above closes only when the caller closes or disposes the returned
@@ -85,16 +77,11 @@ namespace TorleNo
 			cmd.Dispose();
 			return idrTemp;
 		}
-		public static IDataReader ExecuteReader(SQLiteConnection cn, String commandText, object[] paramList)
+		public static IDataReader ExecuteReader(SQLiteConnection cn, String commandText, params object[] paramList)
 		{
 			SQLiteCommand cmd = cn.CreateCommand();
 			cmd.CommandText= commandText;
 			SQLiteParameterCollection parms = deriveParameters (commandText, paramList, cmd.Parameters);
-			if(parms!=null)
-			{
-				foreach (SQLiteParameter prm in parms)
-					cmd.Parameters.Add(prm);
-			}
 			if (cn.State==ConnectionState.Closed) cn.Open();
 			// Here too the reader closes the caller's connection when it is closed, so cn is
 			// closed afterwards and the other helpers will reopen it when needed.
@@ -103,17 +90,12 @@ namespace TorleNo
 			return idrTemp;
 		}
 		
-        public static int  ExecuteNonQuery(String connectionString, String commandText, object[] paramList)
+        public static int  ExecuteNonQuery(String connectionString, String commandText, params object[] paramList)
 		{
 			SQLiteConnection cn = new SQLiteConnection (connectionString);
 			SQLiteCommand cmd = cn.CreateCommand();
 			cmd.CommandText= commandText;
 			SQLiteParameterCollection parms = deriveParameters (commandText, paramList, cmd.Parameters);
-			if(parms!=null)
-			{
-				foreach (SQLiteParameter prm in parms)
-					cmd.Parameters.Add(prm);
-			}
 			if (cn.State==ConnectionState.Closed) cn.Open();
 			// Returns the count of rows changed by the statement; the private connection is closed
 			// right after.
@@ -124,7 +106,7 @@ namespace TorleNo
 		}
         
         
-        public static int  ExecuteNonQuery(SQLiteConnection cn, String commandText, object[] paramList)
+        public static int  ExecuteNonQuery(SQLiteConnection cn, String commandText, params object[] paramList)
 		{
 			SQLiteCommand cmd = cn.CreateCommand();
 			cmd.CommandText= commandText;
@@ -137,17 +119,12 @@ namespace TorleNo
 			return rowsAffected;
 		}
 		
-		public static Object   ExecuteScalar(String connectionString, String commandText, object[] paramList)
+		public static Object   ExecuteScalar(String connectionString, String commandText, params object[] paramList)
 		{
 			SQLiteConnection cn = new SQLiteConnection (connectionString);
 			SQLiteCommand cmd = cn.CreateCommand();
 			cmd.CommandText= commandText;
 			SQLiteParameterCollection parms = deriveParameters (commandText, paramList, cmd.Parameters);
-			if(parms!=null)
-			{
-				foreach (SQLiteParameter prm in parms)
-					cmd.Parameters.Add(prm);
-			}
 			if (cn.State==ConnectionState.Closed) cn.Open();
 			// Returns the first column of the first row, or null when the query yields no rows.
 			Object oTemp=cmd.ExecuteScalar();
@@ -155,15 +132,13 @@ namespace TorleNo
 			cn.Close();
 			return oTemp;
 		}
-		public static Object   ExecuteScalar(SQLiteConnection cn, String commandText, object[] paramList)
+		public static Object   ExecuteScalar(SQLiteConnection cn, String commandText, params object[] paramList)
 		{
 			SQLiteCommand cmd = cn.CreateCommand();
 			cmd.CommandText= commandText;
 			if (paramList!=null)
 			{
 				SQLiteParameterCollection parms = deriveParameters (commandText, paramList, cmd.Parameters);
-				foreach (SQLiteParameter prm in parms)
-					cmd.Parameters.Add(prm);
 			}
 			// The caller's connection is opened if needed and left open; with a null list the
 			// command runs without parameters.
@@ -176,7 +151,7 @@ namespace TorleNo
 		public static SQLiteParameterCollection deriveParameters(string commandText, object[] paramList, SQLiteParameterCollection coll)
 		{
 			//Si no se pasa ningún parámetro no se hace nada
-			if (paramList==null) return null;
+			if (paramList==null || paramList.Length==0) return null;
 			//Cortamos la parte inutil del texto de la consulta
 			String sSubText=commandText.Substring(commandText.IndexOf("@"));
 			//Transformar comas seguidas de parámetros para evitar líos

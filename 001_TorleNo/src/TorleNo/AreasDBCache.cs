@@ -15,7 +15,7 @@ namespace TorleNo
         private static Mutex areasdbMutex = new Mutex();
         private static int reasdbUsersCount = 0;
         ModestRAreasDB AreasDatabase;
-        HPAreasCell[] HPAreasCellCache;
+        HPDegreeRasterCell[] HPAreasCellCache;
         private static HashSet<PolygonType> SmallFreshWatersHabitats = PolygonTypeUtils.GetSmallFreshWaterPolyTypes();
         bool DeleteWhenFull = !Environment.Is64BitProcess;
         ConcurrentQueue<long> ListaAreaCells = new ConcurrentQueue<long>();
@@ -36,7 +36,7 @@ namespace TorleNo
                 if(preload)
                     areasDBCache.FullPreloadDB();
                 else
-                    areasDBCache.HPAreasCellCache = new HPAreasCell[64800];
+                    areasDBCache.HPAreasCellCache = new HPDegreeRasterCell[64800];
             }
             if (reasdbUsersCount < 0)
                 reasdbUsersCount = 0;
@@ -83,16 +83,16 @@ namespace TorleNo
 
         public bool CheckMinuteCellContainsHabitats(double currentlong, double currentlat, HashSet<PolygonType> validhabs)
         {
-            long cellid = HPAreasCell.GetCellIDFromCoords(currentlong, currentlat);
-            HPAreasCell targetCell = getCell(cellid);
+            long cellid = HPDegreeRasterCell.GetCellIDFromCoords(currentlong, currentlat);
+            HPDegreeRasterCell targetCell = getCell(cellid);
             Dictionary<PolygonType, double> habsAreasInMinute = targetCell.GetHabitatAreasAtMinuteCellF((float)currentlong, (float)currentlat);
             return habsAreasInMinute.Keys.Count(op => validhabs.Contains(op)) > 0;
         }
 
         public Dictionary<PolygonType, double> AreasInMinute(int minuteCoordX, int minuteCoordY)
         {
-            long cellid = HPAreasCell.GetCellIDFromMinuteCoords(minuteCoordX, minuteCoordY);
-            HPAreasCell targetCell = getCell(cellid);
+            long cellid = HPDegreeRasterCell.GetCellIDFromMinuteCoords(minuteCoordX, minuteCoordY);
+            HPDegreeRasterCell targetCell = getCell(cellid);
             Dictionary<PolygonType, double> habsAreasInMinute = targetCell.GetHabitatAreasAtMinuteCellM(minuteCoordX, minuteCoordY);
             if (AddSmallFreshWatersToLand)
             {
@@ -113,13 +113,13 @@ namespace TorleNo
 
         #region Areaerdata db
 
-        public HPAreasCell GetCell(long CellId)
+        public HPDegreeRasterCell GetCell(long CellId)
         {
             return getCell(CellId);
         }
-        private HPAreasCell getCell(long CellId)
+        private HPDegreeRasterCell getCell(long CellId)
         {
-            HPAreasCell targetCell = null;
+            HPDegreeRasterCell targetCell = null;
             if (DeleteWhenFull)
             {
                 while (ListaAreaCells.Count > MaxCacheCellsCapacity)

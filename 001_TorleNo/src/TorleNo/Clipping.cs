@@ -218,7 +218,7 @@ namespace TorleNo
             LongRectangle PgFR1 = LongRectangle.From(Pg1);
             LongRectangle PgFR2 = LongRectangle.From(Pg2);
 
-            if (!PgFR1.IntersectsWith(PgFR1))
+            if (!PgFR1.IntersectsWith(PgFR2))
                 return solution;
 
 
@@ -874,14 +874,14 @@ namespace TorleNo
                 double tmparea = 0;
 
                 // area of outer layer
-                tmparea += Clipper.Area(poly.outer);
+                tmparea += Math.Abs(Clipper.Area(poly.outer));
 
                 if (poly.holes != null && poly.holes.Count > 0)
                 {
                     // remove area of holes
                     foreach (var op in poly.holes)
                     {
-                        tmparea -= Clipper.Area(op);
+                        tmparea -= Math.Abs(Clipper.Area(op));
                     }
                 }
 

@@ -47,6 +47,8 @@ namespace TorleNo
 			}
 		}
 
+		public CoordsRectangle() { }
+
 		public CoordsRectangle(CoordsRectangle rect)
 		{
 			this._Left = rect.Left;

@@ -223,7 +223,7 @@ namespace TorleNo
             return false;
         }
 
-        public bool ContainsSamplesIn(Basics.Geometry.CoordsRectangle bounds, bool includeOnlyValidSamples, bool CheckCellSample, ref bool Canceled)
+        public bool ContainsSamplesIn(CoordsRectangle bounds, bool includeOnlyValidSamples, bool CheckCellSample, ref bool Canceled)
         {
             foreach (CustomizableMapMacroOpList opList in this)
             {

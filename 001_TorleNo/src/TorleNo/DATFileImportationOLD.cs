@@ -180,6 +180,10 @@ namespace TorleNo
                     section.AddPointFromStringLine(line);
                 }
             }
+            if (section != null)
+            {
+                FullData.AddDATSection(section);
+            }
             return FullData;
 
         }

@@ -12,7 +12,6 @@ using ModestRLib.Rasters;
 using System.Reflection;
 using ModestRLib.Properties;
 using ModestRLib.Geometry;
-using ModestRCustomControls.Bibliotecas_CSVUtils;
 
 namespace TorleNo
 {
@@ -178,7 +177,7 @@ namespace TorleNo
             MapMacroOperationList operationList = new MapMacroOperationList();
             foreach (var point in samplesList)
             {
-                MapFillSampleOperation sampleOp = new MapFillSampleOperation(point, new List<PolygonType>(), false, 1.0f, true, Double.NaN, Double.NaN, Double.NaN);
+                MapFillSampleOperation sampleOp = new MapFillSampleOperation(point, new List<PolygonType>(), false, 1, true, Double.NaN, Double.NaN, Double.NaN);
                 operationList.AddOp(sampleOp);
             }
            return GetEnvironmentalRangesOfPresence(operationList, mapproperties, selectedVars, ref EnvironmentalVarRanges, MinuteCellsToExclude, DefaultValidationMode, evalMode, ShowProgress, AllowCancel, out Canceled);
@@ -363,7 +362,7 @@ namespace TorleNo
             if (operationList.MapTaxonomy != null)
                 specName = operationList.MapTaxonomy.Especie;
 
-            string filename = Path.GetDirectoryName(Application.ExecutablePath) + "\\0" + envrange.variableAmbiental.Name + "_" + specName + SAVETODEBUGIndex + ".CSV";
+            string filename = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "0" + envrange.variableAmbiental.Name + "_" + specName + SAVETODEBUGIndex + ".CSV");
             SAVETODEBUGIndex++;
 
             List<string> Data = new List<string>();
@@ -424,7 +423,7 @@ namespace TorleNo
                     if (AllowCancel && ActiveWaitForm.Cancel)
                         return;
 
-                    int intFactor = MapProperties.DefaultIFactorGradesToInt;
+                    long intFactor = MapProperties.DefaultIFactorGradesToInt;
 
                     List<ClipperLib.ExPolygon> pgSelection = new List<ClipperLib.ExPolygon>();
                     pgSelection.Add(SelectedArea.ToExPolygon(intFactor));

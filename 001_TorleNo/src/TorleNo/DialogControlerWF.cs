@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using Utils;
+using static TorleNo.Utils;
 using ModestRLib;
-using ModestMap;
 using System.Reflection;
 
 namespace TorleNo
@@ -255,7 +254,7 @@ namespace TorleNo
             return result;
         }
 
-        public static DialogResult ShowDialogWF(this Form form, Form owner)
+        public static DialogResult ShowDialogWF(this Form form, Form owner = null)
         {
             try
             {

@@ -9,7 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ModestRLib.Rasters;
-using TaskUtils;
+using static TorleNo.TaskUtils;
 using System.Text;
 using System.Windows.Forms;
 using MatrixUtils;
@@ -686,7 +686,7 @@ namespace TorleNo
         {
             CoordsRectangle CoorsRegion = new CoordsRectangle(CoordsRegionLeft, 180, 90, CoordsRegionDown);
             RasterClipExportingStatus exportingStatus = new RasterClipExportingStatus();
-            ESRIASCMatrix.SaveESRIRasterDataMatrix(datamatrix, CoorsRegion, MinutesPrecision, filename, ref exportingStatus, ExportZeroAsNoData, NODATAVALUE);
+            ESRIASCMatrix.SaveESRIRasterDataMatrix(datamatrix, CoorsRegion, MinutesPrecision, filename, ref exportingStatus, ExportZeroAsNoData, NODATAVALUE, NumberDecimalDigits);
         }
 
         public static void SaveESRIRasterDataMatrix(Array datamatrix, CoordsRectangle CoorsRegion, double MinutesPrecision,
@@ -706,7 +706,7 @@ namespace TorleNo
             rawDataO.Insert(2, "xllcorner " + CoorsRegion.Left.ToString(formato));
             rawDataO.Insert(3, "yllcorner " + CoorsRegion.Down.ToString(formato));
             rawDataO.Insert(4, "cellsize " + ((double) MinutesPrecision/60.0).ToString(formato) );
-            rawDataO.Insert(5, "nodata_value " + NODATAVALUE.ToString());
+            rawDataO.Insert(5, "nodata_value " + NODATAVALUE.ToString(formato));
             Utils.WriteToTextFile(filename, rawDataO);
             
             Task<StringBuilder>[] tasks = new Task<StringBuilder>[DataForExportingRow.NumThreads];
@@ -773,7 +773,7 @@ namespace TorleNo
                         datawrite.Add(tasks[k2task].Result.ToString());
                     }
                     // Last append proceessed
-                    Utils.AppendToTextFile(filename, datawrite);
+                    Utils.AppendToTextFile(filename, datawrite, true);
                     tasknum = 0;
                 }
             }
@@ -859,7 +859,7 @@ namespace TorleNo
                         datawrite.Add(tasks[k2task].Result.ToString());
                     }
                     // Last append proceessed
-                    Utils.AppendToTextFile(filename, datawrite);
+                    Utils.AppendToTextFile(filename, datawrite, true);
                     tasknum = 0;
                 }
             }

@@ -192,12 +192,15 @@ namespace TorleNo
                             return;   
                         }
                         //Include cells to exclude
-                        EnvironmentalVarRange varWithCellsToExclude = varsWithCellsToExclude.FirstOrDefault(op => op.variableAmbiental == currentvar);
+                        EnvironmentalVarRange varWithCellsToExclude = varsWithCellsToExclude?.FirstOrDefault(op => op.variableAmbiental == currentvar);
+                        if (varWithCellsToExclude != null)
+                        {
                         if (varWithCellsToExclude.SelectedCellCheckingMode == EnvironmentalVarRange.CellCheckingMode.ByMinute)
                         {
                             throw new Exception("CellCheckingMode.ByMinute NOT supported in GetWorldEnvironmentalRanges");
                         }
                         imaskedByHabs.SetNullValueAtMatrixPos(varWithCellsToExclude.CellsChecked);
+                        }
                         numareaIndex = numareaIndex + 1;
                         if (AllowCancel)
                         {

@@ -8,7 +8,6 @@
  * parent nodes, using a re-entry flag. Queries walk down from Nodes[0] and read each node's Tag:
  * an IRaster2D for a variable and an EnvVarDataType for a type.
  */
-using Accord.MachineLearning;
 using ModestRCustomControls;
 using ModestRLib;
 using ModestRLib.Properties;

@@ -252,7 +252,7 @@ namespace TorleNo
                     case GBIFSpeciesSearchResponse.MatchTypes.Fuzzy:
                         cont = AskCorrectionName(result);
                         break;
-                    case GBIFSpeciesSearchResponse.MatchTypes.None:
+                    case GBIFSpeciesSearchResponse.MatchTypes.Unknown:
                     default:
                     {
                            this.NameNotFoundError();

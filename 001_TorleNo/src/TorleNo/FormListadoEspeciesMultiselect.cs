@@ -544,7 +544,9 @@ namespace TorleNo
         {
             if (e.Link.LinkData.ToString().StartsWith("http"))
             {
-                System.Diagnostics.Process.Start(e.Link.LinkData.ToString());
+                // Without a desktop URL opener (e.g. xdg-open on Linux) Process.Start throws.
+                try { System.Diagnostics.Process.Start(e.Link.LinkData.ToString()); }
+                catch (Exception ex) { MessageBoxWF.Show(this, "Cannot open " + e.Link.LinkData + ": " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); }
             }
         }
         #endregion
@@ -776,8 +778,15 @@ namespace TorleNo
         /// The designer gives this button DialogResult Cancel, so this handler is what makes the
         /// dialog return OK.
         /// </summary>
+        /// <summary>
+        /// Node info of the tree's selected node when OK was pressed: under Mono closing the
+        /// dialog destroys the tree's handle and clears its SelectedNode.
+        /// </summary>
+        private ArbolModestRMapsDB.NodeTag selectedNodeInfoOnAccept = null;
+
         private void buttonOK_Click(object sender, EventArgs e)
         {
+            selectedNodeInfoOnAccept = trvClasificacion.SelectedNodeInfo;
             DialogResult = DialogResult.OK;
         }
 
@@ -892,7 +901,7 @@ namespace TorleNo
         /// </summary>
         public Taxonomia GetSingleSelectedMap()
         {
-            long o = trvClasificacion.SelectedNodeInfo.TaxoId;
+            long o = (selectedNodeInfoOnAccept ?? trvClasificacion.SelectedNodeInfo).TaxoId;
             Taxonomia tx = BDIdentificacion.GetTaxonomyOfSpecies(o, false);
             return tx;
         }
@@ -903,7 +912,7 @@ namespace TorleNo
         /// </summary>
         public MapMacroOperationList SelectedMap(MapProperties mapProperties)
         {
-            long o = trvClasificacion.SelectedNodeInfo.TaxoId;            
+            long o = (selectedNodeInfoOnAccept ?? trvClasificacion.SelectedNodeInfo).TaxoId;            
             MapMacroOperationList result = new MapMacroOperationList();
             MapaEspecies m = BDIdentificacion.GetSpeciesMap(o);
 

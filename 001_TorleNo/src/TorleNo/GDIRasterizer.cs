@@ -6,14 +6,10 @@ using System.Drawing.Imaging;
 using System.Linq;
 using System.Windows.Forms;
 using ModestRLib.Geometry;
-using MathLibrary;
 using System.Threading.Tasks;
 using System.Threading;
 using ModestRLib;
-using MathLibrary.RandomVariable;
 using System.Runtime.InteropServices;
-using Geometry;
-using Basics;
 
 
 
@@ -727,9 +723,9 @@ namespace TorleNo
                 if (rasteredMapSparseMatrix == null) rasteredMapSparseMatrix = new RasteredMapSparseMatrix();
 
                 if (ExternCancelProcess.Cancel) return;
+                if ((PolygonList == null) || (PolygonList.Count == 0)) return;
                 CoordsRectangle mapBounds = CoordsRectangle.From(PolygonList, CoordsRectangleRound.None);
                 mapBounds.RoundToDegree() ;
-                if ((PolygonList == null) || (PolygonList.Count == 0)) return;
 
                 if ((mapBounds.Width == 0) || (mapBounds.Height == 0))
                     return; //empty bounds
@@ -861,14 +857,14 @@ namespace TorleNo
                         if (ExternCancelProcess.Cancel) return;
                         List<ExPolygonF> PolygonList = SelectionsByHabitat[selectionbyHabitat];
                         PolygonList = ExPolygonF.CleanPolygonList(PolygonList);
+                        if ((PolygonList == null) || (PolygonList.Count == 0))
+                            continue;
                         CoordsRectangle mapBounds = CoordsRectangle.From(PolygonList,
                             CoordsRectangleRound.None); // actually this is the selection bounds, not the map bounds...
                         mapBounds.RoundToDegree();
-                        if ((PolygonList == null) || (PolygonList.Count == 0))
-                            continue;
 
                         if ((mapBounds.Width == 0) || (mapBounds.Height == 0))
-                            return; //empty bounds
+                            continue; //empty bounds
 
 
                         mapBounds.ApplyConstraints();
@@ -947,7 +943,7 @@ namespace TorleNo
                     mapBounds.RoundToDegree();
 
                     if ((mapBounds.Width == 0) || (mapBounds.Height == 0))
-                        return; //empty bounds
+                        continue; //empty bounds
 
                     mapBounds.ApplyConstraints();
 
@@ -1080,8 +1076,8 @@ namespace TorleNo
                 (poly, loop, gPathList) => 
                 {
                     poly.Clean();
-                    if ((poly.outer == null) || (poly.outer.Count == 0)) return null;
-                    if (ExternCancelProcess.Cancel) return null;
+                    if ((poly.outer == null) || (poly.outer.Count == 0)) return gPathList;
+                    if (ExternCancelProcess.Cancel) return gPathList;
                     GraphicsPath gPath = new GraphicsPath();
                     gPath.AddPolygon(poly.outer.Select(
                         op => ConvertMapCoords2ViewCoords(op, MapCoordsForView, TargetViewSize, ShowCoordsForPixelMode)

@@ -86,7 +86,7 @@ namespace TorleNo
             ZoomCamID = m_XuGL.g_Cameras.Add(ZoomCam1);
             m_XuGL.g_CamCur = ZoomCamID;
             #endregion
-            m_XuGL.EnableOrthogonalProjection(-180, 180, 90, -90);
+            m_XuGL.EnableOrthogonalProjection(-180, 180, -90, 90);
         }
         public void SelectRegion(float Left, float Right, float Up, float Down, int PixelsPerDegree)
         {
@@ -107,9 +107,9 @@ namespace TorleNo
         public void PrepareRender()
         {
             m_XuGL.RenderPasses.Clear();
-            SelectionsLayerDown.Prepare(m_XuGL);
+            SelectionsLayerDown.Prepare(m_XuGL, null);
 
-            SelectionsLayerUp.Prepare(m_XuGL);
+            SelectionsLayerUp.Prepare(m_XuGL, null);
             SelectionsLayerIntersect.Prepare(m_XuGL, new GeoObject3D[] { SelectionsLayerDown.SelectionObject });
         }
 

@@ -126,7 +126,7 @@ namespace TorleNo
 		// Por ej "MRMapperDefaults.ini";
 		private static string GetFullPathDefaultsFile(string file)
 		{
-			return Path.GetDirectoryName(Application.ExecutablePath) + @"\" + file;
+			return Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), file);
 		}
 
 		public static bool IsModestRDBFileExtension(string extension)

@@ -42,7 +42,7 @@ namespace TorleNo
 
             bool MASSIVE_FIX = true; // allora considera la terra ferma anche se isola.
             if (_Full && defaultPolyType == PolygonType.RiverLakeIsland && MASSIVE_FIX)
-                defaultPolyType = PolygonType.Land;
+                _DefaultPolyType = PolygonType.Land;
 
             // se la matrice è piena, non ce n'è bisogno di tenerla in memoria.
             if (_Full)
@@ -55,7 +55,7 @@ namespace TorleNo
                 {
                     AlreadyOptimized = true;
 
-                    PolygonType MostComplexType = PolygonType.Sea;
+                    PolygonType MostComplexType = _DefaultPolyType;
                     int maxComplexValue = 0;
                     foreach (PolygonType polyType in _SparceMatrix.InternalPolyMatrix.Keys)
                     {

@@ -88,7 +88,7 @@ namespace TorleNo
         xuUserControl1.Width = ImageView.Width;
         xuUserControl1.Height = ImageView.Height;
         _WorldMap.PrepareRender();
-        _WorldMap.RenderPicture(ImageView, null);
+        _WorldMap.RenderPicture(ImageView, (MapMacroOperationList)null);
       }
       catch
       {
@@ -163,6 +163,8 @@ namespace TorleNo
       string DBFilename, bool createNewDB, bool OverWriteExistingCells, bool Vacuum, bool copytoTemp, bool makeBackupBefore,
       System.Windows.Forms.PictureBox picture = null, bool repaint = false, HighRasterMatrix.Progress progressMessage = null)
     {
+      if (makeBackupBefore && System.IO.File.Exists(DBFilename))
+        System.IO.File.Copy(DBFilename, DBFilename + ".bak", true);
       RasterizeWorldMap(-90, 90, -180, 180, mapProperties, PixelsPerMinute, DBFilename,
         createNewDB, OverWriteExistingCells, Vacuum, copytoTemp, picture, repaint, progressMessage);
     }

@@ -2,10 +2,7 @@ using System.Drawing;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using Cartography;
-using Mapmaker;
 using ModestRLib.Geometry;
-using Ensamblado.Cartografía;
 using System.Threading;
 using System;
 

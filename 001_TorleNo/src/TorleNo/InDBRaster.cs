@@ -1,7 +1,5 @@
 using System;
 using ModestRLib.Rasters;
-using MatrixCalculus;
-using MathLibrary;
 
 namespace TorleNo
 {

@@ -1,8 +1,6 @@
 using Accord.Statistics.Analysis;
-using Basico;
 using ModestRLib;
 using ModestRLib.Geometry;
-using Ore.Distribution;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

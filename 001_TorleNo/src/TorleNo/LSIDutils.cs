@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
-using ModestRCustomControls;
 
 namespace TorleNo
 {
@@ -29,6 +28,13 @@ namespace TorleNo
         private string _CurrentStep;
         private int _CurrentStepCount;
         public const int MaxResolvingSteps = 4;
+
+        /// <summary>
+        /// Direcciones donde se busca el servidor de la autoridad del LSID ({0} = autoridad), en orden (ajuste;
+        /// el servidor local de sustitución de stubs/LocalServices también las atiende)
+        /// </summary>
+        public static string LSIDAuthorityServer1 = "http://lsid.{0}";
+        public static string LSIDAuthorityServer2 = "http://www.{0}";
 
         //eventos
         public delegate void LSIDResolveCompletedEventHandler(object sender, LSIDResolveCompletedEventArgs e);
@@ -326,25 +332,23 @@ namespace TorleNo
 				_CurrentStepCount = 1;
 				authorityServer=null;
 				Ping pingSender = new Ping();
-				string ARIserver = "lsid." + Authority;
+				string ARIserver = string.Format(LSIDAuthorityServer1, Authority);
 			    PingReply reply = null;
 				try
 				{
-					reply = pingSender.Send(ARIserver);
+					reply = pingSender.Send(new Uri(ARIserver).Host);
 					if (reply.Status == IPStatus.Success)
 					{
-						ARIserver = "http://" + ARIserver;
 						authorityServer = ARIserver;
 						return ARIserver;
 					}
 				}
 				catch{}
-				ARIserver = "www." + Authority;
+				ARIserver = string.Format(LSIDAuthorityServer2, Authority);
 				try{
-					reply = pingSender.Send(ARIserver);
+					reply = pingSender.Send(new Uri(ARIserver).Host);
 					if(reply.Status == IPStatus.Success)
 					{
-						ARIserver = "http://" + ARIserver;
 						authorityServer = ARIserver;
 						return ARIserver;
 					}
@@ -703,6 +707,7 @@ namespace TorleNo
         /// <param name="XMLData">El buffer con el XML a interpretar</param>
         private void ParseLSIDMetadataAnswer(string XMLData)
         {
+            string nameSpace = this.nameSpace.ToLower();
             if (nameSpace == "names")
                 ParseLSIDMetadataNameAnswer(XMLData);
             else if (nameSpace == "taxon" || nameSpace == "taxname" ) 

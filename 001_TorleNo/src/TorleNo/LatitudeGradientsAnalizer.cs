@@ -47,7 +47,7 @@ namespace TorleNo
         public double[,] getRichnessMatrix()
         {
             double[,] result = (double[,])richnessMatrix.Clone();
-            return getIndex(result);
+            return result;
         }
 
         public double[,] getRarityMatrix()

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using Ensamblado;
 using ModestRLib.Geometry;
 using ModestRLib.Rasters;
 
@@ -27,7 +26,7 @@ namespace TorleNo
         {
             throw new System.Exception("LoadVariable not suported in Dispersal capacity variable");
         }
-        public  void LoadVariable(MapMacroOperationList operationList)
+        public override void LoadVariable(MapMacroOperationList operationList)
         {
         }
 

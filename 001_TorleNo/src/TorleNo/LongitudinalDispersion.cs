@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using Ensamblado;
 using ModestRLib.Geometry;
 using ModestRLib.Rasters;
 

@@ -1,6 +1,5 @@
 using Ionic.Zip;
 using TorleNo;
-using WelviVo_s_Mapmaker;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Security;

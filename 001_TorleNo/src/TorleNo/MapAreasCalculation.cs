@@ -1,6 +1,4 @@
 using TorleNo;
-using MathLib;
-using MathLibrary.Cartography;
 using ModestRLib;
 using ModestRLib.Geometry;
 using System.Linq;
@@ -8,7 +6,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Teltatro;
 
 namespace TorleNo
 {
@@ -51,7 +48,7 @@ namespace TorleNo
     {
       Dictionary<PolygonType, double> result = new Dictionary<PolygonType, double>();
       long CurrentLayerCellID = -1;
-      HPAreasCell layerCell = null;
+      HPDegreeRasterCell layerCell = null;
 
       for (int i = 0; i < MinutesPrecision; i++)
       {
@@ -63,7 +60,7 @@ namespace TorleNo
           int latitudMinutos = latitudDownMinutos + j;
           float latitud = CoordsUtils.LinearMinuteToCoordF(latitudMinutos, CoordType.Latitude);
 
-          CurrentLayerCellID = HPAreasCell.GetCellIDFromMinuteCoords(longitudMinutos, latitudMinutos);
+          CurrentLayerCellID = HPDegreeRasterCell.GetCellIDFromMinuteCoords(longitudMinutos, latitudMinutos);
           layerCell = areasDBCache.GetCell(CurrentLayerCellID);
 
           Dictionary<PolygonType, double> subtotal = layerCell.GetHabitatAreasAtMinuteCellM(longitudMinutos, latitudMinutos);
@@ -275,7 +272,7 @@ namespace TorleNo
           if (CancelProcess)
             return null;
           double latitude = CoordsUtils.LinearMinuteToCoord(lat, CoordType.Latitude);
-          HPAreasCell currentCell = areasDBCache.GetCell(HPAreasCell.GetCellIDFromCoords(longitude, latitude));
+          HPDegreeRasterCell currentCell = areasDBCache.GetCell(HPDegreeRasterCell.GetCellIDFromCoords(longitude, latitude));
           Dictionary<PolygonType, double> subtotal = currentCell.GetHabitatAreasAtMinuteCellM(min, lat);
           foreach (PolygonType type in subtotal.Keys)
           {

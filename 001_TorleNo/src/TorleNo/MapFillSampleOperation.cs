@@ -1,4 +1,3 @@
-using Basics;
 using ModestRLib;
 using ModestRLib.Geometry;
 using System;
@@ -566,7 +565,7 @@ namespace TorleNo
             MapFillSampleOperation result = new MapFillSampleOperation();
             result.OpType = OperationTypeUtils.FromString(XmlData.Element("OpType").Value);
             result._Text = XmlData.Element("Text").Value;
-            result._Size = (int)int.Parse(XmlData.Element("Size").Value);
+            result._Size = float.Parse(XmlData.Element("Size").Value, nfi);
             result._Color = int.Parse(XmlData.Element("Color").Value); 
             result._ErrorFlag = (int.Parse(XmlData.Element("ErrorFlag").Value) == 1);
             result._markerSize = (int)int.Parse(XmlData.Element("MarkerSize").Value);

@@ -15,7 +15,6 @@ using System.Xml.Linq;
 using System.Globalization;
 using ModestRLib;
 using ModestRLib.Geometry;
-using MathLibrary;
 using ClipperLib;
 
 namespace TorleNo

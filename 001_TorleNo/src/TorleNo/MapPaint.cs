@@ -255,7 +255,7 @@ namespace TorleNo
         {
 
 
-            if (File.Exists(mapProperties.DataFolderVisual + "\\L0\\Borders\\ModestRlayer.DB"))
+            if (File.Exists(Path.Combine(mapProperties.DataFolderVisual, "L0", "Borders", "ModestRlayer.DB")))
                 UseDBLayer = true;
             else
                 UseDBLayer = false;
@@ -462,7 +462,7 @@ namespace TorleNo
         {
 
             if (JFile.DirectoryExists(DataFolder) &&
-                JFile.DirectoryExists(DataFolder + "\\VisualData\\L0"))
+                JFile.DirectoryExists(Path.Combine(DataFolder, "VisualData", "L0")))
             {
                 return true;
             }
@@ -559,7 +559,7 @@ namespace TorleNo
         public List<List<List<EditObject>>> GetAffectedObjects(PointF LD, PointF RU)
         {
             List<List<List<EditObject>>> l = new List<List<List<EditObject>>>();
-            for (int LOD = 0; LOD < 5; LOD++)
+            for (int LOD = 0; LOD < Math.Min(5, _nLODLevels); LOD++)
             {
                 List<List<EditObject>> L = new List<List<EditObject>>();
 
@@ -723,7 +723,7 @@ namespace TorleNo
             bool AddL4_2 = AddL4;
             if (AddL3)
             {
-                VRasterL3 = this.LODRasters[3][habitatIndex];
+                VRasterL3 = _nLODLevels > 3 ? this.LODRasters[3][habitatIndex] : null;
                 if (VRasterL3 == null)
                     AddL3_2 = false;
             }
@@ -731,7 +731,7 @@ namespace TorleNo
             FMapRaster2 VRasterL4 = null;
             if (AddL4)
             {
-                VRasterL4 = this.LODRasters[4][habitatIndex];
+                VRasterL4 = _nLODLevels > 4 ? this.LODRasters[4][habitatIndex] : null;
                 if (VRasterL4 == null)
                     AddL4_2 = false;
             }
@@ -989,7 +989,7 @@ namespace TorleNo
                              string[] SA = S.Split(new char[] { '\\', '/', '.' });
                              string ID = SA[SA.Length - 2];
 
-                             SubObjectTable["GOBNr" + ID] = SubOb2;
+                             SubObjectTable["GOBNr" + ID.Substring(5)] = SubOb2;
                          }
                      }
                  },
@@ -1011,7 +1011,7 @@ namespace TorleNo
                              string[] SA = S.Split(new char[] { '\\', '/', '.' });
                              string ID = SA[SA.Length - 2];
 
-                             SubObjectTableL3["GOBNr" + ID] = SubOb2;
+                             SubObjectTableL3["GOBNr" + ID.Substring(5)] = SubOb2;
                          }
                      }
                  },
@@ -1033,7 +1033,7 @@ namespace TorleNo
                              string[] SA = S.Split(new char[] { '\\', '/', '.' });
                              string ID = SA[SA.Length - 2];
 
-                             SubObjectTableL4["GOBNr" + ID] = SubOb2;
+                             SubObjectTableL4["GOBNr" + ID.Substring(5)] = SubOb2;
                          }
                      }
                  }
@@ -1543,9 +1543,9 @@ namespace TorleNo
 
             switch (LOD)
             {
-                case 2: SubObjectTable["GOBNr" + IVIS] = ID2; break;
-                case 3: SubObjectTableL3["GOBNr" + IVIS] = ID2; break;
-                case 4: SubObjectTableL4["GOBNr" + IVIS] = ID2; break;
+                case 2: SubObjectTable["GOBNr" + IVIS.Substring(5)] = ID2; break;
+                case 3: SubObjectTableL3["GOBNr" + IVIS.Substring(5)] = ID2; break;
+                case 4: SubObjectTableL4["GOBNr" + IVIS.Substring(5)] = ID2; break;
             }
         }
 
@@ -2991,13 +2991,13 @@ namespace TorleNo
                     Pen gridpen = new Pen(ops.MinutesGridOptions.LineColor, ops.MinutesGridOptions.LineWidth);
 
                     int maxLat, minLat, minLon, maxLon;
-                    minLat = (int)Math.Max(Math.Ceiling(CoordsUtils.CoordToLinearMinute(MapArea.Down, CoordType.Latitude)), 10800);
-                    minLon = (int)Math.Max(Math.Ceiling(CoordsUtils.CoordToLinearMinute(MapArea.Left, CoordType.Longitude)), 0);
-                    maxLat = (int)Math.Min(Math.Floor(CoordsUtils.CoordToLinearMinute(MapArea.Up, CoordType.Latitude)), 0);
-                    maxLon = (int)Math.Min(Math.Floor(CoordsUtils.CoordToLinearMinute(MapArea.Right, CoordType.Longitude)), 10800 * 2);
+                    minLat = (int)Math.Max(Math.Ceiling((double)CoordsUtils.CoordToLinearMinute(MapArea.Down, CoordType.Latitude)), 0);
+                    minLon = (int)Math.Max(Math.Ceiling((double)CoordsUtils.CoordToLinearMinute(MapArea.Left, CoordType.Longitude)), 0);
+                    maxLat = (int)Math.Min(Math.Floor((double)CoordsUtils.CoordToLinearMinute(MapArea.Up, CoordType.Latitude)), 10800);
+                    maxLon = (int)Math.Min(Math.Floor((double)CoordsUtils.CoordToLinearMinute(MapArea.Right, CoordType.Longitude)), 10800 * 2);
 
-                    int offset = (-maxLat) % ops.MinutesGridOptions.Step; //offset to make line coincide with any line main grid line
-                    for (int iLat = maxLat + offset; iLat <= minLat; iLat += ops.MinutesGridOptions.Step)
+                    int offset = (-minLat) % ops.MinutesGridOptions.Step; //offset to make line coincide with any line main grid line
+                    for (int iLat = minLat + offset; iLat <= maxLat; iLat += ops.MinutesGridOptions.Step)
                     {
                         float realLat = CoordsUtils.LinearMinuteToCoordF(iLat, CoordType.Latitude);
                         Point p1, p2;
@@ -3206,10 +3206,10 @@ namespace TorleNo
                     nScale = ScaleFontSize(ops.MinutesGridOptions.ScaleFont, mapImage);
                     f = new Font(f.FontFamily, nScale);
                     b1 = new SolidBrush(ops.MinutesGridOptions.ScaleColor);
-                    minLat = (int)Math.Max(Math.Ceiling(CoordsUtils.CoordToLinearMinute(MapArea.Down, CoordType.Latitude)), 0);
-                    minLon = (int)Math.Max(Math.Ceiling(CoordsUtils.CoordToLinearMinute(MapArea.Left, CoordType.Longitude)), 0);
-                    maxLat = (int)Math.Min(Math.Floor(CoordsUtils.CoordToLinearMinute(MapArea.Up, CoordType.Latitude)), 10800);
-                    maxLon = (int)Math.Min(Math.Floor(CoordsUtils.CoordToLinearMinute(MapArea.Right, CoordType.Longitude)), 21600);
+                    minLat = (int)Math.Max(Math.Ceiling((double)CoordsUtils.CoordToLinearMinute(MapArea.Down, CoordType.Latitude)), 0);
+                    minLon = (int)Math.Max(Math.Ceiling((double)CoordsUtils.CoordToLinearMinute(MapArea.Left, CoordType.Longitude)), 0);
+                    maxLat = (int)Math.Min(Math.Floor((double)CoordsUtils.CoordToLinearMinute(MapArea.Up, CoordType.Latitude)), 10800);
+                    maxLon = (int)Math.Min(Math.Floor((double)CoordsUtils.CoordToLinearMinute(MapArea.Right, CoordType.Longitude)), 21600);
 
                     offset = (0 - minLat) % ops.MinutesGridOptions.Step; //offset to make line coincide with any line main grid line
                     for (int iLat = minLat + offset; iLat <= maxLat; iLat += ops.MinutesGridOptions.Step)

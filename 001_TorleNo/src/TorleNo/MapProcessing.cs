@@ -1,16 +1,4 @@
 using ClipperLib;
-using CSUtils;
-using CSUtils.Distributions;
-using CSUtils.GIS;
-using CSUtils.Matrices;
-using CSUtils.MPAlgorithms;
-using CSUtils.SystemInformation;
-using CSUtils.Tools.Errors;
-using MIConvexHull;
-using Modest_RCode;
-using ModestRLibrary.BDControl;
-using ModestRLibrary.GIS;
-using ModestRLibrary.MapProcessing.Distributions;
 using Xurxo;
 using System;
 using System.Collections.Generic;
@@ -19,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using UIControls;
 
 namespace TorleNo
 {
@@ -62,8 +49,8 @@ namespace TorleNo
             this.nStepsX = nStepsX;
             this.nStepsY = nStepsY;
 
-            this.CellWidth = (MaxX - MinX) / nStepsX;
-            this.CellHeight = (MaxY - MinY) / nStepsY;
+            this.CellWidth = (float)(MaxX - MinX) / nStepsX;
+            this.CellHeight = (float)(MaxY - MinY) / nStepsY;
 
             PolygonNr = 0;
 
@@ -255,6 +242,19 @@ namespace TorleNo
                         for (int j = BBminYc; j <= BBmaxYc; j++)
                         {
                             List<long> data = RiverPolygons[i, j];
+                            foreach (int p in data)
+                            {
+                                Result.Add(p);
+                            }
+                        }
+                    }
+                    break;
+                case PolygonType.RiverLine:
+                    for (int i = BBminXc; i <= BBmaxXc; i++)
+                    {
+                        for (int j = BBminYc; j <= BBmaxYc; j++)
+                        {
+                            List<long> data = RiverLines[i, j];
                             foreach (int p in data)
                             {
                                 Result.Add(p);

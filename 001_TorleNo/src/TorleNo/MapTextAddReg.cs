@@ -43,7 +43,7 @@ namespace TorleNo
             if (!(op.Size == this.Size)) return false;
             if (!(op.Color == this.Color)) return false;
             if (!(op.Text == this.Text)) return false;
-            if (!(op.FontSettings == this.FontSettings)) return false;
+            if (!Equals(op.FontSettings, this.FontSettings)) return false;
 
             return true;
         }
@@ -152,7 +152,7 @@ namespace TorleNo
             }
             catch
             {
-                res._Color = Color.Black.ToArgb();
+                res._Color = System.Drawing.Color.Black.ToArgb();
             }
             res._ErrorFlag = int.Parse(XmlData.Element("ErrorFlag").Value) == 1;
             res._Borrada = int.Parse(XmlData.Element("Deleted").Value) == 1;

@@ -1049,8 +1049,8 @@ namespace TorleNo
         public BinaryMatrix Rescale(double newDegrees)
         {
             double ratio = newDegrees / Degrees;
-            int newrows = (int)(RowCount * ratio);
-            int newcols = (int)(ColCount * ratio);
+            int newrows = (int)(RowCount / ratio);
+            int newcols = (int)(ColCount / ratio);
 
             BinaryMatrix b = new BinaryMatrix(newrows, newcols, newDegrees);
 
@@ -1058,9 +1058,8 @@ namespace TorleNo
             {
                 for (int j = 0; j < b.ColCount; j++)
                 {
-                    int randomRow = (int)(i * ratio);
-                    int randomCol = (int)(j * ratio);
-                    Console.WriteLine("Accessing ({0}, {1} -> {2}, {3})", (int)i, (int)j, (int)randomRow, (int)randomCol);
+                    int randomRow = Math.Min((int)(i * ratio), RowCount - 1);
+                    int randomCol = Math.Min((int)(j * ratio), ColCount - 1);
                     b[i, j] = this[randomRow, randomCol];
                 }
             }

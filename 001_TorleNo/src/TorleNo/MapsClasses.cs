@@ -5,7 +5,7 @@ using Ionic.Zlib;
 using System.Data.SQLite;
 using System.Collections.Generic;
 using System.Linq;
-using Utils;
+using static TorleNo.Utils;
 
 
 namespace TorleNo
@@ -406,9 +406,9 @@ namespace TorleNo
         public static bool IsLimitedToRect(double _MinLat , double _MaxLat ,double _MinLon ,double _MaxLon , int maxEndemicWidth, int MaxEndemicHeight)        
         {
             double mapwidth = LongLat.CalculateDistanceKM(new LongLat(_MaxLon,_MinLat),new LongLat(_MinLon,_MinLat));
-            if (mapwidth > MaxEndemicHeight) return false;
+            if (mapwidth > maxEndemicWidth) return false;
             double mapheight = LongLat.CalculateDistanceKM(new LongLat(_MaxLon,_MinLat),new LongLat(_MaxLon,_MaxLat));
-            if (mapheight > maxEndemicWidth) return false;
+            if (mapheight > MaxEndemicHeight) return false;
             return true;
         }
 

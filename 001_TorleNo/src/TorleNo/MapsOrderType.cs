@@ -1,5 +1,3 @@
-using Basics;
-
 namespace TorleNo
 {
 	public enum MapsOrderType

@@ -1,6 +1,5 @@
 using ModestRLib.Geometry;
 using ModestRLib.Rasters;
-using Ensamblado.Cartografía;
 using System;
 using System.Collections.Concurrent;
 using System.Drawing;

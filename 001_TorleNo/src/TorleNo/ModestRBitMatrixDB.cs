@@ -222,6 +222,9 @@ namespace TorleNo
             }
             catch
             {
+            }
+            finally
+            {
                 SafeCloseConection(conexionBitMatrixesDB);
             }
 
@@ -254,10 +257,12 @@ namespace TorleNo
                 {
                     Dictionary<PolygonType, double> areasForMinute = areasDB.AreasInMinute(lon, lat);
 
-                    // A type listed for the minute sets its bit whatever its area value.
+                    // A type listed for the minute sets its bit only when its area is positive,
+                    // the same rule TestMatrixes checks.
                     foreach (PolygonType pType in areasForMinute.Keys)
                     {
-                        matrixes[pType].SetValueAtMinutes(lon, lat, true);
+                        if (areasForMinute[pType] > 0)
+                            matrixes[pType].SetValueAtMinutes(lon, lat, true);
                     }
                 }
             });

@@ -6,7 +6,6 @@ using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using GPSClasses;
 
 namespace TorleNo
 {
@@ -757,7 +756,7 @@ namespace TorleNo
             foreach(var child in children.ToList())
             {
                 //dig the childs
-                var myDescen = GetChildTypes(child.TypeID);
+                var myDescen = GetAllDescendentTypes(child.TypeID);
                 if (myDescen!=null) children.AddRange(myDescen);
             }
             return children;
@@ -1198,7 +1197,7 @@ namespace TorleNo
             List<EnvVarDataDBRecordData> lunreadableVars = new List<EnvVarDataDBRecordData>();
             int lnumErrors = 0;
            
-            Parallel.ForEach(RecordsDataset.Tables[0].AsEnumerable(), myRow =>
+            Parallel.ForEach(RecordsDataset.Tables[0].Rows.Cast<DataRow>(), myRow =>
             {
                 EnvVarDataDBRecordData varData = new EnvVarDataDBRecordData();
                 
@@ -1479,7 +1478,7 @@ namespace TorleNo
         }
         public static bool MakeBackupCopy(string mapsDBfileName, out string backupName)
         {
-            string dir = Path.GetDirectoryName(mapsDBfileName) + "\\";
+            string dir = Path.GetDirectoryName(mapsDBfileName) + Path.DirectorySeparatorChar;
             string dateString = DateTime.Today.ToShortDateString().Replace("/", "-");
             backupName = Path.GetFileNameWithoutExtension(mapsDBfileName) + "_BKP_" + dateString + Path.GetExtension(mapsDBfileName);
             int valid = 0;
@@ -1523,7 +1522,7 @@ namespace TorleNo
                 System.Windows.Forms.Application.DoEvents();
 
                 string myComando = "";
-                if (!CheckColumExistsInTable("EnvironmentalVars", "ParentTypeID"))
+                if (!CheckColumExistsInTable("EnvironmentalVarTypes", "ParentTypeID"))
                 {
                     AddColumnToTable("EnvironmentalVars", "TypeID", " INTEGER", false);
                     if (!CheckTableExists("EnvironmentalVarTypesOLD"))

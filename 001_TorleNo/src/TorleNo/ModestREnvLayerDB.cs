@@ -483,7 +483,7 @@ namespace TorleNo
 
         public static bool MakeBackupCopy(string mapsDBfileName, out string backupName)
         {
-            string dir = Path.GetDirectoryName(mapsDBfileName) + "\\";
+            string dir = Path.GetDirectoryName(mapsDBfileName) + Path.DirectorySeparatorChar;
             string backupDate = DateTime.Today.ToShortDateString().Replace("/", "-");
             backupName = Path.GetFileNameWithoutExtension(mapsDBfileName) + "_BKP_" + backupDate + Path.GetExtension(mapsDBfileName);
             int n = 0;

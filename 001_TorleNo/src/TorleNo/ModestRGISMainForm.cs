@@ -5,17 +5,12 @@ using System.Windows.Forms;
 using Xurxo;
 using ModestRLib.Rasters;
 using ModestRLib.Geometry;
-using Basics;
 using ModestRLib.ColorUtils;
 using ModestRLib.MRGrapherJSON;
 using ModestRLib.EnvLayers;
 using System.Linq.Expressions;
 using ModestRLib.EnvLayer2D;
 using MathUtils;
-using ModestRLib.EnvLayer;
-using ModestRLib.Form.MRExplode;
-using ModestRLib.Form.Contributions2D;
-using ModestRLib.Form.Others;
 
 namespace TorleNo
 {

@@ -184,7 +184,7 @@ namespace TorleNo
             canceled = false;
            
             SQLiteConnection connection = ndb.OpenTrans();
-            string[] gobfiles = Directory.GetFiles(LayerFolder, "*.GOB");
+            string[] gobfiles = Directory.GetFiles(LayerFolder, "*.gob");
             int NCont = 0;
             foreach (string file in gobfiles)
             {
@@ -212,7 +212,7 @@ namespace TorleNo
                 Console.WriteLine(" Saving cell "+goid);
             }
 
-            ndb.CloseTrans(connection);
+            ndb.CloseTrans(connection, true);
 
             return ndb;
         }
@@ -444,7 +444,7 @@ namespace TorleNo
 
                 //Now the multithreading version...
 
-                Parallel.ForEach(copyDS.Tables[0].AsEnumerable(),() => new Dictionary<string, GeoObject3D>(),(fila, loop, subtotal) => 
+                Parallel.ForEach(copyDS.Tables[0].Rows.Cast<DataRow>(),() => new Dictionary<string, GeoObject3D>(),(fila, loop, subtotal) => 
                 {
                     byte[] celdaBytes = (byte[])fila[0];
                     if (celdaBytes != null)
@@ -452,7 +452,7 @@ namespace TorleNo
                         if (_Comprimido) celdaBytes = ZipUtils.DeCompress(celdaBytes);
                         GeoObject3D celda = GeoObject3dPack.UnPack(celdaBytes);
                         string filename = GetFileNameFromGOBID(long.Parse(fila[1].ToString()));
-                        string fina = Folder + "\\" + filename+".gob";
+                        string fina = Path.Combine(Folder, filename);
                         subtotal.Add(fina, celda);
           
                     }
@@ -578,20 +578,20 @@ namespace TorleNo
                     }
                     nlayersDef++;
                 }
-                string destlayerfold = dirshort + "\\" + Path.GetFileName(Layerfold);
+                string destlayerfold = Path.Combine(dirshort, Path.GetFileName(Layerfold));
                 Directory.CreateDirectory(destlayerfold);
                 string[] image_folders = Directory.GetDirectories(Layerfold);
                 foreach (string image_folder in image_folders)
                 {
                     Application.DoEvents();
-                    string destimagefolder = destlayerfold + "\\" + Path.GetFileName(image_folder);
+                    string destimagefolder = Path.Combine(destlayerfold, Path.GetFileName(image_folder));
                     Directory.CreateDirectory(destimagefolder);
-                    File.Copy(image_folder + "\\LODRaster.dat", destimagefolder + "\\LODRaster.dat", true);
+                    File.Copy(Path.Combine(image_folder, "LODRaster.dat"), Path.Combine(destimagefolder, "LODRaster.dat"), true);
                     string[] gobfiles = Directory.GetFiles(image_folder, "*.gob", SearchOption.TopDirectoryOnly);
                     if (gobfiles.Length != 0)
                     {
                         //The folder contains gob files
-                        CreateLayerDBFromGOBFiles(destimagefolder + "\\ModestRlayer.DB", image_folder, true,ShowProgress,AllowCancel,out canceled);
+                        CreateLayerDBFromGOBFiles(Path.Combine(destimagefolder, "ModestRlayer.DB"), image_folder, true,ShowProgress,AllowCancel,out canceled);
                     }
                     if (canceled)
                         return false;

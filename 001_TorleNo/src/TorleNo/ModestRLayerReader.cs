@@ -39,7 +39,7 @@ namespace TorleNo
         return result;
       if (UseDBLayer)
       {
-        if (File.Exists(Folder + "\\ModestRlayer.DB"))
+        if (File.Exists(Path.Combine(Folder, "ModestRlayer.DB")))
         {
           result = GetGeoObject3DListFromDB2(Folder, lista, prefix);
         }
@@ -59,7 +59,7 @@ namespace TorleNo
       Parallel.ForEach(lista, () => new Dictionary<string, GeoObject3D>(),
                   (myRow, loop, subtotal) => // procesador de cada elemento
                   {
-                    string filename = Folder + "\\" + prefix + myRow + ".gob";
+                    string filename = Path.Combine(Folder, prefix + myRow + ".gob");
                     if (File.Exists(filename))
                     {
                       GeoObject3D geo = GeoObject3D.Load(filename);
@@ -87,7 +87,7 @@ namespace TorleNo
         return result;
       if (Directory.Exists(Folder) == false)
         return result;
-      ModestRLayerDB modestRLayerDB = new ModestRLayerDB(Folder + "\\ModestRlayer.DB");
+      ModestRLayerDB modestRLayerDB = new ModestRLayerDB(Path.Combine(Folder, "ModestRlayer.DB"));
       var alista = lista.Select(op => prefix + op).ToList();
       result = modestRLayerDB.GetGeoObject3DList(alista, Folder);
       return result;
@@ -99,11 +99,11 @@ namespace TorleNo
         return result;
       if (Directory.Exists(Folder) == false)
         return result;
-      ModestRLayerDB modestRLayerDB = new ModestRLayerDB(Folder + "\\ModestRlayer.DB");
+      ModestRLayerDB modestRLayerDB = new ModestRLayerDB(Path.Combine(Folder, "ModestRlayer.DB"));
       Parallel.ForEach(lista, () => new Dictionary<string, GeoObject3D>(),
                   (myRow, loop, subtotal) => // procesador de cada elemento
                   {
-                    string filename = Folder + "\\" + prefix + myRow + ".gob";
+                    string filename = Path.Combine(Folder, prefix + myRow + ".gob");
                     var geo = modestRLayerDB.GetGeoObject3D(prefix + myRow, false);
                     if (geo != null)
                       subtotal.Add(filename, geo);
@@ -133,7 +133,7 @@ namespace TorleNo
       string[] tmplista = lista.ToArray();
       int n = tmplista.Length;
       GeoObject3D[] tempresult = new GeoObject3D[n];
-      ModestRLayerDB modestRLayerDB = new ModestRLayerDB(Folder + "\\ModestRlayer.DB");
+      ModestRLayerDB modestRLayerDB = new ModestRLayerDB(Path.Combine(Folder, "ModestRlayer.DB"));
       Parallel.For(0, n, itemindex =>
       {
         var geo = modestRLayerDB.GetGeoObject3D(prefix + tmplista[itemindex], false);
@@ -145,7 +145,7 @@ namespace TorleNo
       {
         if (tempresult[i] != null)
         {
-          string filename = Folder + "\\" + prefix + tmplista[i] + ".gob";
+          string filename = Path.Combine(Folder, prefix + tmplista[i] + ".gob");
           result.Add(filename,tempresult[i]);
         }
       }

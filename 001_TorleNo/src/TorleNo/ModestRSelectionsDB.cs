@@ -9,12 +9,9 @@ using System.Windows.Forms;
 
 using ModestRLib.Geometry;
 using ModestRLib;
-using ModestRLib.Drawing;
-using MathLib;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using Sarmac;
 using System.Data.Common;
 
 namespace TorleNo
@@ -265,7 +262,7 @@ namespace TorleNo
         /// </summary>
         /// <param name="name">nombre de la selección</param>
         /// <param name="padre">clave de su padre</param>
-        public long GetKey(string name, long padre, bool throwOnError)
+        public long GetKey(string name, long padre = NODONIVELCERO, bool throwOnError = false)
         {
             SQLiteConnection conexion = ConexionBDSelections();
             conexion.Open();
@@ -521,6 +518,26 @@ namespace TorleNo
                     if (throwOnError) throw;
                     return false;
                 }
+            }
+        }
+
+        /// <summary>
+        /// Variante que no lanza excepciones: inserta con ShowSubsPreview=active y UseDefaultPreview=visible
+        /// (la tabla Polygons no tiene columna para locked) y retorna en errorStr el error, o null si lo insertó
+        /// </summary>
+        public bool InsertSelection(string Nombre, string descripcion, long padre, List<ExPolygonF> data, List<ExPolygonF> Preview, CoordsRectangle previewInitBounds,
+                                    bool SelectChilds, out string errorStr, bool active = true, bool visible = true, bool locked = false)
+        {
+            errorStr = null;
+            try
+            {
+                string finalName;
+                return InsertSelection(Nombre, descripcion, padre, data, Preview, previewInitBounds, SelectChilds, active, visible, true, out finalName);
+            }
+            catch (Exception ex)
+            {
+                errorStr = ex.Message;
+                return false;
             }
         }
 
@@ -1219,13 +1236,13 @@ namespace TorleNo
 
             List<MRSelectionNode> currentLevelBasins = ListaNodosHijos(worldbasins.Clave, loadShapes);
 
-            while ((level >= 0) && (currentLevelBasins.Count > 0))
+            while ((level >= 0) && currentLevelBasins != null && (currentLevelBasins.Count > 0))
             {
                 do
                 {
                     currentLevelBasins = ListaNodosHijos(currentLevelBasins.Select(n => n.Clave).ToList(), loadShapes);
                 }
-                while (!currentLevelBasins.Exists(n => n.TieneSeleccion));
+                while (currentLevelBasins != null && !currentLevelBasins.Exists(n => n.TieneSeleccion));
                 level--;
             }
             return currentLevelBasins;
@@ -1240,7 +1257,7 @@ namespace TorleNo
             {
                 subLevelBasins = ListaNodosHijos(subLevelBasins.Select(n => n.Clave).ToList(), loadShapes);
             }
-            while (!subLevelBasins.Exists(n => n.TieneSeleccion));
+            while (subLevelBasins != null && !subLevelBasins.Exists(n => n.TieneSeleccion));
 
             return subLevelBasins;
         }
@@ -1697,17 +1714,17 @@ namespace TorleNo
                     List<ExPolygonF> nodoData = pais.GetSelectionData();
 
                     double MinutesTolerance = refMinutesTolerance;
-                    double maximaLongitud = nodoData.Max(p => p.From(CoordsRectangleRound.None).Width);
+                    double maximaLongitud = nodoData.Max(p => CoordsRectangle.From(p, CoordsRectangleRound.None).Width);
                     if (maximaLongitud < MinutesTolerance * 10) MinutesTolerance = maximaLongitud / 10;
-                    List<ExPolygonF> nuevoData = nodoData.Where(p => p.From(CoordsRectangleRound.None).Width > MinutesTolerance / 60).ToList();
-                    if (nuevoData.Count > 0 && nuevoData.From(CoordsRectangleRound.None).Width >= nodoData.From(CoordsRectangleRound.None).Width * 0.8 &&
-                        nuevoData.From(CoordsRectangleRound.None).Height >= nodoData.From(CoordsRectangleRound.None).Height * 0.8) nodoData = nuevoData;
+                    List<ExPolygonF> nuevoData = nodoData.Where(p => CoordsRectangle.From(p, CoordsRectangleRound.None).Width > MinutesTolerance / 60).ToList();
+                    if (nuevoData.Count > 0 && CoordsRectangle.From(nuevoData, CoordsRectangleRound.None).Width >= CoordsRectangle.From(nodoData, CoordsRectangleRound.None).Width * 0.8 &&
+                        CoordsRectangle.From(nuevoData, CoordsRectangleRound.None).Height >= CoordsRectangle.From(nodoData, CoordsRectangleRound.None).Height * 0.8) nodoData = nuevoData;
 
                     nodoData = nodoData.SimplifyPolygonsMultiThreaded(MinutesTolerance,mapProperties);
 
-                    List<ExPolygonF> ultimoData = nodoData.Where(p => p.From(CoordsRectangleRound.None).Width > MinutesTolerance / 60).ToList();
-                    if (!(ultimoData.Count > 0 && ultimoData.From(CoordsRectangleRound.None).Width >= nodoData.From(CoordsRectangleRound.None).Width * 0.8 &&
-                        ultimoData.From(CoordsRectangleRound.None).Height >= nodoData.From(CoordsRectangleRound.None).Height * 0.8)) ultimoData = nodoData;
+                    List<ExPolygonF> ultimoData = nodoData.Where(p => CoordsRectangle.From(p, CoordsRectangleRound.None).Width > MinutesTolerance / 60).ToList();
+                    if (!(ultimoData.Count > 0 && CoordsRectangle.From(ultimoData, CoordsRectangleRound.None).Width >= CoordsRectangle.From(nodoData, CoordsRectangleRound.None).Width * 0.8 &&
+                        CoordsRectangle.From(ultimoData, CoordsRectangleRound.None).Height >= CoordsRectangle.From(nodoData, CoordsRectangleRound.None).Height * 0.8)) ultimoData = nodoData;
 
                     preselectionsDB.UpdateNodePreview(pais.Clave, ultimoData, true, null, true);
                     cuentaActual++;
@@ -2098,7 +2115,7 @@ namespace TorleNo
 
         public static bool MakeBackupCopy(string mapsDBfileName, out string backupName)
         {
-            string pathToDB = Path.GetDirectoryName(mapsDBfileName) + "\\";
+            string pathToDB = Path.GetDirectoryName(mapsDBfileName) + Path.DirectorySeparatorChar;
             string currentDay = DateTime.Today.ToShortDateString().Replace("/", "-");
             backupName = Path.GetFileNameWithoutExtension(mapsDBfileName) + "_BKP_" + currentDay + Path.GetExtension(mapsDBfileName); int contar = 0;
             while (File.Exists(pathToDB + backupName))
@@ -2124,7 +2141,7 @@ namespace TorleNo
             conexion.Open();
             try
             {
-                WaitformThreaded.ShowWaitForm("Updating shapes database", "Updating database to new version. Please wait a few minutes...");
+                WaitformThreaded.ShowWaitForm("Updating shapes database", "Updating database to new version. Please wait a few minutes...", null);
                 string AlterCMD = "ALTER TABLE Polygons ADD COLUMN HasData Integer";
                 SQLiteCommand comando = new SQLiteCommand(AlterCMD, conexion);
                 try
@@ -2151,7 +2168,7 @@ namespace TorleNo
             }
             finally
             {
-                ActiveWaitForm.CloseWaitForm();
+                ActiveWaitForm.CloseWaitForm(null);
                 SafeCloseConection(conexion);
             }
             return true;
@@ -2163,7 +2180,7 @@ namespace TorleNo
             conexion.Open();
             try
             {
-                WaitformThreaded.ShowWaitForm("Updating shapes database", "Updating database to new version. Please wait a few minutes...");
+                WaitformThreaded.ShowWaitForm("Updating shapes database", "Updating database to new version. Please wait a few minutes...", null);
                 string AlterCMD = "Create INDEX IF NOT EXISTS PADREINDEX ON Polygons(padre)";
                 SQLiteCommand comando = new SQLiteCommand(AlterCMD, conexion);
                 try
@@ -2181,7 +2198,7 @@ namespace TorleNo
             }
             finally
             {
-                ActiveWaitForm.CloseWaitForm();
+                ActiveWaitForm.CloseWaitForm(null);
                 SafeCloseConection(conexion);
             }
             return true;
@@ -2191,7 +2208,7 @@ namespace TorleNo
         {
             try
             {
-                WaitformThreaded.ShowWaitForm("Updating shapes database", "Updating database to new version. Please wait a few minutes...");
+                WaitformThreaded.ShowWaitForm("Updating shapes database", "Updating database to new version. Please wait a few minutes...", null);
                 var ListaNodos = ListaCompletaNodos();
                 if (ListaNodos == null) return true;
                 int current = 0;
@@ -2238,7 +2255,7 @@ namespace TorleNo
             }
             finally
             {
-                ActiveWaitForm.CloseWaitForm();
+                ActiveWaitForm.CloseWaitForm(null);
             }
         }
 
@@ -2248,7 +2265,7 @@ namespace TorleNo
             conexion.Open();
             try
             {
-                WaitformThreaded.ShowWaitForm("Updating shapes database", "Updating database to new version. Please wait a few minutes...");
+                WaitformThreaded.ShowWaitForm("Updating shapes database", "Updating database to new version. Please wait a few minutes...", null);
                 string AlterCMD = "ALTER TABLE Polygons ADD COLUMN Preview Blob Integer";
                 SQLiteCommand comando = new SQLiteCommand(AlterCMD, conexion);
                 try
@@ -2336,7 +2353,7 @@ namespace TorleNo
             }
             finally
             {
-                ActiveWaitForm.CloseWaitForm();
+                ActiveWaitForm.CloseWaitForm(null);
                 SafeCloseConection(conexion);
             }
             return true;
@@ -2348,7 +2365,7 @@ namespace TorleNo
             conexion.Open();
             try
             {
-                WaitformThreaded.ShowWaitForm("Updating shapes database", "Updating database to new version. Please wait a few minutes...");
+                WaitformThreaded.ShowWaitForm("Updating shapes database", "Updating database to new version. Please wait a few minutes...", null);
                 List<MRSelectionNode> nodos = ListaCompletaNodos();
                 if (nodos != null)
                 {
@@ -2367,7 +2384,7 @@ namespace TorleNo
             }
             finally
             {
-                ActiveWaitForm.CloseWaitForm();
+                ActiveWaitForm.CloseWaitForm(null);
                 SafeCloseConection(conexion);
             }
             return true;
@@ -2379,7 +2396,7 @@ namespace TorleNo
             conexion.Open();
             try
             {
-                WaitformThreaded.ShowWaitForm("Updating shapes database", "Updating database to new version. Please wait a few minutes...");
+                WaitformThreaded.ShowWaitForm("Updating shapes database", "Updating database to new version. Please wait a few minutes...", null);
                 string AlterCMD = "Create INDEX IF NOT EXISTS NombreINDEX ON Polygons(name)";
                 SQLiteCommand comando = new SQLiteCommand(AlterCMD, conexion);
                 try
@@ -2397,7 +2414,7 @@ namespace TorleNo
             }
             finally
             {
-                ActiveWaitForm.CloseWaitForm();
+                ActiveWaitForm.CloseWaitForm(null);
                 SafeCloseConection(conexion);
             }
             return true;
@@ -2410,7 +2427,7 @@ namespace TorleNo
             conexion.Open();
             try
             {
-                WaitformThreaded.ShowWaitForm("Updating shapes database", "Updating database to new version. Please wait a few minutes...");
+                WaitformThreaded.ShowWaitForm("Updating shapes database", "Updating database to new version. Please wait a few minutes...", null);
                 #region Modificar la tabla
                 #region Creación de la tabla temporal
                 string CreateQuery = "Create TABLE PolygonsNEW (Clave INTEGER PRIMARY KEY ASC,   name TEXT, description TEXT, padre integer, data Blob,  HasData integer, SelectChilds integer,  Preview Blob, ShowSubsPreview integer,  UseDefaultPreview integer,  PreviewX1 Real, PreviewX2 Real,  PreviewY1 Real, PreviewY2 Real )";
@@ -2458,7 +2475,7 @@ namespace TorleNo
             }
             finally
             {
-                ActiveWaitForm.CloseWaitForm();
+                ActiveWaitForm.CloseWaitForm(null);
                 SafeCloseConection(conexion);
             }
             return true;

@@ -4,14 +4,8 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using IPezCommon;
-using IPezData;
-using IPezInterfaces;
-using ModestRCustomControls;
 using ModestRLib;
 using ModestRLib.ColorUtils;
-using SpatialOperationAgents;
-using TaskGeometryUtil;
 
 namespace TorleNo
 {
@@ -201,7 +195,10 @@ namespace TorleNo
                         localgroup.MapTaxonomy.Especie = groupname;
                         lock (mapsResult)
                         {
-                            mapsResult.Add(groupname, localgroup);
+                            // homonymous groups (e.g. the same genus name in two families) get a number
+                            string uniquename = groupname;
+                            for (int n = 2; mapsResult.ContainsKey(uniquename); n++) uniquename = groupname + " (" + n + ")";
+                            mapsResult.Add(uniquename, localgroup);
                         }
                     }), "Merging maps. Please wait...");
                 }

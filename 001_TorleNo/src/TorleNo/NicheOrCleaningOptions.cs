@@ -2,12 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq.Expressions;
-using MathLibrary.Matrix_Calcs;
-using Teltatro.Math_;
 using ModestRLib.Contributions2D;
 using ModestRLib.VIF;
 using ModestRLib.Geometry;
-using ModestRLib.Gis;
 
 namespace TorleNo
 {

@@ -54,7 +54,7 @@ namespace TorleNo
 
 		public int GetHashCode(Point3D obj)
 		{
-			return this.GetHashCode();
+			return obj.GetHashCode();
 		}
 
 		public override int GetHashCode()

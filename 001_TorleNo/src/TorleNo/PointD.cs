@@ -74,7 +74,7 @@ namespace TorleNo
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return X.GetHashCode() ^ (Y.GetHashCode() * 397);
 		}
 
 

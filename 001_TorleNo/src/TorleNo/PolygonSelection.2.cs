@@ -1,4 +1,3 @@
-using TorleNo.MapMacro;
 using System;
 using System.Collections.Generic;
 using Xurxo;

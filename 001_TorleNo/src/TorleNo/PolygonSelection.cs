@@ -213,6 +213,7 @@ namespace TorleNo
             EraserPass.RenderStates.UseLightning = false;
 
             m_XuGL.RenderPasses.Add(EraserPass);
+            RenderPassList.Add(EraserPass);
         }
 
 

@@ -271,6 +271,20 @@ namespace TorleNo
                     return 26;
                 case PolygonType.WetlandsSelection:
                     return 27;
+                case PolygonType.unknown:
+                    return 28;
+                case PolygonType.unknownLines:
+                    return 29;
+                case PolygonType.Arrow:
+                    return 30;
+                case PolygonType.Text:
+                    return 31;
+                case PolygonType.Point:
+                    return 32;
+                case PolygonType.SpecificZoneSelection:
+                    return 33;
+                case PolygonType.EditObject:
+                    return 34;
                 default:
                     throw new Exception("PolygonType not recognized in PolygonTypeToByte");
             }
@@ -425,6 +439,20 @@ namespace TorleNo
                     return PolygonType.Wetlands;
                 case 27:
                     return PolygonType.WetlandsSelection;
+                case 28:
+                    return PolygonType.unknown;
+                case 29:
+                    return PolygonType.unknownLines;
+                case 30:
+                    return PolygonType.Arrow;
+                case 31:
+                    return PolygonType.Text;
+                case 32:
+                    return PolygonType.Point;
+                case 33:
+                    return PolygonType.SpecificZoneSelection;
+                case 34:
+                    return PolygonType.EditObject;
                 default:
                     throw new Exception("PolygonType not recognized in ByteToPolygonType");
             }

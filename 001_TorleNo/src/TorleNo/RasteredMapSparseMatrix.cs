@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using Teltatro;
 using ModestRLib;
 using ModestRLib.Geometry;
 using System.Threading.Tasks;
@@ -939,7 +938,7 @@ namespace TorleNo
                     {
                         PackHelper.AddInt16ToPack(hostThis, start);
                         var savelist = this.InternalMatrix[polType][start];
-                        if (savelist == null || savelist.Count == 0) continue;
+                        if (savelist == null || savelist.Count == 0) { PackHelper.AddIntToPack(hostThis, 0); continue; }
                         PackHelper.AddIntToPack(hostThis, savelist.Count);
                         foreach (var range in savelist)
                         {

@@ -349,7 +349,7 @@ namespace TorleNo
                             {
                                 richnessMatrix[inMatrixX, inMatrixY]++;
 
-                                rarityMatrix[inMatrixX, inMatrixY] += 1.0 / mapaEspecie.AreaOcupada;
+                                if (mapaEspecie.AreaOcupada > 0) rarityMatrix[inMatrixX, inMatrixY] += 1.0 / mapaEspecie.AreaOcupada;
                                 patchMatrix[inMatrixX, inMatrixY] += mapaEspecie.PatchIndex;
                                 areaAOOMatrix[inMatrixX, inMatrixY] += mapaEspecie.AreaOcupada;
                                 areaEOOMatrix[inMatrixX, inMatrixY] += mapaEspecie.EOOArea;
@@ -492,7 +492,7 @@ namespace TorleNo
                     {
                         if (cumuledData[i, j] > 0)
                         {
-                            if (countBehaviour != CountRichness.IfSpeciesPresent
+                            if (countBehaviour != CountRichness.IfSpeciesIsPresentInCell
                                 && (countBehaviour != CountRichness.IfSpeciesOcuppiesAtLeast1x1Cells || cumuledData[i, j] < MinutesCellThreshold))
                                 continue;
                             int inMatrixX = offsetCumuledDataX + i;
@@ -501,7 +501,7 @@ namespace TorleNo
                             {
                                 richnessMatrix[inMatrixX, inMatrixY]++;
 
-                                rarityMatrix[inMatrixX, inMatrixY] += 1.0 / mapaEspecie.AreaOcupada;
+                                if (mapaEspecie.AreaOcupada > 0) rarityMatrix[inMatrixX, inMatrixY] += 1.0 / mapaEspecie.AreaOcupada;
                                 patchMatrix[inMatrixX, inMatrixY] += mapaEspecie.PatchIndex;
                                 areaAOOMatrix[inMatrixX, inMatrixY] += mapaEspecie.AreaOcupada;
                                 areaEOOMatrix[inMatrixX, inMatrixY] += mapaEspecie.EOOArea;
@@ -619,7 +619,7 @@ namespace TorleNo
                 {
                     if (cumuledData[i, j] > 0)
                     {
-                        if (countBehaviour != CountRichness.IfSpeciesPresent
+                        if (countBehaviour != CountRichness.IfSpeciesIsPresentInCell
                             && (countBehaviour != CountRichness.IfSpeciesOcuppiesAtLeast1x1Cells || cumuledData[i, j] < MinutesCellThreshold))
                             continue;
                         int inMatrixX = offsetCumuledDataX + i;

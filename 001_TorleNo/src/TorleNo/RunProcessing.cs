@@ -1,33 +1,9 @@
-using CSUtils.Distributions;
-using CSUtils.GIS;
-using CSUtils.Matrices;
-using CSUtils.MPAlgorithms;
-using CSUtils.SystemInformation;
-using CSUtils.Tools;
-using CSUtils.Tools.Errors;
-using MIConvexHull;
-using Modest_RCode;
-using ModestRLibrary.BDControl;
-using ModestRLibrary.GIS;
-using MPAlgorithms;
 using System;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-using UIControls;
-using DBAccess_;
-using Xurxo;
-using AccordAUCCalculator;
-using ModestRLibrary.MapProcessing.Distributions;
-using CSUtils.Collections;
-using CSUtils.Tools.Global;
-using ModestRLibrary.ProcessingSetup;
-using ModestRLibrary;
-using System.Windows.Forms.DataVisualization.Charting;
-using ModestRLibrary.XMPProcessing.Instructions.Setups;
-using ModestRLibrary.XMPProcessing.Setup;
 using System.Runtime.Serialization.Formatters;
 
 namespace TorleNo
@@ -48,7 +24,7 @@ namespace TorleNo
 
             Utils.FileSerializeObject(args, tmpfilename);
 
-            string pathToRprocessor = Path.GetDirectoryName(Application.ExecutablePath) + @"\MRIMapProcessor.exe";
+            string pathToRprocessor = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "MRIMapProcessor.exe");
 
             ExternMapProcessing = SystemUtils.RunAsyncDOSProcess(pathToRprocessor, "\"" + tmpfilename + "\"");
         }

@@ -15,8 +15,6 @@ using ModestRCustomControls;
 using ModestRLib;
 using ModestRLib.Geometry;
 using ModestRLib.Shapefile;
-using Shapefile;
-using Shapefile.Projection;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
@@ -26,8 +24,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
-using TaskUtils;
-using Utils = ModestRLib.Utils;
+using static TorleNo.TaskUtils;
 
 namespace TorleNo
 {
@@ -819,7 +816,7 @@ namespace TorleNo
                         ExternCancelation externCancel = new ExternCancelation();
                         externCancel.CancelOnWaitFormCancelButton = false;
                         externCancel.ForceInterrupt = false;
-                        TaskUtils.TaskUtils.RunTaskWithWaitForm(this, () =>
+                        TaskUtils.RunTaskWithWaitForm(this, () =>
                         {
                             SelectionDB.Vacuum();
                         }, "Saving and compacting database. Please wait...", ref externCancel);
@@ -1937,7 +1934,7 @@ namespace TorleNo
                 externCancel.ShowCancellingMessage = true;
                 externCancel.ForceInterrupt = true;
                 externCancel.MiliSecondsWaitToForceCancel = 2000;
-                bool allOK = TaskUtils.TaskUtils.RunTaskWithRefresh(this, () =>
+                bool allOK = TaskUtils.RunTaskWithRefresh(this, () =>
                     {
                         ExportBranch(branch, "", folderBrowserDialog1.SelectedPath, geoFormat, ref someFileNotExported, ref externCancel);
                     }, ref externCancel);
@@ -2006,14 +2003,25 @@ namespace TorleNo
 
             p = this.treeViewSelections.PointToClient(Cursor.Position);
 
+            // Without user32 (Mono on Linux) the tree is scrolled by showing the next or previous node.
             if ((p.Y + 20) > (this.treeViewSelections.Height))
             {
-                SendMessage(this.treeViewSelections.Handle, 0x115, 1, 0);
+                try { SendMessage(this.treeViewSelections.Handle, 0x115, 1, 0); }
+                catch (Exception)
+                {
+                    TreeNode n = this.treeViewSelections.GetNodeAt(0, this.treeViewSelections.ClientSize.Height - 2);
+                    if (n != null && n.NextVisibleNode != null) n.NextVisibleNode.EnsureVisible();
+                }
             }
 
             else if (p.Y < this.treeViewSelections.Top + 20)
             {
-                SendMessage(this.treeViewSelections.Handle, 0x115, 0, 0);
+                try { SendMessage(this.treeViewSelections.Handle, 0x115, 0, 0); }
+                catch (Exception)
+                {
+                    TreeNode n = this.treeViewSelections.TopNode;
+                    if (n != null && n.PrevVisibleNode != null) n.PrevVisibleNode.EnsureVisible();
+                }
             }
 
         }
@@ -2102,7 +2110,7 @@ namespace TorleNo
             {
                 WaitformThreaded.ShowWaitForm("Exporting data", "Exporting data. Please wait....", this, true, true);
                 this.Cursor = Cursors.WaitCursor;
-                TaskUtils.TaskUtils.RunTaskWithWorkingBar(this, () => {
+                TaskUtils.RunTaskWithWorkingBar(this, () => {
                         try
                         {
                             result = SelectionDB.ExportarRamaConRaiz(branch.Clave, saveFileDialog1.FileName, ref externCancel);
@@ -2176,7 +2184,7 @@ namespace TorleNo
             {
                 WaitformThreaded.ShowWaitForm("Importing data", "Importing data. Please wait....", this, true, true);
                 this.Cursor = Cursors.WaitCursor;
-                TaskUtils.TaskUtils.RunTaskWithWorkingBar(this, () =>
+                TaskUtils.RunTaskWithWorkingBar(this, () =>
                 {
                     try
                     {

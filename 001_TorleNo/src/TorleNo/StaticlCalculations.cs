@@ -6,9 +6,6 @@ using System.Linq;
 using ModestRLib.Geometry;
 using ModestRLib.Rasters;
 using System.Data.SQLite;
-using ModestRLib.Drawing;
-using ModestRLib.MapProcessing;
-using MIConvexHull;
 
 namespace TorleNo
 {
@@ -76,7 +73,7 @@ namespace TorleNo
             if (rootContinentsId == -1)
             {
                 string errStr;
-                SelectionsDB.InsertSelection("World Countries", "World Countries", -1, null, null, null, false, active: true, visible: true, locked: true, errorStr: out errStr);
+                SelectionsDB.InsertSelection("World Countries", "World Countries", -1, null, null, null, false, ShowSubsPreview: true, UseDefaultPreview: true, throwOnError: false, finalName: out errStr);
                 rootContinentsId = SelectionsDB.GetKey("World Countries");
             }
             foreach (var continent in allContinents)
@@ -84,7 +81,7 @@ namespace TorleNo
                 if (SelectionsDB.GetKey(continent, rootContinentsId) < 0)
                 {
                     string errStr;
-                    SelectionsDB.InsertSelection(continent, continent, -1, null, null, null, true, active: true, visible: true, locked: true, errorStr: out errStr);
+                    SelectionsDB.InsertSelection(continent, continent, rootContinentsId, null, null, null, true, ShowSubsPreview: true, UseDefaultPreview: true, throwOnError: false, finalName: out errStr);
                 }
             }
         }
@@ -94,7 +91,7 @@ namespace TorleNo
                 if (SelectionsDB.GetKey(UNKNOWNCONTINENTNAME) < 0)
                 {
                     string errStr;
-                    SelectionsDB.InsertSelection(UNKNOWNCONTINENTNAME, UNKNOWNCONTINENTNAME, -1, null, null, null, true, active: true, visible: true, locked: true, errorStr: out errStr);
+                    SelectionsDB.InsertSelection(UNKNOWNCONTINENTNAME, UNKNOWNCONTINENTNAME, -1, null, null, null, true, ShowSubsPreview: true, UseDefaultPreview: true, throwOnError: false, finalName: out errStr);
                 }
         }
 

@@ -98,9 +98,22 @@ namespace TorleNo
         /// </summary>
         public static float PhysicalMbRAMFree()
         {
-            System.Diagnostics.PerformanceCounter perfCounter =
-                new System.Diagnostics.PerformanceCounter("Memory", "Available MBytes");
+            try
+            {
+                System.Diagnostics.PerformanceCounter perfCounter =
+                    new System.Diagnostics.PerformanceCounter("Memory", "Available MBytes");
                 return perfCounter.NextValue();
+            }
+            catch
+            {
+                // Linux: no such counter; MemAvailable of /proc/meminfo is in kB
+                foreach (string line in File.ReadAllLines("/proc/meminfo"))
+                {
+                    if (line.StartsWith("MemAvailable:"))
+                        return float.Parse(line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1], System.Globalization.CultureInfo.InvariantCulture) / 1024f;
+                }
+                throw;
+            }
         }
 
         /// <summary>
@@ -171,16 +184,23 @@ namespace TorleNo
         public static string GetCPUID()
         {
             string UniqueID = string.Empty;
-            System.Management.ManagementClass mc = new System.Management.ManagementClass("win32_processor");
-            System.Management.ManagementObjectCollection moc = mc.GetInstances();
-            foreach (System.Management.ManagementObject mo in moc)
+            try
             {
-                if (UniqueID == "")
+                System.Management.ManagementClass mc = new System.Management.ManagementClass("win32_processor");
+                System.Management.ManagementObjectCollection moc = mc.GetInstances();
+                foreach (System.Management.ManagementObject mo in moc)
                 {
-                    //Get only the first CPU's ID
-                    UniqueID = mo.Properties["processorID"].Value.ToString();
-                    break;
+                    if (UniqueID == "")
+                    {
+                        //Get only the first CPU's ID
+                        UniqueID = mo.Properties["processorID"].Value.ToString();
+                        break;
+                    }
                 }
+            }
+            catch
+            {
+                // no WMI (Linux)
             }
             return UniqueID;
         }
@@ -367,6 +387,9 @@ namespace TorleNo
             myProcess.StartInfo.RedirectStandardError = true;
 
             myProcess.Start(); // Async running!
+            // read while it runs, so that a child writing much does not block on a full pipe
+            var outputTask = myProcess.StandardOutput.ReadToEndAsync();
+            var errorTask = myProcess.StandardError.ReadToEndAsync();
 
             int interval = 0;
             while (!myProcess.WaitForExit(100)) // ms
@@ -408,8 +431,8 @@ namespace TorleNo
                 }
             else
             {
-                returnedOutput = myProcess.StandardOutput.ReadToEnd();
-                returnedError = myProcess.StandardError.ReadToEnd();
+                returnedOutput = outputTask.Result;
+                returnedError = errorTask.Result;
                 ExitCode = myProcess.ExitCode;
 
                 return true;
@@ -426,7 +449,7 @@ namespace TorleNo
         /// </summary>
         public static DirectoryInfo GetTmpDir()
         {
-            string tmpDir = System.IO.Path.GetTempPath() + "\\" + Guid.NewGuid().ToString();
+            string tmpDir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString());
             return Directory.CreateDirectory(tmpDir);
         }
 

@@ -232,7 +232,7 @@ namespace TorleNo
                 if (QueryMaps != "") QueryMaps += " AND ";
                 QueryMaps += " (especieID IN (SELECT especieID FROM mapas)) ";
             }
-            else
+            else if (NotHasMap)
             {
                 if (QueryMaps != "") QueryMaps += " AND ";
                 QueryMaps += " (especieID NOT IN (SELECT especieID FROM mapas)) ";

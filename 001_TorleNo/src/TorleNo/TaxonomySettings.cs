@@ -1,5 +1,4 @@
 using MathUtils;
-using Basics;
 
 namespace TorleNo
 {

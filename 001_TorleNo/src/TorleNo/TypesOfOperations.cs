@@ -1,5 +1,4 @@
 using ModestRCustomControls;
-using ModestRLib.IO;
 using ModestRLib;
 using System.Collections.Generic;
 using System;
@@ -7,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using Accord.Statistics;
 using MRCCOperationType = ModestRCustomControls.OperationType;
 
 namespace TorleNo

@@ -42,10 +42,8 @@ namespace TorleNo
         {
             string testFile = Path.Combine(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file));
             extension = "." + extension.TrimStart(new char[] { '.' });
-            extension = extension.ToLower();
-            file = file.ToLower();
 
-            if (file.EndsWith(extension))
+            if (file.EndsWith(extension, StringComparison.OrdinalIgnoreCase))
                 return file;
             else
                 return testFile + extension;
@@ -75,7 +73,7 @@ namespace TorleNo
         public static string FindNoExistingFolderWithName(string folder)
         {
             int i = 0;
-            string opmfile = folder.TrimEnd(new char[] { '\\' });
+            string opmfile = folder.TrimEnd(new char[] { '\\', '/' });
             while (Directory.Exists(opmfile))
             {
                 opmfile = folder + "_" + i.ToString();
@@ -222,7 +220,7 @@ namespace TorleNo
         {
             try
             {
-                Process.Start(Path.GetDirectoryName(Application.ExecutablePath) + @"\DataManager.exe");
+                Process.Start(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "DataManager.exe"));
             }
 
             catch { MessageBoxWF.Show(owner, "Error: DataManager not found in the ModestR folder, or error executing process.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); }
@@ -232,7 +230,7 @@ namespace TorleNo
         {
             try
             {
-                Process.Start(Path.GetDirectoryName(Application.ExecutablePath) + @"\MapMaker.exe", arguments);
+                Process.Start(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "MapMaker.exe"), arguments);
             }
 
             catch { MessageBoxWF.Show(owner, "Error: MapMaker not found in the ModestR folder, or error executing process.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); }
@@ -242,7 +240,7 @@ namespace TorleNo
         {
             try
             {
-                Process.Start(Path.GetDirectoryName(Application.ExecutablePath) + @"\MRFinder.exe");
+                Process.Start(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "MRFinder.exe"));
             }
 
             catch { MessageBoxWF.Show(owner, "Error: MRFinder not found in the ModestR folder, or error executing process.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); }
@@ -252,7 +250,7 @@ namespace TorleNo
         {
             try
             {
-                Process.Start(Path.GetDirectoryName(Application.ExecutablePath) + @"\MRMapping.exe", arguments);
+                Process.Start(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "MRMapping.exe"), arguments);
             }
 
             catch { MessageBoxWF.Show(owner, "Error: MRMapping not found in the ModestR folder, or error executing process.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); }
@@ -262,7 +260,7 @@ namespace TorleNo
         {
             try
             {
-                Process.Start(Path.GetDirectoryName(Application.ExecutablePath) + @"\MRGrapher.exe", arguments);
+                Process.Start(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "MRGrapher.exe"), arguments);
             }
 
             catch { MessageBoxWF.Show(owner, "Error: MRGrapher not found in the ModestR folder, or error executing process.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); }
@@ -272,7 +270,7 @@ namespace TorleNo
         {
             try
             {
-                Process.Start(Path.GetDirectoryName(Application.ExecutablePath) + @"\MREnvLayer3DViewer.exe", arguments);
+                Process.Start(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "MREnvLayer3DViewer.exe"), arguments);
             }
 
             catch { MessageBoxWF.Show(owner, "Error: MR3DViewer not found in the ModestR folder, or error executing process.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); }
@@ -296,10 +294,10 @@ namespace TorleNo
                 string type = typeArg == MREnvLayer3DViewerArgType.KerneDensity ? "KS" : "LY";
 
                 Process thisProcess = new Process();
-                thisProcess.StartInfo.FileName = Path.GetDirectoryName(Application.ExecutablePath) + @"\MREnvLayer3DViewer.exe";
+                thisProcess.StartInfo.FileName = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "MREnvLayer3DViewer.exe");
                 string tmpFilePacked = Path.GetTempFileName();
                 File.WriteAllBytes(tmpFilePacked, rawData);
-                string safeName = name == null ? "" : name.Replace("\"", "").TrimEnd('\\');
+                string safeName = name == null ? "" : name.Replace("\"", "").TrimEnd('\\', '/');
                 thisProcess.StartInfo.Arguments = "-" + type + " \"" + tmpFilePacked + "\"  \"" + safeName + "\"";
                 thisProcess.StartInfo.UseShellExecute = false;
                 thisProcess.Start();

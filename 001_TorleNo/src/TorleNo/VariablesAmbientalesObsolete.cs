@@ -187,7 +187,7 @@ namespace TorleNo
             else return null;
             if (!Path.IsPathRooted(envVar.FileName))
             {
-                if (!String.IsNullOrEmpty(basePath)) envVar.FileName = basePath + "\\" + envVar.FileName;
+                if (!String.IsNullOrEmpty(basePath)) envVar.FileName = Path.Combine(basePath, envVar.FileName);
             }
 
             if (!File.Exists(envVar.FileName)) return null; //Archivo no existe

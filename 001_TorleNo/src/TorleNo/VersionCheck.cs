@@ -16,7 +16,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using System.IO;
-using ModestRLibrary;
 
 namespace TorleNo {
     public class VersionCheck : Form {
@@ -104,6 +103,11 @@ namespace TorleNo {
         static void LogRunTask(string program) {
         }
 
+        /// <summary>
+        /// Address of the update list (setting; the local replacement server in stubs/LocalServices answers it too).
+        /// </summary>
+        public static string UpdateCheckURL = "http://www.mapmaker.example/ModestR/UpdateCheck.xml";
+
         static void CheckVersionsTask() {
             try {
                 // Added here and removed in DownLoadVersionCompleted; while it is registered,
@@ -111,7 +115,7 @@ namespace TorleNo {
                 Application.ThreadException += new ThreadExceptionEventHandler(Application_ThreadException);
 
                 WebClient client = new WebClient();
-                string url = "http://www.mapmaker.example/ModestR/UpdateCheck.xml";
+                string url = UpdateCheckURL;
                 
                 client.DownloadStringCompleted += new DownloadStringCompletedEventHandler(DownLoadVersionCompleted);
                 // DownloadStringAsync returns immediately; success, failure and cancellation all
@@ -179,7 +183,7 @@ namespace TorleNo {
         /// </summary>
         public static bool CheckFileTag(string file) {
             string dir = currentMapProperties.DataFolderVersionCheck;
-            if ( !(!File.Exists(dir + "\\" + file) && !File.Exists(dir + "\\" + file + ".tag")) || File.Exists(dir + "\\" + file + ".txt") )
+            if ( !(!File.Exists(Path.Combine(dir, file)) && !File.Exists(Path.Combine(dir, file + ".tag"))) || File.Exists(Path.Combine(dir, file + ".txt")) )
                 return true;
             else
                 return false;

@@ -239,7 +239,15 @@ namespace TorleNo
                     internalShowWaitForm(title, labelText, CallingForm,showCancel,askIfCancel);
                     lock (currentWaitformTask) { Monitor.PulseAll(currentWaitformTask); }
                 }
-                catch { Monitor.PulseAll(currentWaitformTask); }
+                catch
+                {
+                    // The window could not be built: the pulse must be sent holding the lock, or
+                    // the caller waits for ever. The task then ends without a window.
+                    _WaitForm = null;
+                    currentWaitformThread = null;
+                    lock (currentWaitformTask) { Monitor.PulseAll(currentWaitformTask); }
+                    return;
+                }
 
 
                 // The loop runs on the thread that created the form, so its controls are touched
@@ -257,7 +265,12 @@ namespace TorleNo
                     // of another program gives ShowUnactive.
                     if (HideWaitFormFlag == false)
                     {
-                        if (IsActiveProcess() || IsActiveWindow())
+                        bool active;
+                        // Without user32 (Mono on Linux) the foreground window is unknown: the
+                        // application counts as active.
+                        try { active = IsActiveProcess() || IsActiveWindow(); }
+                        catch { active = true; }
+                        if (active)
                         {
                             newStatus = CurrentWFStatus.ShowOnTop;
                         }
@@ -300,7 +313,17 @@ namespace TorleNo
                                     break;
                             }
                         }
-                        catch { }
+                        catch
+                        {
+                            // No SetWindowPos (Mono on Linux): TopMost gives the same on-top / hidden states.
+                            try
+                            {
+                                _WaitForm.TopMost = currentWFStatus == CurrentWFStatus.ShowOnTop;
+                                if (currentWFStatus == CurrentWFStatus.HiddenFlag)
+                                    _WaitForm.SendToBack();
+                            }
+                            catch { }
+                        }
 
                     }
 

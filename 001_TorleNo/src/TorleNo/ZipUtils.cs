@@ -18,7 +18,7 @@ namespace TorleNo
         /// </summary>
         public static void DecompressFile(string zipFilename, string outputfolder)
         {
-            using (ZipFile zip = new ZipFile(zipFilename)) // .Net 4.0
+            using (Ionic.Zip.ZipFile zip = new Ionic.Zip.ZipFile(zipFilename)) // .Net 4.0
             {
                 // The following permits subfolders
                 zip.ExtractAll(outputfolder);

@@ -53,7 +53,7 @@ namespace ModestRLib.BOLDModestR
         {
             get
             {
-                return @"http://v4.boldsystems.org/pics//" + this.image;
+                return BOLDV1ServiceParser.URLBOLDPics + "/" + this.image;
             }            
         }
     }
@@ -87,7 +87,11 @@ namespace ModestRLib.BOLDModestR
 
        public class BOLDV1ServiceParser
     {
-        public const string URLBOLDPics = @"http://v4.boldsystems.org/pics/";
+        /// <summary>
+        /// Base URL of the BOLD Systems API (setting; the local replacement server in stubs/LocalServices answers it too)
+        /// </summary>
+        public static string BOLDBaseURL = "http://v4.boldsystems.org/";
+        public static string URLBOLDPics { get { return BOLDBaseURL + "pics/"; } }
  
         public static BOLDSpeciesSearchResponse GetBOLDNameSearchResults(string BOLDData)
         {

@@ -53,7 +53,7 @@ namespace ModestRLib.BOLDModestR
         public double apectratio { get; set; }
 
         public string ImageURL { 
-            get { return "http://v4.boldsystems.org/pics//" + image; } 
+            get { return BOLDV1ServiceParser.URLBOLDPics + "/" + image; } 
         }
     }
 

@@ -17,7 +17,7 @@ namespace ModestRLib.BOLDModestR
         }
 
         private WebClient webClient;
-        private string URLGetSpeciesData = "http://v4.boldsystems.org/index.php/API_Public/specimen?taxon=[SPECIESNAME]&format=json";
+        private string URLGetSpeciesData = BOLDV1ServiceParser.BOLDBaseURL + "index.php/API_Public/specimen?taxon=[SPECIESNAME]&format=json";
 
         private LogForm LogData = new LogForm();
 

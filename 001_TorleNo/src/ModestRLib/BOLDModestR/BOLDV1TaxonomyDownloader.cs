@@ -17,8 +17,8 @@ namespace ModestRLib.BOLDModestR
         }
 
         private WebClient webClient;        
-        private string URLGetTaxonInfoBase = "http://v4.boldsystems.org/index.php/API_Tax/TaxonSearch?taxName=";
-        private string URLGetTaxonData = "http://v4.boldsystems.org/index.php/API_Tax/TaxonData?taxId=[TAXID]&dataTypes=basic,images";
+        private string URLGetTaxonInfoBase = BOLDV1ServiceParser.BOLDBaseURL + "index.php/API_Tax/TaxonSearch?taxName=";
+        private string URLGetTaxonData = BOLDV1ServiceParser.BOLDBaseURL + "index.php/API_Tax/TaxonData?taxId=[TAXID]&dataTypes=basic,images";
 
         private LogForm LogData = new LogForm();
 
@@ -98,6 +98,7 @@ namespace ModestRLib.BOLDModestR
         {
             CancelCurrentTask();
             CurrentDownloadTaxID = taxonID;
+            status.Canceled = false;
             status.CurrentStep = Steps.GetTaxoInfo;
             status.CurrentStepMsg = "Getting taxonomy info for " + taxonID.ToString();
             LogData.AddLine(status.CurrentStepMsg + " URL:" + CheckTaxonInfoURL, true);

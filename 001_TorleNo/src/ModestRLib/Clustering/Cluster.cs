@@ -154,7 +154,7 @@ namespace ModestRLib.Clustering {
 
         nodosSeleccionados.ToList().ForEach(n => { n.GroupId = groupId; });
 
-        var newNode = new ClusterNode<T>(nodosSeleccionados, dist, "", groupId);
+        var newNode = new ClusterNode<T>(nodosSeleccionados, dist, GetNodeName(new HashSet<T>(nodosSeleccionados.SelectMany(n => n.GetAllDescendents()))), groupId);
 
         datos.Add(newNode);
         datosDict.Add(newNode, dirty_i);

@@ -1,6 +1,5 @@
 namespace ModestRLib.Clustering
 {
-    using Accord.MachineLearning;
     using System;
     using System.Collections.Generic;
     using System.Linq;

@@ -155,22 +155,22 @@ namespace ModestRLib.Clustering
             double D = r.ClusterAssignation.Length - 1;
 
             List<double> Xn = new List<double>();
+            // filas de la matriz completa de observaciones (una dimensión por mapa, como los centroides)
+            List<IOverlappingCalcParam> mapList = overlapResultList.getParamsList();
+            double[][] allObser = GetOverlapPercentMatrix(overlapResultList, mapList, realOverlap);
             int i = 0;
             for (; i < K; i++)
             {
-                // Extraer los mapas del grupo i y su matriz de solapamiento
+                // Extraer los mapas del grupo i y sus filas de la matriz de solapamiento
                 List<IOverlappingCalcParam> grupo = r.ClusterDict.Keys.Where(k => r.ClusterDict[k] == i).ToList();
-                double[][] obser = GetOverlapPercentMatrix(overlapResultList, grupo, realOverlap);
+                double[][] obser = grupo.Select(m => allObser[mapList.IndexOf(m)]).ToArray();
                 int size = grupo.Count;
-                Xn.Add(r.KmeansClusterList[i].Distortion(obser) * size);
+                Xn.Add(size == 0 ? 0 : r.KmeansClusterList[i].Distortion(obser) * size);
             }
             double average = Xn.Sum() / K;
             double totalxn = Xn.Sum();
             double aic = totalxn + Math.Log(r.ClusterAssignation.Length) *D*K*K*K;
             r.AIC=aic;
-            var setup = new CultureInfo("en-US", false);
-            setup.NumberFormat.NumberDecimalSeparator = ",";
-            lock (overlapResultList) { KMEANSAIC += K + "\t" + D + "\t" + r.ClusterAssignation.Length + "\t" + totalxn + "\t" + (-aic) + "\n"; }
         }
 
         public static KMeansResult GetKMeansOverlapPercent(int numClusters, GenOverlappingCalResultsList overlapResultList, bool realOverlap)

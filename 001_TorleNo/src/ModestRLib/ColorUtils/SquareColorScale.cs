@@ -176,10 +176,10 @@ namespace ModestRLib.ColorUtils
             int nXColors, int nYColors)
         {
             Color[,] scale = new Color[nXColors,nYColors];
-            double incH = (double)(EndHue - StartHue) / (double)(nXColors - 1);
+            double incH = (double)(EndHue - StartHue) / (double)(nYColors - 1);
             double Hue = StartHue;
-            double incB = (double)(EndBrightness - StartBrightness) / (double)(nYColors - 1);
-            double incS = (double)(EndSaturation - StartSaturation) / (double)(nYColors - 1);
+            double incB = (double)(EndBrightness - StartBrightness) / (double)(nXColors - 1);
+            double incS = (double)(EndSaturation - StartSaturation) / (double)(nXColors - 1);
             double inc = 100d / (float)nYColors;
             for (int i = 0; i < nYColors; i++)
             {

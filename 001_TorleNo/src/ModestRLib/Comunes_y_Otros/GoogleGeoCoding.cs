@@ -17,7 +17,10 @@ namespace ModestRLib.Comunes_y_Otros
     /// </summary>
     public class GoogleGeoCoding
     {
-        private const string BaseURL= "http://maps.googleapis.com/maps/api/geocode/json?";
+        /// <summary>
+        /// Geocoding service URL (setting; the local replacement server in stubs/LocalServices answers it too)
+        /// </summary>
+        public static string BaseURL= "http://maps.googleapis.com/maps/api/geocode/json?";
 
         private NumberFormatInfo formato;
         WebClient webClient;
@@ -42,7 +45,9 @@ namespace ModestRLib.Comunes_y_Otros
         {
             DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(GoogleInverseGeoCodingResponse));
             GoogleInverseGeoCodingResponse response = (GoogleInverseGeoCodingResponse)ser.ReadObject(StringUtils.GenerateStreamFromString(JSONResult));
-            return "";
+            if (response == null || response.status != GoogleInverseGeoCodingResponse.StatusCodes.OK.ToString() || response.results == null || response.results.Length == 0)
+                return "";
+            return response.results[0].formatted_address ?? "";
         }
 
         public class GoogleInverseGeoCodingResponse
@@ -82,6 +87,8 @@ namespace ModestRLib.Comunes_y_Otros
         {
             [DataMember(Name = "types")]
             public string[] types { get; set; }
+            [DataMember(Name = "formatted_address")]
+            public string formatted_address { get; set; }
         }
     }
 }

@@ -1,11 +1,8 @@
-using Basics;
 using TorleNo;
 using ModestRLib.EnvLayers;
 using System.Windows.Forms;
 using ModestRLib.EnvLayer2D;
 using ModestRLib.Geometry;
-using ModestRLib.MathUtils;
-using Accord.MachineLearning;
 using ModestRLib.Clustering;
 using MathUtils;
 

@@ -11,8 +11,6 @@ using System.Threading.Tasks;
 using ModestRLib.Geometry;
 using ModestRLib.Contributions2D;
 using ModestRLib.Contributions3D;
-using MathLibrary;
-using Accord.Statistics.Distributions.Univariate;
 using ModestRLib.Rasters;
 
 namespace ModestRLib.Contributions3D
@@ -51,7 +49,7 @@ namespace ModestRLib.Contributions3D
             get { return _NumRangosFrec; }
             set
             {
-                if (!(_NumRangosFrec > 0)) throw new Exception("Error in ContributionCalc: NumRangosFrec cannot be <=0");
+                if (!(value > 0)) throw new Exception("Error in ContributionCalc: NumRangosFrec cannot be <=0");
                 _NumRangosFrec = value;
             }
         }
@@ -868,7 +866,7 @@ namespace ModestRLib.Contributions3D
                 {
                     var preSelectionDB = new ModestRSelectionsDB(mapProperties.ModestRPreSelectionsDB, ModestRSelectionsDB.ModestRSelectionsDBType.IntegratedModestRDB);
                     FullBasinsList =
-                        preSelectionDB.GetBasinsOfLevel(level, onlyFast: false);
+                        preSelectionDB.GetBasinsOfLevel(level, loadShapes: true);
                     if (FullBasinsList == null || FullBasinsList.Count == 0)
                     {
                         throw new Exception("Error: Cannot load river basins for the selected level");

@@ -2,13 +2,10 @@ namespace ModestRLib.Contributions3D {
     using System;
     using System.Collections.Generic;
     using ModestRLib.Rasters;
-    using ModestRLib.Vectors;
     using MathUtils;
     using ModestRLib;
     using System.Linq;
-    using Ionic.Zip;
     using ModestRLib.Contributions2D;
-    using ModestRLib.GlobalUtils;
 
     #region Resumen estadístico con lista de valores
     public class DictStatsSummaryBy3DVar : Dictionary<string, StatsSummaryWithDataRec3D> {

@@ -101,7 +101,10 @@ namespace ModestRLib.EnvLayer2D
             // 
             // imagelistTree
             // 
-            this.imagelistTree.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("imagelistTree.ImageStream")));
+            // The image strip is not shipped (Mono cannot serialise an ImageListStreamer): 16 blank placeholders instead.
+            System.Windows.Forms.ImageListStreamer imagelistTreeStream = resources.GetObject("imagelistTree.ImageStream") as System.Windows.Forms.ImageListStreamer;
+            if (imagelistTreeStream != null) this.imagelistTree.ImageStream = imagelistTreeStream;
+            else for (int iImage = 0; iImage < 16; iImage++) this.imagelistTree.Images.Add(new System.Drawing.Bitmap(16, 16));
             this.imagelistTree.TransparentColor = System.Drawing.Color.Transparent;
             this.imagelistTree.Images.SetKeyName(0, "shape_polygon.ico");
             this.imagelistTree.Images.SetKeyName(1, "BuscarFiltrar005.ico");

@@ -9,12 +9,12 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using TorleNo;
 using ModestRLib.ColorUtils;
-using ModestRLib.Common;
 using ModestRLib.EnvOverlapCalc;
 using ModestRLib.Geometry;
 using ModestRLib.Rasters;
@@ -195,7 +195,7 @@ namespace ModestRLib.EnvLayer2D
                 }
                 // Turns on the main form's visual templates before the region is highlighted and
                 // its maps are built.
-                modestRGISMainForm.SetShowVisualTemplates(true, false);
+                if (modestRGISMainForm != null) modestRGISMainForm.SetShowVisualTemplates(true, false);
                 HighlightSelections(lvSelecciones.SelectedItems[0].Tag as VisualUserSelection);
                 MostrarEscala(lvSelecciones.SelectedItems[0].Tag as VisualUserSelection);
             }
@@ -265,7 +265,7 @@ namespace ModestRLib.EnvLayer2D
         /// false on cancel or when the data or density map is missing, so only usable results are
         /// added to MapList. The presence map is not checked.
         /// </summary>
-        bool CalculateMaps(VisualUserSelection visualSelection)
+        bool CalculateMaps(VisualUserSelection visualSelection, bool refreshUI = true)
         {
             List<ExPolygonF> listaPolys = visualSelection.GetPolySelectionList();
             DataDensityPresenceMapsResult images = null;
@@ -277,12 +277,23 @@ namespace ModestRLib.EnvLayer2D
             // Initialised here because the lambda's out assignment does not count as definite
             // assignment for the use after the task.
             RasteredMapSparseMatrix rasteredMapSparseMatrix = new RasteredMapSparseMatrix();
-            TorleNo.TaskUtils.RunTaskWithRefresh(this, () =>
+            MapProperties mapProperties = modestRGISMainForm == null ? null : modestRGISMainForm.getMapProperties();
+            Action calculate = () =>
             {
-                images = CurrentEnvironmentalLayer.PaintDataDensityPresenceMapRegion(modestRGISMainForm.getMapProperties(), listaPolys, new Size(1000, 1000), CurrentVarLabels, CurrentColorOutDensity, CurrentColorOutDataMap, CurrentColorOutPresenceMap, CurrentColorPresenceMap, PolarLabelsFontSize, out rasteredMapSparseMatrix, ref externalCancel);
-            }, ref externalCancel);
+                images = CurrentEnvironmentalLayer.PaintDataDensityPresenceMapRegion(mapProperties, listaPolys, new Size(1000, 1000), CurrentVarLabels, CurrentColorOutDensity, CurrentColorOutDataMap, CurrentColorOutPresenceMap, CurrentColorPresenceMap, PolarLabelsFontSize, out rasteredMapSparseMatrix, ref externalCancel);
+            };
+            // Off the UI thread (export task) the maps are computed directly, without driving the form.
+            if (refreshUI) TorleNo.TaskUtils.RunTaskWithRefresh(this, calculate, ref externalCancel);
+            else calculate();
             if (externalCancel.Cancel || images == null || images.DataMap == null || images.DensityMap == null) return false;
-            MapList.Add(visualSelection, new RegionMapData(images, rasteredMapSparseMatrix));
+            // An entry made by ShowTemplateInWorldMap keeps its templates and gets the map results.
+            if (MapList.ContainsKey(visualSelection))
+            {
+                MapList[visualSelection].MapResults = images;
+                MapList[visualSelection].rasteredMapSparseMatrix = rasteredMapSparseMatrix;
+            }
+            else
+                MapList.Add(visualSelection, new RegionMapData(images, rasteredMapSparseMatrix));
             return true;
         }
 
@@ -345,11 +356,11 @@ namespace ModestRLib.EnvLayer2D
                     {
                         icount++;
                         WaitformThreaded.SetPanelProgressBar("Processing data and generating report", qTemp1.Count(), icount, true, true);
-                        // Only regions with no cache entry are computed. A false result from
+                        // Only regions with no computed maps are computed. A false result from
                         // CalculateMaps ends the task with false.
-                        if (!MapList.ContainsKey(visualSelection))
+                        if (!MapList.ContainsKey(visualSelection) || MapList[visualSelection].MapResults == null)
                         {
-                            if (!CalculateMaps(visualSelection)) return false;
+                            if (!CalculateMaps(visualSelection, false)) return false;
                         }
                     }
 
@@ -366,9 +377,9 @@ namespace ModestRLib.EnvLayer2D
                         // written.
                         if (WaitformThreaded.Cancel) return false;
                         icount++;
-                        string filename = folder + "\\" + prefix + "_" + visualSelection.SelectionName + "_DataScale.JPG";
+                        string filename = Path.Combine(folder, prefix + "_" + visualSelection.SelectionName + "_DataScale.JPG");
                         ImageUtils.saveJpegFile(filename, MapList[visualSelection].MapResults.DataMap, 100);
-                        filename = folder + "\\" + prefix + "_" + visualSelection.SelectionName + "_Presence.JPG";
+                        filename = Path.Combine(folder, prefix + "_" + visualSelection.SelectionName + "_Presence.JPG");
                         ImageUtils.saveJpegFile(filename, MapList[visualSelection].MapResults.PresenceMap, 100);
                         Image image;
                         // If adding the colour scale throws, the plain density image is saved
@@ -381,7 +392,7 @@ namespace ModestRLib.EnvLayer2D
                         {
                             image = MapList[visualSelection].MapResults.DensityMap;
                         }
-                        filename = folder + "\\" + prefix + "_" + visualSelection.SelectionName + "_DensityScale.JPG";
+                        filename = Path.Combine(folder, prefix + "_" + visualSelection.SelectionName + "_DensityScale.JPG");
                         ImageUtils.saveJpegFile(filename, image, 100);
 
                         // Extracts the region's cells from the layer using the cached raster
@@ -392,12 +403,12 @@ namespace ModestRLib.EnvLayer2D
                         int duplicated = NubePuntosOverlap.FiltrarPuntosDuplicados(matrix, 10).Count;
                         report.AddRegionDataMatrix(visualSelection.SelectionName, matrix, duplicated);
 
-                        filename = folder + "\\" + prefix + "_" + visualSelection.SelectionName + "_";
+                        filename = Path.Combine(folder, prefix + "_" + visualSelection.SelectionName + "_");
                         if (exportEnvReportOpts.FullReport)
                         {
                             CurrentEnvironmentalLayer.SaveXYAsESRIASC(matrix, filename + "X.ASC", filename + "Y.ASC", ref exportingStatus);
 
-                            filename = folder + "\\" + prefix + "_" + visualSelection.SelectionName + "_Density.ASC";
+                            filename = Path.Combine(folder, prefix + "_" + visualSelection.SelectionName + "_Density.ASC");
                             // The density matrix is filled with -9999 where there is no value, and
                             // that same value is passed to the ASC writer. It is transposed before
                             // being saved with the layer's bounding rectangle and cell size in
@@ -410,10 +421,12 @@ namespace ModestRLib.EnvLayer2D
                         }
                     }
 
-                    string reportFilename = folder + "\\" + prefix;
-                    // The separators come from the main form's default options.
-                    report.SaveSummary(reportFilename + "_report.CSV", modestRGISMainForm.getDefaultOptions().CSVFieldSeparator, modestRGISMainForm.getDefaultOptions().DecimalSeparator);
-                    report.SaveXYDataByRegion(reportFilename + "_report.CSV", modestRGISMainForm.getDefaultOptions().CSVFieldSeparator, modestRGISMainForm.getDefaultOptions().DecimalSeparator);
+                    string reportFilename = Path.Combine(folder, prefix);
+                    // The separators come from the main form's default options (";" and "," without a main form).
+                    string fieldSep = modestRGISMainForm == null ? ";" : modestRGISMainForm.getDefaultOptions().CSVFieldSeparator;
+                    string decSep = modestRGISMainForm == null ? "," : modestRGISMainForm.getDefaultOptions().DecimalSeparator;
+                    report.SaveSummary(reportFilename + "_report.CSV", fieldSep, decSep);
+                    report.SaveXYDataByRegion(reportFilename + "_XYdata.CSV", fieldSep, decSep);
 
                     return true;
                 }));
@@ -561,7 +574,7 @@ namespace ModestRLib.EnvLayer2D
                 templateList = CurrentEnvironmentalLayer.GetDataAndDensityRegionRasterTemplate((byte)255, listaPolys, modestRGISMainForm.getMapProperties(), out rasteredMapSparseMatrix, ref externalCancelT);
                 // On cancel or a null result, no entry is added, so a later call tries again.
                 if (externalCancelT.Cancel || templateList == null) return;
-                MapList.Add(visualSelection, new RegionMapData(null, null));
+                MapList.Add(visualSelection, new RegionMapData(null, rasteredMapSparseMatrix));
                 MapList[visualSelection].TemplateList = templateList;
 
                 templateList[0].AssociatedHabitats = null;

@@ -112,8 +112,8 @@ namespace ModestRLib.EnvLayer2D
                         }
                         row++;
                     }
-                    progressstep ++;
-                    localEstadotarea.ProgressPercent = (int) (25 + (double) (progressstep * 75)/totalCols);
+                    int currentstep = System.Threading.Interlocked.Increment(ref progressstep);
+                    localEstadotarea.ProgressPercent = (int) (25 + (double) (currentstep * 75)/totalCols);
                 });
 
             

@@ -11,7 +11,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Threading.Tasks;
 using System.Threading;
-using MIConvexHull;
 
 namespace ModestRLib.EnvLayer3D
 {
@@ -174,7 +173,7 @@ namespace ModestRLib.EnvLayer3D
                 }else{
                     matrix = internalData[zValue];
                 }
-                matrix.Name = this.Name+"_"+zValue.ToString();
+                if (matrix == null) throw new Exception("Error: the 3D environmental layer has no 2D layer for Z value " + zValue.ToString());
                 return matrix;
             }
             set

@@ -40,11 +40,13 @@ namespace ModestRLib.EnvLayer3D
             GeneradorCapaPolar2D Calculador2d = new GeneradorCapaPolar2D();
 
             EnvironmentalPolarMatrix3D finalMap = new EnvironmentalPolarMatrix3D(RastersByZValue);
+            finalMap.setDefaultVarCurrentToOriginal();
 
             // caculate standarization ranges at common points of view
             List<NumericRangeD> standarizationRanges = CalcMinMaxRanges(RastersByZValue);
 
-            List<double> zvalueList = RastersByZValue[0].ZValueList; // clone list
+            // clone list, keeping only the Z values every variable has
+            List<double> zvalueList = RastersByZValue[0].ZValueList.Where(z => RastersByZValue.All(r => r.ZValueList.Contains(z))).ToList();
             zvalueList.Sort(); // missing layer values are at the lower layer end
 
             TaskUtils.ExternCancelation cancelacionExterna = new TaskUtils.ExternCancelation(); // to enable finish and continue

@@ -260,9 +260,9 @@ namespace ModestRLib.EnvOverlapCalc
                 try
                 {
 
-                    if (map1 == null)
+                    if (map1 == null || map1.OverlapMap == null || map1.OverlapMap.IsEmpty())
                     {
-                        result.EmptyMaps.Add(map1.MapName);
+                        if (map1 != null) lock (result.EmptyMaps) result.EmptyMaps.Add(map1.MapName);
                         continue;
                     }
 
@@ -275,7 +275,7 @@ namespace ModestRLib.EnvOverlapCalc
                         {
                             if (map2 == null || map2.OverlapMap == null || map2.OverlapMap.IsEmpty())
                             {
-                                result.EmptyMaps.Add(map2.MapName);
+                                if (map2 != null) lock (result.EmptyMaps) result.EmptyMaps.Add(map2.MapName);
                                 return;
                             }
 
@@ -285,7 +285,7 @@ namespace ModestRLib.EnvOverlapCalc
                             string newfilename = "OverlapMap_" + map1.MapName + "_" + map2.MapName;
                             newfilename = TorleNo.StringUtils.ConvertToValidFilename(newfilename);
 
-                            GetEnvOverlappingPercent(map1, map2, ref result, generateImages, Path.Combine(folder, newfilename), ref localtaskStatus);
+                            GetEnvOverlappingPercent(map1, map2, ref result, generateImages, generateImages ? Path.Combine(folder, newfilename) : newfilename, ref localtaskStatus);
 
 
                             localtaskStatus.CurrentMainStep++;
@@ -320,11 +320,14 @@ namespace ModestRLib.EnvOverlapCalc
 
 
 
-            string filename2 = "EnvMapRichness_" + groupName;
-            filename2 = TorleNo.StringUtils.ConvertToValidFilename(filename2);
-            filename2 = System.IO.Path.Combine(folder, filename2 + ".JPG");
-            filename2 = Utils.FindNoExistingFileWithName(filename2);
-            result.ExportImageRichness(filename2, envLayerMatrix);
+            if (generateImages && result.RichnessMatrix != null)
+            {
+                string filename2 = "EnvMapRichness_" + groupName;
+                filename2 = TorleNo.StringUtils.ConvertToValidFilename(filename2);
+                filename2 = System.IO.Path.Combine(folder, filename2 + ".JPG");
+                filename2 = Utils.FindNoExistingFileWithName(filename2);
+                result.ExportImageRichness(filename2, envLayerMatrix);
+            }
 
 
             ApplicarCorreccionPValue(result);
@@ -472,17 +475,19 @@ namespace ModestRLib.EnvOverlapCalc
 
                 double centreOfMassX = Double.NaN;
                 double centreOfMassY = Double.NaN;
+                int numPointsInRegion = 0;
 
 
                 if (overlapResultList.StatsByMap.ContainsKey(result))
                 {
                     centreOfMassX = overlapResultList.StatsByMap[result].XStats.Media;
                     centreOfMassY = overlapResultList.StatsByMap[result].YStats.Media;
+                    numPointsInRegion = overlapResultList.StatsByMap[result].NumPointsInRegion;
                 }
 
 
                 lineReport = TorleNo.CSVUtils.DataToCSV(new object[]{ mapName, PercentEnvLayer, overlapResultList.NumPointsInLayer,
-                    overlapResultList.StatsByMap[result].NumPointsInRegion, centreOfMassX, centreOfMassY },
+                    numPointsInRegion, centreOfMassX, centreOfMassY },
                                                                        CSVFieldSeparator,
                                                                        ni,
                                                                        5);

@@ -337,7 +337,7 @@ namespace ModestRLib.EnvOverlapCalc
         {
             Parallel.ForEach(listaA, pA =>
              {
-                 if (!listaA.Exists(pB => OverlappingPoints(pB, pA, radioTolerancia)))
+                 if (!listaB.Exists(pB => OverlappingPoints(pB, pA, radioTolerancia)))
                  {
                      throw new Exception("Error, existente puntos que no se solapan CheckPuntosSeSolapan");
                  }
@@ -408,7 +408,8 @@ namespace ModestRLib.EnvOverlapCalc
                     bool retValidoEncontrado = false;
                     do
                     {
-                        int rndn = rndGen.Next(max);
+                        int rndn;
+                        lock (rndGen) rndn = rndGen.Next(max); // System.Random is not thread-safe
                         int m = rndn;
                         int p = rndn;
 

@@ -19,21 +19,21 @@ namespace ModestRLib.GBIFModestR
 	[DataContract()]
 	public class GBIFOccurrenceSearchResultItemResponse
 	{
-		[DataMember (Name="key")] public int key { get; set; }
+		[DataMember (Name="key")] public long key { get; set; }
 		[DataMember (Name="datasetKey")] public string datasetKey { get; set; }
 		[DataMember (Name="publishingOrgKey")] public string publishingOrgKey { get; set; }
 		[DataMember (Name="publishingCountry")] public string publishingCountry { get; set; }
 		[DataMember (Name="protocol")] public string protocol { get; set; }
 		[DataMember (Name="lastCrawled")] public string lastCrawled { get; set; }
-		[DataMember (Name="extensions")] public string basisOfRecord { get; set; }
-		[DataMember (Name="taxonKey")] public int taxonKey { get; set; }
-		[DataMember (Name="kingdomKey")] public int kingdomKey { get; set; }
-		[DataMember (Name="phylumKey")] public int phylumKey { get; set; }
-		[DataMember (Name="classKey")] public int classKey { get; set; }
-		[DataMember (Name="orderKey")] public int orderKey { get; set; }
-		[DataMember (Name="familyKey")] public int familyKey { get; set; }
-		[DataMember (Name="genusKey")] public int genusKey { get; set; }
-		[DataMember (Name="speciesKey")] public int speciesKey { get; set; }
+		[DataMember (Name="basisOfRecord")] public string basisOfRecord { get; set; }
+		[DataMember (Name="taxonKey")] public long taxonKey { get; set; }
+		[DataMember (Name="kingdomKey")] public long kingdomKey { get; set; }
+		[DataMember (Name="phylumKey")] public long phylumKey { get; set; }
+		[DataMember (Name="classKey")] public long classKey { get; set; }
+		[DataMember (Name="orderKey")] public long orderKey { get; set; }
+		[DataMember (Name="familyKey")] public long familyKey { get; set; }
+		[DataMember (Name="genusKey")] public long genusKey { get; set; }
+		[DataMember (Name="speciesKey")] public long speciesKey { get; set; }
 		[DataMember (Name="scientificName")] public string scientificName { get; set; }
 		[DataMember (Name="kingdom")] public string kingdom { get; set; }
 		[DataMember (Name="phylum")] public string phylum { get; set; }
@@ -57,7 +57,7 @@ namespace ModestRLib.GBIFModestR
 		[DataMember (Name="eventDate")] public string eventDate { get; set; }
 		[DataMember (Name="issues")] public object issues { get; set; }
 		[DataMember (Name="lastInterpreted")] public string lastInterpreted { get; set; }
-		[DataMember (Name="identifiers")] public String geodeticDatum { get; set; }
+		[DataMember (Name="geodeticDatum")] public String geodeticDatum { get; set; }
 		[DataMember (Name="countryCode")] public string countryCode { get; set; }
 		[DataMember (Name="country")] public string country { get; set; }
 		[DataMember (Name="gbifID")] public string gbifID { get; set; }

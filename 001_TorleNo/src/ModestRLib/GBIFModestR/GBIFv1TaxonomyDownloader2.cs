@@ -5,8 +5,6 @@ using TorleNo;
 using ModestRLib.Dialogs;
 using System.Net;
 using System.Windows.Forms;
-using ModestRLib.Data.GBIFData;
-using ModestRLib.SQLiteDatabase;
 using System.Threading.Tasks;
 
 namespace ModestRLib.GBIFModestR
@@ -19,8 +17,13 @@ namespace ModestRLib.GBIFModestR
         private WebClient webClient;
         private ModestRLib.Dialogs.LogForm LogData = new ModestRLib.Dialogs.LogForm();
 
-        private string URLGetTaxonInfoBase = "http://api.gbif.org/v1/species/match?";
-        private string URLGetTaxonDataBase = "http://api.gbif.org/v1/species?";
+        /// <summary>
+        /// Base URL of the GBIF API (setting; the local replacement server in stubs/LocalServices answers it too)
+        /// </summary>
+        public static string GBIFAPIBaseURL = "http://api.gbif.org/v1/";
+
+        private string URLGetTaxonInfoBase = GBIFAPIBaseURL + "species/match?";
+        private string URLGetTaxonDataBase = GBIFAPIBaseURL + "species?";
 
         private string _LocalData;
         private string CurrentURI;
@@ -246,7 +249,7 @@ namespace ModestRLib.GBIFModestR
             }
             else if (Taxonomia.IsSubSpeciesName(speciesname))
             {
-                string ret = Taxonomia.SetFirstUpper(nameInfo.canonicalName);
+                string ret = Taxonomia.SetFirstUpper(nameInfo.canonicalName ?? "");
                 return ret;
             }
             else
@@ -264,7 +267,7 @@ namespace ModestRLib.GBIFModestR
             
             result.UsedSynonymConfidence = nameInfo.confidence;
             if (string.IsNullOrWhiteSpace(nameInfo.speciesName))
-                nameInfo.speciesName = Taxonomia.SetFirstUpper(nameInfo.canonicalName);
+                nameInfo.speciesName = Taxonomia.SetFirstUpper(nameInfo.canonicalName ?? "");
             else
                 nameInfo.speciesName = Taxonomia.SetFirstUpper(nameInfo.speciesName);
 
@@ -290,7 +293,7 @@ namespace ModestRLib.GBIFModestR
 
             result.OriginalSpeciesName = CurrentDownloadSpecies;
             result.UsedSynonymConfidence = nameInfo.confidence;
-            nameInfo.speciesName = Taxonomia.SetFirstUpper(nameInfo.speciesName);
+            nameInfo.speciesName = Taxonomia.SetFirstUpper(nameInfo.speciesName ?? "");
             result.SynonymFound = nameInfo.synonym;
             
             result.GBIFSynonymSpeciesName = realSynonym;
@@ -532,7 +535,7 @@ namespace ModestRLib.GBIFModestR
         #endregion
         private class SynonymGBIFResult
         {
-            public int TaxonKey;
+            public long TaxonKey;
             public string Name;
 
             public SynonymGBIFResult(GBIFOccurrenceSearchResultItemResponse item)

@@ -1,11 +1,6 @@
-using Basic_Mathematic_Tools;
 using MathUtils;
-using ModestRLib.ArcGIS;
 using ModestRLib.Clustering;
-using ModestRLib.ContingencyTables;
-using ModestRLib.Database.TaxonomyDBManager;
 using ModestRLib.MRGrapherJSON;
-using ModestRLib.NMapView;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using TorleNo;
 using MathUtils;
 using ModestRLib;
 using ModestRLib.GeoOverlapCalc;
-using ModestRLib.Models;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -217,18 +216,18 @@ namespace ModestRLib.GeoOverlapCalc
                 {
                     if (map1 == null || map1.RasteredMap == null)
                     {
-                        if (map1 != null) result.EmptyMaps.Add(map1.MapName);
+                        if (map1 != null) lock (result.EmptyMaps) result.EmptyMaps.Add(map1.MapName);
                         return;
                     }
+                    // the last map has no pairs left but still joins the common overlap below
                     int map1Pos = mapList.IndexOf(map1) + 1;
-                    if (!(map1Pos < mapList.Count)) return;
 
                     foreach (GeoOverlappingCalcParam map2 in mapList.GetRange(map1Pos, mapList.Count - map1Pos))
                     {
                         if (map2 == null || map2.RasteredMap == null)
                         {
-                            if (map2 != null) result.EmptyMaps.Add(map2.MapName);
-                            return;
+                            if (map2 != null) lock (result.EmptyMaps) result.EmptyMaps.Add(map2.MapName);
+                            continue;
                         }
 
                         if (localtaskStatus.Canceled) return;
@@ -504,7 +503,7 @@ namespace ModestRLib.GeoOverlapCalc
             maps.UnionWith(overlapResultList.Select(op => op.Map2));
             var OrderedMaps = maps.OrderBy(op => op.MapName).ToList();
             int mapnamecount = 0;
-            foreach (GeoOverlappingCalcParam map1 in maps)
+            foreach (GeoOverlappingCalcParam map1 in OrderedMaps)
             {
                 string dataline = "";
                 if (map1 == null) continue;
@@ -526,7 +525,7 @@ namespace ModestRLib.GeoOverlapCalc
                 {
                     mapName = map1.MapName;
                 }
-                string mapheader = CSVUtils.DataToCSV(new object[] { mapName, map1.AreasInMap.Values.Sum() }, FieldSeparator, csvNumberFormatInfo, 6);
+                string mapheader = CSVUtils.DataToCSV(new object[] { mapName, map1.AreasInMap == null ? 0 : map1.AreasInMap.Values.Sum() }, FieldSeparator, csvNumberFormatInfo, 6);
                 mapheader += FieldSeparator + dataline;
                 result.Add(mapheader);
 
@@ -1118,7 +1117,7 @@ namespace ModestRLib.GeoOverlapCalc
         {
             if (showProgress)
             {
-                TorleNo.WaitformDoubleBar.ShowWaitForm("Calculating overlaps", "Calculating overlaps. Please wait...", owner, allowCancel, allowCancel);
+                WaitformDoubleBar.ShowWaitForm("Calculating overlaps", "Calculating overlaps. Please wait...", owner, allowCancel, allowCancel);
             }
 
 
@@ -1154,10 +1153,10 @@ namespace ModestRLib.GeoOverlapCalc
                 {
                     string groupmessage = "";
                     if (!GroupHighLevel.None) groupmessage = " for " + mapGroup.Key.GetGroupName(GroupHighLevel.Level);
-                    TorleNo.WaitformDoubleBar.SetMainProgressBar("Calculating overlaps" + groupmessage,
+                    WaitformDoubleBar.SetMainProgressBar("Calculating overlaps" + groupmessage,
                         GroupCount, currentGroupCount, allowCancel, allowCancel);
 
-                    TorleNo.WaitformDoubleBar.SetSecondProgressBar("Loading data... ", 2, 1, allowCancel, allowCancel);
+                    WaitformDoubleBar.SetSecondProgressBar("Loading data... ", 2, 1, allowCancel, allowCancel);
                     currentGroupCount++;
                 }
 
@@ -1172,7 +1171,7 @@ namespace ModestRLib.GeoOverlapCalc
                 {
                     //Si en baja no existe superficie en alta va a dar un error pero lo forzamos desde arriba...
 
-                    TorleNo.WaitformDoubleBar.SetSecondProgressBar("Merging data... ", 2, 1, allowCancel, allowCancel);
+                    WaitformDoubleBar.SetSecondProgressBar("Merging data... ", 2, 1, allowCancel, allowCancel);
                     grouppedMaps = MergeMapsTolevel(owner, grouppedMaps, GroupLowLevel, mapProperties, showProgress, allowCancel,
                       ref externCancelationStatus);
                     if (externCancelationStatus.Cancel) return null;
@@ -1221,7 +1220,7 @@ namespace ModestRLib.GeoOverlapCalc
                 if (externCancelationStatus.Cancel) return null;
                 if (showProgress)
                 {
-                    if (externCancelationStatus.CancelOnWaitFormCancelButton && TorleNo.ActiveWaitForm.Cancel)
+                    if (externCancelationStatus.CancelOnWaitFormCancelButton && ActiveWaitForm.Cancel)
                     {
                         externCancelationStatus.Cancel = true;
                         return null;
@@ -1258,7 +1257,7 @@ namespace ModestRLib.GeoOverlapCalc
                 if (externCancelationStatus.Cancel) return;
                 if (showProgress)
                 {
-                    if (externCancelationStatus.CancelOnWaitFormCancelButton && TorleNo.ActiveWaitForm.Cancel)
+                    if (externCancelationStatus.CancelOnWaitFormCancelButton && ActiveWaitForm.Cancel)
                     {
                         externCancelationStatus.Cancel = true;
                         return;
@@ -1302,7 +1301,7 @@ namespace ModestRLib.GeoOverlapCalc
         {
             List<GeoOverlappingCalcParam> grouppedMapsList = new List<GeoOverlappingCalcParam>();
             IEnumerable<IGrouping<TaxonomyGroup, GeoOverlappingCalcParam>> grouppedMaps = fullList.GroupBy(m => TaxonomyGroup.TaxonomiaToTaxoGroup(m.TaxonGroup, GroupLowLevel));
-            if (externCancelationStatus.CancelOnWaitFormCancelButton && TorleNo.ActiveWaitForm.Cancel)
+            if (externCancelationStatus.CancelOnWaitFormCancelButton && ActiveWaitForm.Cancel)
             {
                 externCancelationStatus.Cancel = true;
                 return null;

@@ -1,5 +1,5 @@
 using TorleNo;
-using TorleNo.TaskUtils;
+using static TorleNo.TaskUtils;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -8,7 +8,8 @@ using System.Threading.Tasks;
 
 using TorleNo;
 
-using Teltatro;
+using Xurxo;
+using Point = System.Drawing.Point;
 using DotSpatial.Data;
 using DotSpatial.Topology;
 
@@ -311,6 +312,7 @@ namespace ModestRLib.Geometry
 					if (r.holes == null) r.holes = new List<List<PointF>>();
 					r.holes.Add(ph);
 				}
+				else i++;
 			}
 			r.Clean();
 			return r;

@@ -73,7 +73,9 @@ namespace ModestRLib.Geometry
                 VBuffLeft.m_Colors[i + sz] = VBuffRight.m_Colors[i];
             }
 
+            sz = VBuffLeft.m_Normals.Length;
             Array.Resize<double>(ref VBuffLeft.m_Normals, VBuffLeft.m_Normals.Length + VBuffRight.m_Normals.Length);
+            for (int i = 0; i < VBuffRight.m_Normals.Length; i++) VBuffLeft.m_Normals[i + sz] = VBuffRight.m_Normals[i];
 
             sz = VBuffLeft.m_Positions.Length;
             Array.Resize<double>(ref VBuffLeft.m_Positions, VBuffLeft.m_Positions.Length + VBuffRight.m_Positions.Length);
@@ -82,7 +84,9 @@ namespace ModestRLib.Geometry
                 VBuffLeft.m_Positions[i + sz] = VBuffRight.m_Positions[i];
             }
 
+            sz = VBuffLeft.m_TexturCoords.Length;
             Array.Resize<double>(ref VBuffLeft.m_TexturCoords, VBuffLeft.m_TexturCoords.Length + VBuffRight.m_TexturCoords.Length);
+            for (int i = 0; i < VBuffRight.m_TexturCoords.Length; i++) VBuffLeft.m_TexturCoords[i + sz] = VBuffRight.m_TexturCoords[i];
 
             VBuffLeft.m_nVertics = nVerticesNew;
             ObExisting.m_VertexBuffer = VBuffLeft;

@@ -1,17 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ModestRLib.Parse;
 using TorleNo;
-using ModestRLib.RandomFunctions;
-using Accord;
 using System.Drawing;
-using Teltatro;
 using System.Text;
-using ModestRLib.SVG;
-using TorleNo.ClipperLib;
-using ModestRLib.KDTree;
-using ModestRLib.MapOverview;
 
 namespace ModestRLib.Geometry
 {
@@ -33,7 +25,7 @@ namespace ModestRLib.Geometry
                 var Attributes = new Dictionary<string, string>();
                 foreach (string key in logAttributes.Keys)
                 {
-                    Attributes.Add(key, logAttributes[key].ConvertToStrSet());
+                    Attributes.Add(key, StringUtils.ConvertToStrSet(logAttributes[key]));
                 }
                 return Attributes;
             }

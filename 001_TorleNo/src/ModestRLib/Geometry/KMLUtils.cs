@@ -782,7 +782,7 @@ namespace ModestRLib.Geometry
                     List<XElement> fields = placemarkKML.Element(ns + "ExtendedData").Element(ns + "SchemaData").Elements(ns + "SimpleData").Select(field => field).ToList();
                     foreach (XElement field in fields)
                     {
-                        geometryList.Attributes.Add(field.Attribute("name").Value, field.Value);
+                        geometryList.Add(new List<ExPolygonF>(), new Dictionary<string, string> { { field.Attribute("name").Value, field.Value } });
                     }
                 }
                 catch { }
@@ -803,6 +803,7 @@ namespace ModestRLib.Geometry
                 //poligonos
                 geometryList.Polygons = PolygonsFromKMLPolygon(placemarkKML, ns, DeleteNullAreaPolys);
 
+                if (allElements.ContainsKey(groupLabel)) groupLabel += "_" + allElements.Count.ToString();
                 allElements.Add(groupLabel, geometryList);
             }
             return allElements;

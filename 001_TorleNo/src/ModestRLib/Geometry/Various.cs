@@ -322,12 +322,12 @@ namespace ModestRLib.Geometry
 				if (ua == 0)
 				{
 					colinear = true;
-					if (Seg1Init.X >= Seg2Init.X && Seg1Init.X <= Seg2End.X)
+					if (Math.Min(Seg2Init.X, Seg2End.X) <= Seg1Init.X && Seg1Init.X <= Math.Max(Seg2Init.X, Seg2End.X) && Math.Min(Seg2Init.Y, Seg2End.Y) <= Seg1Init.Y && Seg1Init.Y <= Math.Max(Seg2Init.Y, Seg2End.Y))
 					{
 						result = Seg1Init;
 						return true;
 					}
-					else if (Seg2Init.X >= Seg1Init.X && Seg2Init.X <= Seg1End.X)
+					else if (Math.Min(Seg1Init.X, Seg1End.X) <= Seg2Init.X && Seg2Init.X <= Math.Max(Seg1Init.X, Seg1End.X) && Math.Min(Seg1Init.Y, Seg1End.Y) <= Seg2Init.Y && Seg2Init.Y <= Math.Max(Seg1Init.Y, Seg1End.Y))
 					{
 						result = Seg2Init;
 						return true;
@@ -502,12 +502,12 @@ namespace ModestRLib.Geometry
 				if (ua == 0)
 				{
 					colinear = true;
-					if (Seg1Init.X >= Seg2Init.X && Seg1Init.X <= Seg2End.X)
+					if (Math.Min(Seg2Init.X, Seg2End.X) <= Seg1Init.X && Seg1Init.X <= Math.Max(Seg2Init.X, Seg2End.X) && Math.Min(Seg2Init.Y, Seg2End.Y) <= Seg1Init.Y && Seg1Init.Y <= Math.Max(Seg2Init.Y, Seg2End.Y))
 					{
 						result = Seg1Init;
 						return true;
 					}
-					else if (Seg2Init.X >= Seg1Init.X && Seg2Init.X <= Seg1End.X)
+					else if (Math.Min(Seg1Init.X, Seg1End.X) <= Seg2Init.X && Seg2Init.X <= Math.Max(Seg1Init.X, Seg1End.X) && Math.Min(Seg1Init.Y, Seg1End.Y) <= Seg2Init.Y && Seg2Init.Y <= Math.Max(Seg1Init.Y, Seg1End.Y))
 					{
 						result = Seg2Init;
 						return true;
@@ -588,12 +588,12 @@ namespace ModestRLib.Geometry
 				if (ua == 0)
 				{
 					colinear = true;
-					if (Seg1Init.X >= Seg2Init.X && Seg1Init.X <= Seg2End.X)
+					if (Math.Min(Seg2Init.X, Seg2End.X) <= Seg1Init.X && Seg1Init.X <= Math.Max(Seg2Init.X, Seg2End.X) && Math.Min(Seg2Init.Y, Seg2End.Y) <= Seg1Init.Y && Seg1Init.Y <= Math.Max(Seg2Init.Y, Seg2End.Y))
 					{
 						result = Seg1Init;
 						return true;
 					}
-					else if (Seg2Init.X >= Seg1Init.X && Seg2Init.X <= Seg1End.X)
+					else if (Math.Min(Seg1Init.X, Seg1End.X) <= Seg2Init.X && Seg2Init.X <= Math.Max(Seg1Init.X, Seg1End.X) && Math.Min(Seg1Init.Y, Seg1End.Y) <= Seg2Init.Y && Seg2Init.Y <= Math.Max(Seg1Init.Y, Seg1End.Y))
 					{
 						result = Seg2Init;
 						return true;

@@ -708,7 +708,7 @@ namespace ModestRLib.ITIS
                 cargartabla.Start();
                 while (!cargartabla.Wait(1000));
 
-                ITISFullTaxo = datosResultado.Tables[0].AsDataView();
+                ITISFullTaxo = new DataView(datosResultado.Tables[0]);
             }
             finally
             {

@@ -392,7 +392,7 @@ namespace ModestRLib.MRGrapherJSON
             KMeansResult bestCluster = null;
             if (computedKMeans != null)
             {
-                bestCluster = realOverlap ? computedKMeans.BestCluster : computedKMeans.BestCluster;
+                bestCluster = computedKMeans.BestCluster; // computedKMeans is already the real or expected collection
             }
 
             var matrixResults = new JSONMatrix();
@@ -477,7 +477,7 @@ namespace ModestRLib.MRGrapherJSON
         public static void RunMRGrapherWithData(string JSONdata)
         {
             System.Diagnostics.Process MyProc2 = new System.Diagnostics.Process();
-            MyProc2.StartInfo.FileName = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath) + @"\MRGrapher.exe";
+            MyProc2.StartInfo.FileName = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "MRGrapher.exe");
             MyProc2.StartInfo.UseShellExecute = false;
             MyProc2.StartInfo.RedirectStandardInput = true;
             MyProc2.Start();

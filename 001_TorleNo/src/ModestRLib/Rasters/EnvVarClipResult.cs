@@ -20,7 +20,8 @@ namespace ModestRLib.Rasters
                         
             foreach(IRaster2D var in originalList)
             {
-                result.Add(ClippedVarsDict[var]);
+                if (ClippedVarsDict.ContainsKey(var))
+                    result.Add(ClippedVarsDict[var]);
             }
 
             return result;
@@ -55,7 +56,8 @@ namespace ModestRLib.Rasters
 
             foreach (Raster3D var in originalList)
             {
-                result.Add(ClippedVarsDict[var]);
+                if (ClippedVarsDict.ContainsKey(var))
+                    result.Add(ClippedVarsDict[var]);
             }
 
             return result;

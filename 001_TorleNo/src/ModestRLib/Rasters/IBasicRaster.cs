@@ -10,9 +10,6 @@ using MathUtils;
 using System.Linq;
 using MatrixUtils;
 using System.ComponentModel;
-using ModestRLib.MathUtils;
-using ModestRLib.Geometry.IntersectionAlgorithm;
-using Basics;
 
 namespace ModestRLib.Rasters
 {	

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using ModestRLib.Geometry;
 using ModestRLib.Rasters;
-using MiscUtil;
 using TorleNo;
 
 namespace ModestRLib.Rasters
@@ -124,7 +123,7 @@ namespace ModestRLib.Rasters
         //THIS can be called for a waiting thread to complete exportation to file. No progress bar work here.
         public static void Export3DVariables(Raster3DDataset clippedvars, string outputFolder, string fileprefix, ref RasterClipExportingStatus exportingStatus)
         {
-            outputFolder = outputFolder.TrimEnd(new char[] { '\\' });
+            outputFolder = outputFolder.TrimEnd(new char[] { '\\', '/' });
             foreach (Raster3D clipped in clippedvars)
             {
                 Raster3D localclipped = clipped;

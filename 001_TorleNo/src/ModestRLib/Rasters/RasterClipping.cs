@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using TorleNo;
 using ModestRLib.Geometry;
-using ModestRLib.UI.Progress;
 
 namespace ModestRLib.Rasters
 {
@@ -141,22 +140,21 @@ namespace ModestRLib.Rasters
             string filename = varAmbName;
             filename = System.IO.Path.GetFileNameWithoutExtension(filename);
             filename = StringUtils.ConvertToValidFilename(fileprefix + "_" + filename);
-            filename = outputFolder + "\\" + filename;
+            filename = System.IO.Path.Combine(outputFolder, filename);
             filename = Utils.FindNoExistingFileWithName(filename);
             return filename;
         }
         public static void ExportVariables(List<IRaster2D> clippedvars, string outputFolder, string fileprefix, ref RasterClipExportingStatus exportingStatus)
         {
-            outputFolder = outputFolder.TrimEnd('\\');
+            outputFolder = outputFolder.TrimEnd('\\', '/');
             foreach (IRaster2D varAmbclipped in clippedvars)
             {
                 #region Use the clipped var for export
-                InMemoryRaster inMemoryRaster = varAmbclipped as InMemoryRaster;
                 System.Windows.Forms.Application.DoEvents();
                 if (exportingStatus.Canceled)
                     return;
                 exportingStatus.Status = "Exporting variable " + varAmbclipped.Name;
-                inMemoryRaster.SaveTo(GetFilename(varAmbclipped.Name, fileprefix, outputFolder));
+                varAmbclipped.SaveTo(GetFilename(varAmbclipped.Name, fileprefix, outputFolder));
                 #endregion
                 exportingStatus.Step++;
             }
@@ -826,7 +824,7 @@ namespace ModestRLib.Rasters
             //Createlaye
             string varname = varAmb.Name;
             if (changeName) varname += " Clipped";
-            InMemoryRaster result = new InMemoryRaster(varname, varAmb.Description + "-" + rectArea.ToString(), datamatrix, rectArea, varAmb.CellSizeMinutes, nodatavalue, false, varAmb.ZValueType, varAmb.ZValue);
+            InMemoryRaster result = new InMemoryRaster(varname, varAmb.Type, datamatrix, rectArea, varAmb.CellSizeMinutes, nodatavalue, false, varAmb.ZValueType, varAmb.ZValue);
             return result;
         }
         public static Raster3D GetClippedVariableOLD(Raster3D varAmb, RasteredMapSparseMatrix rasteredmap, ref RasterClipExportingStatus exportingStatus, bool throwOnAllNullValues = true, bool changeName = true)
@@ -975,7 +973,7 @@ namespace ModestRLib.Rasters
             int i2 = 0;
             foreach (double z in varAmb.ZValueList)
             {
-                InMemoryRaster iraster = new InMemoryRaster(varname, varAmb.Description + "-" + rectArea.ToString(), matrixByZ[i2], rectArea, varAmb.CellSizeMinutes, nodatavalue, false, varAmb.ZValueType, z);
+                InMemoryRaster iraster = new InMemoryRaster(varname, varAmb[z].Type, matrixByZ[i2], rectArea, varAmb.CellSizeMinutes, nodatavalue, false, varAmb.ZValueType, z);
                 result.Add(z, iraster);
                 i2++;
             }
@@ -1128,7 +1126,7 @@ namespace ModestRLib.Rasters
             int ancho = (int)Math.Round((rectArea.Width * 60) / CellSizeMinutes);
             int alto = (int)Math.Round((rectArea.Height * 60) / CellSizeMinutes);
             RasterClipExportingStatus exportingStatuslocal = exportingStatus;
-            IRaster2D resultraster1 = new InMemoryRaster("Map","",MatrixUtils.MatrixCalculus.MatrixInitTo<double>(alto,ancho,presenceValue),rectArea,CellSizeMinutes,NODATAVALUE);
+            IRaster2D resultraster1 = new InMemoryRaster("Map","",MatrixUtils.MatrixCalculus.MatrixInitTo<double>(alto,ancho,presenceValue),rectArea,CellSizeMinutes,NODATAVALUE, true, RasterZValueMeaning.Other);
             World1x1MinBitMatrix map = rasteredmap.GetWorldBitMatrix();
             resultraster1 = resultraster1.GetMaskedVariable(map, absenceValue, "Map");
             exportingStatus.Step++;

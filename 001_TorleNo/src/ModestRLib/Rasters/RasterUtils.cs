@@ -7,9 +7,6 @@ using ModestRLib.Geometry;
 using System.Drawing;
 using System.Threading.Tasks;
 using TorleNo;
-using MatrixCalculus;
-using ModestRLib.Randoms;
-using MathLibrary.MathOps;
 
 namespace ModestRLib.Rasters
 {
@@ -120,7 +117,7 @@ namespace ModestRLib.Rasters
                             catch (Exception ex)
                             {throw new Exception("Error: File data for variable '" + v.Name + "' cannot be loaded. Error returned: " + ex.Message + Environment.NewLine + "Go to Options/Manage Environmental Variables to correct this problem. Cannot continue checking.");}
                         }
-                        res = ReScaleVars(selectedVars, newCellSizeMinutes, rescaleMode, forceCopy);
+                        res = ReScaleVars(new List<IRaster2D> { v }, newCellSizeMinutes, rescaleMode, forceCopy);
                         lock (loadedVars) { loadedVars.Add(v, res[v]); }
                         progressindex++;
                     }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using ModestRLib.Geometry;
 using TorleNo;
-using TorleNo.ProgressUtils;
 
 namespace ModestRLib.Shapefile {
     public class ExportShapeFileUtils {

@@ -4,8 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using TorleNo;
 using ModestRLib.Geometry;
-using TorleNo.TaskUtils;
-using TorleNo.ProgressUtils;
+using static TorleNo.TaskUtils;
 using System.Threading.Tasks;
 
 namespace ModestRLib.Shapefile {
@@ -303,7 +302,7 @@ namespace ModestRLib.Shapefile {
             if (mapfiledata!=null) {
 
                 //If merge mode and species map exists, merge with the existing map
-                if (mergeMode == KMLImportHelper.MergeMode.MERGE && CurrentModestRDB.SpeciesMapExists(speciesname)) {
+                if (mergeMode == KMLImportHelper.MergeMode.Merge && CurrentModestRDB.SpeciesMapExists(speciesname)) {
                     MapaEspecies mapaExistente = CurrentModestRDB.GetSpeciesMap(speciesname);
                     MapMacroOperationList inMemoryMap = mapaExistente.GetMapMacroFile(mapProperties);
                     inMemoryMap.AddOpList(mapfiledata);
@@ -408,7 +407,7 @@ namespace ModestRLib.Shapefile {
 
                     if (mapfiledata != null) {
                         //If merge mode and species map exists, merge with the existing map
-                        if (mergeMode == KMLImportHelper.MergeMode.MERGE && CurrentModestRDB.SpeciesMapExists(_species)) {
+                        if (mergeMode == KMLImportHelper.MergeMode.Merge && CurrentModestRDB.SpeciesMapExists(_species)) {
                             MapaEspecies mapaExistente = CurrentModestRDB.GetSpeciesMap(_species);
                             MapMacroOperationList inMemoryMap = mapaExistente.GetMapMacroFile(mapProperties);
                             inMemoryMap.AddOpList(mapfiledata);

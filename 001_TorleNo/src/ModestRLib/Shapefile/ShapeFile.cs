@@ -8,9 +8,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
 using System.Linq;
-using System.Data.SQLite;
 using System.Threading.Tasks;
-using DotSpatial.Topology.Operation.Union;
 using System.Collections.Concurrent;
 
 namespace ModestRLib.Shapefile
@@ -28,11 +26,8 @@ namespace ModestRLib.Shapefile
             currentFeatureSet = FeatureSet.Open(filename);
             if (!currentFeatureSet.Projection.Equals(KnownCoordinateSystems.Geographic.World.WGS1984))
             {
-                if (currentFeatureSet.Projection.GeographicInfo.Datum.Spheroid.Name != "WGS_1984")
-                {
                     ProjectionInfo target = DotSpatial.Projections.KnownCoordinateSystems.Geographic.World.WGS1984;
                     currentFeatureSet.Reproject(target);
-                }
             }
         }
 
@@ -58,7 +53,7 @@ namespace ModestRLib.Shapefile
             shapeSchema = new Dictionary<string, HashSet<string>>();
             Parallel.ForEach(currentFeatureSet.GetColumns().Select(d => d.ColumnName), (column) =>
             {
-                var e = (IEnumerator<DataRow>)rows.GetEnumerator();
+                var e = rows.Cast<DataRow>().GetEnumerator();
                 var s = new HashSet<string>();
                 while (e.MoveNext())
                 {
@@ -286,7 +281,7 @@ namespace ModestRLib.Shapefile
             namedPolygons = new Dictionary<string, List<ExPolygonF>>();
             namedPoints = new Dictionary<string, List<Point3D>>();
 
-            var features = currentFeatureSet.Features; //si no ponemos filtro obtenemos TODAS las features
+            IEnumerable<IFeature> features = currentFeatureSet.Features; //si no ponemos filtro obtenemos TODAS las features
             if (currentselection != null) features = currentselection; //si hay seleccion usamos esa como referencia
 
             foreach (var f in features)
@@ -332,7 +327,8 @@ namespace ModestRLib.Shapefile
 
             foreach (var a in shapeSchema[groupFieldName])
             {
-                var f = currentFeatureSet.SelectByAttribute("[" + groupFieldName + "]='" + a.Replace("'", "''") + "'").ToList();
+                var f = !string.IsNullOrWhiteSpace(a) ? currentFeatureSet.SelectByAttribute("[" + groupFieldName + "]='" + a.Replace("'", "''") + "'").ToList()
+                    : currentFeatureSet.Features.Where(o => string.IsNullOrWhiteSpace(o.DataRow[groupFieldName].ToString())).ToList();
 
                 if (currentselection != null)
                 {

@@ -72,7 +72,7 @@ namespace ModestRLib.Shapefile {
         }
         
         public void AddPoints(List<Point3D> points, IEnumerable<string> fieldValues) {
-            int ID = 0;
+            int ID = sampleFeatures.Features.Count;
             foreach (Point3D p in points) {
                 IFeature f = sampleFeatures.AddFeature(new DotSpatial.Topology.Point(p.X, p.Y, p.Z));
                 f.DataRow["PointID"] = ID.ToString();
@@ -106,7 +106,7 @@ namespace ModestRLib.Shapefile {
 
         public void AddExPolygonFList(List<ExPolygonF> polyList, IEnumerable<string> fieldValues) {
 
-            int ID = 0;
+            int ID = polygonFeatures.Features.Count;
             foreach (ExPolygonF poly in polyList) {
                 IFeature f = poly.ToShapeFeature();
                 if (f != null) {
@@ -167,8 +167,8 @@ namespace ModestRLib.Shapefile {
             string sampleFilename = filename;
             if (sampleFeatures != null && sampleFeatures.Features.Count > 0) sampleFilename = Utils.AddSuffixToFileName(filename, "_shapes");
 
-            distributionFilename = distributionFilename.ToLower();
-            sampleFilename = sampleFilename.ToLower();
+            distributionFilename = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(distributionFilename), System.IO.Path.GetFileName(distributionFilename).ToLower());
+            sampleFilename = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(sampleFilename), System.IO.Path.GetFileName(sampleFilename).ToLower());
 
             if (sampleFeatures != null && sampleFeatures.Features.Count > 0) sampleFeatures.SaveAs(distributionFilename, true);
             if (polygonFeatures != null && polygonFeatures.Features.Count > 0) polygonFeatures.SaveAs(sampleFilename, true);

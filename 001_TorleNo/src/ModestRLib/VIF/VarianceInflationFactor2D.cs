@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Threading;
 using ModestRLib.Geometry;
 using ModestRLib.Rasters;
-using ScientificDataSet.Collections;
 
 namespace ModestRLib.VIF
 {
@@ -218,7 +217,6 @@ namespace ModestRLib.VIF
             }
             Parallel.ForEach(SampleCellValues.Keys, delegate(IRaster2D variableAmb1)
             {
-                  HashSet<int> ListaPuntos = new HashSet<int>(SampleCellValues[variableAmb1].Keys);
                 foreach (IRaster2D variableAmb2 in SampleCellValues.Keys)
                 {
                     if (variableAmb1 == variableAmb2) continue;
@@ -229,6 +227,7 @@ namespace ModestRLib.VIF
                             continue;
                         }
                     }
+                    HashSet<int> ListaPuntos = new HashSet<int>(SampleCellValues[variableAmb1].Keys);
                     ListaPuntos.IntersectWith(SampleCellValues[variableAmb2].Keys);
                     int commonSamplesNum = ListaPuntos.Count;
                     if (commonSamplesNum < 2)
@@ -250,7 +249,7 @@ namespace ModestRLib.VIF
                     double b,r ,a;
                     MathUtils.EstadisticosCalc.RegresionLineal(v1Data, v2Data, out b, out r, out a);
                     double correl = Math.Min(Math.Sqrt(b), 1);
-                    if (a < 0) correl = -correl;
+                    if (r < 0) correl = -correl;
                     lock (result)
                     {
                         result.Add(new EnvVarCorrelationData(variableAmb1, variableAmb2, correl));
@@ -383,6 +382,8 @@ namespace ModestRLib.VIF
                         {
                             calculationStatus.Status = "Loading variables. Please wait....";
                         }
+                        if (Environment.Is64BitProcess && runningpreload.IsCompleted && runningpreload.Result != null)
+                            throw runningpreload.Result;
 
                     }
                     catch (Exception ex)
@@ -633,8 +634,8 @@ namespace ModestRLib.VIF
                 {
                     localCancel.HilosGenerados.Add(Thread.CurrentThread);
                 }
-                if (localCancel.Cancel)return null;
-                if (ErrorStop.Value) return null;
+                if (localCancel.Cancel)return CellValues;
+                if (ErrorStop.Value) return CellValues;
                 CellValues.Add(variableAmbiental, new Dictionary<int, double>());
                 CurrentLoadingVariable = variableAmbiental.Name;
                 if (!variableAmbiental.IsLoaded() || variableAmbiental.CalculatedFromMap)
@@ -642,7 +643,7 @@ namespace ModestRLib.VIF
                     CurrentLoadingVariable = variableAmbiental.Name;
                     try
                     {
-                        if (localCancel.Cancel) return null;
+                        if (localCancel.Cancel) return CellValues;
                         variableAmbiental.LoadVariable(operationList);
                         
                     }
@@ -650,7 +651,7 @@ namespace ModestRLib.VIF
                     {
                         ErrorStop.Value = true;
                         messageError = "Error: File data for variable '" + variableAmbiental.Name + "' cannot be loaded. Error returned: " + ex.Message + Environment.NewLine + "Go to Options/Manage Environmental Variables to correct this problem. Cannot continue.";
-                        return null;
+                        return CellValues;
                     }
 
                 }
@@ -658,7 +659,7 @@ namespace ModestRLib.VIF
                 {
                     result.Error = true;
                     result.NotEnoughData = true;
-                    return null;
+                    return CellValues;
                 }
                
                 int CellID = 0;
@@ -669,7 +670,7 @@ namespace ModestRLib.VIF
                     for (int LinLat = minLat; LinLat < maxLat; LinLat += minutesCellWitdh)
                     {
                        
-                        if (localCancel.Cancel) return null;
+                        if (localCancel.Cancel) return CellValues;
                   
                         Point IndexPoint = new Point(LinLong, LinLat);
                         double Latit = CoordsUtils.LinearMinuteToCoord(LinLat, CoordType.Latitude);
@@ -690,7 +691,7 @@ namespace ModestRLib.VIF
                 MathUtils.StatsSummaryRecord rs = MathUtils.EstadisticosCalc.Estadisticos(CellValues[variableAmbiental].Values.ToList());
                 foreach (int CellID2 in CellValues[variableAmbiental].Keys.ToList())
                 {
-                    if (localCancel.Cancel) return null;
+                    if (localCancel.Cancel) return CellValues;
                     CellValues[variableAmbiental][CellID2] = (CellValues[variableAmbiental][CellID2] - rs.Media) / rs.DesvEst;
                 }
                
@@ -732,7 +733,7 @@ namespace ModestRLib.VIF
             Dictionary<PolygonType, Dictionary<short, List<ICoordsRange>>> ranges = rasteredmap.GetOcuppiedRanges();
             Parallel.ForEach(InitialselectedVars, () => new Dictionary<IRaster2D, Dictionary<int, double>>(), (variableAmbiental, loop, CellValues) =>
             {
-                if (ErrorStop.Value) return null;
+                if (ErrorStop.Value) return CellValues;
                 if (!Environment.Is64BitProcess)
                 {
                     mutex32B.WaitOne();
@@ -754,7 +755,7 @@ namespace ModestRLib.VIF
                         messageError = "Error: File data for variable '" + variableAmbiental.Name + "' cannot be loaded. Error returned: " + ex.Message + Environment.NewLine + "Go to Options/Manage Environmental Variables to correct this problem. Cannot continue.";
 
                         if (!Environment.Is64BitProcess) mutex32B.ReleaseMutex();
-                        return null;
+                        return CellValues;
                     }
                   
 

@@ -1,9 +1,6 @@
-using Iona.Fish.Utils;
-using IPezSelriVik2017;
 using TorleNo;
 using Microsoft.Research.Science.Data;
 using ModestRLib.Rasters;
-using SelriVikDataSeries;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -266,6 +263,20 @@ namespace ModestRLib.netCDF
                     LatitudeMax = Math.Max(LatitudeMax, latitude);
                 }
 
+                //The coordinates are cell centres: the bounds are half a cell further out
+                if (datalongitude.Length > 1)
+                {
+                    double halfCell = (LongitudeMax - LongitudeMin) / (datalongitude.Length - 1) / 2;
+                    LongitudeMin -= halfCell;
+                    LongitudeMax += halfCell;
+                }
+                if (datalatitude.Length > 1)
+                {
+                    double halfCell = (LatitudeMax - LatitudeMin) / (datalatitude.Length - 1) / 2;
+                    LatitudeMin -= halfCell;
+                    LatitudeMax += halfCell;
+                }
+
                 CoordsRectangle bounds = new CoordsRectangle(LongitudeMin, LongitudeMax, LatitudeMax, LatitudeMin);
                 return bounds;
             }
@@ -504,9 +515,13 @@ namespace ModestRLib.netCDF
             {
                 targetArraydims[d] = 1;
             }
+            //lat and long must be the last two dimensions (in any order): each slice is copied as one block
+            if (Math.Min(latDimension, longDimension) != datos.Rank - 2 || Math.Max(latDimension, longDimension) != datos.Rank - 1)
+                throw new netCDF_ReaderException("Latitude and longitude must be the last two dimensions of variable " + variable.Name);
+            bool lonFirst = longDimension < latDimension;
             //set lat and long widths
-            targetArraydims[datos.Rank - 2] = datos.GetLength(latDimension);
-            targetArraydims[datos.Rank - 1] = datos.GetLength(longDimension);
+            targetArraydims[latDimension] = datos.GetLength(latDimension);
+            targetArraydims[longDimension] = datos.GetLength(longDimension);
 
             //dims for arrays (times). Each dim is an slice of array to be imported.
             int Nslices = 1;
@@ -548,6 +563,7 @@ namespace ModestRLib.netCDF
             }
 
             bool directCoordsMode = true;
+            bool latDescending = IsCoordinateDescending(variable.DataSet, LatitudeLabel);
             Exception innerExc = null;
             System.Threading.Tasks.Parallel.For(0, Nslices, new System.Threading.Tasks.ParallelOptions() { MaxDegreeOfParallelism =  4}, (int dim, System.Threading.Tasks.ParallelLoopState loopstate) =>
             {
@@ -569,7 +585,7 @@ namespace ModestRLib.netCDF
                         if (i != latDimension && i != longDimension)
                         {
                             originIndex += dimsList[dim][i] * ojoFactor;
-                            ojoFactor = tmpArray.Length * datos.GetLength(i);
+                            ojoFactor *= datos.GetLength(i);
                         }
                     }
 
@@ -581,7 +597,7 @@ namespace ModestRLib.netCDF
                     if (directCoordsMode)
                     {
                         ra = DataVariableToESRIASC(tmpArray, boundsInfo.origBounds, destBounds,
-                            novalue, scale_factor, add_offset);
+                            novalue, scale_factor, add_offset, latDescending, lonFirst);
                     }
 
                     //Set variable names and metadata
@@ -713,7 +729,7 @@ namespace ModestRLib.netCDF
             novalue = double.NaN;
             if (Metadata.ContainsKey(Metadata.KeyForMissingValue))
             {
-                novalue = (double)Metadata[Metadata.KeyForMissingValue];
+                novalue = Convert.ToDouble(Metadata[Metadata.KeyForMissingValue]);
                 found = true;
             }
             else
@@ -748,7 +764,14 @@ namespace ModestRLib.netCDF
         /// </summary>
         /// <param name="datos"></param>
         /// <returns></returns>
-        private static IRaster2D DataVariableToESRIASC(System.Array datos, CoordsRectangle origBounds, CoordsRectangle destBounds, double novalue, double scale_factor, double add_offset)
+        private static bool IsCoordinateDescending(DataSet dataSet, string coordName)
+        {
+            if (String.IsNullOrEmpty(coordName) || !dataSet.Variables.Contains(coordName)) return false;
+            Array values = dataSet.Variables[coordName].GetData();
+            return values.Length > 1 && Convert.ToDouble(values.GetValue(values.Length - 1)) < Convert.ToDouble(values.GetValue(0));
+        }
+
+        private static IRaster2D DataVariableToESRIASC(System.Array datos, CoordsRectangle origBounds, CoordsRectangle destBounds, double novalue, double scale_factor, double add_offset, bool latDescending = false, bool lonFirst = false)
         {
 
             if (!destBounds.ComplyEarthConstraints())
@@ -756,8 +779,8 @@ namespace ModestRLib.netCDF
                 throw new Exception("Error DataVariableToESRIASC: destbounds are not valid.");
             }
 
-            int latDimension = datos.Rank - 2;
-            int longDimension = datos.Rank - 1;
+            int latDimension = lonFirst ? datos.Rank - 1 : datos.Rank - 2;
+            int longDimension = lonFirst ? datos.Rank - 2 : datos.Rank - 1;
 
             int[] dims = new int[datos.Rank];
 
@@ -794,8 +817,8 @@ namespace ModestRLib.netCDF
 
                 for (int longcoord = 0; (longcoord < datos.GetLength(longDimension)); longcoord++)
                 {
-                    tmpdims[datos.Rank - 2] = latcoord;
-                    tmpdims[datos.Rank - 1] = longcoord;
+                    tmpdims[latDimension] = latcoord;
+                    tmpdims[longDimension] = longcoord;
 
                     double valor = System.Convert.ToDouble(datos.GetValue(tmpdims));
                     if (valor == novalue)
@@ -807,7 +830,7 @@ namespace ModestRLib.netCDF
                         valor = valor * scale_factor + add_offset;
                     }
 
-                    double Realdown = origBounds.Down + latRange * latcoord;
+                    double Realdown = latDescending ? origBounds.Up - latRange * (latcoord + 1) : origBounds.Down + latRange * latcoord;
                     if (Realdown > 90) Realdown -= 180;
                     double Realleft = origBounds.Left + longRange * longcoord;
                     if (Realleft >= 180) Realleft -= 360;
@@ -879,49 +902,49 @@ namespace ModestRLib.netCDF
                     {
                         string startdt = tconvstr.Replace("years since", "").Trim();
                         int yearstoadd = Convert.ToInt32(value);
-                        dt = DateTime.Parse(startdt);
+                        dt = DateTime.Parse(startdt, System.Globalization.CultureInfo.InvariantCulture);
                         dt = dt.AddYears(yearstoadd);
                     }
                     else if (tconvstr.StartsWith("months since"))
                     {
                         string startdt = tconvstr.Replace("months since", "").Trim();
                         int monthstoadd = Convert.ToInt32(value);
-                        dt = DateTime.Parse(startdt);
+                        dt = DateTime.Parse(startdt, System.Globalization.CultureInfo.InvariantCulture);
                         dt = dt.AddMonths(monthstoadd);
                     }
                     else if (tconvstr.StartsWith("days since"))
                     {
                         string startdt = tconvstr.Replace("days since", "").Trim();
                         int daystoadd = Convert.ToInt32(value);
-                        dt = DateTime.Parse(startdt);
+                        dt = DateTime.Parse(startdt, System.Globalization.CultureInfo.InvariantCulture);
                         dt = dt.AddDays(daystoadd);
                     }
                     else if (tconvstr.StartsWith("hours since"))
                     {
                         string startdt = tconvstr.Replace("hours since", "").Trim();
                         int hourstoadd = Convert.ToInt32(value);
-                        dt = DateTime.Parse(startdt);
+                        dt = DateTime.Parse(startdt, System.Globalization.CultureInfo.InvariantCulture);
                         dt = dt.AddHours(hourstoadd);
                     }
                     else if (tconvstr.StartsWith("minutes since"))
                     {
                         string startdt = tconvstr.Replace("minutes since", "").Trim();
                         int minutestoadd = Convert.ToInt32(value);
-                        dt = DateTime.Parse(startdt);
+                        dt = DateTime.Parse(startdt, System.Globalization.CultureInfo.InvariantCulture);
                         dt = dt.AddMinutes(minutestoadd);
                     }
                     else if (tconvstr.StartsWith("seconds since"))
                     {
                         string startdt = tconvstr.Replace("seconds since", "").Trim();
                         long segundos = Convert.ToInt64(value);
-                        dt = DateTime.Parse(startdt);
+                        dt = DateTime.Parse(startdt, System.Globalization.CultureInfo.InvariantCulture);
                         dt = dt.AddSeconds(segundos);
                     }
                     else if (tconvstr.StartsWith("s since"))
                     {
                         string startdt = tconvstr.Replace("s since", "").Trim();
                         long segundos = Convert.ToInt64(value);
-                        dt = DateTime.Parse(startdt);
+                        dt = DateTime.Parse(startdt, System.Globalization.CultureInfo.InvariantCulture);
                         dt = dt.AddSeconds(segundos);
                     }
 
@@ -959,6 +982,12 @@ namespace ModestRLib.netCDF
                 if (index != latDimension && index != longDimension)
                 {
                     string name = variable.Dimensions[index].Name;
+                    if (!variable.DataSet.Variables.Contains(name))
+                    {
+                        partialDims.Add(name, currentdims[index]);
+                        index++;
+                        continue;
+                    }
                     Variable varref = variable.DataSet.Variables[name];
                     Array values = varref.GetData();
 

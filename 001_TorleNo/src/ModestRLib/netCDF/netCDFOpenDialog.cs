@@ -786,9 +786,9 @@ namespace ModestRLib.netCDF
                     // currentnetCDFFile stays set and the dialog remains open.
                     return;
                 }
-                // Only incomplete bounds can be edited; when the file gives Complete bounds, the
+                // Only incomplete bounds can be edited; when the file's metadata give the bounds, the
                 // control just displays the adjusted values.
-                coordsIntroHorizontalControl1.Enabled = boundsInfo.boundsMode != netCDFBoundsInfo.BoundsMode.Complete;
+                coordsIntroHorizontalControl1.Enabled = boundsInfo.boundsMode != netCDFBoundsInfo.BoundsMode.Metadata;
                 coordsIntroHorizontalControl1.SetCoordsRegion(boundsInfo.adjustedBounds.Left, boundsInfo.adjustedBounds.Right,
                     boundsInfo.adjustedBounds.Up, boundsInfo.adjustedBounds.Down, false);
 

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.Concurrent;
-using ModestRLib.Collections;
 using ModestRLib.Rasters;
-using ModestRLib.Time;
-using MathLibrary;
 
 using DotSpatial.Projections;
 namespace ModestRLib.netCDF {

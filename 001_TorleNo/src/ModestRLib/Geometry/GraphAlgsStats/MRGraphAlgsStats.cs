@@ -1,4 +1,3 @@
-using Basics;
 using TorleNo;
 using ModestRLib.Geometry;
 using ModestRLib.MRGrapherJSON;

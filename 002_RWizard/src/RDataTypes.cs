@@ -1,0 +1,10 @@
+namespace RWizard
+{
+    /// <summary>
+    /// Type of an R data variable (DataInfo.DataType).
+    /// </summary>
+    public enum RDataTypes
+    {
+        Unknown
+    }
+}
