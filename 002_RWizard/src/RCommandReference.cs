@@ -9,8 +9,7 @@ namespace RWizard
     /// The command reference panel (left of the main window): the R packages with their manual pages.
     /// The static tables hold the current manual extension (ProgramProperties.SetUsedManualExtension
     /// fills them, SaveCurrentManualExtension writes them back); keys read "pkg-fn-variant-arg".
-    /// NOTE: only the part that the main window and ProgramProperties need is written here; the command
-    /// browser itself (package lists, manuals, SearchCommand2 ...) is still to be filled in.
+    /// The command browser (package lists, manuals, SearchCommand2 ...) is in RCommandReference.Browser.cs.
     /// </summary>
     public partial class RCommandReference : UserControl
     {

@@ -108,10 +108,10 @@ namespace RWizard
                     sb.Append(Group());
                     break;
                 case "sQuote":
-                    sb.Append('\u2018').Append(Group()).Append('\u2019');
+                    sb.Append('\'').Append(Group()).Append('\''); // plain quotes: Mono's RTF shows curly ones as numbers
                     break;
                 case "dQuote":
-                    sb.Append('\u201C').Append(Group()).Append('\u201D');
+                    sb.Append('"').Append(Group()).Append('"');
                     break;
                 case "R":
                     sb.Append("R");

@@ -314,7 +314,7 @@ namespace RWizard
 							try
 							{
 								bool fed=true;
-								LoadDataFile(OutputFile2,true, ref fed, OutputFile2,ref WithFilter);
+								LoadDataFile(OutputFile2,GeneratePreCommand2, ref fed, OutputFile2,ref WithFilter);
 							}
 							catch (Exception e2)
 							{
@@ -409,7 +409,7 @@ namespace RWizard
 							try
 							{
 								bool bab=true;
-								LoadDataFile(OutputFile3, true, ref bab, OutputFile3,ref WithFilter);
+								LoadDataFile(OutputFile3, GeneratePreCommand2, ref bab, OutputFile3,ref WithFilter);
 							}
 							catch (Exception e2)
 							{

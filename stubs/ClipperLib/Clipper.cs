@@ -6,6 +6,7 @@ using Clipper2Lib;
 namespace ClipperLib
 {
     /// <summary>Integer point (coordinates scaled by the caller).</summary>
+    [System.Serializable]
     public struct IntPoint
     {
         public long X;

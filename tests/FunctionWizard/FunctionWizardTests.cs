@@ -85,6 +85,12 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
         }
     }
 
+    // Not run in parallel with other areas: these tests change static settings (ManualBasePath,
+    // CurrentManualExtension, DecimalSeparator).
+    [CollectionDefinition("FunctionWizard", DisableParallelization = true)]
+    public class FunctionWizardCollection { }
+
+    [Collection("FunctionWizard")]
     public class RdParserTests
     {
         [Fact]
@@ -159,6 +165,7 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
         }
     }
 
+    [Collection("FunctionWizard")]
     public class CommandReferenceTests
     {
         [Fact]
@@ -230,6 +237,7 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
         }
     }
 
+    [Collection("FunctionWizard")]
     public class FunctionEditorTests
     {
         static RFunctionMan ReadLm()
@@ -369,6 +377,7 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
         }
     }
 
+    [Collection("FunctionWizard")]
     public class ValuePickerTests
     {
         [Fact]

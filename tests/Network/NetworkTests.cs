@@ -219,6 +219,7 @@ namespace Tests.Network
             Assert.True(done.WaitOne(20000));
             Assert.False(specimens.NetConnectionError);
             Assert.NotNull(specimens.SpeciesData);
+            Assert.Equal(-8.5448, specimens.SpeciesData.bold_records.records["USC01122"].collection_event.coordinates.lon, 4);
         }
 
         [Fact]

@@ -223,6 +223,17 @@ namespace Tests.RScripts
                 });
                 Assert.Equal("-9,-6,-6,-9,NA,0,5,5,0", Fx.R("paste(adworld1$Lon, collapse = \",\")"));
                 Assert.Equal("Europe>Spain,Europe>Spain,Europe>Spain,Europe>Spain,NA,France,France,France,France", Fx.R("paste(adworld1$Area, collapse = \",\")"));
+
+                // the regions to leave out go to adworld2
+                Fx.Ui(() =>
+                {
+                    S.AddNewScript("", "adworld2", "@_Build_AdWorld_\nrs_regions <- list(Area=c(\"Europe>Spain\"), exclude=c(\"France\"))\n");
+                    Caret(0);
+                    S.Execute_Click(null, EventArgs.Empty);
+                });
+                Assert.Equal("-9,-6,-6,-9", Fx.R("paste(adworld1$Lon, collapse = \",\")"));
+                Assert.Equal("0,5,5,0", Fx.R("paste(adworld2$Lon, collapse = \",\")"));
+                Assert.Equal("France", Fx.R("paste(unique(adworld2$Area), collapse = \",\")"));
             }
             finally
             {

@@ -499,6 +499,10 @@ namespace ModestRLib
                 {
                     _WaitformDoubleBar.MainProgressBar.Style = MainProgressBarStyle;
                 }
+                if (_WaitformDoubleBar.SecondProgressBar.Style != SecondProgressBarStyle)
+                {
+                    _WaitformDoubleBar.SecondProgressBar.Style = SecondProgressBarStyle;
+                }
 
                 // Clamped before Value is assigned, and Maximum is set before Value, because
                 // ProgressBar throws when Value exceeds Maximum; only the upper bound is checked.
@@ -585,7 +589,7 @@ namespace ModestRLib
                 secondMessageLabel = message;
                 AskIfCancel = askIfCancel;
                 btCancelVisible = showCancel;
-                MainProgressBarStyle = ProgressBarStyle.Continuous;
+                SecondProgressBarStyle = ProgressBarStyle.Continuous;
             }
 
             Application.DoEvents();

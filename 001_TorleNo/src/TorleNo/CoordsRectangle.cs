@@ -364,7 +364,7 @@ namespace TorleNo
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return Left.GetHashCode() ^ (Right.GetHashCode() * 397) ^ (Up.GetHashCode() * 31) ^ (Down.GetHashCode() * 17);
 		}
 	}
 }

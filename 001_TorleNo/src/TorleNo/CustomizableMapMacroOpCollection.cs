@@ -485,8 +485,9 @@ namespace TorleNo
             if (result.Count(op => op.ID == DefaultMapMacroOperationListID) > 1)
             {
                 CustomizableMapMacroOpList firstDefaultMapMOList = result.First(op => op.ID == DefaultMapMacroOperationListID);
+                List<MapOperationReg> defaultOps = result.Where(op => op.ID == DefaultMapMacroOperationListID).SelectMany(op => op.getList()).ToList();
                 firstDefaultMapMOList.Clear();
-                firstDefaultMapMOList.AddOpList(result.Where(op => op.ID == DefaultMapMacroOperationListID).SelectMany(op => op.getList()).ToList());
+                firstDefaultMapMOList.AddOpList(defaultOps);
                 result.RemoveAll(op => op.ID == DefaultMapMacroOperationListID);
                 result.Insert(0, firstDefaultMapMOList);
             }

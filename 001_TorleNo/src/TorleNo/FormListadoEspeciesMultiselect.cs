@@ -167,8 +167,9 @@ namespace TorleNo
 
         /// <summary>
         /// Checks and collapses, for each stored entry, the node of its deepest rank that has an ID
-        /// of 0 or more. Level counts the ranks found, starting at -1, and ID keeps the last one.
-        /// Example: class 3, order 12, family 40, genus -1, species -1 gives Level 2 and ID 40.
+        /// of 0 or more. Level counts the ranks found, starting at 0 (the tree's root level; class
+        /// is level 1, species level 5), and ID keeps the last one.
+        /// Example: class 3, order 12, family 40, genus -1, species -1 gives Level 3 and ID 40.
         /// </summary>
         private void PreselectedNodes()
         { 
@@ -178,11 +179,11 @@ namespace TorleNo
             {                
                 // Reset for every entry so the rank count of one entry does not carry into the
                 // next.
-                int Level = -1;
+                int Level = 0;
                 long ID = 0;
                 // estos no deberían ser nunca así, pero por si, para no optimizar
                 if (tx.ClaseID < 0)
-                    return;
+                    continue;
                 if (tx.ClaseID >= 0)
                 { Level++; ID = tx.ClaseID; }
                 if (tx.OrdenID >= 0)
@@ -194,6 +195,8 @@ namespace TorleNo
                 if (tx.EspecieID >= 0)
                 { Level++; ID = tx.EspecieID; }
                 TreeNode preSelectedNode = SeleccionaNodo(ID, Level);
+                if (preSelectedNode == null)
+                    continue;
                 preSelectedNode.Checked = true;
                 preSelectedNode.Collapse();
             }
@@ -503,6 +506,8 @@ namespace TorleNo
                 try { this.SeleccionaNodo(this.IdSeleccionInicial, this.nivelinicial); }
                 catch { }
             }
+            // nodes passed in through SetPreSelectNodes (e.g. the Prefilter of SelectTaxonomyListFromDB)
+            PreselectedNodes();
 
             splitcontainerEspecies.Panel2Collapsed = true;
         }

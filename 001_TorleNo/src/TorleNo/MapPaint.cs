@@ -433,7 +433,7 @@ namespace TorleNo
             ZoomCamID = m_XuGL.g_Cameras.Add(ZoomCam1);
             m_XuGL.g_CamCur = ZoomCamID;
 
-            m_XuGL.EnableOrthogonalProjection(-180f, 180f, 90f, -90f);
+            m_XuGL.EnableOrthogonalProjection(-180f, 180f, -90f, 90f);
 
         }
 
@@ -441,6 +441,11 @@ namespace TorleNo
 
         public void SetTransparency(bool value, PictureBox PB)
         {
+            // transparent map background: the clear colour of the render and the PictureBox show what lies below
+            Color backColor = value ? Color.Transparent : SystemColors.Control;
+            m_XuGL.ClearColor = new JColor(backColor);
+            if (PB != null)
+                PB.BackColor = backColor;
         }
 
         /// <summary>
@@ -2375,7 +2380,8 @@ namespace TorleNo
                     var op = (MapOperationReg)Op;
                     return (MapFillSampleOperation)op;
                 case OperationType.FillFromData:
-                    break;
+                    // the area comes from the map's own data, not from a selection to paint: it stays in the list
+                    return Op;
             }
 
             return null;

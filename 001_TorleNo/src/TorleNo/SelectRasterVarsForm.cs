@@ -182,8 +182,19 @@ namespace TorleNo
             }
         }
 
+        /// <summary>
+        /// A 32-bit process must hold all the checked variables in memory at once: when a check
+        /// takes their matrices past FileSizeLimitWarningIn32b the user is warned.
+        /// </summary>
         private void treeViewVariables_AfterCheck(object sender, TreeViewEventArgs e)
         {
+            if (Environment.Is64BitProcess || e.Node == null || !e.Node.Checked) return;
+            double bytes = 0;
+            foreach (ModestRLib.Rasters.IRaster2D v in GetSelectedVars())
+                bytes += (v.RightCornerLong - v.LeftCornerLong) * (v.TopCornerLat - v.BottomCornerLat) * 3600.0 / (v.CellSizeMinutes * v.CellSizeMinutes) * sizeof(double);
+            if (bytes > FileSizeLimitWarningIn32b)
+                MessageBoxWF.Show(this, "The selected variables need more memory than a 32-bit process can safely use. Select fewer variables or use a 64-bit system.",
+                    "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
         public List<ModestRLib.Rasters.IRaster2D> GetSelectedVars()

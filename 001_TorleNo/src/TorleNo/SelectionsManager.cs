@@ -1491,7 +1491,7 @@ namespace TorleNo
             WaitformThreaded.RefreshWaitForm("Exporting " + branch.Nombre);
             bool exported = SaveSelectionToFile(branch, prefix, outFolder, format, ref externCancel);
             if (!exported)
-                someFileNotExported = false;
+                someFileNotExported = true;
             // A non-empty prefix gets an underscore before the node name is appended.
             if (!string.IsNullOrWhiteSpace(prefix))
                 prefix += "_";
@@ -1938,6 +1938,8 @@ namespace TorleNo
                     {
                         ExportBranch(branch, "", folderBrowserDialog1.SelectedPath, geoFormat, ref someFileNotExported, ref externCancel);
                     }, ref externCancel);
+                if (!externCancel.Cancel && (!allOK || someFileNotExported))
+                    MessageBoxWF.Show(this, "Some shapes could not be exported", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             finally
             {

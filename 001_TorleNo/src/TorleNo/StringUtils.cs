@@ -91,7 +91,7 @@ namespace TorleNo
             for (int i = 0; i < cadena.Length; i++)
             {
                 if ((cadena[i] >= '0' && cadena[i] <= '9') ||
-                   (cadena[i] >= 'A' && cadena[i] <= 'z') ||
+                   (cadena[i] >= 'A' && cadena[i] <= 'Z') || (cadena[i] >= 'a' && cadena[i] <= 'z') ||
                    (cadena[i] == ' ')
                    ||  (admittedChars!=null && admittedChars.Contains(cadena[i]))
                   )

@@ -97,10 +97,29 @@ namespace TorleNo {
             }
         }
 
+        /// <summary>
+        /// Records a start of the program in RunLog.txt of the version-check data folder, on a task
+        /// so that the caller never waits; like the update check, a failure is silent.
+        /// </summary>
         public static void LogRun(MapProperties mapProperties, string program) {
+            try {
+                currentMapProperties = mapProperties;
+                Task ts = new Task(() => LogRunTask(program));
+                ts.Start();
+            } catch {
+            }
         }
 
         static void LogRunTask(string program) {
+            try {
+                string dir = currentMapProperties.DataFolderVersionCheck;
+                Directory.CreateDirectory(dir);
+                lock (typeof(VersionCheck)) {
+                    File.AppendAllText(Path.Combine(dir, "RunLog.txt"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + program + "\t" +
+                        (Environment.Is64BitProcess ? "x64" : "x86") + Environment.NewLine);
+                }
+            } catch {
+            }
         }
 
         /// <summary>

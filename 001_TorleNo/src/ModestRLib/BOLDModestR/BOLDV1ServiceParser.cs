@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Runtime.Serialization.Json;
 using System.Windows.Forms;
 using TorleNo;
@@ -82,7 +83,69 @@ namespace ModestRLib.BOLDModestR
     public class BOLDSpeciesDataResponse
     {
         [DataMember(Name = "bold_records")]
-        public object bold_records { get; set; }
+        public BOLDSpecimenRecords bold_records { get; set; }
+    }
+    [DataContract]
+    public class BOLDSpecimenRecords
+    {
+        // registros por processid
+        [DataMember(Name = "records")]
+        public Dictionary<string, BOLDSpecimenRecord> records { get; set; }
+    }
+    [DataContract]
+    public class BOLDSpecimenRecord
+    {
+        [DataMember(Name = "record_id")]
+        public string record_id { get; set; }
+        [DataMember(Name = "processid")]
+        public string processid { get; set; }
+        [DataMember(Name = "specimen_identifiers")]
+        public BOLDSpecimenIdentifiers specimen_identifiers { get; set; }
+        // rango (phylum, class, order, family, genus, species...) -> taxón
+        [DataMember(Name = "taxonomy")]
+        public Dictionary<string, BOLDSpecimenTaxonomyEntry> taxonomy { get; set; }
+        [DataMember(Name = "collection_event")]
+        public BOLDCollectionEvent collection_event { get; set; }
+    }
+    [DataContract]
+    public class BOLDSpecimenIdentifiers
+    {
+        [DataMember(Name = "sampleid")]
+        public string sampleid { get; set; }
+        [DataMember(Name = "institution_storing")]
+        public string institution_storing { get; set; }
+    }
+    [DataContract]
+    public class BOLDSpecimenTaxonomyEntry
+    {
+        [DataMember(Name = "taxon")]
+        public BOLDSpecimenTaxon taxon { get; set; }
+    }
+    [DataContract]
+    public class BOLDSpecimenTaxon
+    {
+        [DataMember(Name = "taxID")]
+        public string taxID { get; set; }
+        [DataMember(Name = "name")]
+        public string name { get; set; }
+    }
+    [DataContract]
+    public class BOLDCollectionEvent
+    {
+        [DataMember(Name = "collectiondate")]
+        public string collectiondate { get; set; }
+        [DataMember(Name = "country")]
+        public string country { get; set; }
+        [DataMember(Name = "coordinates")]
+        public BOLDCoordinates coordinates { get; set; }
+    }
+    [DataContract]
+    public class BOLDCoordinates
+    {
+        [DataMember(Name = "lat")]
+        public double lat { get; set; }
+        [DataMember(Name = "lon")]
+        public double lon { get; set; }
     }
 
        public class BOLDV1ServiceParser
@@ -109,7 +172,7 @@ namespace ModestRLib.BOLDModestR
 
         public static BOLDSpeciesDataResponse GetBOLDSpeciesDataResponse(string BOLDData)
         {
-            var serializer = new DataContractJsonSerializer(typeof(BOLDSpeciesDataResponse));
+            var serializer = new DataContractJsonSerializer(typeof(BOLDSpeciesDataResponse), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
             BOLDSpeciesDataResponse BOLDResponse = (BOLDSpeciesDataResponse)serializer.ReadObject(StringUtils.GenerateStreamFromString(BOLDData));
             return BOLDResponse;
         }

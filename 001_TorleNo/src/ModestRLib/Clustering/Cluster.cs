@@ -139,8 +139,9 @@ namespace ModestRLib.Clustering {
                 nodosSeleccionados.Add(datoB);
               }
               else if (d == dist) {
-                if (nodosSeleccionados.All(v => distance(dato, v, distmode) == dist)
-                  && nodosSeleccionados.All(v => distance(datoB, v, distmode) == dist)) {
+                if (nodosSeleccionados.All(v => v.Equals(dato) || distance(dato, v, distmode) == dist)
+                  && nodosSeleccionados.All(v => v.Equals(datoB) || distance(datoB, v, distmode) == dist)) {
+                  nodosSeleccionados.Add(dato);
                   nodosSeleccionados.Add(datoB);
                 }
               }

@@ -560,7 +560,17 @@ namespace ModestRLib.EnvLayer3D
 
         public void ExportToFile(string filename, string layername, MapProperties mapProperties)
         {
-            throw new Exception("ExportToFile not implemented for EnvironmentalPolarMatrix3D");
+            ModestREnvLayerDB db = new ModestREnvLayerDB(filename, true);
+            string oldName = this.name;
+            try
+            {
+                this.name = layername;
+                db.InsertEnvLayer(this);
+            }
+            finally
+            {
+                this.name = oldName;
+            }
         }
 
         public static EnvironmentalPolarMatrix3D UnPack(byte[] packedData, bool throwOnMissingVar)

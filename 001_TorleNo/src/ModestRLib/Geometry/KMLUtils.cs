@@ -789,10 +789,10 @@ namespace ModestRLib.Geometry
 
                 //Puntos
                 List<PointD> ListaPuntos = new List<PointD>();
-                foreach (XElement Point in placemarkKML.Elements(ns + "Point"))
+                foreach (XElement Point in placemarkKML.Descendants(ns + "Point"))
                 {
                     string[] pp = Point.Value.Split(new char[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries);
-                    if (pp.Length == 2)
+                    if (pp.Length == 2 || pp.Length == 3)
                     {
                         ListaPuntos.Add(new PointD(double.Parse(pp[0], format), double.Parse(pp[1], format)));
                     }

@@ -284,7 +284,7 @@ namespace ModestRLib.Geometry
 			bool Colinear;
 			PointF pintersect;
 			bool iintersect = SegmentsIntersectionPoint(A, B, othersegment.A, othersegment.B, out pintersect, out Colinear);
-			if (iintersect || Colinear)
+			if (iintersect) // colineales solo se tocan si se solapan (SegmentsIntersectionPoint lo comprueba)
 				return 0;
 			double mindist = Math.Min(MinimalDistanceTo(othersegment.A), MinimalDistanceTo(othersegment.B));
 			double mindist2 = Math.Min(othersegment.MinimalDistanceTo(A), othersegment.MinimalDistanceTo(B));

@@ -247,6 +247,7 @@ namespace ModestRLib.Rasters
 
         public virtual double getValueAtCoords(double longitude, double latitude)
         {
+            EnsureLoaded();
             if (internalDataMatrix == null) return double.NaN;
             Point p = getInternalPosAtCoords(longitude, latitude);
             if (p.X < 0 || p.Y < 0) return double.NaN;

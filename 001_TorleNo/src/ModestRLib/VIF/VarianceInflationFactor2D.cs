@@ -234,7 +234,7 @@ namespace ModestRLib.VIF
                     {
                         lock (result)
                         {
-                            result.Add(new EnvVarCorrelationData(variableAmb1, variableAmb2, 0.0));
+                            if (!result.Exists(op => op.IsFor(variableAmb1, variableAmb2))) result.Add(new EnvVarCorrelationData(variableAmb1, variableAmb2, 0.0));
                         }
                         continue;
                     }
@@ -252,7 +252,8 @@ namespace ModestRLib.VIF
                     if (r < 0) correl = -correl;
                     lock (result)
                     {
-                        result.Add(new EnvVarCorrelationData(variableAmb1, variableAmb2, correl));
+                        // the reverse pair may have been computed meanwhile on another thread
+                        if (!result.Exists(op => op.IsFor(variableAmb1, variableAmb2))) result.Add(new EnvVarCorrelationData(variableAmb1, variableAmb2, correl));
                     }
                 }
             });

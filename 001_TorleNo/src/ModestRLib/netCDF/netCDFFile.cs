@@ -420,6 +420,58 @@ namespace ModestRLib.netCDF
             return true;
         }
 
+        /// <summary>
+        /// Import step for the options chosen in netCDFOpenDialog. Imports the selected variables (inside ManualBounds) and files each raster
+        /// under a folder path kept in its Type: the variable name when CreateTypeByVar, then "label=value" of each GroupBy dimension in order,
+        /// joined by "/". With a ZDimension every raster gets its Z (the dimension value, a time dimension as date ticks or as year only, or
+        /// the constant global attribute) and the rasters of one variable that differ only in Z are stacked into one Raster3D of rasters3D.
+        /// </summary>
+        public List<netCDFRaster> NetCDFToESRIASCSet(netCDFImportOptions importOptions, out Raster3DDataset rasters3D)
+        {
+            if (!ImportOptionsAppliable(importOptions)) throw new netCDF_ReaderException("Import options cannot be applied to file " + filename);
+            List<string> vars = (importOptions.SelectedVars == null || importOptions.AllVarsSelected) ? RasterVariablesNameList() : importOptions.SelectedVars;
+            List<netCDFRaster> result = NetCDFToESRIASCSet(vars, importOptions.ManualBounds);
+            rasters3D = new Raster3DDataset();
+            netCDFDimId zDim = importOptions.ZDimension;
+            double constZ = 0;
+            if (zDim != null && zDim.IsConstValue) TryMetadataVarValueAsDouble(zDim.RealName, out constZ);
+            Dictionary<string, Raster3D> stacks = new Dictionary<string, Raster3D>();
+            foreach (netCDFRaster r in result.OrderBy(op => op.RasterData.Name))
+            {
+                List<string> folders = new List<string>();
+                if (importOptions.CreateTypeByVar) folders.Add(r.VarDimName);
+                if (importOptions.GroupBy != null)
+                    foreach (netCDFDimId g in importOptions.GroupBy.Where(op => r.CurrentDims.ContainsKey(op.RealName)))
+                        folders.Add(g.Label + "=" + (IsTimeDim(g.RealName) ? ConvertTimeIndexToDateTimeString(currentDataset, r.CurrentDims[g.RealName], g.RealName) : r.CurrentDims[g.RealName].ToString()));
+                r.RasterData.Type = string.Join("/", folders);
+                if (zDim == null) continue;
+
+                double z = constZ;
+                if (!zDim.IsConstValue)
+                {
+                    z = r.CurrentDims[zDim.RealName];
+                    DateTime dt;
+                    if (IsTimeDim(zDim.RealName) && ConvertTimeIndexToDateTime(currentDataset, z, zDim.RealName, out dt))
+                        z = zDim.UseOnlyYear ? dt.Year : dt.Ticks;
+                }
+                r.RasterData.ZValue = z;
+                r.RasterData.ZValueType = zDim.ZValueType;
+                // the other dimensions name the 3-D variable
+                string otherDims = string.Join(";", r.CurrentDims.Where(op => op.Key != zDim.RealName).Select(op => op.Key + "=" + op.Value));
+                string name3D = r.VarDimName + (otherDims == "" ? "" : "(" + otherDims + ")");
+                Raster3D r3;
+                if (!stacks.TryGetValue(name3D + "|" + r.RasterData.Type, out r3))
+                {
+                    r3 = new Raster3D(name3D);
+                    r3.ZValueType = zDim.ZValueType;
+                    stacks.Add(name3D + "|" + r.RasterData.Type, r3);
+                    rasters3D.Add(r3);
+                }
+                r3.Add(z, r.RasterData);
+            }
+            return result;
+        }
+
         public List<netCDFRaster> NetCDFToESRIASCSet(CoordsRectangle manualBounds = null)
         {
             return NetCDFToESRIASCSet(RasterVariablesNameList(), manualBounds);

@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using ModestRLib.ColorUtils;
+using ModestRLib.EnvLayer2D;
+using ModestRLib.Rasters;
+using TorleNo;
+using Xunit;
+
+namespace Tests.Jobs.Auditl2
+{
+    /// <summary>Job L66: the variables shown at the mouse position, chosen in the variables dialog; the test acts as the GIS
+    /// main window (ModestRGISMainForm) that hands itself to the helper.</summary>
+    public class Auditl2GuiTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "auditl2_gui_" + Guid.NewGuid().ToString("N"));
+        private static Exception idleError;
+
+        private class GisHost : Form, ModestRGISMainForm
+        {
+            public readonly Label label = new Label();
+            public readonly Xurxo.XuUserControl gl = new Xurxo.XuUserControl { Size = new Size(360, 180) };
+            public readonly MapProperties mapProperties = new MapProperties();
+            public readonly VisualUserSelectionList shapes = new VisualUserSelectionList();
+            public MapPaint map;
+            public int defaultsSaved;
+
+            public GisHost(MapProperties mp)
+            {
+                mapProperties = mp;
+                Controls.Add(gl);
+                map = new MapPaint(gl, mapProperties);
+            }
+
+            public void EnableDisableAndBlock(bool enable) { }
+            public void EnableDisable(bool enable) { }
+            public MapPaint getWorldMap() { return map; }
+            public MapProperties getMapProperties() { return mapProperties; }
+            public Xurxo.XuUserControl getxuUserControl1() { return gl; }
+            public Color GetVisualSelectionFill() { return Color.Red; }
+            public Color GetVisualSelectionColor() { return Color.Red; }
+            public void SetShowVisualTemplates(bool value, bool repaint = true) { }
+            public void ResetVisualSelection() { }
+            public VisualUserSelectionList getListaSeleccionesConClave() { return shapes; }
+            public void HighlightSelections(VisualUserSelectionList vs) { }
+            public void RefreshVisualTemplatesColorAndShowScale(bool recalculateScale) { }
+            public void ResetVisualSelectionsColorScale() { }
+            public bool UsingTemplatesColorScale() { return false; }
+            public bool ShowCoordsAtMousePosition { get { return true; } }
+            public bool ShowSelectionNamesAtMousePosition { get { return true; } }
+            public List<IRaster2D> VariablesMedioAmbientalesEnCursor { get; set; }
+            public void SaveDefaults() { defaultsSaved++; }
+            public DefaultOptsObject getDefaultOptions() { return null; }
+            public Form getForm() { return this; }
+            public Label getLabelCoords() { return label; }
+            public void ShowEnvLayerTemplate(VisualRasterTemplate template, CoordsRectangle zoomArea) { }
+            public void ShowEnvPolarLayerTemplate(EnvironmentalPolarMatrix2D polarMatrix, KernelSmoothOptions.VisualStencil visualStenciling, HashSet<PolygonType> validhabitats) { }
+            public VisualRasterTemplate CurrentVisualRasterTemplate { get; set; }
+            public ColorScale CurrentColorScale { get { return null; } }
+            public bool Internalchange { get; set; }
+            public void ShowColorScale(bool value, bool repaintMap) { }
+            public void SetShowVisualRasters(bool value, bool repaint) { }
+            public int ColorScaleLabelsValue { get; set; }
+            public void DoResize() { }
+            public MRSelectionNode.NameMode ShapeNameStyle { get { return default(MRSelectionNode.NameMode); } }
+        }
+
+        public Auditl2GuiTests() { Directory.CreateDirectory(Path.Combine(dir, "VisualData")); }
+
+        public void Dispose()
+        {
+            Exception e = idleError;
+            idleError = null;
+            try { Directory.Delete(dir, true); } catch { }
+            if (e != null) throw new Exception("step on the open window failed", e);
+        }
+
+        /// <summary>Runs action on the first idle moment after a modal window of type T opens.</summary>
+        private static void WhenShown<T>(Action<T> action) where T : Form
+        {
+            EventHandler handler = null;
+            handler = (s, e) =>
+            {
+                T f = Application.OpenForms.OfType<T>().FirstOrDefault(op => op.Visible);
+                if (f == null) return;
+                Application.Idle -= handler;
+                try { action(f); }
+                catch (Exception ex) { idleError = ex; f.Close(); }
+            };
+            Application.Idle += handler;
+        }
+
+        private static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)
+        {
+            foreach (TreeNode n in nodes)
+            {
+                yield return n;
+                foreach (TreeNode c in AllNodes(n.Nodes)) yield return c;
+            }
+        }
+
+        [Fact]
+        public void L66_VariablesAtTheMousePositionAreTheOnesCheckedInTheDialog()
+        {
+            MapProperties mp = new MapProperties();
+            mp.DataFolder = dir;
+            ModestREnvDataDB db = new ModestREnvDataDB(mp);
+            string type = "Clima";
+            db.InsertType(ref type, -1, false, true);
+            int id = db.GetTypeData("Clima").TypeID;
+            db.InsertNewEnvVar(new EnvVarDataDBRecordData { Name = "tmax", TypeID = id, MinLong = 0, MaxLong = 2, MinLat = 0, MaxLat = 1, CellsizeMinutes = 60, Rows = 1, Columns = 2 },
+                new double[,] { { 30, 31 } }, true, false);
+            db.InsertNewEnvVar(new EnvVarDataDBRecordData { Name = "tmin", TypeID = id, MinLong = 0, MaxLong = 2, MinLat = 0, MaxLat = 1, CellsizeMinutes = 60, Rows = 1, Columns = 2 },
+                new double[,] { { 1, 2 } }, true, false);
+
+            using (GisHost host = new GisHost(mp))
+            {
+                host.Show();
+                // tmax was shown before; the user unchecks it and checks tmin
+                host.VariablesMedioAmbientalesEnCursor = new List<IRaster2D> { db.getVariablesList()["tmax"] };
+                bool tmaxWasChecked = false;
+                WhenShown<SelectEnvVarsDBForm>(f =>
+                {
+                    foreach (TreeNode n in AllNodes(f.VarsTree.Nodes))
+                    {
+                        if (n.Text.Contains("tmax")) { tmaxWasChecked = n.Checked; n.Checked = false; }
+                        if (n.Text.Contains("tmin")) n.Checked = true;
+                    }
+                    f.DialogResult = DialogResult.OK;
+                });
+
+                RasterUtils.ShowEnvironmentalVariablesAtMouseOption(host, mp);
+
+                Assert.True(tmaxWasChecked);
+                IRaster2D shown = Assert.Single(host.VariablesMedioAmbientalesEnCursor);
+                Assert.Equal("tmin", shown.Name);
+                Assert.Equal(2, shown.getValueAtCoords(1.5, 0.5));
+                Assert.Equal(0, host.defaultsSaved);
+            }
+        }
+    }
+}

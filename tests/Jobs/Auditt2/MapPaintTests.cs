@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using ModestRLib.Geometry;
+using TorleNo;
+using Xunit;
+
+namespace Tests.Jobs.Auditt2
+{
+    public class MapPaintTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "auditt2_mp_" + Guid.NewGuid().ToString("N"));
+        private readonly UserControl glHost = new UserControl();
+
+        public MapPaintTests()
+        {
+            // a data folder without tiles (no L* levels)
+            Directory.CreateDirectory(Path.Combine(folder, "VisualData"));
+        }
+
+        public void Dispose()
+        {
+            glHost.Dispose();
+            try { Directory.Delete(folder, true); } catch { }
+        }
+
+        private MapPaint NewMapPaint()
+        {
+            MapProperties mp = new MapProperties();
+            mp.DataFolder = folder;
+            return new MapPaint(glHost, mp);
+        }
+
+        private static List<PointF> Square(float x0, float y0, float x1, float y1)
+        {
+            return new List<PointF> { new PointF(x0, y0), new PointF(x1, y0), new PointF(x1, y1), new PointF(x0, y1) };
+        }
+
+        [Fact]
+        public void T42_BaseMapNeedsTheGLRendererAndTransparencyIsSet()
+        {
+            MapPaint map = NewMapPaint();
+            // north up: the world projection runs from -90 (down) to 90 (up)
+            Assert.Equal(-90f, map.XuGL.OrthogonalDownClippingPlane);
+            Assert.Equal(90f, map.XuGL.OrthogonalUpClippingPlane);
+
+            using (PictureBox pb = new PictureBox())
+            {
+                map.SetTransparency(true, pb);
+                Assert.Equal(Color.Transparent.ToArgb(), pb.BackColor.ToArgb());
+                Assert.Equal(0f, map.XuGL.ClearColor.Alpha);
+                map.SetTransparency(false, pb);
+                Assert.Equal(SystemColors.Control.ToArgb(), pb.BackColor.ToArgb());
+                Assert.Equal(1f, map.XuGL.ClearColor.Alpha);
+
+                // the base map is a GL image: the stand-in renderer reports that it cannot render
+                Assert.ThrowsAny<Exception>(() => map.RenderBaseMap(pb));
+            }
+        }
+
+        [Fact]
+        public void T43_PerformOperationListClipsFillsByRestoresDeletesSamplesAndKeepsFillsFromData()
+        {
+            MapPaint map = NewMapPaint();
+            MapMacroOperationList ops = new MapMacroOperationList();
+            var fill = Square(0, 0, 2, 2);
+            ops.AddOp(new MapOperationReg(fill, OperationType.FillLand, new long[0], new List<ExPolygonF> { new ExPolygonF(fill) }));
+            // restore the square 1..3: one 1 x 1 corner leaves the fill
+            ops.AddOp(new MapOperationReg(Square(1, 1, 3, 3), OperationType.Restore));
+            ops.AddOp(new MapFillSampleOperation(new PointF(0.5f, 0.5f), new[] { PolygonType.LandSelection }, false, 100, true));
+            ops.AddOp(new MapFillSampleOperation(new PointF(5.5f, 5.5f), new[] { PolygonType.LandSelection }, false, 100, true));
+            var delete = new MapOperationReg(Square(5, 5, 6, 6), OperationType.DeleteSamples);
+            delete.Text = "11";
+            ops.AddOp(delete);
+            MapOperationReg fromData = new MapOperationReg();
+            fromData.OperationType = OperationType.FillFromData;
+            ops.AddOp(fromData);
+
+            bool recheck = false;
+            MapMacroOperationList done = map.PerformOperationList(ops, false, false, ref recheck, null);
+
+            Assert.NotNull(done);
+            Assert.Equal(6, done.Count());
+            Assert.Equal(3.0, Clipping.GetArea(done.getList()[0].ExPolygonList), 6);
+            var samples = done.getList().OfType<MapFillSampleOperation>().ToList();
+            Assert.False(samples[0].Deleted);
+            Assert.True(samples[1].Deleted);
+            Assert.Same(fromData, done.getList()[5]);
+            Assert.True(done.ContainsDependentMapData);
+
+            // a fill of fewer than three distinct points cannot be performed: the list fails
+            MapMacroOperationList bad = new MapMacroOperationList();
+            bad.AddOp(new MapOperationReg(new List<PointF> { new PointF(0, 0), new PointF(1, 1) }, OperationType.FillLand));
+            Assert.Null(map.PerformOperationList(bad, false, false, ref recheck, null));
+        }
+
+        [Fact]
+        public void T44_SamplesAreDrawnOnTheImageAtTheirPixel()
+        {
+            glHost.Size = new Size(360, 180);   // 1 pixel per degree over the world
+            MapPaint map = NewMapPaint();
+            MapMacroOperationList ops = new MapMacroOperationList();
+            ops.AddOp(new MapFillSampleOperation(new PointF(10.5f, 50.5f), new[] { PolygonType.LandSelection }, false, 1000, true));
+
+            using (PictureBox pb = new PictureBox())
+            {
+                Bitmap white = new Bitmap(360, 180);
+                using (Graphics g = Graphics.FromImage(white))
+                    g.Clear(Color.White);
+                pb.Image = white;
+                map.RenderMapOperationListOnImage(pb, ops);
+
+                Bitmap result = (Bitmap)pb.Image;
+                // lon 10.5 -> x 190; lat 50.5 -> y 180 - 140.5 = 39
+                Color c = result.GetPixel(190, 39);
+                Assert.NotEqual(Color.White.ToArgb(), c.ToArgb());
+                Assert.True(c.G > c.R && c.G > c.B);
+                // the south of the world stays white
+                Assert.Equal(Color.White.ToArgb(), result.GetPixel(190, 150).ToArgb());
+            }
+        }
+    }
+}
+
+namespace Tests.Jobs.Auditt2
+{
+    public class GLRasterWindowTests
+    {
+        [Fact]
+        public void T27_TileIsPreparedButItsPictureNeedsTheGLRenderer()
+        {
+            GLRasterWindow window = new GLRasterWindow("ogr2ogr");
+            // one 1-degree tile at 60 pixels per degree, the way GDIRasterizer selects it
+            window.SelectRegion(1, 2, 2, 1, 60);
+            Assert.Equal(1f, window.XuGL.OrthogonalLeftClippingPlane);
+            Assert.Equal(2f, window.XuGL.OrthogonalRightClippingPlane);
+            Assert.Equal(2f, window.XuGL.OrthogonalUpClippingPlane);
+            Assert.Equal(1f, window.XuGL.OrthogonalDownClippingPlane);
+            var square = new List<PointF> { new PointF(1.2f, 1.2f), new PointF(1.8f, 1.2f), new PointF(1.8f, 1.8f), new PointF(1.2f, 1.8f) };
+            IEnumerable<long> ids = window.FillSelectionPolygons(new List<ExPolygonF> { new ExPolygonF(square) }, Color.Red);
+            Assert.NotEmpty(ids);
+            // the hand-off: the stand-in renderer reports that it cannot render (GDIRasterizer then uses GDI+)
+            Assert.ThrowsAny<Exception>(() => window.RenderPicture());
+        }
+    }
+}
