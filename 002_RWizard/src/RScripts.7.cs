@@ -654,8 +654,6 @@ namespace RWizard
             }
             catch (ParserException PEx)
             {
-                // Not retried on every mouse-enter; the next change of the text marks the tree stale again.
-                FnTreeNeedsUpdate = false;
                 this.SelectLine(PEx.LineNumber, System.Drawing.Color.Red);
                 MessageBox.Show("Line number " + (PEx.LineNumber + 1) + Environment.NewLine + PEx.Reason, "Parse error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 this.ResetSelections();

@@ -20,10 +20,13 @@ namespace Tests.Jobs.Auditl1
 
         public EnvOverlapJobsTests() { Directory.CreateDirectory(dir); }
 
+        // the habitat-areas database stays: AreasDBCache keeps the first one it opens for the whole test run
         public void Dispose()
         {
             SQLiteConnection.ClearAllPools();
-            try { Directory.Delete(dir, true); } catch { }
+            string keep = Path.GetFullPath(new MapProperties { DataFolder = dir }.HabitatAreasDB);
+            foreach (string file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
+                if (Path.GetFullPath(file) != keep) try { File.Delete(file); } catch { }
         }
 
         // 2-D layer of two variables over 4x4 cells of 30' (lon 0..2, lat 0..2): A = column, B = 10 * row, cell (3,3) without A
@@ -113,29 +116,77 @@ namespace Tests.Jobs.Auditl1
                 new ExtendedTaxonomyLevel(TaxonomyLevel.Genus), TaxonomyLevel.Family, false, null, false, false, ref cancel));
         }
 
+        // the GIS main window the viewer is handed (the test acts as that caller)
+        private class GisHost : System.Windows.Forms.Form, ModestRGISMainForm
+        {
+            private readonly MapProperties mapProperties;
+            public GisHost(MapProperties mp) { mapProperties = mp; }
+            public void EnableDisableAndBlock(bool enable) { }
+            public void EnableDisable(bool enable) { }
+            public MapPaint getWorldMap() { return null; }
+            public MapProperties getMapProperties() { return mapProperties; }
+            public Xurxo.XuUserControl getxuUserControl1() { return null; }
+            public System.Drawing.Color GetVisualSelectionFill() { return System.Drawing.Color.Red; }
+            public System.Drawing.Color GetVisualSelectionColor() { return System.Drawing.Color.Red; }
+            public void SetShowVisualTemplates(bool value, bool repaint = true) { }
+            public void ResetVisualSelection() { }
+            public VisualUserSelectionList getListaSeleccionesConClave() { return new VisualUserSelectionList(); }
+            public void HighlightSelections(VisualUserSelectionList vs) { }
+            public void RefreshVisualTemplatesColorAndShowScale(bool recalculateScale) { }
+            public void ResetVisualSelectionsColorScale() { }
+            public bool UsingTemplatesColorScale() { return false; }
+            public bool ShowCoordsAtMousePosition { get { return true; } }
+            public bool ShowSelectionNamesAtMousePosition { get { return true; } }
+            public List<IRaster2D> VariablesMedioAmbientalesEnCursor { get; set; }
+            public void SaveDefaults() { }
+            public DefaultOptsObject getDefaultOptions() { return null; }
+            public System.Windows.Forms.Form getForm() { return this; }
+            public System.Windows.Forms.Label getLabelCoords() { return null; }
+            public void ShowEnvLayerTemplate(VisualRasterTemplate template, CoordsRectangle zoomArea) { }
+            public void ShowEnvPolarLayerTemplate(EnvironmentalPolarMatrix2D polarMatrix, KernelSmoothOptions.VisualStencil visualStenciling, HashSet<PolygonType> validhabitats) { }
+            public VisualRasterTemplate CurrentVisualRasterTemplate { get; set; }
+            public ModestRLib.ColorUtils.ColorScale CurrentColorScale { get { return null; } }
+            public bool Internalchange { get; set; }
+            public void ShowColorScale(bool value, bool repaintMap) { }
+            public void SetShowVisualRasters(bool value, bool repaint) { }
+            public int ColorScaleLabelsValue { get; set; }
+            public void DoResize() { }
+            public MRSelectionNode.NameMode ShapeNameStyle { get { return default(MRSelectionNode.NameMode); } }
+        }
+
         [Fact]
-        public void L23_ChoosingARegionWithoutMainWindowBuildsItsMaps()
+        public void L23_ChoosingARegionBuildsItsDataPresenceAndDensityMaps()
         {
             VisualUserSelectionList regions = new VisualUserSelectionList();
+            // the north half of the layer: rows 2-3 (8 cells, one of them without data)
             regions.Add(new VisualUserSelection("North", "1", new List<ModestRLib.Geometry.ExPolygonF> { new ModestRLib.Geometry.ExPolygonF(new List<System.Drawing.PointF> {
                 new System.Drawing.PointF(0, 1), new System.Drawing.PointF(2, 1), new System.Drawing.PointF(2, 2), new System.Drawing.PointF(0, 2) }) }));
+            // habitat-areas database: every 1-degree cell of lon 0..4, lat 0..4 is land (the same world the other
+            // areas' tests use, because the areas cache is process-wide)
+            MapProperties mp = new MapProperties();
+            mp.DataFolder = dir;
+            ModestHighRasterizedDB habitats = ModestHighRasterizedDB.CreateHPRasterDB(mp.HabitatAreasDB, 1);
+            for (int lon = 0; lon < 4; lon++)
+                for (int lat = 0; lat < 4; lat++)
+                    habitats.InsertCell(new HPDegreeRasterCell(HPDegreeRasterCell.GetCellIDFromCoords(lon + 0.5, lat + 0.5), PolygonType.Land, true, null), true);
             // safety net: an error box would block the test
             string seen = "";
-            System.Windows.Forms.Timer watchdog = new System.Windows.Forms.Timer { Interval = 10000 };
-            watchdog.Tick += (s, e) => { watchdog.Stop(); foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList()) if (!(f is FormEnvLayerForSelectionsViewer)) { seen += f.Text + ":" + string.Join("|", f.Controls.Cast<System.Windows.Forms.Control>().Select(c => c.Text + string.Join("|", c.Controls.Cast<System.Windows.Forms.Control>().Select(c2 => c2.Text)))); f.Close(); } };
+            System.Windows.Forms.Timer watchdog = new System.Windows.Forms.Timer { Interval = 20000 };
+            watchdog.Tick += (s, e) => { watchdog.Stop(); foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList()) if (f.Text == "Error") { seen += f.Text; f.Close(); } };
             watchdog.Start();
-            using (FormEnvLayerForSelectionsViewer viewer = new FormEnvLayerForSelectionsViewer(null, regions, BuildLayer(), null))
+            using (GisHost host = new GisHost(mp))
+            using (FormEnvLayerForSelectionsViewer viewer = new FormEnvLayerForSelectionsViewer(host, regions, BuildLayer(), null))
             {
                 viewer.Show();
                 System.Windows.Forms.ListView list = viewer.Controls.Find("lvSelecciones", true).OfType<System.Windows.Forms.ListView>().First();
                 list.Items[0].Selected = true;
                 System.Windows.Forms.Application.DoEvents();
-                System.Windows.Forms.PictureBox data = viewer.Controls.Find("pictureBoxRegionDataMap", true).OfType<System.Windows.Forms.PictureBox>().First();
-                System.Windows.Forms.PictureBox density = viewer.Controls.Find("pictureBoxDensity", true).OfType<System.Windows.Forms.PictureBox>().First();
                 watchdog.Stop();
-                Assert.True(data.Image != null, seen);
+                System.Windows.Forms.PictureBox data = viewer.Controls.Find("pictureBoxRegionDataMap", true).OfType<System.Windows.Forms.PictureBox>().First();
+                Assert.True(data.Image != null, "no region map; message: " + seen);
                 Assert.Equal(1000, data.Image.Width);
-                Assert.NotNull(density.Image);
+                Assert.NotNull(viewer.Controls.Find("pictureBoxDensity", true).OfType<System.Windows.Forms.PictureBox>().First().Image);
+                Assert.NotNull(viewer.Controls.Find("pictureBoxPresence", true).OfType<System.Windows.Forms.PictureBox>().First().Image);
                 viewer.Close();
             }
         }

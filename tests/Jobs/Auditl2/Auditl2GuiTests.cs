@@ -6,14 +6,18 @@ using System.Linq;
 using System.Windows.Forms;
 using ModestRLib.ColorUtils;
 using ModestRLib.EnvLayer2D;
+using ModestRLib.Dialogs;
+using ModestRLib.Geometry;
 using ModestRLib.Rasters;
+using ModestRLib.Shapefile;
 using TorleNo;
 using Xunit;
 
 namespace Tests.Jobs.Auditl2
 {
-    /// <summary>Job L66: the variables shown at the mouse position, chosen in the variables dialog; the test acts as the GIS
+    /// <summary>Jobs L66 and L69. L66: the variables shown at the mouse position, chosen in the variables dialog; the test acts as the GIS
     /// main window (ModestRGISMainForm) that hands itself to the helper.</summary>
+    [Collection("Auditl2 wait windows")]
     public class Auditl2GuiTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "auditl2_gui_" + Guid.NewGuid().ToString("N"));
@@ -91,6 +95,62 @@ namespace Tests.Jobs.Auditl2
                 catch (Exception ex) { idleError = ex; f.Close(); }
             };
             Application.Idle += handler;
+        }
+
+        /// <summary>Until the returned handler is removed from Application.Idle, closes every message box whose window
+        /// title is caption and keeps its text.</summary>
+        private static EventHandler CloseMessageBoxes(string caption, List<string> texts)
+        {
+            EventHandler handler = (s, e) =>
+            {
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(op => op.Visible && op.Text == caption);
+                if (f == null) return;
+                texts.Add(string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text)));
+                f.Close();
+            };
+            Application.Idle += handler;
+            return handler;
+        }
+
+        [Fact]
+        public void L69_ShapefileChosenInTheDialogIsAddedAsAShape()
+        {
+            MapProperties mp = new MapProperties();
+            mp.DataFolder = dir;
+            string shp = Path.Combine(dir, "zonas.shp");
+            ExportShapeFileUtils.SaveMultiGeoListToShapeFile(shp, "Name", new List<MultiGeometryList> {
+                new MultiGeometryList(new List<ExPolygonF> { new ExPolygonF(new List<PointF> { new PointF(0, 0), new PointF(2, 0), new PointF(2, 1), new PointF(0, 1) }) }, "A"),
+                new MultiGeometryList(new List<ExPolygonF> { new ExPolygonF(new List<PointF> { new PointF(5, 5), new PointF(8, 5), new PointF(8, 8), new PointF(5, 8) }) }, "B") });
+
+            using (GisHost host = new GisHost(mp))
+            {
+                host.Show();
+                // the user types the file and a filter that keeps the 3 x 3 square
+                WhenShown<ImportShapeFileDialog>(f => { f.Filename = shp; f.Filter = "[Name]='B'"; ((IButtonControl)f.AcceptButton).PerformClick(); });
+
+                Assert.True(ImportShapeFileUtils.ImportShapeFile(host, out string file, out List<Point3D> points, out List<ExPolygonF> polys));
+
+                Assert.Equal(shp, file);
+                Assert.Equal(9, Clipping.GetArea(polys), 6);
+                List<string> messages = new List<string>();
+                EventHandler closer = CloseMessageBoxes("Information", messages);
+                Assert.True(ImportShapeFileUtils.AddVisualTemplateFromShapeFile(host, "zonas", polys));
+                Application.Idle -= closer;
+                Assert.Contains("added to the map", Assert.Single(messages));
+                VisualUserSelection shape = Assert.Single(host.shapes.Cast<VisualUserSelection>());
+                Assert.Equal("zonas", shape.SelectionName);
+
+                // a file that is not a shapefile: the dialog reports it and nothing is imported
+                string bad = Path.Combine(dir, "bad.shp");
+                File.WriteAllText(bad, "not a shapefile");
+                WhenShown<ImportShapeFileDialog>(f => { f.Filename = bad; ((IButtonControl)f.AcceptButton).PerformClick(); if (f.Visible) f.DialogResult = DialogResult.Cancel; });
+                messages.Clear();
+                closer = CloseMessageBoxes("Error", messages);
+                Assert.False(ImportShapeFileUtils.ImportShapeFile(host, out file, out points, out polys));
+                Application.Idle -= closer;
+                Assert.Null(polys);
+                Assert.Contains("not a valid shapefile", messages.First());
+            }
         }
 
         private static IEnumerable<TreeNode> AllNodes(TreeNodeCollection nodes)

@@ -17,6 +17,8 @@ namespace Tests.Jobs.Auditl2
 {
     /// <summary>Jobs L50 (netCDF import options), L52-L54, L56-L61, L65, L74-L75: rasters of 1-degree cells over the land world
     /// lon 0..4, lat 0..4 that the other areas' tests use too (the habitat-areas cache is process-wide).</summary>
+    // the wait windows are process-wide: the tests that open them run one at a time
+    [Collection("Auditl2 wait windows")]
     public class Auditl2RastersTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "auditl2_rasters_" + Guid.NewGuid().ToString("N"));

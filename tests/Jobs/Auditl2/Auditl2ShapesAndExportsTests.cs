@@ -17,6 +17,8 @@ namespace Tests.Jobs.Auditl2
 {
     /// <summary>Jobs L62-L64 (clipped exports with their report), L70-L71 (shapefile import), L77 (two-bar wait window).
     /// The land world is lon 0..4, lat 0..4, as in the other areas' tests (the habitat-areas cache is process-wide).</summary>
+    // the wait windows are process-wide: the tests that open them run one at a time
+    [Collection("Auditl2 wait windows")]
     public class Auditl2ShapesAndExportsTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "auditl2_shapes_" + Guid.NewGuid().ToString("N"));

@@ -13,6 +13,8 @@ using Xunit;
 namespace Tests.Jobs.Auditl2
 {
     /// <summary>Jobs L46 (GL map picture: only the failure it reports), L51 (3-D options control), L67 (raster drawn on the map picture).</summary>
+    // the wait windows are process-wide: the tests that open them run one at a time
+    [Collection("Auditl2 wait windows")]
     public class Auditl2ViewsTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "auditl2_views_" + Guid.NewGuid().ToString("N"));

@@ -90,6 +90,26 @@ namespace Tests.Jobs.Auditt1
             Assert.Contains("INN", e.Message);
         }
 
+        // T16: cells of 1 degree above the cut-off value become polygons
+        [Fact]
+        public void ESRIASCMatrix_CellsAboveTheCutoffBecomeAreas()
+        {
+            string file = Write("areas.asc",
+                "ncols 3\nnrows 2\nxllcorner -10\nyllcorner 40\ncellsize 1\nNODATA_value -9999\n1 2 3\n4 5 -9999\n");
+            ESRIASCMatrix.ESRIASCHeader header;
+            Assert.True(ESRIASCMatrix.CheckESRIFile(file, out header));
+            ESRIASCMatrix grid = ESRIASCMatrix.ReadFromFile(file, false, false);
+            bool allowCancel = false;
+            List<ExPolygonF> areas = grid.GetAreas(2.5, false, ref allowCancel);
+            // 3 (north-east), 4 and 5 (south-west and south-middle)
+            Assert.Equal(3, Clipping.GetArea(areas), 6);
+            Assert.True(areas.All(a => CoordsRectangle.From(a).IntersectsWith(new CoordsRectangle(-10, -7, 42, 40))));
+            Assert.Equal(3, grid.getValueAtCoords(-7.5, 41.5));
+
+            string bad = Write("notagrid.asc", "hello\nworld\n");
+            Assert.False(ESRIASCMatrix.CheckESRIFile(bad, out header));
+        }
+
         // T15: 3 columns x 2 rows of 30' from lon 10, lat 40; the first data row is the northern one
         [Fact]
         public void ESRIASCIICache_ValuesAtCoordsAndCells()

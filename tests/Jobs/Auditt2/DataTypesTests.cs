@@ -58,6 +58,23 @@ namespace Tests.Jobs.Auditt2
             Assert.False(p.Contains(8));
         }
 
+        [Fact]
+        public void T40_TextOperationCopiesCompareEqualAndFractionalSampleSizeSurvivesXML()
+        {
+            MapTextAddReg text = MapOperationReg.CreateTextOp(new[] { new PointF(1, 2) }, "Lynx", Color.Red.ToArgb(), new Font(FontFamily.GenericSansSerif, 12f));
+            // copies through the binary and the XML formats hold equal fonts, not the same Font object
+            Assert.True(text.IsEqualTo(MapOperationReg.UnPack(text.Pack())));
+            Assert.True(text.IsEqualTo(MapOperationReg.FromXML(text.ToXML())));
+            MapTextAddReg other = MapOperationReg.CreateTextOp(new[] { new PointF(1, 2) }, "Lynx", Color.Red.ToArgb(), new Font(FontFamily.GenericSansSerif, 14f));
+            Assert.False(text.IsEqualTo(other));
+
+            MapFillSampleOperation sample = new MapFillSampleOperation(new PointF(-3.5f, 40.25f), new[] { PolygonType.LandSelection }, false, 100, true);
+            sample.Size = 1.5f;
+            Assert.Equal(1.5f, MapOperationReg.FromXML(sample.ToXML()).Size);
+            // a node that is not an operation is refused
+            Assert.ThrowsAny<Exception>(() => MapOperationReg.FromXML(new System.Xml.Linq.XElement("Other")));
+        }
+
         private static MapMacroOperationList Samples(params PointF[] points)
         {
             var map = new MapMacroOperationList();

@@ -98,6 +98,29 @@ namespace Tests.Jobs.Auditt2
         }
 
         [Fact]
+        public void T45_AffectedTilesAndBigPolygonsOfARectangle()
+        {
+            // LOD 0 of the land layer: a 36 x 18 grid of 10-degree tiles with one big polygon over (1,1)-(5,5)
+            string land = Path.Combine(folder, "VisualData", "L0", "Land");
+            FMapRaster2 raster = new FMapRaster2(land, -180, -90, 180, 90, 36, 18);
+            Assert.Equal(0L, raster.InsertPolygon(new PointF(1, 1), new PointF(5, 5)));
+            Xurxo.JFile.SaveObjectToFile(Path.Combine(land, "LODRaster.dat"), raster);
+            MapPaint map = NewMapPaint();
+
+            List<List<List<EditObject>>> affected = map.GetAffectedObjects(new PointF(2, 2), new PointF(3, 3));
+
+            Assert.Single(affected);                         // one LOD level in the data folder
+            Assert.Equal(MapPaint.Habitats.Length, affected[0].Count);
+            List<EditObject> landObjects = affected[0][Array.IndexOf(MapPaint.Habitats, "Land")];
+            // tile column (2 + 180) / 10 = 18, row (2 + 90) / 10 = 9
+            Assert.Equal(new[] { "CellOb-18-9.gob", "GOBNr0.gob" }, landObjects.Select(o => Path.GetFileName(o.FullPath)).ToArray());
+            Assert.Equal(new[] { false, true }, landObjects.Select(o => o.IsBigPg).ToArray());
+            Assert.All(affected[0].Where((objs, i) => MapPaint.Habitats[i] != "Land"), objs => Assert.Empty(objs));
+            // far from the big polygon only the tile is affected
+            Assert.Single(map.GetAffectedObjects(new PointF(100, 50), new PointF(101, 51))[0][Array.IndexOf(MapPaint.Habitats, "Land")]);
+        }
+
+        [Fact]
         public void T44_SamplesAreDrawnOnTheImageAtTheirPixel()
         {
             glHost.Size = new Size(360, 180);   // 1 pixel per degree over the world
@@ -144,6 +167,39 @@ namespace Tests.Jobs.Auditt2
             Assert.NotEmpty(ids);
             // the hand-off: the stand-in renderer reports that it cannot render (GDIRasterizer then uses GDI+)
             Assert.ThrowsAny<Exception>(() => window.RenderPicture());
+        }
+    }
+}
+
+namespace Tests.Jobs.Auditt2
+{
+    public class HighRasterMatrixTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "auditt2_hr_" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+            try { Directory.Delete(folder, true); } catch { }
+        }
+
+        [Fact]
+        public void T30_WorldRasterStopsAtTheGLRenderAfterPreparingTheDatabase()
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "VisualData"));
+            MapProperties mp = new MapProperties();
+            mp.DataFolder = folder;
+            string db = Path.Combine(folder, "HP.db");
+            File.WriteAllText(db, "old");
+
+            // the cells are rendered by GL only (no GDI+ path): the stand-in renderer's failure reaches the caller
+            Assert.ThrowsAny<Exception>(() => HighRasterMatrix.RasterizeWorldMap(mp, 1, db, true, true, false, false, true));
+
+            // up to the hand-off: the old file was backed up and a new HP database with 1 pixel per minute made
+            Assert.Equal("old", File.ReadAllText(db + ".bak"));
+            ModestHighRasterizedDB hp = new ModestHighRasterizedDB(db);
+            Assert.Equal(1, hp.GetPixelsPerMinute());
+            Assert.False(hp.CellExists(HPDegreeRasterCell.GetCellIDFromCoords(-179.5, -89.5)));
         }
     }
 }
