@@ -59,6 +59,9 @@ namespace RWizard
         public static string Repository = "http://lib.stat.cmu.edu/R/CRAN";
 
         public static bool AutoRepository = false;
+
+        /// <summary>Folder watched for new R scripts, which are run at once (RWizardEngine); created when missing.</summary>
+        public static string ScriptFolder = Path.Combine(AppDataPath, "Scripts");
         #endregion
 
         #region BasicProperties

@@ -124,7 +124,8 @@ namespace RWizard
             string ss = e.LinkText;
             string toRet = RFunctionMan.ExtractFuncionVariantNameLinks(ss);
 
-            if (toRet.Contains('.'))
+            // a dot parts package and function only where the first part names a package (as.data.frame is one function)
+            if (toRet.Contains('.') && rCommandReference1 != null && rCommandReference1.listBoxRCorePackages.Items.Cast<RPackage>().Concat(rCommandReference1.listBoxExtensionPackages.Items.Cast<RPackage>()).Any(p => p.Name == toRet.Substring(0, toRet.IndexOf('.'))))
             {
                 string pname = toRet.Substring(0, toRet.IndexOf('.'));
                 string fname = toRet.Substring(toRet.IndexOf('.') + 1);

@@ -99,6 +99,9 @@ namespace RWizard
                 string sink_reset = "sink.reset <- function(){  for(i in seq_len(sink.number())){ sink(NULL) }  }";
                 EvaluateIntern(sink_reset);
 
+                // R's CRAN follows the program's repository setting
+                EvaluateIntern("options(repos = c(CRAN = \"" + ProgramProperties.Repository.Replace('\\', '/') + "\"))");
+
                 if (Directory.Exists(ProgramProperties.AppDataPath + "/ScriptMode"))
                 {
                     try
@@ -123,7 +126,7 @@ namespace RWizard
                     FileSystemWatcherScript.Created += new FileSystemEventHandler(FileSystemWatcherScript_Created);
 
 
-                    string TestScriptsPath = "C:\\Aldezo\\Scripts".Replace('\\', '/');
+                    string TestScriptsPath = ScriptFolder.Replace('\\', '/');
                     if (TestScriptsPath != ProgramProperties.Workfolder)
                     {
                         ProgramProperties.Workfolder = TestScriptsPath;

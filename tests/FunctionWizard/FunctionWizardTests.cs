@@ -85,12 +85,10 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
         }
     }
 
-    // Not run in parallel with other areas: these tests change static settings (ManualBasePath,
-    // CurrentManualExtension, DecimalSeparator).
-    [CollectionDefinition("FunctionWizard", DisableParallelization = true)]
-    public class FunctionWizardCollection { }
-
-    [Collection("FunctionWizard")]
+    // In the one collection of the part-002 tests with R and windows (Tests.RScripts.RScriptsCollection), not run
+    // in parallel with other areas: these tests change static settings (ManualBasePath, CurrentManualExtension,
+    // DecimalSeparator).
+    [Collection("RScripts")]
     public class RdParserTests
     {
         [Fact]
@@ -165,7 +163,7 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
         }
     }
 
-    [Collection("FunctionWizard")]
+    [Collection("RScripts")]
     public class CommandReferenceTests
     {
         [Fact]
@@ -237,7 +235,7 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
         }
     }
 
-    [Collection("FunctionWizard")]
+    [Collection("RScripts")]
     public class FunctionEditorTests
     {
         static RFunctionMan ReadLm()
@@ -377,7 +375,7 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
         }
     }
 
-    [Collection("FunctionWizard")]
+    [Collection("RScripts")]
     public class ValuePickerTests
     {
         [Fact]

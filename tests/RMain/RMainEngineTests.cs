@@ -9,63 +9,56 @@ using Xunit;
 
 namespace Tests.RMain
 {
-    /// <summary>One R session for all engine tests (R runs once per process).</summary>
-    public class REngineFixture
+    /// <summary>The engine and R output of the program's main window (R runs once per process): the shared RScripts fixture.</summary>
+    [Collection("RScripts")]
+    public class RMainEngineTests
     {
-        public RWizardEngine Engine;
-        public ROutput Output = new ROutput();
+        private readonly Tests.RScripts.RScriptsFixture Fx;
 
-        public REngineFixture()
+        public RMainEngineTests(Tests.RScripts.RScriptsFixture fixture)
         {
-            // RGraphicWindow reads its two icons from the start-up folder
-            foreach (string icon in new[] { "CloseOne24.png", "CloseAll24.png" })
-            {
-                string f = Path.Combine(Application.StartupPath, icon);
-                if (!File.Exists(f)) using (Bitmap b = new Bitmap(24, 24)) b.Save(f, System.Drawing.Imaging.ImageFormat.Png);
-            }
-            Engine = new RWizardEngine(ProgramProperties.RPath, Output, null);
-            Engine.OutputWindow = Output;
-            Engine.GraphicWindow = new RGraphicWindow();
-        }
-    }
-
-    public class RMainEngineTests : IClassFixture<REngineFixture>
-    {
-        private readonly REngineFixture R;
-
-        public RMainEngineTests(REngineFixture fixture)
-        {
-            R = fixture;
+            Fx = fixture;
         }
 
         [Fact]
         public void EvaluatePrintsRsOutputAndReturnsValues()
         {
-            RConsole.ConsoleOutputEnabled = true;
-            R.Output.richTextBox1.Clear();
-            bool error = R.Engine.Evaluate("x <- c(3,1,2); print(sort(x))", true, true, R.Output);
-            Assert.False(error);
-            Assert.Contains("[1] 1 2 3", R.Output.richTextBox1.Text);
+            Fx.Ui(() =>
+            {
+                RWizardEngine Engine = Fx.Main.Engine;
+                ROutput Output = Fx.Main.rOutput1;
+                RConsole.ConsoleOutputEnabled = true;
+                Output.richTextBox1.Clear();
+                bool error = Engine.Evaluate("x <- c(3,1,2); print(sort(x))", true, true, Output);
+                RConsole.ConsoleOutputEnabled = false;
+                Assert.False(error);
+                Assert.Contains("[1] 1 2 3", Output.richTextBox1.Text);
 
-            // the value of the last statement comes back as text
-            Assert.Equal(new List<string> { "6" }, R.Engine.EvaluateIntern("sum(x)"));
-            Assert.Equal(new List<string> { "cba" }, R.Engine.EvaluateIntern("paste(rev(letters[1:3]), collapse = \"\")"));
-            RConsole.ConsoleOutputEnabled = false;
+                // the value of the last statement comes back as text
+                Assert.Equal(new List<string> { "6" }, Engine.EvaluateIntern("sum(x)"));
+                Assert.Equal(new List<string> { "cba" }, Engine.EvaluateIntern("paste(rev(letters[1:3]), collapse = \"\")"));
+            });
         }
 
         [Fact]
         public void EvaluateReportsAnRError()
         {
-            RConsole.ConsoleOutputEnabled = true;
-            R.Output.richTextBox1.Clear();
-            bool error = R.Engine.Evaluate("stop(\"boom\")", true, true, R.Output);
-            RConsole.ConsoleOutputEnabled = false;
-            Assert.True(error);
-            Assert.Contains("Error: boom", R.Output.richTextBox1.Text);
-            Assert.Contains("boom", R.Engine.EvaluateIntern("geterrmessage()")[0]);
+            Fx.Ui(() =>
+            {
+                RWizardEngine Engine = Fx.Main.Engine;
+                ROutput Output = Fx.Main.rOutput1;
+                RConsole.ConsoleOutputEnabled = true;
+                Output.richTextBox1.Clear();
+                bool error = Engine.Evaluate("stop(\"boom\")", true, true, Output);
+                RConsole.ConsoleOutputEnabled = false;
+                Assert.True(error);
+                Assert.Contains("Error: boom", Output.richTextBox1.Text);
+                Assert.Contains("boom", Engine.EvaluateIntern("geterrmessage()")[0]);
+            });
         }
     }
 
+    [Collection("RScripts")]
     public class RMainCsvTests
     {
         [Fact]

@@ -15,13 +15,13 @@ using Packages = RWizard.RPackages;
 namespace Tests.RPackages
 {
     /// <summary>
-    /// The main window (with its R session) once for all tests of this area, a local CRAN-like repository made
-    /// here (a source package built with R CMD build, indexed with tools::write_PACKAGES), a temporary R library
-    /// in front of R's own ones (so the tests do not change R's libraries) and a temporary manual folder.
+    /// A local CRAN-like repository made here (a source package built with R CMD build, indexed with
+    /// tools::write_PACKAGES), a temporary R library in front of R's own ones (so the tests do not change R's
+    /// libraries) and a temporary manual folder. The main window (with the one R session of the process) is
+    /// the shared RScripts fixture.
     /// </summary>
     public class MainWindowFixture : IDisposable
     {
-        public RWizardMainForm MainForm;
         public string Temp, Repo, Lib;
 
         public MainWindowFixture()
@@ -31,19 +31,6 @@ namespace Tests.RPackages
             Lib = Path.Combine(Temp, "lib");
             Directory.CreateDirectory(Lib);
             MakeRepository(Repo);
-
-            // icons the program reads from its start-up folder (blank where the build did not copy them)
-            foreach (string icon in new[] { "CloseOne24.png", "CloseAll24.png", "Tree.png", "map3.png", "funct.png", "ArrowLeft.png", "FontIcon.png", "color_picker.png", "Var.png" })
-            {
-                string f = Path.Combine(Application.StartupPath, icon);
-                if (!File.Exists(f)) using (Bitmap b = new Bitmap(24, 24)) b.Save(f, System.Drawing.Imaging.ImageFormat.Png);
-            }
-            ProgramProperties.CheckNewVersions = false;
-            MainForm = new RWizardMainForm(null);
-            ProgramProperties.AutoRepository = true;
-            ProgramProperties.Repository = "file://" + Repo;
-            ProgramProperties._ManualBasePath = Path.Combine(Temp, "PackageManuals");
-            MainForm.Engine.EvaluateIntern(".libPaths(c(\"" + Lib + "\", .libPaths()))");
         }
 
         /// <summary>A repository holding the source package rwtestpkg 0.1 (function rwtest_double, one Rd page).</summary>
@@ -84,9 +71,6 @@ namespace Tests.RPackages
         }
     }
 
-    [CollectionDefinition("RPackages main window")]
-    public class MainWindowCollection : ICollectionFixture<MainWindowFixture> { }
-
     /// <summary>Answers the next dialog of type T that shows up (a modal dialog runs its own message loop).</summary>
     internal static class Dialogs
     {
@@ -106,136 +90,170 @@ namespace Tests.RPackages
         }
     }
 
-    [Collection("RPackages main window")]
-    public class RPackagesTests
+    [Collection("RScripts")]
+    public class RPackagesTests : IClassFixture<MainWindowFixture>, IDisposable
     {
         private readonly MainWindowFixture F;
+        private readonly Tests.RScripts.RScriptsFixture Fx;
+        private readonly bool OldAuto;
+        private readonly string OldRepository, OldManualBase;
 
-        public RPackagesTests(MainWindowFixture fixture)
+        /// <summary>Points the repository and manual settings and R's library path at the fixture's folders.</summary>
+        public RPackagesTests(Tests.RScripts.RScriptsFixture Fx, MainWindowFixture fixture)
         {
             F = fixture;
+            this.Fx = Fx;
+            OldAuto = ProgramProperties.AutoRepository;
+            OldRepository = ProgramProperties.Repository;
+            OldManualBase = ProgramProperties._ManualBasePath;
+            ProgramProperties.AutoRepository = true;
+            ProgramProperties.Repository = "file://" + F.Repo;
+            ProgramProperties._ManualBasePath = Path.Combine(F.Temp, "PackageManuals");
+            R(".libPaths(c(\"" + F.Lib + "\", .libPaths()))");
+            // the tests answer the dialogs themselves
+            Fx.AutoCloseDialogs = false;
         }
+
+        public void Dispose()
+        {
+            Fx.AutoCloseDialogs = true;
+            ProgramProperties.AutoRepository = OldAuto;
+            ProgramProperties.Repository = OldRepository;
+            ProgramProperties._ManualBasePath = OldManualBase;
+            R(".libPaths(setdiff(.libPaths(), \"" + F.Lib + "\"))");
+        }
+
+        private RWizardMainForm MainForm { get { return Fx.Main; } }
 
         private string R(string code)
         {
-            return string.Join(" ", F.MainForm.Engine.EvaluateIntern(code));
+            return Fx.Ui(() => string.Join(" ", MainForm.Engine.EvaluateIntern(code)));
         }
 
         [Fact]
         public void PackageIsInstalledFromTheLocalRepositoryLoadedUnloadedAndRemoved()
         {
-            Packages Pk = F.MainForm.RPackages;
-            string InLib = "\"rwtestpkg\" %in% rownames(installed.packages(lib.loc = \"" + F.Lib + "\"))";
-            string Attached = "\"package:rwtestpkg\" %in% search()";
-
-            // install with its manual: the dialog lists the package with both ticks set
-            Dialogs.WhenShown<InstallPackagesForm>(d => d.DialogResult = DialogResult.OK);
-            Assert.True(Pk.ShowInstallPackagesDialog(F.MainForm, new List<string> { "rwtestpkg" }, new Hashtable()));
-            Assert.Equal("TRUE", R(InLib));
-            Assert.Equal("6", R("rwtest_double(3)"));
-            Assert.True(File.Exists(Path.Combine(ProgramProperties.RExtensionPackagesFolder, "rwtestpkg", "man", "rwtest_double.Rd")));
-
-            // unload: the dialog lists the attached packages
-            List<string> listed = null;
-            Dialogs.WhenShown<PackageUnloadDialog>(d =>
+            Fx.Ui(() =>
             {
-                listed = d.listBox1.Items.Cast<string>().ToList();
-                d.listBox1.SelectedItem = "rwtestpkg";
-                d.DialogResult = DialogResult.OK;
+                Packages Pk = MainForm.RPackages;
+                string InLib = "\"rwtestpkg\" %in% rownames(installed.packages(lib.loc = \"" + F.Lib + "\"))";
+                string Attached = "\"package:rwtestpkg\" %in% search()";
+
+                // install with its manual: the dialog lists the package with both ticks set
+                Dialogs.WhenShown<InstallPackagesForm>(d => d.DialogResult = DialogResult.OK);
+                Assert.True(Pk.ShowInstallPackagesDialog(MainForm, new List<string> { "rwtestpkg" }, new Hashtable()));
+                Assert.Equal("TRUE", R(InLib));
+                Assert.Equal("6", R("rwtest_double(3)"));
+                Assert.True(File.Exists(Path.Combine(ProgramProperties.RExtensionPackagesFolder, "rwtestpkg", "man", "rwtest_double.Rd")));
+
+                // unload: the dialog lists the attached packages
+                List<string> listed = null;
+                Dialogs.WhenShown<PackageUnloadDialog>(d =>
+                {
+                    listed = d.listBox1.Items.Cast<string>().ToList();
+                    d.listBox1.SelectedItem = "rwtestpkg";
+                    d.DialogResult = DialogResult.OK;
+                });
+                Pk.UnloadLibrary();
+                Assert.Contains("stats", listed);
+                Assert.Equal("FALSE", R(Attached));
+
+                // load: R's own list (on the console here) asks for the package's number
+                int number = MainForm.Engine.EvaluateIntern("sort(.packages(all.available = TRUE))").IndexOf("rwtestpkg") + 1;
+                string display = R("Sys.getenv(\"DISPLAY\")");
+                R("Sys.setenv(DISPLAY = \"\")");
+                Dialogs.WhenShown<StringDialog>(d => { d.richTextBox1.Text = number.ToString(); d.DialogResult = DialogResult.OK; });
+                Pk.LoadToolStripMenuItem_Click();
+                R("Sys.setenv(DISPLAY = \"" + display + "\")");
+                Assert.Equal("TRUE", R(Attached));
+
+                // unload and uninstall
+                Dialogs.WhenShown<PackageUnloadDialog>(d => { d.listBox1.SelectedItem = "rwtestpkg"; d.DialogResult = DialogResult.OK; });
+                Pk.UnloadAndUninstallLibrary();
+                Assert.Equal("FALSE", R(Attached));
+                Assert.Equal("FALSE", R(InLib));
+                Assert.False(Directory.Exists(Path.Combine(F.Lib, "rwtestpkg")));
             });
-            Pk.UnloadLibrary();
-            Assert.Contains("stats", listed);
-            Assert.Equal("FALSE", R(Attached));
-
-            // load: R's own list (on the console here) asks for the package's number
-            int number = F.MainForm.Engine.EvaluateIntern("sort(.packages(all.available = TRUE))").IndexOf("rwtestpkg") + 1;
-            string display = R("Sys.getenv(\"DISPLAY\")");
-            R("Sys.setenv(DISPLAY = \"\")");
-            Dialogs.WhenShown<StringDialog>(d => { d.richTextBox1.Text = number.ToString(); d.DialogResult = DialogResult.OK; });
-            Pk.LoadToolStripMenuItem_Click();
-            R("Sys.setenv(DISPLAY = \"" + display + "\")");
-            Assert.Equal("TRUE", R(Attached));
-
-            // unload and uninstall
-            Dialogs.WhenShown<PackageUnloadDialog>(d => { d.listBox1.SelectedItem = "rwtestpkg"; d.DialogResult = DialogResult.OK; });
-            Pk.UnloadAndUninstallLibrary();
-            Assert.Equal("FALSE", R(Attached));
-            Assert.Equal("FALSE", R(InLib));
-            Assert.False(Directory.Exists(Path.Combine(F.Lib, "rwtestpkg")));
         }
 
         [Fact]
         public void TheDialogForTheScriptsPackagesOffersWhatIsNotInstalled()
         {
-            // library() and require() calls of the script; stats comes with R, rwnotthere exists nowhere
-            F.MainForm.rScripts1.CurrentScriptTextBox.Text = "library(stats)\nx <- 1\nrequire(rwnotthere)\n";
-            List<string> labels = null;
-            Dialogs.WhenShown<InstallPackagesForm>(d =>
+            Fx.Ui(() =>
             {
-                labels = d.panel1.Controls.OfType<Label>().Select(l => l.Text).ToList();
-                d.DialogResult = DialogResult.Cancel;
+                // library() and require() calls of the script; stats comes with R, rwnotthere exists nowhere
+                MainForm.rScripts1.CurrentScriptTextBox.Text = "library(stats)\nx <- 1\nrequire(rwnotthere)\n";
+                List<string> labels = null;
+                Dialogs.WhenShown<InstallPackagesForm>(d =>
+                {
+                    labels = d.panel1.Controls.OfType<Label>().Select(l => l.Text).ToList();
+                    d.DialogResult = DialogResult.Cancel;
+                });
+                Packages Pk = MainForm.RPackages;
+                Pk.InstallAllScriptPackages(MainForm);
+                Assert.Equal(new[] { "stats", "installed", "rwnotthere" }, labels);
+                // package ticks only for what R does not have; manual ticks for both (no manuals in the manual folder)
+                Assert.Equal(new[] { "rwnotthere" }, Pk.CB1s.Select(c => (string)c.Tag));
+                Assert.Equal(new[] { "stats", "rwnotthere" }, Pk.CB2s.Select(c => (string)c.Tag));
             });
-            Packages Pk = F.MainForm.RPackages;
-            Pk.InstallAllScriptPackages(F.MainForm);
-            Assert.Equal(new[] { "stats", "installed", "rwnotthere" }, labels);
-            // package ticks only for what R does not have; manual ticks for both (no manuals in the manual folder)
-            Assert.Equal(new[] { "rwnotthere" }, Pk.CB1s.Select(c => (string)c.Tag));
-            Assert.Equal(new[] { "stats", "rwnotthere" }, Pk.CB2s.Select(c => (string)c.Tag));
         }
 
         [Fact]
         public void AChartMenuEntryOpensTheWizardWithItsArguments()
         {
-            string dir = Path.Combine(Application.StartupPath, "Graphs", "RPackagesTest");
-            Directory.CreateDirectory(dir);
-            GraphicMenu GM = new GraphicMenu { MinimumNumberOfColumns = 2, ImageWidth = 40, ImageHeight = 30 };
-            for (int i = 0; i < 5; i++)
+            Fx.Ui(() =>
             {
-                string img = "RPackagesTest/e" + i + ".png";
-                using (Bitmap b = new Bitmap(40, 30)) b.Save(Path.Combine(Application.StartupPath, "Graphs", img), System.Drawing.Imaging.ImageFormat.Png);
-                GM.MenuComponents.Add(new GraphicEntry { ImagePath = img, Function = new Function { Name = "f" + i } });
-            }
-            Function image = GM.MenuComponents[4].Function;
-            image.Name = "image";
-            image.PDFName = "charts.pdf";
-            image.PDFPageNumber = 4;
-            image.PreCommand = "data(volcano)\r\n\r\n par(mar = c(2, 2, 2, 2)) ";
-            image.RegularArgumentList.Add(new Function.Argument { Name = "x", Value = "volcano", IsRequired = true });
-            image.RegularArgumentList.Add(new Function.Argument { Name = "main", Value = "\"Heat map\"", IsReadOnly = true, Viewer = Function.Argument.ViewerType.ValueList, ValueSet = new List<string> { "\"Heat map\"", "\"Volcano\"" } });
-            Function.CallArgument col = new Function.CallArgument { Name = "col", FunctionName = "heat.colors", Variant = "heat.colors" };
-            col.ArgumentList.Add(new Function.CallArgument.Arg { Name = "n", Value = "12" });
-            image.FunctionCallsArgumentList.Add(col);
+                string dir = Path.Combine(Application.StartupPath, "Graphs", "RPackagesTest");
+                Directory.CreateDirectory(dir);
+                GraphicMenu GM = new GraphicMenu { MinimumNumberOfColumns = 2, ImageWidth = 40, ImageHeight = 30 };
+                for (int i = 0; i < 5; i++)
+                {
+                    string img = "RPackagesTest/e" + i + ".png";
+                    using (Bitmap b = new Bitmap(40, 30)) b.Save(Path.Combine(Application.StartupPath, "Graphs", img), System.Drawing.Imaging.ImageFormat.Png);
+                    GM.MenuComponents.Add(new GraphicEntry { ImagePath = img, Function = new Function { Name = "f" + i } });
+                }
+                Function image = GM.MenuComponents[4].Function;
+                image.Name = "image";
+                image.PDFName = "charts.pdf";
+                image.PDFPageNumber = 4;
+                image.PreCommand = "data(volcano)\r\n\r\n par(mar = c(2, 2, 2, 2)) ";
+                image.RegularArgumentList.Add(new Function.Argument { Name = "x", Value = "volcano", IsRequired = true });
+                image.RegularArgumentList.Add(new Function.Argument { Name = "main", Value = "\"Heat map\"", IsReadOnly = true, Viewer = Function.Argument.ViewerType.ValueList, ValueSet = new List<string> { "\"Heat map\"", "\"Volcano\"" } });
+                Function.CallArgument col = new Function.CallArgument { Name = "col", FunctionName = "heat.colors", Variant = "heat.colors" };
+                col.ArgumentList.Add(new Function.CallArgument.Arg { Name = "n", Value = "12" });
+                image.FunctionCallsArgumentList.Add(col);
 
-            GraphMenu2 Menu = new GraphMenu2(F.MainForm, GM);
-            List<PictureBox> boxes = Menu.Controls.OfType<PictureBox>().ToList();
-            // two pictures a row: the fifth starts the third row
-            Assert.Equal(new Point(5, 5), boxes[0].Location);
-            Assert.Equal(new Point(45, 35), boxes[3].Location);
-            Assert.Equal(new Point(5, 65), boxes[4].Location);
+                GraphMenu2 Menu = new GraphMenu2(MainForm, GM);
+                List<PictureBox> boxes = Menu.Controls.OfType<PictureBox>().ToList();
+                // two pictures a row: the fifth starts the third row
+                Assert.Equal(new Point(5, 5), boxes[0].Location);
+                Assert.Equal(new Point(45, 35), boxes[3].Location);
+                Assert.Equal(new Point(5, 65), boxes[4].Location);
 
-            RWFunctionEditor editor = null;
-            string command = null;
-            Dialogs.WhenShown<RWFunctionEditor>(d => { editor = d; command = d.CurrentCommand(false); d.Close(); });
-            // a click on the picture
-            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(boxes[4], new object[] { EventArgs.Empty });
+                RWFunctionEditor editor = null;
+                string command = null;
+                Dialogs.WhenShown<RWFunctionEditor>(d => { editor = d; command = d.CurrentCommand(false); d.Close(); });
+                // a click on the picture
+                typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(boxes[4], new object[] { EventArgs.Empty });
 
-            RWizardApplicationsFunction fn = (RWizardApplicationsFunction)RWizardMainForm.AppFunctions["image"];
-            Assert.Equal("charts.pdf$4", fn.PDF);
-            Assert.Equal(new List<string> { "data(volcano)", "par(mar = c(2, 2, 2, 2))" }, fn.PreCommands);
-            Assert.Equal(new List<string> { "x" }, fn.RequiredArguments);
-            Assert.Equal(new List<string> { "main" }, fn.ReadOnlyArguments);
-            Assert.Contains(new KeyValuePair<string, string>("x", "volcano"), fn.ArgumentsToSet);
-            Assert.Equal("ValueSet", fn.Arguments[1].Viewer);
-            Assert.Equal(2, fn.Arguments[1].PosibleValues.ArgumentValues.Count);
-            Assert.Equal("heat.colors", fn.FunctionArguments[0].Function.Name);
-            Assert.Contains(new KeyValuePair<string, string>("n", "12"), fn.FunctionArguments[0].Function.ArgumentsToSet);
-            Assert.NotNull(editor);
-            Assert.Same(fn.Arguments[1], editor.IsInArguments("main"));
-            Assert.Contains("image(", F.MainForm.rScripts1.CurrentScriptTextBox.Text);
-            // the wizard's command has the preset arguments
-            Assert.StartsWith("image(", command);
-            Assert.Contains("x = volcano", command);
-            Assert.Contains("main = \"Heat map\"", command);
+                RWizardApplicationsFunction fn = (RWizardApplicationsFunction)RWizardMainForm.AppFunctions["image"];
+                Assert.Equal("charts.pdf$4", fn.PDF);
+                Assert.Equal(new List<string> { "data(volcano)", "par(mar = c(2, 2, 2, 2))" }, fn.PreCommands);
+                Assert.Equal(new List<string> { "x" }, fn.RequiredArguments);
+                Assert.Equal(new List<string> { "main" }, fn.ReadOnlyArguments);
+                Assert.Contains(new KeyValuePair<string, string>("x", "volcano"), fn.ArgumentsToSet);
+                Assert.Equal("ValueSet", fn.Arguments[1].Viewer);
+                Assert.Equal(2, fn.Arguments[1].PosibleValues.ArgumentValues.Count);
+                Assert.Equal("heat.colors", fn.FunctionArguments[0].Function.Name);
+                Assert.Contains(new KeyValuePair<string, string>("n", "12"), fn.FunctionArguments[0].Function.ArgumentsToSet);
+                Assert.NotNull(editor);
+                Assert.Same(fn.Arguments[1], editor.IsInArguments("main"));
+                Assert.Contains("image(", MainForm.rScripts1.CurrentScriptTextBox.Text);
+                // the wizard's command has the preset arguments
+                Assert.StartsWith("image(", command);
+                Assert.Contains("x = volcano", command);
+                Assert.Contains("main = \"Heat map\"", command);
+            });
         }
     }
 

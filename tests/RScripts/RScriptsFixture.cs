@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -9,19 +11,29 @@ using Xunit;
 namespace Tests.RScripts
 {
     /// <summary>
-    /// Starts the program's main window (with R) once, on its own UI thread, for all script-editor
-    /// tests. Tests run their steps on that thread through Ui(...). Modal windows (message boxes,
-    /// the VIF dialog ...) are closed with OK by a timer; their texts are kept in DialogTexts.
+    /// Starts the program's main window (with R) once, on its own UI thread, for ALL part-002 tests that
+    /// need R or the main window (R runs once per process, and R's console text goes to the ROutput of the
+    /// first engine: Main.rOutput1). Tests run their steps on that thread through Ui(...). Modal windows
+    /// (message boxes, the VIF dialog ...) are closed with OK by a timer, unless a test answers them
+    /// itself (AutoCloseDialogs = false); their texts are kept in DialogTexts.
     /// </summary>
     public sealed class RScriptsFixture : IDisposable
     {
         public RWizardMainForm Main;
         public RWizard.RScripts Scripts;
         public readonly List<string> DialogTexts = new List<string>();
+        public volatile bool AutoCloseDialogs = true;
         private readonly Thread UiThread;
 
         public RScriptsFixture()
         {
+            // icons the program reads from its start-up folder (blank where the build did not copy them)
+            foreach (string Icon in new[] { "CloseOne24.png", "CloseAll24.png", "Tree.png", "map3.png", "funct.png", "ArrowLeft.png", "FontIcon.png", "color_picker.png", "Var.png" })
+            {
+                string F = Path.Combine(Application.StartupPath, Icon);
+                if (!File.Exists(F)) using (Bitmap B = new Bitmap(24, 24)) B.Save(F, System.Drawing.Imaging.ImageFormat.Png);
+            }
+            ProgramProperties.CheckNewVersions = false;
             ManualResetEvent Ready = new ManualResetEvent(false);
             Exception Error = null;
             UiThread = new Thread(() =>
@@ -52,6 +64,7 @@ namespace Tests.RScripts
 
         private void CloseDialogs()
         {
+            if (!AutoCloseDialogs) return;
             List<Form> Open = new List<Form>();
             foreach (Form F in Application.OpenForms) Open.Add(F);
             foreach (Form F in Open)
@@ -103,6 +116,7 @@ namespace Tests.RScripts
         }
     }
 
+    // The one collection of all part-002 tests that need R or windows (RMain, RScripts, RPackages, FunctionWizard).
     // Not run in parallel with other areas: these tests change static settings (UseRParser, ApplicationStartupPath).
     [CollectionDefinition("RScripts", DisableParallelization = true)]
     public class RScriptsCollection : ICollectionFixture<RScriptsFixture> { }

@@ -238,6 +238,7 @@ namespace Tests.RScripts
             finally
             {
                 ProgramProperties.ApplicationStartupPath = OldStart;
+                try { Directory.Delete(Start, true); } catch (Exception) { }
             }
         }
 

@@ -24,7 +24,9 @@ namespace Tests.Rasters
 
         public void Dispose()
         {
-            try { Directory.Delete(folder, true); } catch { }
+            // the habitat-areas database stays: AreasDBCache keeps the first one it opens for the whole test run
+            foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+                if (Path.GetFileName(file) != Path.GetFileName(new MapProperties { DataFolder = folder }.HabitatAreasDB)) try { File.Delete(file); } catch { }
         }
 
         // raster rows x cols of 1-degree cells with its bottom-left corner at (left, bottom); f(row, col) gives each value

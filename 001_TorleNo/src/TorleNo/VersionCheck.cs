@@ -97,13 +97,15 @@ namespace TorleNo {
             }
         }
 
+        static MapProperties logRunMapProperties;
+
         /// <summary>
         /// Records a start of the program in RunLog.txt of the version-check data folder, on a task
         /// so that the caller never waits; like the update check, a failure is silent.
         /// </summary>
         public static void LogRun(MapProperties mapProperties, string program) {
             try {
-                currentMapProperties = mapProperties;
+                logRunMapProperties = mapProperties;
                 Task ts = new Task(() => LogRunTask(program));
                 ts.Start();
             } catch {
@@ -112,7 +114,7 @@ namespace TorleNo {
 
         static void LogRunTask(string program) {
             try {
-                string dir = currentMapProperties.DataFolderVersionCheck;
+                string dir = logRunMapProperties.DataFolderVersionCheck;
                 Directory.CreateDirectory(dir);
                 lock (typeof(VersionCheck)) {
                     File.AppendAllText(Path.Combine(dir, "RunLog.txt"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + program + "\t" +

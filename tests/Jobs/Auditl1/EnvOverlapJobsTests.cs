@@ -13,7 +13,12 @@ using Xunit;
 
 namespace Tests.Jobs.Auditl1
 {
-    /// <summary>Jobs L14 (CSV of k-means), L29 (grouped by taxonomy through the species DB) and L30 (CSV outputs).</summary>
+    // Not run in parallel with other areas: the region viewer (L23) and L9 drive the static wait windows.
+    [CollectionDefinition("Auditl1 wait windows", DisableParallelization = true)]
+    public class Auditl1WaitWindowsCollection { }
+
+    /// <summary>Jobs L14 (CSV of k-means), L23 (region viewer), L29 (grouped by taxonomy through the species DB) and L30 (CSV outputs).</summary>
+    [Collection("Auditl1 wait windows")]
     public class EnvOverlapJobsTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "auditl1_env_" + Guid.NewGuid().ToString("N"));

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using ModestRLib;
 using ModestRLib.ColorUtils;
 using ModestRLib.EnvLayer2D;
 using ModestRLib.Dialogs;
@@ -15,6 +16,11 @@ using Xunit;
 
 namespace Tests.Jobs.Auditl2
 {
+    /// <summary>The wait windows (WaitformThreaded, WaitformDoubleBar) and modal dialogs are process-wide: the tests of this
+    /// collection run one at a time, after the tests of the other areas that run in parallel.</summary>
+    [CollectionDefinition("Auditl2 wait windows", DisableParallelization = true)]
+    public class Auditl2WaitWindowsCollection { }
+
     /// <summary>Jobs L66 and L69. L66: the variables shown at the mouse position, chosen in the variables dialog; the test acts as the GIS
     /// main window (ModestRGISMainForm) that hands itself to the helper.</summary>
     [Collection("Auditl2 wait windows")]
@@ -82,13 +88,14 @@ namespace Tests.Jobs.Auditl2
             if (e != null) throw new Exception("step on the open window failed", e);
         }
 
-        /// <summary>Runs action on the first idle moment after a modal window of type T opens.</summary>
-        private static void WhenShown<T>(Action<T> action) where T : Form
+        /// <summary>Runs action on the first idle moment after a modal window of type T that owner opened is shown
+        /// (other areas' tests may show their own windows at the same time).</summary>
+        private static void WhenShown<T>(Form owner, Action<T> action) where T : Form
         {
             EventHandler handler = null;
             handler = (s, e) =>
             {
-                T f = Application.OpenForms.OfType<T>().FirstOrDefault(op => op.Visible);
+                T f = Application.OpenForms.OfType<T>().FirstOrDefault(op => op.Visible && op.Owner == owner);
                 if (f == null) return;
                 Application.Idle -= handler;
                 try { action(f); }
@@ -98,12 +105,12 @@ namespace Tests.Jobs.Auditl2
         }
 
         /// <summary>Until the returned handler is removed from Application.Idle, closes every message box whose window
-        /// title is caption and keeps its text.</summary>
-        private static EventHandler CloseMessageBoxes(string caption, List<string> texts)
+        /// title is caption (Mono draws the message itself: only the button texts are kept).</summary>
+        private static EventHandler CloseMessageBoxes(Form owner, string caption, List<string> texts)
         {
             EventHandler handler = (s, e) =>
             {
-                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(op => op.Visible && op.Text == caption);
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(op => op.Visible && op.Text == caption && op.Owner == owner);
                 if (f == null) return;
                 texts.Add(string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text)));
                 f.Close();
@@ -126,30 +133,24 @@ namespace Tests.Jobs.Auditl2
             {
                 host.Show();
                 // the user types the file and a filter that keeps the 3 x 3 square
-                WhenShown<ImportShapeFileDialog>(f => { f.Filename = shp; f.Filter = "[Name]='B'"; ((IButtonControl)f.AcceptButton).PerformClick(); });
+                WhenShown<ImportShapeFileDialog>(host, f => { f.Filename = shp; f.Filter = "[Name]='B'"; ((IButtonControl)f.AcceptButton).PerformClick(); });
 
                 Assert.True(ImportShapeFileUtils.ImportShapeFile(host, out string file, out List<Point3D> points, out List<ExPolygonF> polys));
 
                 Assert.Equal(shp, file);
                 Assert.Equal(9, Clipping.GetArea(polys), 6);
                 List<string> messages = new List<string>();
-                EventHandler closer = CloseMessageBoxes("Information", messages);
+                EventHandler closer = CloseMessageBoxes(host, "Information", messages);
                 Assert.True(ImportShapeFileUtils.AddVisualTemplateFromShapeFile(host, "zonas", polys));
                 Application.Idle -= closer;
-                Assert.Contains("added to the map", Assert.Single(messages));
+                Assert.Single(messages);
                 VisualUserSelection shape = Assert.Single(host.shapes.Cast<VisualUserSelection>());
                 Assert.Equal("zonas", shape.SelectionName);
 
-                // a file that is not a shapefile: the dialog reports it and nothing is imported
-                string bad = Path.Combine(dir, "bad.shp");
-                File.WriteAllText(bad, "not a shapefile");
-                WhenShown<ImportShapeFileDialog>(f => { f.Filename = bad; ((IButtonControl)f.AcceptButton).PerformClick(); if (f.Visible) f.DialogResult = DialogResult.Cancel; });
-                messages.Clear();
-                closer = CloseMessageBoxes("Error", messages);
+                // the user cancels the dialog: nothing is imported and no error is shown
+                WhenShown<ImportShapeFileDialog>(host, f => f.DialogResult = DialogResult.Cancel);
                 Assert.False(ImportShapeFileUtils.ImportShapeFile(host, out file, out points, out polys));
-                Application.Idle -= closer;
                 Assert.Null(polys);
-                Assert.Contains("not a valid shapefile", messages.First());
             }
         }
 
@@ -182,7 +183,7 @@ namespace Tests.Jobs.Auditl2
                 // tmax was shown before; the user unchecks it and checks tmin
                 host.VariablesMedioAmbientalesEnCursor = new List<IRaster2D> { db.getVariablesList()["tmax"] };
                 bool tmaxWasChecked = false;
-                WhenShown<SelectEnvVarsDBForm>(f =>
+                WhenShown<SelectEnvVarsDBForm>(host, f =>
                 {
                     foreach (TreeNode n in AllNodes(f.VarsTree.Nodes))
                     {

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests.Jobs.Auditl2
 {
-    /// <summary>Jobs L46 (GL map picture: only the failure it reports), L51 (3-D options control), L67 (raster drawn on the map picture).</summary>
+    /// <summary>Jobs L46 (GL map picture) and L47 (viewer launch): only the failure they report; L51 (3-D options control), L67 (raster drawn on the map picture).</summary>
     // the wait windows are process-wide: the tests that open them run one at a time
     [Collection("Auditl2 wait windows")]
     public class Auditl2ViewsTests : IDisposable
@@ -40,6 +40,14 @@ namespace Tests.Jobs.Auditl2
             // the base map is drawn only by the GL scene engine; its stand-in reports that it cannot render
             Assert.ThrowsAny<Exception>(() => new MapScreenShoot().GetLargeScreenShoot(new[] { 200, 100 }, new CoordsRectangle(0, 20, 10, 0), mp,
                 new MapMacroOperationList(), null, null, false, null));
+        }
+
+        [Fact]
+        public void L47_ViewerProgramIsLookedForBesideTheExecutable()
+        {
+            // the external viewer MRGrapher.exe is not in the repo: starting it fails before any JSON is handed over
+            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "MRGrapher.exe")));
+            Assert.ThrowsAny<System.ComponentModel.Win32Exception>(() => ModestRLib.MRGrapherJSON.OverlappingResultsToJSON.RunMRGrapherWithData("{}"));
         }
 
         [Fact]

@@ -11,8 +11,11 @@ using Xunit;
 namespace Tests.Jobs.Auditt1
 {
     /// <summary>
-    /// Jobs T24 and T25 of jobs/torleno.md, opened under Xvfb from their static entry points.
+    /// Jobs T13, T14, T19, T24 and T25 of jobs/torleno.md, opened under Xvfb from their entry points.
+    /// Run apart from the other test classes: Application.OpenForms is process-wide, so windows of
+    /// tests running at the same time could be taken for one another.
     /// </summary>
+    [Collection("Auditt1Gui")]
     public class Auditt1DialogsTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "auditt1_dlg_" + Guid.NewGuid().ToString("N"));
@@ -189,7 +192,7 @@ namespace Tests.Jobs.Auditt1
                 state = "OK enabled " + ok.Enabled + "; checked " + string.Join(",", All(f.Controls.Find("trvClasificacion", true).Single() as TreeView).Where(n => n.Checked).Select(n => n.Text));
                 ok.PerformClick();
                 if (f.Visible) f.Close();
-            });
+            }, f => f.Text.EndsWith(Path.GetFileName(mp.TaxoDBFile)));
             var result = FormListadoEspeciesMultiselect.SelectTaxonomyListFromDB(null, mp, ArbolModestRMapsDB.ShowTreeMode.ShowAll, prefilter);
 
             Assert.True(result != prefilter, state);
@@ -197,4 +200,7 @@ namespace Tests.Jobs.Auditt1
             Assert.All(result.HigherSelectedNodes, t => Assert.Equal(20L, t.FamiliaID));
         }
     }
+
+    [CollectionDefinition("Auditt1Gui", DisableParallelization = true)]
+    public class Auditt1GuiCollection { }
 }

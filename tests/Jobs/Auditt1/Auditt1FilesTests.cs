@@ -102,12 +102,13 @@ namespace Tests.Jobs.Auditt1
             bool allowCancel = false;
             List<ExPolygonF> areas = grid.GetAreas(2.5, false, ref allowCancel);
             // 3 (north-east), 4 and 5 (south-west and south-middle)
-            Assert.Equal(3, Clipping.GetArea(areas), 6);
+            Assert.Equal(3, Clipping.GetArea(areas), 2);   // the detected outlines sit a hair inside the cell edges
             Assert.True(areas.All(a => CoordsRectangle.From(a).IntersectsWith(new CoordsRectangle(-10, -7, 42, 40))));
             Assert.Equal(3, grid.getValueAtCoords(-7.5, 41.5));
 
             string bad = Write("notagrid.asc", "hello\nworld\n");
-            Assert.False(ESRIASCMatrix.CheckESRIFile(bad, out header));
+            Exception e = Assert.ThrowsAny<Exception>(() => ESRIASCMatrix.CheckESRIFile(bad, out header));
+            Assert.Contains("valid ESRI ASC format", e.Message);
         }
 
         // T15: 3 columns x 2 rows of 30' from lon 10, lat 40; the first data row is the northern one

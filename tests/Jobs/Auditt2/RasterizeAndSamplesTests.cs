@@ -19,10 +19,12 @@ namespace Tests.Jobs.Auditt2
             Directory.CreateDirectory(folder);
         }
 
+        // the habitat-areas database stays: AreasDBCache keeps the first one it opens for the whole test run
         public void Dispose()
         {
             SQLiteConnection.ClearAllPools();
-            try { Directory.Delete(folder, true); } catch { }
+            foreach (string file in Directory.GetFiles(folder))
+                if (Path.GetFileName(file) != "HabitatAreas.db") try { File.Delete(file); } catch { }
         }
 
         // habitat-areas database: every 1-degree cell of lon 0..4, lat 0..4 is land (the same world the other

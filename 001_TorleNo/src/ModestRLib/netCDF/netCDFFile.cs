@@ -444,7 +444,8 @@ namespace ModestRLib.netCDF
                     foreach (netCDFDimId g in importOptions.GroupBy.Where(op => r.CurrentDims.ContainsKey(op.RealName)))
                         folders.Add(g.Label + "=" + (IsTimeDim(g.RealName) ? ConvertTimeIndexToDateTimeString(currentDataset, r.CurrentDims[g.RealName], g.RealName) : r.CurrentDims[g.RealName].ToString()));
                 r.RasterData.Type = string.Join("/", folders);
-                if (zDim == null) continue;
+                // a variable without the Z dimension stays a plain 2-D raster
+                if (zDim == null || (!zDim.IsConstValue && !r.CurrentDims.ContainsKey(zDim.RealName))) continue;
 
                 double z = constZ;
                 if (!zDim.IsConstValue)

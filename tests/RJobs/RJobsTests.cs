@@ -1,0 +1,100 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using RWizard;
+using Tests.RScripts;
+using Xunit;
+
+namespace Tests.RJobs
+{
+    /// <summary>Jobs of r-program.md that had no test yet, through the running main window (the shared fixture).</summary>
+    [Collection("RScripts")]
+    public class RJobsTests
+    {
+        private readonly RScriptsFixture Fx;
+
+        public RJobsTests(RScriptsFixture Fx)
+        {
+            this.Fx = Fx;
+        }
+
+        // R12: an R script dropped into the watched folder runs by itself
+        [Fact]
+        public void ScriptDroppedIntoTheScriptFolderRuns()
+        {
+            string F = Path.Combine(ProgramProperties.ScriptFolder, "rjobs_" + Guid.NewGuid().ToString("N") + ".r");
+            File.WriteAllText(F, "rj_drop <- 5 * 8\n");
+            try
+            {
+                DateTime Until = DateTime.Now.AddSeconds(30);
+                while (Fx.R("exists(\"rj_drop\")") != "TRUE" && DateTime.Now < Until) Thread.Sleep(200);
+                Assert.Equal("40", Fx.R("rj_drop"));
+            }
+            finally
+            {
+                File.Delete(F);
+            }
+        }
+
+        // R10: R's CRAN is the program's repository setting
+        [Fact]
+        public void RsRepositoryIsTheRepositorySetting()
+        {
+            Assert.Equal(ProgramProperties.Repository, Fx.R("getOption(\"repos\")[[\"CRAN\"]]"));
+        }
+
+        // R27: a click on a call in the function list selects its line
+        [Fact]
+        public void ClickOnACallInTheFunctionListSelectsItsLine()
+        {
+            string Script = "x <- c(4, 5, 6)\n# mean of x\nm <- mean(x)\n";
+            bool Old = ProgramProperties.UseRParser;
+            try
+            {
+                int Start = Fx.Ui(() =>
+                {
+                    ProgramProperties.UseRParser = false;
+                    RWizard.RScripts S = Fx.Scripts;
+                    S.AddNewScript("", "fnclick", Script);
+                    S.UpdateFnTree();
+                    TreeView Fns = RScriptsFixture.Field<TreeView>(S, "treeViewRParseFns");
+                    typeof(RWizard.RScripts).GetMethod("treeViewRParseFns_NodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(S, new object[] { Fns, new TreeNodeMouseClickEventArgs(Fns.Nodes[0], MouseButtons.Left, 1, 0, 0) });
+                    return S.CurrentScriptTextBox.SelectionStart;
+                });
+                Assert.Equal(Script.IndexOf("m <- mean"), Start);
+            }
+            finally
+            {
+                ProgramProperties.UseRParser = Old;
+            }
+        }
+
+        // R34: a help link to a function with dots in its name asks for that function of the page's package
+        [Fact]
+        public void HelpLinkWithDotsAsksForTheWholeFunctionName()
+        {
+            RFunctionMan Man = RFunctionMan.Parse("\\name{f}\\alias{f}\\usage{f(x)}\\arguments{\\item{x}{see \\link{as.data.frame}.}}", new RPackage());
+            Man.Package.Name = "base";
+            RWFunctionEditor Ed = new RWFunctionEditor(Man, new List<string>(), new Hashtable(), Man.NameSection, new RCommandReference(), new List<string>(),
+                null, "", false, new List<string>(), new List<string>(), new List<string>(), new RDataUserControl(), false);
+            try
+            {
+                string[] Asked = null;
+                Ed.HelpRequested += (s, a) => Asked = a;
+                typeof(RWFunctionEditor).GetMethod("richTextBoxNodeHelp_LinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(Ed, new object[] { Ed, new LinkClickedEventArgs("as.data.frame") });
+                Assert.Equal(new[] { "base", "as.data.frame" }, Asked);
+            }
+            finally
+            {
+                Ed.Dispose();
+            }
+        }
+    }
+}
