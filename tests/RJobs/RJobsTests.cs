@@ -56,7 +56,7 @@ namespace Tests.RJobs
             bool Old = ProgramProperties.UseRParser;
             try
             {
-                int Start = Fx.Ui(() =>
+                string Start = Fx.Ui(() =>
                 {
                     ProgramProperties.UseRParser = false;
                     RWizard.RScripts S = Fx.Scripts;
@@ -65,14 +65,50 @@ namespace Tests.RJobs
                     TreeView Fns = RScriptsFixture.Field<TreeView>(S, "treeViewRParseFns");
                     typeof(RWizard.RScripts).GetMethod("treeViewRParseFns_NodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
                         .Invoke(S, new object[] { Fns, new TreeNodeMouseClickEventArgs(Fns.Nodes[0], MouseButtons.Left, 1, 0, 0) });
-                    return S.CurrentScriptTextBox.SelectionStart;
+                    return S.CurrentScriptTextBox.SelectedText.Trim();
                 });
-                Assert.Equal(Script.IndexOf("m <- mean"), Start);
+                Assert.Equal("m <- mean(x)", Start);
             }
             finally
             {
                 ProgramProperties.UseRParser = Old;
             }
+        }
+
+        [Fact]
+        public void ExploreClicks()
+        {
+            string Script = "x <- c(4, 5, 6)\n# mean of x\nf <- function(a) {\n  b <- sum(a)\n  b\n}\nif (x[1] > 2) {\n  print(mean(x))\n} else {\n  print(2)\n}\nfor (i in 1:2) {\n  y <- max(x)\n}\nz <- with(data.frame(q = 1), q + abs(-1))\nm <- round(mean(x), 1)\n";
+            bool Old = ProgramProperties.UseRParser;
+            List<string> Errors = new List<string>();
+            try
+            {
+                foreach (bool Mode in new[] { false, true })
+                    Fx.Ui(() =>
+                    {
+                        ProgramProperties.UseRParser = Mode;
+                        RWizard.RScripts S = Fx.Scripts;
+                        S.AddNewScript("", "explore", Script);
+                        S.UpdateFnTree();
+                        TreeView Fns = RScriptsFixture.Field<TreeView>(S, "treeViewRParseFns");
+                        List<TreeNode> All = new List<TreeNode>();
+                        Action<TreeNodeCollection> Walk = null;
+                        Walk = Ns => { foreach (TreeNode N in Ns) { All.Add(N); Walk(N.Nodes); } };
+                        Walk(Fns.Nodes);
+                        foreach (TreeNode N in All)
+                            try
+                            {
+                                typeof(RWizard.RScripts).GetMethod("treeViewRParseFns_NodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                                    .Invoke(S, new object[] { Fns, new TreeNodeMouseClickEventArgs(N, MouseButtons.Left, 1, 0, 0) });
+                            }
+                            catch (Exception E) { Errors.Add(Mode + " " + N.Text + ": " + (E.InnerException ?? E).ToString()); }
+                    });
+            }
+            finally
+            {
+                ProgramProperties.UseRParser = Old;
+            }
+            Assert.Empty(Errors);
         }
 
         // R34: a help link to a function with dots in its name asks for that function of the page's package
