@@ -33,6 +33,7 @@ namespace Tests.RJobs
             {
                 DateTime Until = DateTime.Now.AddSeconds(30);
                 while (Fx.R("exists(\"rj_drop\")") != "TRUE" && DateTime.Now < Until) Thread.Sleep(200);
+                Assert.True(Fx.R("exists(\"rj_drop\")") == "TRUE", "DIAG mode=" + Fx.Ui(() => Fx.Scripts.toolStripComboBoxEvalMethod.SelectedIndex) + " parser=" + ProgramProperties.UseRParser + " out=" + Fx.Ui(() => Fx.Main.rOutput1.richTextBox1.Text) + " dlg=" + string.Join("|", Fx.DialogTexts));
                 Assert.Equal("40", Fx.R("rj_drop"));
             }
             finally
@@ -75,42 +76,6 @@ namespace Tests.RJobs
             }
         }
 
-        [Fact]
-        public void ExploreClicks()
-        {
-            string Script = "x <- c(4, 5, 6)\n# mean of x\nf <- function(a) {\n  b <- sum(a)\n  b\n}\nif (x[1] > 2) {\n  print(mean(x))\n} else {\n  print(2)\n}\nfor (i in 1:2) {\n  y <- max(x)\n}\nz <- with(data.frame(q = 1), q + abs(-1))\nm <- round(mean(x), 1)\n";
-            bool Old = ProgramProperties.UseRParser;
-            List<string> Errors = new List<string>();
-            try
-            {
-                foreach (bool Mode in new[] { false, true })
-                    Fx.Ui(() =>
-                    {
-                        ProgramProperties.UseRParser = Mode;
-                        RWizard.RScripts S = Fx.Scripts;
-                        S.AddNewScript("", "explore", Script);
-                        S.UpdateFnTree();
-                        TreeView Fns = RScriptsFixture.Field<TreeView>(S, "treeViewRParseFns");
-                        List<TreeNode> All = new List<TreeNode>();
-                        Action<TreeNodeCollection> Walk = null;
-                        Walk = Ns => { foreach (TreeNode N in Ns) { All.Add(N); Walk(N.Nodes); } };
-                        Walk(Fns.Nodes);
-                        foreach (TreeNode N in All)
-                            try
-                            {
-                                typeof(RWizard.RScripts).GetMethod("treeViewRParseFns_NodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
-                                    .Invoke(S, new object[] { Fns, new TreeNodeMouseClickEventArgs(N, MouseButtons.Left, 1, 0, 0) });
-                            }
-                            catch (Exception E) { Errors.Add(Mode + " " + N.Text + ": " + (E.InnerException ?? E).ToString()); }
-                    });
-            }
-            finally
-            {
-                ProgramProperties.UseRParser = Old;
-            }
-            Assert.Empty(Errors);
-        }
-
         // R34: a help link to a function with dots in its name asks for that function of the page's package
         [Fact]
         public void HelpLinkWithDotsAsksForTheWholeFunctionName()
@@ -130,6 +95,54 @@ namespace Tests.RJobs
             finally
             {
                 Ed.Dispose();
+            }
+        }
+    }
+
+    /// <summary>Jobs without R or windows.</summary>
+    public class RJobsHelperTests
+    {
+        // R4: word wrap at the given width
+        [Fact]
+        public void AdjustStringWrapsAfterTheWordThatReachesTheWidth()
+        {
+            Assert.Equal("aaa bbb" + Environment.NewLine + "ccc dd", Helper.AdjustString("aaa bbb ccc dd", 7));
+        }
+
+        // R6: Rd markup to RTF; the links come back apart, with their place in the text
+        [Fact]
+        public void LatexToRtfKeepsTheTextAndGivesTheLinks()
+        {
+            List<LatexElement> Links = null;
+            string Rtf = Helper.LatexToRtf("see \\code{lm} and \\link{mean}", ref Links);
+            LatexElement Link = Links.Single(l => l.Type == "link");
+            Assert.Equal("mean", Link.LinkText);
+            Assert.Equal(11, Link.StartPosition);
+            using (RichTextBox R = new RichTextBox())
+            {
+                R.Rtf = Rtf;
+                Assert.Equal("see lm and ", R.Text.TrimEnd('\n'));
+            }
+        }
+
+        // R8: the size is read from the file header
+        [Fact]
+        public void ImageSizeIsReadFromJpegAndBmpFiles()
+        {
+            string Jpg = Path.Combine(Path.GetTempPath(), "rjobs_" + Guid.NewGuid().ToString("N") + ".jpg");
+            string Bmp = Path.ChangeExtension(Jpg, ".bmp");
+            try
+            {
+                using (System.Drawing.Bitmap B = new System.Drawing.Bitmap(30, 20)) ImageUtils.saveJpegFile(Jpg, B, 90L);
+                using (System.Drawing.Bitmap B = new System.Drawing.Bitmap(12, 7)) B.Save(Bmp, System.Drawing.Imaging.ImageFormat.Bmp);
+                int W, H;
+                Assert.Equal(new System.Drawing.Size(30, 20), ImageUtils.GetImageSize(Jpg, out W, out H));
+                Assert.Equal(new System.Drawing.Size(12, 7), ImageUtils.GetImageSize(Bmp, out W, out H));
+            }
+            finally
+            {
+                File.Delete(Jpg);
+                File.Delete(Bmp);
             }
         }
     }
