@@ -61,7 +61,21 @@ namespace RWizard
         public static bool AutoRepository = false;
 
         /// <summary>Folder watched for new R scripts, which are run at once (RWizardEngine); created when missing.</summary>
-        public static string ScriptFolder = Path.Combine(AppDataPath, "Scripts");
+        public static string _ScriptFolder = "";
+        public static string ScriptFolder
+        {
+            get
+            {
+                if (_ScriptFolder == "")
+                    return Path.Combine(ApplicationStartupPath, "Scripts");
+                else
+                    return _ScriptFolder;
+            }
+            set
+            {
+                _ScriptFolder = value;
+            }
+        }
         #endregion
 
         #region BasicProperties

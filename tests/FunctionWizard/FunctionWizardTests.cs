@@ -238,6 +238,14 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
     [Collection("RScripts")]
     public class FunctionEditorTests
     {
+        // windows of the editor live on the main window's UI thread (one GUI thread in the process)
+        private readonly Tests.RScripts.RScriptsFixture Fx;
+
+        public FunctionEditorTests(Tests.RScripts.RScriptsFixture Fx)
+        {
+            this.Fx = Fx;
+        }
+
         static RFunctionMan ReadLm()
         {
             RFunctionMan man = RFunctionMan.Parse(RdFiles.Lm, new RPackage());
@@ -264,138 +272,164 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
         [Fact]
         public void LmCallIsBuiltFromTheArgumentsAndRunsInR()
         {
-            RWFunctionEditor ed = Open(ReadLm(), new Hashtable { { "formula", "dist ~ speed" }, { "data", "cars" } });
-            // the user fills one more argument in its text box
-            TextBox method = Field<List<TextBox>>(ed, "TextBoxes").First(t => t.Tag is object[] && ((RFunctionArg)((object[])t.Tag)[0]).Name == "subset");
-            method.Text = "speed > 5";
+            Fx.Ui(() =>
+            {
+                RWFunctionEditor ed = Open(ReadLm(), new Hashtable { { "formula", "dist ~ speed" }, { "data", "cars" } });
+                // the user fills one more argument in its text box
+                TextBox method = Field<List<TextBox>>(ed, "TextBoxes").First(t => t.Tag is object[] && ((RFunctionArg)((object[])t.Tag)[0]).Name == "subset");
+                method.Text = "speed > 5";
 
-            string cmd = ed.CurrentCommand(false);
-            Assert.Equal("lm(formula = dist ~ speed , data = cars , subset = speed > 5)", cmd);
+                string cmd = ed.CurrentCommand(false);
+                Assert.Equal("lm(formula = dist ~ speed , data = cars , subset = speed > 5)", cmd);
 
-            // accepted, the command goes to the caller, which stores the result in a variable
-            string[] created = null;
-            ed.CommandCreated += (s, a) => created = a;
-            Call(ed, "btAccept_Click", ed, EventArgs.Empty);
-            Assert.Equal(new[] { "", "stats", "", cmd }, created);
+                // accepted, the command goes to the caller, which stores the result in a variable
+                string[] created = null;
+                ed.CommandCreated += (s, a) => created = a;
+                Call(ed, "btAccept_Click", ed, EventArgs.Empty);
+                Assert.Equal(new[] { "", "stats", "", cmd }, created);
 
-            string r = RdFiles.RunR("fit <- " + created[3] + "\ncat(round(coef(fit), 3))");
-            Assert.Equal("-20.598 4.102", r);
+                string r = RdFiles.RunR("fit <- " + created[3] + "\ncat(round(coef(fit), 3))");
+                Assert.Equal("-20.598 4.102", r);
+            });
         }
 
         [Fact]
         public void DocumentationTreeShowsSectionsAndArgumentHelp()
         {
-            RWFunctionEditor ed = Open(ReadLm(), new Hashtable());
-            TreeView tree = Field<TreeView>(ed, "treeViewFunction");
-            TreeNode root = tree.Nodes[0];
-            Assert.Equal("lm", root.Text);
-            Assert.Equal(new[] { "Description", "Usage", "Arguments", "Return Value", "Details", "Examples", "References", "Author", "Alias", "Title", "Keywords", "SeeAlso" },
-                root.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray());
-            // two usage forms: one argument list per form
-            TreeNode args = root.Nodes[2];
-            Assert.Equal(new[] { "lm", "\\method{print}{lm}" }, args.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray());
+            Fx.Ui(() =>
+            {
+                RWFunctionEditor ed = Open(ReadLm(), new Hashtable());
+                TreeView tree = Field<TreeView>(ed, "treeViewFunction");
+                TreeNode root = tree.Nodes[0];
+                Assert.Equal("lm", root.Text);
+                Assert.Equal(new[] { "Description", "Usage", "Arguments", "Return Value", "Details", "Examples", "References", "Author", "Alias", "Title", "Keywords", "SeeAlso" },
+                    root.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray());
+                // two usage forms: one argument list per form
+                TreeNode args = root.Nodes[2];
+                Assert.Equal(new[] { "lm", "\\method{print}{lm}" }, args.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray());
 
-            string old = ProgramProperties.CurrentManualExtension;
-            ProgramProperties.CurrentManualExtension = "_default";
-            try
-            {
-                tree.SelectedNode = args.Nodes[0].Nodes.Cast<TreeNode>().First(n => n.Text == "method");
-                Call(ed, "treeViewFunction_AfterSelect", tree, new TreeViewEventArgs(tree.SelectedNode));
-                RichTextBox help = Field<RichTextBox>(ed, "richTextBoxNodeHelp");
-                Assert.Equal("the method to be used; \"qr\" only, 100% sure.\nDefault Value: \"qr\"", help.Text.Replace("\r", "").TrimEnd('\n'));
-            }
-            finally
-            {
-                ProgramProperties.CurrentManualExtension = old;
-            }
+                string old = ProgramProperties.CurrentManualExtension;
+                ProgramProperties.CurrentManualExtension = "_default";
+                try
+                {
+                    tree.SelectedNode = args.Nodes[0].Nodes.Cast<TreeNode>().First(n => n.Text == "method");
+                    Call(ed, "treeViewFunction_AfterSelect", tree, new TreeViewEventArgs(tree.SelectedNode));
+                    RichTextBox help = Field<RichTextBox>(ed, "richTextBoxNodeHelp");
+                    Assert.Equal("the method to be used; \"qr\" only, 100% sure.\nDefault Value: \"qr\"", help.Text.Replace("\r", "").TrimEnd('\n'));
+                }
+                finally
+                {
+                    ProgramProperties.CurrentManualExtension = old;
+                }
+            });
         }
 
         [Fact]
         public void PickedVariantBuildsItsOwnCall()
         {
-            RFunctionMan paste = RFunctionMan.Parse("\\name{paste}\\usage{\npaste (\\dots, sep = \" \", collapse = NULL)\npaste0(\\dots, collapse = NULL)\n}", new RPackage());
-            RWFunctionEditor ed = new RWFunctionEditor(paste, new List<string> { "\"a\"", "1:2" }, new Hashtable { { "collapse", "\"+\"" } }, "paste0", new RCommandReference(), new List<string>(),
-                null, "", false, new List<string> { "\"a\"", "1:2", "collapse = \"+\"" }, new List<string>(), new List<string>(), new RDataUserControl(), false);
-            string cmd = ed.CurrentCommand(false);
-            Assert.Equal("paste0(\"a\", 1:2 , collapse = \"+\")", cmd);
-            Assert.Equal("a1+a2", RdFiles.RunR("cat(" + cmd + ")"));
+            Fx.Ui(() =>
+            {
+                RFunctionMan paste = RFunctionMan.Parse("\\name{paste}\\usage{\npaste (\\dots, sep = \" \", collapse = NULL)\npaste0(\\dots, collapse = NULL)\n}", new RPackage());
+                RWFunctionEditor ed = new RWFunctionEditor(paste, new List<string> { "\"a\"", "1:2" }, new Hashtable { { "collapse", "\"+\"" } }, "paste0", new RCommandReference(), new List<string>(),
+                    null, "", false, new List<string> { "\"a\"", "1:2", "collapse = \"+\"" }, new List<string>(), new List<string>(), new RDataUserControl(), false);
+                string cmd = ed.CurrentCommand(false);
+                Assert.Equal("paste0(\"a\", 1:2 , collapse = \"+\")", cmd);
+                Assert.Equal("a1+a2", RdFiles.RunR("cat(" + cmd + ")"));
+            });
         }
 
         [Fact]
         public void LoadedCsvIsBoundToTheDataArgumentAndSaveWritesBackToIt()
         {
-            string file = Path.Combine(Path.GetTempPath(), "fwiz_" + Guid.NewGuid().ToString("N") + ".csv");
-            File.WriteAllText(file, "dist,speed\n2,4\n10,7\n");
-            string oldDec = ProgramProperties.DecimalSeparator;
-            ProgramProperties.DecimalSeparator = ".";
-            try
+            Fx.Ui(() =>
             {
-                RWFunctionEditor ed = Open(ReadLm(), new Hashtable { { "formula", "dist ~ speed" } });
-                bool applied = false, withFilter = false;
-                ed.GetType().GetMethod("LoadDataFile", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(ed, new object[] { file, true, applied, file, withFilter });
+                string file = Path.Combine(Path.GetTempPath(), "fwiz_" + Guid.NewGuid().ToString("N") + ".csv");
+                File.WriteAllText(file, "dist,speed\n2,4\n10,7\n");
+                string oldDec = ProgramProperties.DecimalSeparator;
+                ProgramProperties.DecimalSeparator = ".";
+                try
+                {
+                    RWFunctionEditor ed = Open(ReadLm(), new Hashtable { { "formula", "dist ~ speed" } });
+                    bool applied = false, withFilter = false;
+                    ed.GetType().GetMethod("LoadDataFile", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(ed, new object[] { file, true, applied, file, withFilter });
 
-                Assert.Equal("lm(formula = dist ~ speed , data = data)", ed.CurrentCommand(false));
-                Assert.Equal("data<-read.csv(\"" + file + "\",header=TRUE,encoding=\"latin1\")", Field<string>(ed, "CommandPre"));
+                    Assert.Equal("lm(formula = dist ~ speed , data = data)", ed.CurrentCommand(false));
+                    Assert.Equal("data<-read.csv(\"" + file + "\",header=TRUE,encoding=\"latin1\")", Field<string>(ed, "CommandPre"));
 
-                // an edited cell is saved to the loaded file itself, without asking for a name
-                DataGridView grid = Field<DataGridView>(ed, "dataGridView111");
-                grid.Rows[1].Cells[0].Value = "12";
-                Call(ed, "toolStripButtonSave_Click", ed, EventArgs.Empty);
-                Assert.Equal(new[] { "dist, speed", "2, 4", "12, 7" }, File.ReadAllLines(file).Where(l => l != "").ToArray());
-            }
-            finally
-            {
-                ProgramProperties.DecimalSeparator = oldDec;
-                File.Delete(file);
-            }
+                    // an edited cell is saved to the loaded file itself, without asking for a name
+                    DataGridView grid = Field<DataGridView>(ed, "dataGridView111");
+                    grid.Rows[1].Cells[0].Value = "12";
+                    Call(ed, "toolStripButtonSave_Click", ed, EventArgs.Empty);
+                    Assert.Equal(new[] { "dist, speed", "2, 4", "12, 7" }, File.ReadAllLines(file).Where(l => l != "").ToArray());
+                }
+                finally
+                {
+                    ProgramProperties.DecimalSeparator = oldDec;
+                    File.Delete(file);
+                }
+            });
         }
 
         [Fact]
         public void HelpButtonAsksForTheHelpOfTheShownForm()
         {
-            RWFunctionEditor ed = Open(ReadLm(), new Hashtable());
-            string[] asked = null;
-            ed.HelpRequested += (s, a) => asked = a;
-            Call(ed, "buttonHtmlHelp_Click", ed, EventArgs.Empty);
-            Assert.Equal(new[] { "stats", "lm" }, asked);
+            Fx.Ui(() =>
+            {
+                RWFunctionEditor ed = Open(ReadLm(), new Hashtable());
+                string[] asked = null;
+                ed.HelpRequested += (s, a) => asked = a;
+                Call(ed, "buttonHtmlHelp_Click", ed, EventArgs.Empty);
+                Assert.Equal(new[] { "stats", "lm" }, asked);
 
-            // a function link in the help text of an argument asks for that function's help
-            ed.Show();
-            TreeView tree = Field<TreeView>(ed, "treeViewFunction");
-            tree.SelectedNode = tree.Nodes[0].Nodes[2].Nodes[0].Nodes[0];   // lm: formula
-            Call(ed, "treeViewFunction_AfterSelect", tree, new TreeViewEventArgs(tree.SelectedNode));
-            RichTextBox help = Field<RichTextBox>(ed, "richTextBoxNodeHelp");
-            Assert.Equal("an object of class \"formula\".", help.Text.TrimEnd('\n'));
-            System.Drawing.Point p = help.GetPositionFromCharIndex(help.Text.IndexOf("formula") + 2);
-            typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(help, new object[] { new MouseEventArgs(MouseButtons.Left, 1, p.X + 1, p.Y + 2, 0) });
-            Assert.Equal(new[] { "stats", "formula" }, asked);
-            ed.Close();
+                // a function link in the help text of an argument asks for that function's help
+                ed.Show();
+                TreeView tree = Field<TreeView>(ed, "treeViewFunction");
+                tree.SelectedNode = tree.Nodes[0].Nodes[2].Nodes[0].Nodes[0];   // lm: formula
+                Call(ed, "treeViewFunction_AfterSelect", tree, new TreeViewEventArgs(tree.SelectedNode));
+                RichTextBox help = Field<RichTextBox>(ed, "richTextBoxNodeHelp");
+                Assert.Equal("an object of class \"formula\".", help.Text.TrimEnd('\n'));
+                System.Drawing.Point p = help.GetPositionFromCharIndex(help.Text.IndexOf("formula") + 2);
+                typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(help, new object[] { new MouseEventArgs(MouseButtons.Left, 1, p.X + 1, p.Y + 2, 0) });
+                Assert.Equal(new[] { "stats", "formula" }, asked);
+                ed.Close();
+            });
         }
     }
 
     [Collection("RScripts")]
     public class ValuePickerTests
     {
+        // windows of the editor live on the main window's UI thread (one GUI thread in the process)
+        private readonly Tests.RScripts.RScriptsFixture Fx;
+
+        public ValuePickerTests(Tests.RScripts.RScriptsFixture Fx)
+        {
+            this.Fx = Fx;
+        }
+
         [Fact]
         public void ValueListGivesAnRVector()
         {
-            SelectValueDialog d = new SelectValueDialog(true, false, false);
-            d.checkedListBoxValues.Items.Add("red");
-            d.checkedListBoxValues.Items.Add("green", true);
-            d.checkedListBoxValues.Items.Add("blue", true);
-            d.comboBoxVectorFormula.SelectedIndex = 0;
-            Assert.Equal("c(\"green\", \"blue\")", d.GetValues());
+            Fx.Ui(() =>
+            {
+                SelectValueDialog d = new SelectValueDialog(true, false, false);
+                d.checkedListBoxValues.Items.Add("red");
+                d.checkedListBoxValues.Items.Add("green", true);
+                d.checkedListBoxValues.Items.Add("blue", true);
+                d.comboBoxVectorFormula.SelectedIndex = 0;
+                Assert.Equal("c(\"green\", \"blue\")", d.GetValues());
 
-            SelectValueDialog single = new SelectValueDialog(false, true, true);
-            single.listBox1.Items.Add("speed");
-            single.listBox1.SetSelected(0, true);
-            single.comboBoxVectorFormula.SelectedIndex = 0;
-            Assert.Equal("speed", single.GetValues());
-            single.comboBoxVectorFormula.SelectedIndex = 1;
-            single.SetFormula("dist ~ speed");
-            Assert.Equal("dist ~ speed", single.GetValues());
+                SelectValueDialog single = new SelectValueDialog(false, true, true);
+                single.listBox1.Items.Add("speed");
+                single.listBox1.SetSelected(0, true);
+                single.comboBoxVectorFormula.SelectedIndex = 0;
+                Assert.Equal("speed", single.GetValues());
+                single.comboBoxVectorFormula.SelectedIndex = 1;
+                single.SetFormula("dist ~ speed");
+                Assert.Equal("dist ~ speed", single.GetValues());
+            });
         }
     }
 }

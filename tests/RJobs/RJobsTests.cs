@@ -27,13 +27,13 @@ namespace Tests.RJobs
         [Fact]
         public void ScriptDroppedIntoTheScriptFolderRuns()
         {
+            Fx.Ui(() => Fx.Scripts.toolStripComboBoxEvalMethod.SelectedIndex = 1);
             string F = Path.Combine(ProgramProperties.ScriptFolder, "rjobs_" + Guid.NewGuid().ToString("N") + ".r");
             File.WriteAllText(F, "rj_drop <- 5 * 8\n");
             try
             {
                 DateTime Until = DateTime.Now.AddSeconds(30);
                 while (Fx.R("exists(\"rj_drop\")") != "TRUE" && DateTime.Now < Until) Thread.Sleep(200);
-                Assert.True(Fx.R("exists(\"rj_drop\")") == "TRUE", "DIAG mode=" + Fx.Ui(() => Fx.Scripts.toolStripComboBoxEvalMethod.SelectedIndex) + " parser=" + ProgramProperties.UseRParser + " out=" + Fx.Ui(() => Fx.Main.rOutput1.richTextBox1.Text) + " dlg=" + string.Join("|", Fx.DialogTexts));
                 Assert.Equal("40", Fx.R("rj_drop"));
             }
             finally
@@ -82,26 +82,34 @@ namespace Tests.RJobs
         {
             RFunctionMan Man = RFunctionMan.Parse("\\name{f}\\alias{f}\\usage{f(x)}\\arguments{\\item{x}{see \\link{as.data.frame}.}}", new RPackage());
             Man.Package.Name = "base";
-            RWFunctionEditor Ed = new RWFunctionEditor(Man, new List<string>(), new Hashtable(), Man.NameSection, new RCommandReference(), new List<string>(),
-                null, "", false, new List<string>(), new List<string>(), new List<string>(), new RDataUserControl(), false);
+            RWFunctionEditor Ed = Fx.Ui(() => new RWFunctionEditor(Man, new List<string>(), new Hashtable(), Man.NameSection, new RCommandReference(), new List<string>(),
+                null, "", false, new List<string>(), new List<string>(), new List<string>(), new RDataUserControl(), false));
             try
             {
                 string[] Asked = null;
                 Ed.HelpRequested += (s, a) => Asked = a;
-                typeof(RWFunctionEditor).GetMethod("richTextBoxNodeHelp_LinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(Ed, new object[] { Ed, new LinkClickedEventArgs("as.data.frame") });
+                Fx.Ui(() => typeof(RWFunctionEditor).GetMethod("richTextBoxNodeHelp_LinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(Ed, new object[] { Ed, new LinkClickedEventArgs("as.data.frame") }));
                 Assert.Equal(new[] { "base", "as.data.frame" }, Asked);
             }
             finally
             {
-                Ed.Dispose();
+                Fx.Ui(() => Ed.Dispose());
             }
         }
     }
 
-    /// <summary>Jobs without R or windows.</summary>
+    /// <summary>Helper jobs; controls are made on the main window's UI thread (one GUI thread in the process).</summary>
+    [Collection("RScripts")]
     public class RJobsHelperTests
     {
+        private readonly RScriptsFixture Fx;
+
+        public RJobsHelperTests(RScriptsFixture Fx)
+        {
+            this.Fx = Fx;
+        }
+
         // R4: word wrap at the given width
         [Fact]
         public void AdjustStringWrapsAfterTheWordThatReachesTheWidth()
@@ -114,15 +122,18 @@ namespace Tests.RJobs
         public void LatexToRtfKeepsTheTextAndGivesTheLinks()
         {
             List<LatexElement> Links = null;
-            string Rtf = Helper.LatexToRtf("see \\code{lm} and \\link{mean}", ref Links);
+            string Rtf = Fx.Ui(() => Helper.LatexToRtf("see \\code{lm} and \\link{mean}", ref Links));
             LatexElement Link = Links.Single(l => l.Type == "link");
             Assert.Equal("mean", Link.LinkText);
             Assert.Equal(11, Link.StartPosition);
-            using (RichTextBox R = new RichTextBox())
+            Assert.Equal("see lm and ", Fx.Ui(() =>
             {
-                R.Rtf = Rtf;
-                Assert.Equal("see lm and ", R.Text.TrimEnd('\n'));
-            }
+                using (RichTextBox R = new RichTextBox())
+                {
+                    R.Rtf = Rtf;
+                    return R.Text.TrimEnd('\n');
+                }
+            }));
         }
 
         // R8: the size is read from the file header
