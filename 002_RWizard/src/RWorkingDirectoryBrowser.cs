@@ -60,6 +60,8 @@ namespace RWizard
             PerformLayout();
 
             UpdateDelegate = new Update(UpdateList);
+            // the handle belongs to this (UI) thread, so that the watcher's Invoke runs UpdateList here even while the browser is hidden
+            CreateHandle();
         }
 
         /// <summary>Fills the list with the sub-folders and files of the work folder.</summary>
