@@ -60,13 +60,19 @@ namespace RWizard
             PerformLayout();
 
             UpdateDelegate = new Update(UpdateList);
-            // the handle belongs to this (UI) thread, so that the watcher's Invoke runs UpdateList here even while the browser is hidden
-            CreateHandle();
+        }
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            UpdateList();
         }
 
         /// <summary>Fills the list with the sub-folders and files of the work folder.</summary>
         public void UpdateList()
         {
+            // Without a handle (never shown), Invoke runs this on the watcher's thread: the list is filled when the handle is made.
+            if (!IsHandleCreated) return;
             string Folder = ProgramProperties.Workfolder;
             labelFolder.Text = Folder;
             listViewFiles.BeginUpdate();

@@ -112,7 +112,9 @@ namespace Tests.RScripts
 
         public void Dispose()
         {
-            try { Ui(() => Main.Close()); } catch (Exception) { }
+            // the UI thread must end, or its message loop takes the X events that later tests' windows wait for
+            try { Ui(() => { Main.Close(); Application.ExitThread(); }); } catch (Exception) { }
+            UiThread.Join(TimeSpan.FromSeconds(30));
         }
     }
 
