@@ -113,8 +113,9 @@ namespace Tests.RScripts
         public void Dispose()
         {
             // the UI thread must end, or its message loop takes the X events that later tests' windows wait for
-            try { Ui(() => { Main.Close(); Application.ExitThread(); }); } catch (Exception) { }
-            UiThread.Join(TimeSpan.FromSeconds(30));
+            try { Ui(() => { try { Main.Close(); } finally { Application.ExitThread(); } }); } catch (Exception) { }
+            if (!UiThread.Join(TimeSpan.FromSeconds(30))) UiThread.Abort();
+            UiThread.Join(TimeSpan.FromSeconds(10));
         }
     }
 
