@@ -80,7 +80,6 @@ namespace RWizard
             rGraphicWindow1.Engine = Engine;
             rDataUserControl1.Engine = Engine;
             rWorkingDirectoryBrowser1.Engine = Engine;
-            rWorkingDirectoryBrowser1.UpdateList();
 
             // 8: the script editor
             rScripts1.MainForm = this;
