@@ -8,20 +8,20 @@ using ModestRLib.Rasters;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditt1
+namespace Tests.Jobs.MapsAndRanges
 {
     /// <summary>
     /// Jobs T13, T14, T19, T24 and T25 of jobs/torleno.md, opened under Xvfb from their entry points.
     /// Run apart from the other test classes: Application.OpenForms is process-wide, so windows of
     /// tests running at the same time could be taken for one another.
     /// </summary>
-    [Collection("Auditt1Gui")]
-    public class Auditt1DialogsTests : IDisposable
+    [Collection("MapsAndRangesGui")]
+    public class CommonDialogsTests : IDisposable
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "auditt1_dlg_" + Guid.NewGuid().ToString("N"));
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "dialogs_" + Guid.NewGuid().ToString("N"));
         private Exception idleError;
 
-        public Auditt1DialogsTests()
+        public CommonDialogsTests()
         {
             Directory.CreateDirectory(dir);
         }
@@ -201,6 +201,6 @@ namespace Tests.Jobs.Auditt1
         }
     }
 
-    [CollectionDefinition("Auditt1Gui", DisableParallelization = true)]
-    public class Auditt1GuiCollection { }
+    [CollectionDefinition("MapsAndRangesGui", DisableParallelization = true)]
+    public class MapsAndRangesGuiCollection { }
 }

@@ -8,11 +8,11 @@ using ModestRLib.Geometry;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditt2
+namespace Tests.Jobs.MapDataAndPaint
 {
     public class RasterizeAndSamplesTests : IDisposable
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "auditt2_" + Guid.NewGuid().ToString("N"));
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "mapdata_" + Guid.NewGuid().ToString("N"));
 
         public RasterizeAndSamplesTests()
         {

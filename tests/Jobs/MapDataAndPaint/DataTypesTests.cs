@@ -8,7 +8,7 @@ using TorleNo;
 using Xurxo;
 using Xunit;
 
-namespace Tests.Jobs.Auditt2
+namespace Tests.Jobs.MapDataAndPaint
 {
     public class DataTypesTests
     {
@@ -142,7 +142,7 @@ namespace Tests.Jobs.Auditt2
         [Fact]
         public void T46_GridIndexFindsThePolygonsOfACellAndReadsBack()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "auditt2_mr_" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Path.GetTempPath(), "mapdata_mr_" + Guid.NewGuid().ToString("N"));
             try
             {
                 // 100 x 100 units in 10 x 10 cells of 10 units

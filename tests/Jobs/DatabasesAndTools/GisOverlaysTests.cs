@@ -11,12 +11,12 @@ using ModestRLib.Rasters;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditt3
+namespace Tests.Jobs.DatabasesAndTools
 {
     // T53, T58. T53: the test acts as the GIS main window (ModestRGISMainForm) that hands itself to the helpers
-    public class Auditt3GisTests : IDisposable
+    public class GisOverlaysTests : IDisposable
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "auditt3_gis_" + Guid.NewGuid().ToString("N"));
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "tools_gis_" + Guid.NewGuid().ToString("N"));
 
         // the world (-180..180, -90..90) shown on 720 x 360 pixels: 2 pixels per degree
         private class GisHost : Form, ModestRGISMainForm
@@ -70,7 +70,7 @@ namespace Tests.Jobs.Auditt3
             public MRSelectionNode.NameMode ShapeNameStyle { get { return default(MRSelectionNode.NameMode); } }
         }
 
-        public Auditt3GisTests()
+        public GisOverlaysTests()
         {
             Directory.CreateDirectory(Path.Combine(folder, "VisualData"));
         }

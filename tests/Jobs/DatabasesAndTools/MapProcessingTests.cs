@@ -10,14 +10,14 @@ using ModestRLib.Rasters;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditt3
+namespace Tests.Jobs.DatabasesAndTools
 {
     // T60, T63, T64, T65, T69, T72, T75
-    public class Auditt3MapsTests : IDisposable
+    public class MapProcessingTests : IDisposable
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "auditt3_maps_" + Guid.NewGuid().ToString("N"));
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "tools_maps_" + Guid.NewGuid().ToString("N"));
 
-        public Auditt3MapsTests()
+        public MapProcessingTests()
         {
             Directory.CreateDirectory(folder);
         }

@@ -6,7 +6,7 @@ using ModestRLib.Geometry;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditt2
+namespace Tests.Jobs.MapDataAndPaint
 {
     public class KMLImportTests
     {
@@ -22,7 +22,7 @@ namespace Tests.Jobs.Auditt2
         [Fact]
         public void T35_OneKMLGivesAMapPerSpeciesWithFillsAndSamples()
         {
-            string file = Path.Combine(Path.GetTempPath(), "auditt2_" + Guid.NewGuid().ToString("N") + ".kml");
+            string file = Path.Combine(Path.GetTempPath(), "mapdata_" + Guid.NewGuid().ToString("N") + ".kml");
             File.WriteAllText(file, Kml);
             try
             {

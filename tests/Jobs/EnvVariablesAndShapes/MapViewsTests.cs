@@ -10,16 +10,16 @@ using ModestRLib.Rasters;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditl2
+namespace Tests.Jobs.EnvVariablesAndShapes
 {
     /// <summary>Jobs L46 (GL map picture) and L47 (viewer launch): only the failure they report; L51 (3-D options control), L67 (raster drawn on the map picture).</summary>
     // the wait windows are process-wide: the tests that open them run one at a time
-    [Collection("Auditl2 wait windows")]
-    public class Auditl2ViewsTests : IDisposable
+    [Collection("EnvVariables wait windows")]
+    public class MapViewsTests : IDisposable
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "auditl2_views_" + Guid.NewGuid().ToString("N"));
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "envvars_views_" + Guid.NewGuid().ToString("N"));
 
-        public Auditl2ViewsTests() { Directory.CreateDirectory(Path.Combine(dir, "VisualData")); }
+        public MapViewsTests() { Directory.CreateDirectory(Path.Combine(dir, "VisualData")); }
 
         public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
 

@@ -13,17 +13,17 @@ using ModestRLib.Shapefile;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditl2
+namespace Tests.Jobs.EnvVariablesAndShapes
 {
     /// <summary>Jobs L62-L64 (clipped exports with their report), L70-L71 (shapefile import), L77 (two-bar wait window).
     /// The land world is lon 0..4, lat 0..4, as in the other areas' tests (the habitat-areas cache is process-wide).</summary>
     // the wait windows are process-wide: the tests that open them run one at a time
-    [Collection("Auditl2 wait windows")]
-    public class Auditl2ShapesAndExportsTests : IDisposable
+    [Collection("EnvVariables wait windows")]
+    public class ShapesAndExportsTests : IDisposable
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "auditl2_shapes_" + Guid.NewGuid().ToString("N"));
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "envvars_shapes_" + Guid.NewGuid().ToString("N"));
 
-        public Auditl2ShapesAndExportsTests() { Directory.CreateDirectory(dir); }
+        public ShapesAndExportsTests() { Directory.CreateDirectory(dir); }
 
         public void Dispose()
         {

@@ -8,11 +8,11 @@ using System.Windows.Forms;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditt2
+namespace Tests.Jobs.MapDataAndPaint
 {
     public class DbAndDefaultsTests : IDisposable
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "auditt2_db_" + Guid.NewGuid().ToString("N"));
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "mapdata_db_" + Guid.NewGuid().ToString("N"));
 
         public DbAndDefaultsTests()
         {

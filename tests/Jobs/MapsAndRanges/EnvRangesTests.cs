@@ -9,16 +9,16 @@ using ModestRLib.Rasters;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditt1
+namespace Tests.Jobs.MapsAndRanges
 {
     /// <summary>
     /// Jobs T18 and T22 of jobs/torleno.md: accepted range of one variable, level-of-detail polygon index.
     /// </summary>
-    public class Auditt1RangesTests : IDisposable
+    public class EnvRangesTests : IDisposable
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "auditt1_rng_" + Guid.NewGuid().ToString("N"));
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "ranges_rng_" + Guid.NewGuid().ToString("N"));
 
-        public Auditt1RangesTests()
+        public EnvRangesTests()
         {
             Directory.CreateDirectory(dir);
         }

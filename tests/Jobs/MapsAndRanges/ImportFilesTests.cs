@@ -9,19 +9,19 @@ using ModestRLib.Geometry;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditt1
+namespace Tests.Jobs.MapsAndRanges
 {
     /// <summary>
     /// Jobs T11 and T15 of jobs/torleno.md: country/province .DAT import into a shapes DB, random-access
     /// ESRI ASCII grid reader.
     /// </summary>
-    public class Auditt1FilesTests : IDisposable
+    public class ImportFilesTests : IDisposable
     {
         private readonly string dir;
 
-        public Auditt1FilesTests()
+        public ImportFilesTests()
         {
-            dir = Path.Combine(Path.GetTempPath(), "auditt1_files_" + Guid.NewGuid().ToString("N"));
+            dir = Path.Combine(Path.GetTempPath(), "ranges_files_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
         }
 

@@ -15,12 +15,12 @@ using ModestRLib.Rasters;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditl1
+namespace Tests.Jobs.EnvAnalysis
 {
     /// <summary>Jobs L20, L24, L25, L27, L28: 3-D variables on a 4x4 grid of 30' cells (lon 0..2, lat 0..2) at Z = 0 and 10.</summary>
     public class Layers3DJobsTests : IDisposable
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "auditl1_3d_" + Guid.NewGuid().ToString("N"));
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "envanalysis_3d_" + Guid.NewGuid().ToString("N"));
 
         public Layers3DJobsTests() { Directory.CreateDirectory(dir); }
 

@@ -11,17 +11,17 @@ using ModestRLib.Rasters;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditl1
+namespace Tests.Jobs.EnvAnalysis
 {
     // Not run in parallel with other areas: the region viewer (L23) and L9 drive the static wait windows.
-    [CollectionDefinition("Auditl1 wait windows", DisableParallelization = true)]
-    public class Auditl1WaitWindowsCollection { }
+    [CollectionDefinition("EnvAnalysis wait windows", DisableParallelization = true)]
+    public class EnvAnalysisWaitWindowsCollection { }
 
     /// <summary>Jobs L14 (CSV of k-means), L23 (region viewer), L29 (grouped by taxonomy through the species DB) and L30 (CSV outputs).</summary>
-    [Collection("Auditl1 wait windows")]
+    [Collection("EnvAnalysis wait windows")]
     public class EnvOverlapJobsTests : IDisposable
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "auditl1_env_" + Guid.NewGuid().ToString("N"));
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "envanalysis_env_" + Guid.NewGuid().ToString("N"));
 
         public EnvOverlapJobsTests() { Directory.CreateDirectory(dir); }
 

@@ -11,19 +11,19 @@ using ModestRLib.Geometry;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditt1
+namespace Tests.Jobs.MapsAndRanges
 {
     /// <summary>
     /// Jobs T1, T3, T4, T7, T8, T20, T21 of jobs/torleno.md: SQL helper, brush and colour packing,
     /// CSV helpers, lon/lat boxes, Clipper polygon text and expression evaluation.
     /// </summary>
-    public class Auditt1BasicsTests : IDisposable
+    public class CoreTypesTests : IDisposable
     {
         private readonly string dir;
 
-        public Auditt1BasicsTests()
+        public CoreTypesTests()
         {
-            dir = Path.Combine(Path.GetTempPath(), "auditt1_" + Guid.NewGuid().ToString("N"));
+            dir = Path.Combine(Path.GetTempPath(), "coretypes_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
         }
 

@@ -13,17 +13,17 @@ using ModestRLib.VIF;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditl2
+namespace Tests.Jobs.EnvVariablesAndShapes
 {
     /// <summary>Jobs L50 (netCDF import options), L52-L54, L56-L61, L65, L74-L75: rasters of 1-degree cells over the land world
     /// lon 0..4, lat 0..4 that the other areas' tests use too (the habitat-areas cache is process-wide).</summary>
     // the wait windows are process-wide: the tests that open them run one at a time
-    [Collection("Auditl2 wait windows")]
-    public class Auditl2RastersTests : IDisposable
+    [Collection("EnvVariables wait windows")]
+    public class EnvRastersTests : IDisposable
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "auditl2_rasters_" + Guid.NewGuid().ToString("N"));
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "envvars_rasters_" + Guid.NewGuid().ToString("N"));
 
-        public Auditl2RastersTests() { Directory.CreateDirectory(dir); }
+        public EnvRastersTests() { Directory.CreateDirectory(dir); }
 
         public void Dispose()
         {

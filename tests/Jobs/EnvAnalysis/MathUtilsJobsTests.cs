@@ -4,7 +4,7 @@ using System.Linq;
 using MathUtils;
 using Xunit;
 
-namespace Tests.Jobs.Auditl1
+namespace Tests.Jobs.EnvAnalysis
 {
     /// <summary>Jobs L1-L8 (MathUtils): expected values worked out by hand in the comments.</summary>
     public class MathUtilsJobsTests

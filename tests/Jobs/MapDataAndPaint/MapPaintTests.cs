@@ -8,11 +8,11 @@ using ModestRLib.Geometry;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditt2
+namespace Tests.Jobs.MapDataAndPaint
 {
     public class MapPaintTests : IDisposable
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "auditt2_mp_" + Guid.NewGuid().ToString("N"));
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "mapdata_mp_" + Guid.NewGuid().ToString("N"));
         private readonly UserControl glHost = new UserControl();
 
         public MapPaintTests()
@@ -148,7 +148,7 @@ namespace Tests.Jobs.Auditt2
     }
 }
 
-namespace Tests.Jobs.Auditt2
+namespace Tests.Jobs.MapDataAndPaint
 {
     public class GLRasterWindowTests
     {
@@ -171,11 +171,11 @@ namespace Tests.Jobs.Auditt2
     }
 }
 
-namespace Tests.Jobs.Auditt2
+namespace Tests.Jobs.MapDataAndPaint
 {
     public class HighRasterMatrixTests : IDisposable
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "auditt2_hr_" + Guid.NewGuid().ToString("N"));
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "mapdata_hr_" + Guid.NewGuid().ToString("N"));
 
         public void Dispose()
         {

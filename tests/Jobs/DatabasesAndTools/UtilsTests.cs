@@ -10,14 +10,14 @@ using ModestRLib.Rasters;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditt3
+namespace Tests.Jobs.DatabasesAndTools
 {
     // T57, T59, T61, T62, T67, T71, T73: helpers that need no database or window
-    public class Auditt3UtilsTests : IDisposable
+    public class UtilsTests : IDisposable
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "auditt3_utils_" + Guid.NewGuid().ToString("N"));
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "tools_utils_" + Guid.NewGuid().ToString("N"));
 
-        public Auditt3UtilsTests()
+        public UtilsTests()
         {
             Directory.CreateDirectory(folder);
         }

@@ -12,14 +12,14 @@ using ModestRLib.Shapefile;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditl2
+namespace Tests.Jobs.EnvVariablesAndShapes
 {
     /// <summary>Jobs L41 (KML <-> shapefile with ogr2ogr), L45 (ITIS database), L46 (map picture saved into a folder).</summary>
-    public class Auditl2FilesTests : IDisposable
+    public class ConversionAndTaxonomyFilesTests : IDisposable
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "auditl2_files_" + Guid.NewGuid().ToString("N"));
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "envvars_files_" + Guid.NewGuid().ToString("N"));
 
-        public Auditl2FilesTests() { Directory.CreateDirectory(dir); }
+        public ConversionAndTaxonomyFilesTests() { Directory.CreateDirectory(dir); }
 
         public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
 

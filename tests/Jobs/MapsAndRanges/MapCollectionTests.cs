@@ -7,17 +7,17 @@ using ModestRLib.Geometry;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditt1
+namespace Tests.Jobs.MapsAndRanges
 {
     /// <summary>
     /// Jobs T2, T5, T9 of jobs/torleno.md: habitat km² per minute, EOO area over allowed habitats,
     /// multi-layer mapping documents.
     /// </summary>
-    public class Auditt1MapsTests : IDisposable
+    public class MapCollectionTests : IDisposable
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "auditt1_maps_" + Guid.NewGuid().ToString("N"));
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "mapcollection_" + Guid.NewGuid().ToString("N"));
 
-        public Auditt1MapsTests()
+        public MapCollectionTests()
         {
             Directory.CreateDirectory(folder);
         }

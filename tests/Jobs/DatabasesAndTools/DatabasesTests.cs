@@ -9,14 +9,14 @@ using ModestRLib.Rasters;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditt3
+namespace Tests.Jobs.DatabasesAndTools
 {
     // T51, T54, T56, T68, T74: jobs over the SQLite databases and data files
-    public class Auditt3DbTests : IDisposable
+    public class DatabasesTests : IDisposable
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "auditt3_db_" + Guid.NewGuid().ToString("N"));
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "tools_db_" + Guid.NewGuid().ToString("N"));
 
-        public Auditt3DbTests()
+        public DatabasesTests()
         {
             Directory.CreateDirectory(folder);
         }

@@ -14,19 +14,19 @@ using ModestRLib.Shapefile;
 using TorleNo;
 using Xunit;
 
-namespace Tests.Jobs.Auditl2
+namespace Tests.Jobs.EnvVariablesAndShapes
 {
     /// <summary>The wait windows (WaitformThreaded, WaitformDoubleBar) and modal dialogs are process-wide: the tests of this
     /// collection run one at a time, after the tests of the other areas that run in parallel.</summary>
-    [CollectionDefinition("Auditl2 wait windows", DisableParallelization = true)]
-    public class Auditl2WaitWindowsCollection { }
+    [CollectionDefinition("EnvVariables wait windows", DisableParallelization = true)]
+    public class EnvVariablesWaitWindowsCollection { }
 
     /// <summary>Jobs L66 and L69. L66: the variables shown at the mouse position, chosen in the variables dialog; the test acts as the GIS
     /// main window (ModestRGISMainForm) that hands itself to the helper.</summary>
-    [Collection("Auditl2 wait windows")]
-    public class Auditl2GuiTests : IDisposable
+    [Collection("EnvVariables wait windows")]
+    public class ShapeAndVariableDialogsTests : IDisposable
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "auditl2_gui_" + Guid.NewGuid().ToString("N"));
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "envvars_gui_" + Guid.NewGuid().ToString("N"));
         private static Exception idleError;
 
         private class GisHost : Form, ModestRGISMainForm
@@ -78,7 +78,7 @@ namespace Tests.Jobs.Auditl2
             public MRSelectionNode.NameMode ShapeNameStyle { get { return default(MRSelectionNode.NameMode); } }
         }
 
-        public Auditl2GuiTests() { Directory.CreateDirectory(Path.Combine(dir, "VisualData")); }
+        public ShapeAndVariableDialogsTests() { Directory.CreateDirectory(Path.Combine(dir, "VisualData")); }
 
         public void Dispose()
         {
