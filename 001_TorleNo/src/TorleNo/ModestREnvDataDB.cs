@@ -244,7 +244,7 @@ namespace TorleNo
             {
                 if (Type3DContainsZValue(varData.TypeID, varData.ZValue))
                     throw new Exception("Error cannot insert another variable with an existing ZValue in a 3D Dataset");
-                if (Type3DZValueType(varData.TypeID) != varData.ZValueType)
+                if (getVariablesList(varData.TypeID).Count > 0 && Type3DZValueType(varData.TypeID) != varData.ZValueType)
                     throw new Exception("Error cannot insert another variable with a different Z meaning in a 3D Dataset");
             }
 
