@@ -49,6 +49,7 @@ namespace TorleNo
             this.LayerDBFileName = LayerDBFileName;
             conexionReadModestR = ConexionBDLayer();
             conexionReadModestR.Open();
+            _Comprimido = ReadComprimidoFlag();
         }
 
         ~ModestRLayerDB()
