@@ -67,6 +67,8 @@ namespace TorleNo
                     return PolygonType.CoastBorder;
                 case "Land":
                     return PolygonType.Land;
+                case "Sea":
+                    return PolygonType.Sea;
                 case "Islands":
                     return PolygonType.RiverLakeIsland;
                 case "SmallRivers":

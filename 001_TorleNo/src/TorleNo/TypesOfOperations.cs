@@ -148,6 +148,8 @@ namespace TorleNo
 					return "FillType.DeleteSamples";
 				case OperationType.AddSample:
 					return "FillType.FillSample";
+				case OperationType.SelectSpecificZone:
+					return "FillType.SelectSpecificZone";
 				default:
 					return "FillType.Unknown";
 			}
@@ -188,6 +190,7 @@ namespace TorleNo
 			else if (s == ("FillType.DeleteObjects").ToLower()) return OperationType.DeleteObjects;
 			else if (s == ("FillType.DeleteSamples").ToLower()) return OperationType.DeleteSamples;
 			else if (s == ("FillType.FillSample").ToLower()) return OperationType.AddSample;
+			else if (s == ("FillType.SelectSpecificZone").ToLower()) return OperationType.SelectSpecificZone;
 			
 			else throw new Exception("Cannot parse OperationType from string");
 

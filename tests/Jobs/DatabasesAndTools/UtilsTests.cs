@@ -68,6 +68,10 @@ namespace Tests.Jobs.DatabasesAndTools
             Assert.True(mrcc > 20);
             Assert.Equal(PolygonType.Land, PolygonTypeUtils.GetHabitatTypeForSelectionType(PolygonType.LandSelection));
             Assert.Equal(PolygonType.LandSelection, PolygonTypeUtils.GetSelectionTypeForHabitatType(PolygonType.Land));
+            // every name given comes back (an operation is stored in XML by its name)
+            Assert.Equal(PolygonType.Sea, PolygonTypeUtils.StringToPolygonType(PolygonTypeUtils.PolygonTypeToString(PolygonType.Sea)));
+            foreach (OperationType op in Enum.GetValues(typeof(OperationType)))
+                Assert.Equal(op, OperationTypeUtils.FromString(OperationTypeUtils.ToString(op)));
         }
 
         // T61
