@@ -77,6 +77,24 @@ namespace Tests.Forms
                 Find<TextBox>(sm, "tbName").Text = "Zona de prueba";
                 Find<Button>(sm, "btSaveChanges").PerformClick();
                 Application.DoEvents();
+
+                // after another node is added, exporting the first one writes its own polygons
+                sm.AddNewSelection(Square(20, 10, 1));
+                Find<TextBox>(sm, "tbName").Text = "Otra";
+                Find<Button>(sm, "btSaveChanges").PerformClick();
+                TreeView tree = Find<TreeView>(sm, "treeViewSelections");
+                tree.SelectedNode = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "Zona de prueba");
+                string kml = Path.Combine(dir, "zona.kml");
+                Func<Control, IEnumerable<Control>> all = null;
+                all = c => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(all(x)));
+                WhenShown<Form>(f =>
+                {
+                    WhenShown<Form>(box => box.Close(), box => box.Text == "Information");
+                    all(f).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = kml;
+                    ((IButtonControl)f.AcceptButton).PerformClick();
+                }, f => f != sm);
+                Find<Button>(sm, "btExport").PerformClick();
+                Assert.Contains("-5,40,100", File.ReadAllText(kml));
                 sm.Close();
             }
 

@@ -506,7 +506,7 @@ namespace TorleNo
 
         /// <summary>
         /// Puts the form in browse mode for the given node. It sets CurrentSelectedNode, clears
-        /// both mode flags, enables edit and delete only for non-root nodes, fills the panel from
+        /// both mode flags and the working polygons, enables edit and delete only for non-root nodes, fills the panel from
         /// the node's MRSelectionNode and makes the panel read-only.
         /// </summary>
         private void RefreshTree(TreeNode node)
@@ -517,6 +517,7 @@ namespace TorleNo
             btEditVar.Enabled = false;
 
             ClearForm();
+            CurrentSelectionData = null;
 
             // The root can receive new or imported shapes but cannot be edited or deleted from
             // here.
