@@ -102,11 +102,13 @@ namespace TorleNo
             {
                 System.Diagnostics.PerformanceCounter perfCounter =
                     new System.Diagnostics.PerformanceCounter("Memory", "Available MBytes");
-                return perfCounter.NextValue();
+                float mb = perfCounter.NextValue();
+                if (mb > 0) return mb;
+                throw new Exception("Available MBytes gave 0");
             }
             catch
             {
-                // Linux: no such counter; MemAvailable of /proc/meminfo is in kB
+                // Linux: no such counter, or Mono's gives 0; MemAvailable of /proc/meminfo is in kB
                 foreach (string line in File.ReadAllLines("/proc/meminfo"))
                 {
                     if (line.StartsWith("MemAvailable:"))
@@ -249,6 +251,10 @@ namespace TorleNo
             catch { return -1; }
         }
 
+        // lecturas de stdout y stderr de cada proceso de RunAsyncDOSProcess, para que un hijo que escribe mucho no se bloquee con la tubería llena
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<System.Diagnostics.Process, System.Threading.Tasks.Task<string>[]> PipeReads =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<System.Diagnostics.Process, System.Threading.Tasks.Task<string>[]>();
+
         /// <summary>
         /// Lanza un programa DOS al sistema de forma asíncrona.
         /// Se debe guardar una copia del proceso devuelto para comprobar el progreso de la ejecución del proceso:
@@ -269,6 +275,7 @@ namespace TorleNo
             myProcess.StartInfo.RedirectStandardError = true;
 
             myProcess.Start(); 
+            PipeReads.Add(myProcess, new[] { myProcess.StandardOutput.ReadToEndAsync(), myProcess.StandardError.ReadToEndAsync() });
             // Does not wait; use: bool WaitForDOSProcess(...)
 
             return myProcess;
@@ -310,8 +317,10 @@ namespace TorleNo
                 }
             else
             {
-                returnedOutput = ProcessObj.StandardOutput.ReadToEnd();
-                returnedError = ProcessObj.StandardError.ReadToEnd();
+                System.Threading.Tasks.Task<string>[] reads;
+                PipeReads.TryGetValue(ProcessObj, out reads);
+                returnedOutput = reads[0].Result;
+                returnedError = reads[1].Result;
                 ExitCode = ProcessObj.ExitCode;
 
                 return true;

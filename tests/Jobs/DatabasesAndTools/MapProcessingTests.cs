@@ -127,6 +127,11 @@ namespace Tests.Jobs.DatabasesAndTools
             Assert.Equal("hola", o.Trim());
             Assert.Equal("mal", e.Trim());
             Assert.Equal(3, code);
+            // more output than a pipe holds (64 KB)
+            p = SystemUtils.RunAsyncDOSProcess("/bin/sh", "-c \"yes a | head -c 100000\"");
+            Assert.True(SystemUtils.WaitForDOSProcess(p, 10000, false, out o, out e, out code));
+            Assert.Equal(100000, o.Length);
+            Assert.True(SystemUtils.PhysicalMbRAMFree() > 0);
 
             var slow = SystemUtils.RunAsyncDOSProcess("/bin/sleep", "20");
             Assert.False(SystemUtils.WaitForDOSProcess(slow, 100, true, out o, out e, out code));
