@@ -560,7 +560,8 @@ namespace ModestRLib.Rasters
 
         /// <summary>
         /// CSV con una fila por latitud (de norte a sur) y una columna por longitud (de oeste a este), como lo escribe
-        /// ESRIASCMatrix.SaveESRIRasterAsCSV; los limites y el tamaño de celda vienen en data.
+        /// ESRIASCMatrix.SaveESRIRasterAsCSV; la esquina superior izquierda y el tamaño de celda vienen en data,
+        /// los bordes este y sur salen del tamaño de celda y del número de filas y columnas.
         /// </summary>
         public static IRaster2D LoadFromCSV(string file, EnvVarDataDBRecordData data, char decimalSep, char fieldDelim, bool firstRowHeaders, bool firstColumnHeaders)
         {
@@ -591,7 +592,8 @@ namespace ModestRLib.Rasters
 
             double cellMinutes = data.CellsizeMinutes;
             if (cellMinutes <= 0) cellMinutes = (data.MaxLat - data.MinLat) * 60.0 / rows;
-            InMemoryRaster r = new InMemoryRaster(data.Name, data.Type, matrix, data.getBounds(), cellMinutes, data.NODataValue, true, data.ZValueType, data.ZValue);
+            InMemoryRaster r = new InMemoryRaster(data.Name, data.Type, matrix,
+                new CoordsRectangle(data.MinLong, data.MinLong + cols * cellMinutes / 60.0, data.MaxLat, data.MaxLat - rows * cellMinutes / 60.0), cellMinutes, data.NODataValue, true, data.ZValueType, data.ZValue);
             r.Description = data.Description;
             r.ShortName = data.ShortName;
             r.Units = data.Units;
