@@ -69,6 +69,13 @@ namespace Tests.Jobs.DatabasesAndTools
             db.DeleteType(db.GetTypeData("Clima").TypeID, mp.ModestREnvLayersDB, false);
             Assert.Empty(db.getVariableNamesList());
             Assert.Null(db.GetTypeData("Mensual"));
+
+            // an empty 3-D folder takes the Z meaning of its first variable
+            string prof = "Profundidad";
+            db.InsertType(ref prof, -1, true, true);
+            int d3 = db.GetTypeData(prof).TypeID;
+            db.InsertFromESRIASCFile(asc, new EnvVarDataDBRecordData { Name = "t10", TypeID = d3, ZValue = 10, ZValueType = RasterZValueMeaning.Depth }, false);
+            Assert.Equal(RasterZValueMeaning.Depth, db.Type3DZValueType(d3));
         }
 
         [Fact]
@@ -111,7 +118,8 @@ namespace Tests.Jobs.DatabasesAndTools
             Assert.Equal(5, temp.getValueAtCoords(-8.5, 40.5));
             IRaster2D prec = vars[0].ToRaster();
             Assert.Equal("tem", vars[1].ShortName);
-            Assert.Equal(2, prec.GetDataMatrixCopy().Length / 2);
+            Assert.Equal(7, prec.getValueAtCoords(0.5, 1.5));   // north-west cell
+            Assert.Equal(10, prec.getValueAtCoords(1.5, 0.5));  // south-east cell
         }
 
         // T54
@@ -143,6 +151,10 @@ namespace Tests.Jobs.DatabasesAndTools
             Assert.Equal(new[] { 0, 1, 2 }, got.Value.m_IndexBuffer.Single().m_Indices);
             Assert.Equal("GOBNr5", new ModestRLayerDB(Path.Combine(layer, "ModestRlayer.DB")).GetGeoObject3D(5, true).m_Name);
             Assert.ThrowsAny<Exception>(() => ModestRLayerDB.GetGOBIDFromFileName("other.gob"));
+            // a DB made uncompressed is read as such once reopened
+            string raw = Path.Combine(folder, "raw.DB");
+            ModestRLayerDB.CreateLayerDB(raw, false).InsertGOBObject(7, cell);
+            Assert.Equal("CellOb-2-3", new ModestRLayerDB(raw).GetGeoObject3D(7, true).m_Name);
         }
 
         // T56: maps of two Lynx and one Felis grouped by genus
