@@ -515,11 +515,7 @@ namespace RWizard
                 {
                     FileStream fs = new FileStream(OutPutFile, FileMode.Open, FileAccess.Read, FileShare.Delete);
                     StreamReader sr = new StreamReader(fs, Encoding.Default);
-                    if (!IsAssignment(c))
-                    {
-                        ESS = sr.ReadToEnd();
-
-                    }
+                    ESS = sr.ReadToEnd();
                     sr.Close();
 
                     try
@@ -536,10 +532,7 @@ namespace RWizard
                     {
                         FileStream fs = new FileStream(OutPutFile + "_copy", FileMode.Open, FileAccess.Read, FileShare.Delete);
                         StreamReader sr = new StreamReader(fs, Encoding.Default);
-                        if (!IsAssignment(c))
-                        {
-                            ESS = sr.ReadToEnd();
-                        }
+                        ESS = sr.ReadToEnd();
                         sr.Close();
                         try
                         {

@@ -78,12 +78,14 @@ namespace Tests.RScripts
             Fx.Ui(() =>
             {
                 S.toolStripComboBoxEvalMethod.SelectedIndex = 3;
-                S.AddNewScript("", "scriptmode", "rs_f <- 3\nfor (i in 1:3) rs_f <- rs_f * 2\n");
+                S.AddNewScript("", "scriptmode", "rs_f <- 3\nfor (i in 1:3) rs_f <- rs_f * 2\ncat('x', rs_f)\n");
                 Caret(0);
                 S.Execute_Click(null, EventArgs.Empty);
                 S.toolStripComboBoxEvalMethod.SelectedIndex = 1;
             });
             Assert.Equal("24", Fx.R("rs_f"));
+            // the script's printed output reaches the output window
+            Assert.Contains("x 24", Fx.Ui(() => S.ROutput.richTextBox1.Text));
         }
 
         [Fact]
