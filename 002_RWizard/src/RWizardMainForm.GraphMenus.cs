@@ -147,7 +147,7 @@ namespace RWizard
         private static Version ParseVersion(string s)
         {
             Version V;
-            if (s == null || !Version.TryParse(s.Trim(), out V)) return null;
+            if (s == null || !Version.TryParse(s.Split('+')[0].Trim(), out V)) return null;
             // 1.2 and 1.2.0.0 are the same version
             return new Version(V.Major, V.Minor, Math.Max(V.Build, 0), Math.Max(V.Revision, 0));
         }

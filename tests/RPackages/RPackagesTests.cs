@@ -336,8 +336,8 @@ namespace Tests.RPackages
                 Assert.Equal("rw201", u.Filetag);
                 Assert.Empty(products[1].Versions);
 
-                // the main window's check finds the newest entry newer than the running version
-                Assert.StartsWith("An update of RWizard is available: Fix 1 (2.0.1)", RWizardMainForm.GetNewerVersionInfo(file, "RWizard", "1.0.0.0"));
+                // the main window's check finds the newest entry newer than the running version (Application.ProductVersion: 1.0.0+<commit>)
+                Assert.StartsWith("An update of RWizard is available: Fix 1 (2.0.1)", RWizardMainForm.GetNewerVersionInfo(file, "RWizard", "1.0.0+98e8f5f"));
                 Assert.Equal("", RWizardMainForm.GetNewerVersionInfo(file, "RWizard", "2.0.1"));
             }
             finally
