@@ -121,7 +121,7 @@ namespace RWizard
             {
                 if (Directory.Exists(ScriptFolder))
                 {
-                    FileSystemWatcherScript = new FileSystemWatcher(ScriptFolder, "*.r");
+                    FileSystemWatcherScript = new FileSystemWatcher(ScriptFolder); // *.r and *.R (the filter is case-sensitive on Linux)
                     FileSystemWatcherScript.EnableRaisingEvents = true;
                     FileSystemWatcherScript.Created += new FileSystemEventHandler(FileSystemWatcherScript_Created);
 
@@ -263,7 +263,7 @@ namespace RWizard
 
         private void FileSystemWatcherScript_Created(object sender, FileSystemEventArgs e)
         {
-            if (RScripts1 == null) return;
+            if (RScripts1 == null || !e.FullPath.EndsWith(".r", StringComparison.OrdinalIgnoreCase)) return;
             string fullPath = e.FullPath;
             string FileNameWithoutExtension = Path.GetFileNameWithoutExtension(fullPath);
             System.Threading.Thread.Sleep(300);

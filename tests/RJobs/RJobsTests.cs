@@ -29,16 +29,20 @@ namespace Tests.RJobs
         {
             Fx.Ui(() => Fx.Scripts.toolStripComboBoxEvalMethod.SelectedIndex = 1);
             string F = Path.Combine(ProgramProperties.ScriptFolder, "rjobs_" + Guid.NewGuid().ToString("N") + ".r");
+            string FR = Path.ChangeExtension(F, ".R");
             File.WriteAllText(F, "rj_drop <- 5 * 8\n");
+            File.WriteAllText(FR, "rj_dropR <- 6 * 8\n");
             try
             {
                 DateTime Until = DateTime.Now.AddSeconds(30);
-                while (Fx.R("exists(\"rj_drop\")") != "TRUE" && DateTime.Now < Until) Thread.Sleep(200);
+                while (Fx.R("exists(\"rj_drop\") && exists(\"rj_dropR\")") != "TRUE" && DateTime.Now < Until) Thread.Sleep(200);
                 Assert.Equal("40", Fx.R("rj_drop"));
+                Assert.Equal("48", Fx.R("rj_dropR"));
             }
             finally
             {
                 File.Delete(F);
+                File.Delete(FR);
             }
         }
 
