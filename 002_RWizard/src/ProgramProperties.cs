@@ -60,7 +60,7 @@ namespace RWizard
 
         public static bool AutoRepository = false;
 
-        /// <summary>Folder watched for new R scripts, which are run at once (RWizardEngine); created when missing.</summary>
+        /// <summary>Folder watched for new R scripts, which are run at once (RWizardEngine), where the user has created it.</summary>
         public static string _ScriptFolder = "";
         public static string ScriptFolder
         {

@@ -70,7 +70,6 @@ namespace RWizard
                 ProgramProperties.SetUsedManualExtension(ProgramProperties.CurrentManualExtension, false);
 
             // 4-7: R, with its output, plots, scripts and working-directory browser
-            try { Directory.CreateDirectory(ProgramProperties.ScriptFolder); } catch (Exception) { }
             Engine = new RWizardEngine(ProgramProperties.RPath, rOutput1, ProgramProperties.ScriptFolder);
             Engine.GraphicWindow = rGraphicWindow1;
             Engine.OutputWindow = rOutput1;

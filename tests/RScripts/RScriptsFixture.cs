@@ -34,6 +34,8 @@ namespace Tests.RScripts
                 if (!File.Exists(F)) using (Bitmap B = new Bitmap(24, 24)) B.Save(F, System.Drawing.Imaging.ImageFormat.Png);
             }
             ProgramProperties.CheckNewVersions = false;
+            // the user's folder for dropped scripts (R12), watched only where it exists
+            Directory.CreateDirectory(Path.Combine(Application.StartupPath, "Scripts"));
             ManualResetEvent Ready = new ManualResetEvent(false);
             Exception Error = null;
             UiThread = new Thread(() =>
