@@ -515,6 +515,7 @@ namespace RWizard
                                     {
                                         continue;
                                     }
+                                    Directory.CreateDirectory(Path.GetDirectoryName(Name));
                                     using (FileStream Stream = File.Create(Name))
                                     {
                                         int size = 2048;

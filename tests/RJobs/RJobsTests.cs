@@ -121,6 +121,29 @@ namespace Tests.RJobs
             Assert.Equal("aaa bbb" + Environment.NewLine + "ccc dd", Helper.AdjustString("aaa bbb ccc dd", 7));
         }
 
+        // R4: a zip whose file sits in a folder that has no entry of its own
+        [Fact]
+        public void UnZipFileCreatesTheFolderOfAnEntry()
+        {
+            string Dir = Path.Combine(Path.GetTempPath(), "rjobs_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Dir);
+            try
+            {
+                string Zip = Path.Combine(Dir, "pkg.zip");
+                using (var Z = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(File.Create(Zip)))
+                {
+                    Z.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("pkg/DESCRIPTION"));
+                    Z.Write(new byte[] { 65, 66 }, 0, 2);
+                }
+                Assert.True(Fx.Ui(() => Helper.UnZipFile(Zip)));
+                Assert.Equal("AB", File.ReadAllText(Path.Combine(Dir, "pkg", "DESCRIPTION")));
+            }
+            finally
+            {
+                Directory.Delete(Dir, true);
+            }
+        }
+
         // R6: Rd markup to RTF; the links come back apart, with their place in the text
         [Fact]
         public void LatexToRtfKeepsTheTextAndGivesTheLinks()
