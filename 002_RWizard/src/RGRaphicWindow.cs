@@ -200,10 +200,11 @@ namespace RWizard
             {
                 try
                 {
-                    pb.BackgroundImage = (Image)(new System.Drawing.Bitmap(sr.BaseStream));
+                    pb.BackgroundImage = (Image)(new System.Drawing.Bitmap(new System.Drawing.Bitmap(sr.BaseStream)));
                     // The "locked" mark makes RefreshGraphic pass over this box when it looks for
                     // a tab to fill, so a loaded file is never overwritten by a device copy. If
-                    // decoding fails, only a message appears and the tab stays empty for the next
+                    // decoding or drawing (done here by the copy, not at paint time) fails, only a
+                    // message appears and the tab stays empty for the next
                     // call to reuse.
                     pb.Tag = "locked";
                     sr.Close();
