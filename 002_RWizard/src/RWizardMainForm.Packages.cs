@@ -18,7 +18,7 @@ namespace RWizard
             RPackages.RScripts = rScripts1;
             RPackages.RCommandRef = rCommandReference1;
 
-            packagesToolStripMenuItem.DropDownItems.Add("Install package(s)...", null, (s, e) => RPackages.ShowInstallPackagesDialogCRAN(this, new System.Collections.Generic.List<string>(), new System.Collections.Hashtable()));
+            packagesToolStripMenuItem.DropDownItems.Add("Install package(s)...", null, (s, e) => RPackages.installToolStripMenuItem_Click());
             packagesToolStripMenuItem.DropDownItems.Add("Install packages required by RWizard...", null, (s, e) => RPackages.ShowInstallPackagesDialog(this, RPackages.GetPackagesRequiredByRWizard(), new System.Collections.Hashtable()));
             packagesToolStripMenuItem.DropDownItems.Add("Install packages used by the script", null, (s, e) => RPackages.InstallAllScriptPackages(this));
             packagesToolStripMenuItem.DropDownItems.Add("Load package...", null, (s, e) => RPackages.LoadToolStripMenuItem_Click());
