@@ -29,16 +29,20 @@ namespace Tests.RJobs
         {
             Fx.Ui(() => Fx.Scripts.toolStripComboBoxEvalMethod.SelectedIndex = 1);
             string F = Path.Combine(ProgramProperties.ScriptFolder, "rjobs_" + Guid.NewGuid().ToString("N") + ".r");
+            string FR = Path.ChangeExtension(F, ".R");
             File.WriteAllText(F, "rj_drop <- 5 * 8\n");
+            File.WriteAllText(FR, "rj_dropR <- 6 * 8\n");
             try
             {
                 DateTime Until = DateTime.Now.AddSeconds(30);
-                while (Fx.R("exists(\"rj_drop\")") != "TRUE" && DateTime.Now < Until) Thread.Sleep(200);
+                while (Fx.R("exists(\"rj_drop\") && exists(\"rj_dropR\")") != "TRUE" && DateTime.Now < Until) Thread.Sleep(200);
                 Assert.Equal("40", Fx.R("rj_drop"));
+                Assert.Equal("48", Fx.R("rj_dropR"));
             }
             finally
             {
                 File.Delete(F);
+                File.Delete(FR);
             }
         }
 
@@ -115,6 +119,29 @@ namespace Tests.RJobs
         public void AdjustStringWrapsAfterTheWordThatReachesTheWidth()
         {
             Assert.Equal("aaa bbb" + Environment.NewLine + "ccc dd", Helper.AdjustString("aaa bbb ccc dd", 7));
+        }
+
+        // R4: a zip whose file sits in a folder that has no entry of its own
+        [Fact]
+        public void UnZipFileCreatesTheFolderOfAnEntry()
+        {
+            string Dir = Path.Combine(Path.GetTempPath(), "rjobs_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Dir);
+            try
+            {
+                string Zip = Path.Combine(Dir, "pkg.zip");
+                using (var Z = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(File.Create(Zip)))
+                {
+                    Z.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("pkg/DESCRIPTION"));
+                    Z.Write(new byte[] { 65, 66 }, 0, 2);
+                }
+                Assert.True(Fx.Ui(() => Helper.UnZipFile(Zip)));
+                Assert.Equal("AB", File.ReadAllText(Path.Combine(Dir, "pkg", "DESCRIPTION")));
+            }
+            finally
+            {
+                Directory.Delete(Dir, true);
+            }
         }
 
         // R6: Rd markup to RTF; the links come back apart, with their place in the text
