@@ -343,7 +343,9 @@ namespace RDotNet
 
         /// <summary>
         /// True when the R process sleeps in select/poll without a time-out, which is how it waits for console
-        /// input (a sleeping Sys.sleep has a time-out). Read from /proc; where that is not readable, true.
+        /// input (a sleeping Sys.sleep has a time-out), or in select with a time-out (once tcltk is loaded R polls
+        /// its events every few ms) on a read set holding stdin (Sys.sleep leaves stdin out). Read from /proc;
+        /// where the syscall is not readable, true.
         /// </summary>
         private bool WaitsForInput()
         {
@@ -352,13 +354,30 @@ namespace RDotNet
                 string sys = File.ReadAllText("/proc/" + process.Id.ToString(CultureInfo.InvariantCulture) + "/syscall").Trim();
                 string[] f = sys.Split(' ');
                 if (f[0] == "running") return false;
-                if (f[0] == "270" || f[0] == "23") return f.Length > 5 && f[5] == "0x0"; // pselect6 / select: no time-out
+                if (f[0] == "270" || f[0] == "23") return f.Length > 5 && (f[5] == "0x0" || ReadsStdin(f[2])); // pselect6 / select
                 if (f[0] == "7") return f.Length > 3 && f[3] == "0xffffffffffffffff"; // poll: time-out -1
                 return false;
             }
             catch (Exception)
             {
                 return true;
+            }
+        }
+
+        /// <summary>True when the fd_set at address readfds (hex) of the R process holds fd 0; false where not readable.</summary>
+        private bool ReadsStdin(string readfds)
+        {
+            try
+            {
+                using (FileStream mem = new FileStream("/proc/" + process.Id.ToString(CultureInfo.InvariantCulture) + "/mem", FileMode.Open, FileAccess.Read))
+                {
+                    mem.Seek(Convert.ToInt64(readfds.Substring(2), 16), SeekOrigin.Begin);
+                    return readfds != "0x0" && (mem.ReadByte() & 1) == 1;
+                }
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
 

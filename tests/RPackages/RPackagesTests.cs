@@ -33,24 +33,24 @@ namespace Tests.RPackages
             MakeRepository(Repo);
         }
 
-        /// <summary>A repository holding the source package rwtestpkg 0.1 (function rwtest_double, one Rd page).</summary>
-        private static void MakeRepository(string repo)
+        /// <summary>A repository holding the source package rwtestpkg v (function rwtest_double, one Rd page).</summary>
+        public static void MakeRepository(string repo, string v = "0.1")
         {
             string src = Path.Combine(repo, "build", "rwtestpkg");
             Directory.CreateDirectory(Path.Combine(src, "R"));
             Directory.CreateDirectory(Path.Combine(src, "man"));
-            File.WriteAllText(Path.Combine(src, "DESCRIPTION"), "Package: rwtestpkg\nVersion: 0.1\nTitle: A Tiny Test Package\nDescription: One function.\nAuthor: tests\nMaintainer: tests <tests@localhost>\nLicense: GPL-2\n");
+            File.WriteAllText(Path.Combine(src, "DESCRIPTION"), "Package: rwtestpkg\nVersion: " + v + "\nTitle: A Tiny Test Package\nDescription: One function.\nAuthor: tests\nMaintainer: tests <tests@localhost>\nLicense: GPL-2\n");
             File.WriteAllText(Path.Combine(src, "NAMESPACE"), "export(rwtest_double)\n");
             File.WriteAllText(Path.Combine(src, "R", "rwtest.R"), "rwtest_double <- function(x) 2 * x\n");
             File.WriteAllText(Path.Combine(src, "man", "rwtest_double.Rd"), "\\name{rwtest_double}\n\\alias{rwtest_double}\n\\title{Double}\n\\description{Twice x.}\n\\usage{rwtest_double(x)}\n\\arguments{\\item{x}{a number}}\n");
             string contrib = Path.Combine(repo, "src", "contrib");
             Directory.CreateDirectory(contrib);
             Run("R", "CMD build --no-build-vignettes --no-manual rwtestpkg", Path.Combine(repo, "build"));
-            File.Copy(Path.Combine(repo, "build", "rwtestpkg_0.1.tar.gz"), Path.Combine(contrib, "rwtestpkg_0.1.tar.gz"));
+            File.Copy(Path.Combine(repo, "build", "rwtestpkg_" + v + ".tar.gz"), Path.Combine(contrib, "rwtestpkg_" + v + ".tar.gz"));
             Run("Rscript", "-e \"tools::write_PACKAGES('" + contrib + "', type = 'source')\"", repo);
             // the package page, as CRAN has it: the manuals are found through its link to the source archive
             Directory.CreateDirectory(Path.Combine(repo, "web", "packages", "rwtestpkg"));
-            File.WriteAllText(Path.Combine(repo, "web", "packages", "rwtestpkg", "index.html"), "<a href=\"../../../src/contrib/rwtestpkg_0.1.tar.gz\">rwtestpkg_0.1.tar.gz</a>");
+            File.WriteAllText(Path.Combine(repo, "web", "packages", "rwtestpkg", "index.html"), "<a href=\"../../../src/contrib/rwtestpkg_" + v + ".tar.gz\">rwtestpkg_" + v + ".tar.gz</a>");
         }
 
         private static void Run(string exe, string args, string dir)
@@ -158,14 +158,18 @@ namespace Tests.RPackages
                 Assert.Contains("stats", listed);
                 Assert.Equal("FALSE", R(Attached));
 
-                // load: R's own list (on the console here) asks for the package's number
-                int number = MainForm.Engine.EvaluateIntern("sort(.packages(all.available = TRUE))").IndexOf("rwtestpkg") + 1;
-                string display = R("Sys.getenv(\"DISPLAY\")");
-                R("Sys.setenv(DISPLAY = \"\")");
-                Dialogs.WhenShown<StringDialog>(d => { d.richTextBox1.Text = number.ToString(); d.DialogResult = DialogResult.OK; });
+                // load: R's own list (a Tk window on the display) is answered by a Tcl timer picking the package
+                int index = MainForm.Engine.EvaluateIntern("sort(.packages(all.available = TRUE))").IndexOf("rwtestpkg");
+                R("tcltk::.Tcl('proc rwpick {} {set d [lindex [winfo children .] end]; if {$d eq {}} {after 200 rwpick; return}; " +
+                    "foreach w [winfo children $d] {switch [winfo class $w] Listbox {$w selection set " + index + "} Frame {set ok [winfo children $w]}}; [lindex $ok 0] invoke}; after 200 rwpick')");
                 Pk.LoadToolStripMenuItem_Click();
-                R("Sys.setenv(DISPLAY = \"" + display + "\")");
                 Assert.Equal("TRUE", R(Attached));
+
+                // update (tcltk is loaded now): R's question for the newer version in the repository is answered
+                MainWindowFixture.MakeRepository(F.Repo, "0.2");
+                Dialogs.WhenShown<StringDialog>(d => { d.richTextBox1.Text = "y"; d.DialogResult = DialogResult.OK; });
+                Pk.updateToolStripMenuItem_Click();
+                Assert.Equal("0.2", R("as.character(packageVersion(\"rwtestpkg\", lib.loc = \"" + F.Lib + "\"))"));
 
                 // unload and uninstall
                 Dialogs.WhenShown<PackageUnloadDialog>(d => { d.listBox1.SelectedItem = "rwtestpkg"; d.DialogResult = DialogResult.OK; });
