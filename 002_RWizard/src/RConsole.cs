@@ -119,6 +119,7 @@ namespace RWizard
 
         bool ICharacterDevice.ShowFiles(string[] files, string[] headers, string title, bool delete, string pager)
         {
+            foreach (string f in files) this.ROutput.AppendText(System.IO.File.ReadAllText(f), System.Drawing.Color.CadetBlue, false);
             return true;
         }
 

@@ -297,6 +297,7 @@ namespace RDotNet
                             return marks;
                         }
                         if (mark == "B") { begun = true; continue; }
+                        if (mark.StartsWith("S")) { FlushLine(line, deliver); ShowFiles(mark.Substring(1).Split('\t')); continue; }
                         marks.Add(mark);
                     }
                     carry.Append(tail);
@@ -318,6 +319,15 @@ namespace RDotNet
                     Send((answer ?? "").Replace("\r", "").Replace("\n", " "));
                 }
             }
+        }
+
+        /// <summary>R's file.show (text help pages, page ...) goes to the device's ShowFiles, as R.NET hands on R_ShowFiles. p: delete, title, then file and header pairs.</summary>
+        private void ShowFiles(string[] p)
+        {
+            int n = (p.Length - 2) / 2;
+            string[] files = new string[n], headers = new string[n];
+            for (int i = 0; i < n; i++) { files[i] = p[2 + 2 * i]; headers[i] = p[3 + 2 * i]; }
+            if (device != null) device.ShowFiles(files, headers, p[1], p[0] == "1", "");
         }
 
         private void Output(string text, StringBuilder line, bool deliver)
@@ -489,6 +499,9 @@ local({
       mark(""V"", nextid, ""|"", as.integer(isvec), ""|"", as.integer(ismat))
       invisible()
     }
+    # R's pager: the files are shown by the device (help pages without the backspace underlining of titles)
+    pager <- function(files, header, title, delete.file)
+      mark(""S"", as.integer(delete.file), ""\t"", clean(title), ""\t"", paste(clean(rbind(files, rep_len(header, length(files)))), collapse = ""\t""))
     fetch <- function(id, what, file) {
       ok <- tryCatch({
         v <- get(as.character(id), envir = vals, inherits = FALSE)
@@ -508,6 +521,8 @@ local({
     }
   })
   assign("".rwz"", rwz, envir = attach(NULL, name = ""rwz:tools""))
+  options(pager = rwz$pager)
+  tools::Rd2txt_options(underline_titles = FALSE)
 })
 ";
         #endregion

@@ -63,7 +63,7 @@ namespace Tests.RJobs
             }
         }
 
-        // R30: a help request attaches the package and asks R for the function's help page
+        // R30: a help request attaches the package and shows the function's help page in the output window
         [Fact]
         public void HelpRequestAttachesThePackageAndFindsTheHelpPage()
         {
@@ -74,6 +74,10 @@ namespace Tests.RJobs
                 Assert.Equal("TRUE", Fx.R("\"package:splines\" %in% search()"));
                 // help() gives the page's path: <library>/splines/help/interpSpline
                 Assert.Equal("splines/help/interpSpline", Fx.R("paste(basename(dirname(dirname(HELP_RETURN99[1]))), \"help\", basename(HELP_RETURN99[1]), sep=\"/\")"));
+                // the page's text as R's console shows it: its title and sections
+                string Shown = Fx.Ui(() => Fx.Main.rOutput1.richTextBox1.Text);
+                Assert.Contains("Create an Interpolation Spline", Shown);
+                Assert.Contains("Usage:", Shown);
             }
             finally
             {
