@@ -297,6 +297,7 @@ namespace RDotNet
                             return marks;
                         }
                         if (mark == "B") { begun = true; continue; }
+                        if (mark.StartsWith("S")) { FlushLine(line, deliver); ShowFiles(mark.Substring(1).Split('\t')); continue; }
                         marks.Add(mark);
                     }
                     carry.Append(tail);
@@ -318,6 +319,15 @@ namespace RDotNet
                     Send((answer ?? "").Replace("\r", "").Replace("\n", " "));
                 }
             }
+        }
+
+        /// <summary>R's file.show (text help pages, page ...) goes to the device's ShowFiles, as R.NET hands on R_ShowFiles. p: delete, title, then file and header pairs.</summary>
+        private void ShowFiles(string[] p)
+        {
+            int n = (p.Length - 2) / 2;
+            string[] files = new string[n], headers = new string[n];
+            for (int i = 0; i < n; i++) { files[i] = p[2 + 2 * i]; headers[i] = p[3 + 2 * i]; }
+            if (device != null) device.ShowFiles(files, headers, p[1], p[0] == "1", "");
         }
 
         private void Output(string text, StringBuilder line, bool deliver)
@@ -343,7 +353,9 @@ namespace RDotNet
 
         /// <summary>
         /// True when the R process sleeps in select/poll without a time-out, which is how it waits for console
-        /// input (a sleeping Sys.sleep has a time-out). Read from /proc; where that is not readable, true.
+        /// input (a sleeping Sys.sleep has a time-out), or in select with a time-out (once tcltk is loaded R polls
+        /// its events every few ms) on a read set holding stdin (Sys.sleep leaves stdin out). Read from /proc;
+        /// where the syscall is not readable, true.
         /// </summary>
         private bool WaitsForInput()
         {
@@ -352,13 +364,30 @@ namespace RDotNet
                 string sys = File.ReadAllText("/proc/" + process.Id.ToString(CultureInfo.InvariantCulture) + "/syscall").Trim();
                 string[] f = sys.Split(' ');
                 if (f[0] == "running") return false;
-                if (f[0] == "270" || f[0] == "23") return f.Length > 5 && f[5] == "0x0"; // pselect6 / select: no time-out
+                if (f[0] == "270" || f[0] == "23") return f.Length > 5 && (f[5] == "0x0" || ReadsStdin(f[2])); // pselect6 / select
                 if (f[0] == "7") return f.Length > 3 && f[3] == "0xffffffffffffffff"; // poll: time-out -1
                 return false;
             }
             catch (Exception)
             {
                 return true;
+            }
+        }
+
+        /// <summary>True when the fd_set at address readfds (hex) of the R process holds fd 0; false where not readable.</summary>
+        private bool ReadsStdin(string readfds)
+        {
+            try
+            {
+                using (FileStream mem = new FileStream("/proc/" + process.Id.ToString(CultureInfo.InvariantCulture) + "/mem", FileMode.Open, FileAccess.Read))
+                {
+                    mem.Seek(Convert.ToInt64(readfds.Substring(2), 16), SeekOrigin.Begin);
+                    return readfds != "0x0" && (mem.ReadByte() & 1) == 1;
+                }
+            }
+            catch (Exception)
+            {
+                return false;
             }
         }
 
@@ -470,6 +499,9 @@ local({
       mark(""V"", nextid, ""|"", as.integer(isvec), ""|"", as.integer(ismat))
       invisible()
     }
+    # R's pager: the files are shown by the device (help pages without the backspace underlining of titles)
+    pager <- function(files, header, title, delete.file)
+      mark(""S"", as.integer(delete.file), ""\t"", clean(title), ""\t"", paste(clean(rbind(files, rep_len(header, length(files)))), collapse = ""\t""))
     fetch <- function(id, what, file) {
       ok <- tryCatch({
         v <- get(as.character(id), envir = vals, inherits = FALSE)
@@ -489,6 +521,8 @@ local({
     }
   })
   assign("".rwz"", rwz, envir = attach(NULL, name = ""rwz:tools""))
+  options(pager = rwz$pager)
+  tools::Rd2txt_options(underline_titles = FALSE)
 })
 ";
         #endregion
