@@ -336,7 +336,7 @@ namespace MathUtils
 
                     if (a != i)
                     {
-                        if (result.ProbCasoReal >= fact)
+                        if (result.ProbCasoReal * (1 + 1e-7) >= fact)
                             result.TwoSidedSumOfSmallPs = result.TwoSidedSumOfSmallPs + fact;
                     }
                 }

@@ -155,6 +155,8 @@ namespace Tests.Jobs.EnvAnalysis
             Assert.Equal(61.0 / 70, f.LeftSideMidP, 6);
             Assert.Equal(9.0 / 70, f.RightSideMidP, 6);
             Assert.Equal(36.0 / 70, f.ProbAsociacionDosColas, 6);
+            // margins 7/7 and 8/6: P(2) = P(6) = 168/3432 (a tie), two-sided = P(1,2,6,7) = 352/3432 = 4/39
+            Assert.Equal(4.0 / 39, TestsSimilitudTablasContigencia2x2.TestExactoDeFisherI(2, 5, 6, 1).TwoSidedSumOfSmallPs, 6);
         }
     }
 }
