@@ -244,6 +244,11 @@ data:
             Assert.Equal(5, presence.getValueAtCoords(2.5, 1.5));
             Assert.Equal(5, presence.getValueAtCoords(1.5, 2.5));
             Assert.True(double.IsNaN(presence.getValueAtCoords(2.5, 2.5)));
+
+            // a 0.2 x 0.2 area away from its cell's centre: the cell is present
+            Assert.True(RasterClipping.GetRasterFromArea(new List<ExPolygonF> { Square(3.1f, 3.1f, 3.3f, 3.3f) }, mp, out presence, out rastered,
+                out areas, 60, 5, false, ref status));
+            Assert.Equal(5, presence.getValueAtCoords(3.5, 3.5));
         }
 
         [Fact]

@@ -389,12 +389,13 @@ namespace ModestRLib.Rasters
         {
             double[,] data = GetDataMatrixCopy();
             int rows = data.GetLength(0), cols = data.GetLength(1);
+            double half = CellSizeMinutes / 120.0;
             Parallel.For(0, rows, r =>
             {
                 double lat = CellCenterLat(r);
                 for (int c = 0; c < cols; c++)
                 {
-                    if (MatrixMask.GetValueAtCoords(CellCenterLong(c), lat) == maskValueToReplace)
+                    if (MatrixMask.HasOneIn(new CoordsRectangle(CellCenterLong(c) - half, CellCenterLong(c) + half, lat + half, lat - half)) == maskValueToReplace)
                         data[r, c] = replaceValue;
                 }
             });
