@@ -293,7 +293,6 @@ namespace ModestRLib.Rasters
                 {
                     return;
                 }
-                WaitformThreaded.ShowWaitForm("Loading data", "Loading variables. Please wait...", owner, false, false);
                 SelectEnvVarsDBForm selDBForm = new SelectEnvVarsDBForm(worldMapProperties, false);
                 selDBForm.ShowSaveAsDefault = false;
                 selDBForm.CheckBoxesOnTypes = true;
@@ -516,7 +515,6 @@ namespace ModestRLib.Rasters
                 {
                     return;
                 }
-                WaitformThreaded.ShowWaitForm("Loading data", "Loading variables. Please wait...", owner, false, false);
                 SelectEnvVarsDBForm selDBForm = new SelectEnvVarsDBForm(worldMapProperties, false);
                 selDBForm.ShowSaveAsDefault = false;
                 selDBForm.CheckBoxesOnTypes = true;
@@ -774,11 +772,11 @@ namespace ModestRLib.Rasters
             {
                 WaitformThreaded.ShowWaitForm("Loading data", "Loading data. Please wait....", modestRGISMainForm.getForm(), false,false);
                 if (!RasterUtils.AvailableVarsExist(worldMapProperties, modestRGISMainForm.getForm(), true)) return;
+                WaitformThreaded.CloseWaitForm(modestRGISMainForm.getForm());
                 SelectEnvVarsDBForm selDBForm = new SelectEnvVarsDBForm(worldMapProperties, false);
                 selDBForm.SetSelectedVars(modestRGISMainForm.VariablesMedioAmbientalesEnCursor);
 
                 selDBForm.Title = "Select environmental variables";
-                WaitformThreaded.CloseWaitForm(modestRGISMainForm.getForm());
 
                 if (DialogControlerWF.ShowDialogWF(selDBForm, modestRGISMainForm.getForm()) != DialogResult.OK) return;
 
