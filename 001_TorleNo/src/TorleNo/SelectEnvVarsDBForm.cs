@@ -30,7 +30,7 @@ namespace TorleNo
                 Font = new Font("Arial", 9.75f, FontStyle.Bold), Text = "Select environmental variables" };
             treeVars = new EnvironmentalVarsDBSelectionTree(mapProperties, showEmptyEnvVarsDB, true, false);
             treeVars.Dock = DockStyle.Fill;
-            Panel bottom = new Panel { Dock = DockStyle.Bottom, Height = 40 };
+            Panel bottom = new Panel { Dock = DockStyle.Bottom, Size = new Size(420, 40) };
             cbSaveAsDefault = new CheckBox { Text = "Save as default", Location = new Point(8, 10), AutoSize = true };
             btOK = new Button { Text = "OK", DialogResult = DialogResult.OK, Size = new Size(80, 26), Location = new Point(246, 7), Anchor = AnchorStyles.Top | AnchorStyles.Right };
             btCancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Size = new Size(80, 26), Location = new Point(332, 7), Anchor = AnchorStyles.Top | AnchorStyles.Right };
