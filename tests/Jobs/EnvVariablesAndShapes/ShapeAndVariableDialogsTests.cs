@@ -151,6 +151,21 @@ namespace Tests.Jobs.EnvVariablesAndShapes
                 WhenShown<ImportShapeFileDialog>(host, f => f.DialogResult = DialogResult.Cancel);
                 Assert.False(ImportShapeFileUtils.ImportShapeFile(host, out file, out points, out polys));
                 Assert.Null(polys);
+
+                // a file that is not there: the dialog reports it, and after Cancel it is not reported again
+                List<string> errors = new List<string>();
+                EventHandler hostErrors = CloseMessageBoxes(host, "Error", errors);
+                WhenShown<ImportShapeFileDialog>(host, f =>
+                {
+                    EventHandler dialogErrors = CloseMessageBoxes(f, "Error", errors);
+                    f.Filename = Path.Combine(dir, "none.shp");
+                    ((IButtonControl)f.AcceptButton).PerformClick();
+                    Application.Idle -= dialogErrors;
+                    f.DialogResult = DialogResult.Cancel;
+                });
+                Assert.False(ImportShapeFileUtils.ImportShapeFile(host, out file, out points, out polys));
+                Application.Idle -= hostErrors;
+                Assert.Single(errors);
             }
         }
 

@@ -152,7 +152,7 @@ namespace ModestRLib
             }
             if (res != DialogResult.OK || shapeFile == null)
             {
-                nullInDialog = string.IsNullOrEmpty(lastError);
+                nullInDialog = res == DialogResult.Cancel || string.IsNullOrEmpty(lastError);
                 errorMessage = lastError;
                 return res == DialogResult.OK ? DialogResult.Abort : res;
             }
