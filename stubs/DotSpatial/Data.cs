@@ -13,6 +13,7 @@ using DotSpatial.Topology;
 using NetTopologySuite.IO.Esri;
 using NetTopologySuite.IO.Esri.Dbf;
 using NetTopologySuite.IO.Esri.Dbf.Fields;
+using NetTopologySuite.IO.Esri.Shapefiles.Readers;
 using NetTopologySuite.IO.Esri.Shapefiles.Writers;
 using ProjNet.CoordinateSystems.Transformations;
 using Nts = NetTopologySuite.Geometries;
@@ -100,7 +101,8 @@ namespace DotSpatial.Data
         public static IFeatureSet Open(string fileName)
         {
             FeatureSet fs;
-            using (var reader = Shapefile.OpenRead(fileName))
+            // a record whose polygon is not valid (e.g. of zero area) is skipped with its attributes
+            using (var reader = Shapefile.OpenRead(fileName, new ShapefileReaderOptions { GeometryBuilderMode = GeometryBuilderMode.SkipInvalidShapes }))
             {
                 FeatureType type;
                 switch (reader.ShapeType)

@@ -133,6 +133,19 @@ namespace Tests.Jobs.EnvVariablesAndShapes
         }
 
         [Fact]
+        public void L72_ZeroAreaPolygonRecordIsSkipped()
+        {
+            string shp = Path.Combine(dir, "flat.shp");
+            ExportShapeFileUtils.SaveMultiGeoListToShapeFile(shp, "Species", new List<MultiGeometryList> {
+                new MultiGeometryList(new List<ExPolygonF> { new ExPolygonF(new List<PointF> { new PointF(1, 1), new PointF(2, 2), new PointF(3, 3) }) }, "flat"),
+                new MultiGeometryList(new List<ExPolygonF> { Square(1.2f, 1.2f, 2.8f, 1.8f) }, "salmo trutta") });
+
+            new ShapeFile(shp).GetPointsPolys(out List<Point3D> points, out List<ExPolygonF> polys, true);
+            Assert.Single(polys);
+            Assert.Equal(1.6 * 0.6, Clipping.GetArea(polys), 4);
+        }
+
+        [Fact]
         public void L70_OccurrencePointsOfAShapefileBecomeCheckedSamples()
         {
             MapProperties mp = LandWorld();
