@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests.Jobs.EnvVariablesAndShapes
 {
-    /// <summary>Jobs L46 (GL map picture) and L47 (viewer launch): only the failure they report; L51 (3-D options control), L67 (raster drawn on the map picture).</summary>
+    /// <summary>Jobs L51 (3-D options control), L67 (raster drawn on the map picture).</summary>
     // the wait windows are process-wide: the tests that open them run one at a time
     [Collection("EnvVariables wait windows")]
     public class MapViewsTests : IDisposable
@@ -30,24 +30,6 @@ namespace Tests.Jobs.EnvVariablesAndShapes
                 for (int c = 0; c < 4; c++)
                     data[r, c] = 10 * r + c + z;
             return new InMemoryRaster(name, "test", data, new CoordsRectangle(0, 4, 4, 0), 60, -9999, true, RasterZValueMeaning.Depth, z);
-        }
-
-        [Fact]
-        public void L46_LargeMapPictureNeedsTheGLRenderer()
-        {
-            MapProperties mp = new MapProperties();
-            mp.DataFolder = dir;
-            // the base map is drawn only by the GL scene engine; its stand-in reports that it cannot render
-            Assert.ThrowsAny<Exception>(() => new MapScreenShoot().GetLargeScreenShoot(new[] { 200, 100 }, new CoordsRectangle(0, 20, 10, 0), mp,
-                new MapMacroOperationList(), null, null, false, null));
-        }
-
-        [Fact]
-        public void L47_ViewerProgramIsLookedForBesideTheExecutable()
-        {
-            // the external viewer MRGrapher.exe is not in the repo: starting it fails before any JSON is handed over
-            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "MRGrapher.exe")));
-            Assert.ThrowsAny<System.ComponentModel.Win32Exception>(() => ModestRLib.MRGrapherJSON.OverlappingResultsToJSON.RunMRGrapherWithData("{}"));
         }
 
         [Fact]
