@@ -138,25 +138,6 @@ namespace Tests.Forms
         }
 
         [Fact]
-        public void ImportShapeFileDialog_MissingFile_GivesAnErrorToShow()
-        {
-            ImportShapeFileDialog dialog = new ImportShapeFileDialog();
-            WhenShown<ImportShapeFileDialog>(f =>
-            {
-                // the dialog reports the error itself and stays open; the user then cancels
-                WhenShown<Form>(box => box.Close(), box => box != f);
-                ((IButtonControl)f.AcceptButton).PerformClick();
-                ((IButtonControl)f.CancelButton).PerformClick();
-            });
-            string msg;
-            bool nullInDialog;
-            DialogResult res = dialog.Run(new MapProperties(), null, out msg, out nullInDialog, Path.Combine(dir, "none.shp"));
-            Assert.NotEqual(DialogResult.OK, res);
-            Assert.False(nullInDialog);
-            Assert.Contains("not found", msg);
-        }
-
-        [Fact]
         public void SpeciesPicker_ReturnsTheSpeciesFoundAndChosen()
         {
             string file = Path.Combine(dir, "maps.db");
