@@ -303,7 +303,14 @@ namespace TorleNo
                     Dictionary<PolygonType, double> Values = null;
                     lock (gDIRasterizer)
                     {
-                        gDIRasterizer.RasterizePolygonsByAreas(Allowedhabitats, DensityhullArea, ref Values);
+                        try
+                        {
+                            gDIRasterizer.RasterizePolygonsByAreas(Allowedhabitats, DensityhullArea, ref Values);
+                        }
+                        catch
+                        {
+                            gDIRasterizer.FASTRasterizePolygonsByAreas(Allowedhabitats, DensityhullArea, ref Values);
+                        }
                     }
                     if (ExternCancelProcess.Cancel)
                         return 0.0;

@@ -501,7 +501,7 @@ namespace TorleNo
             int npoly = 0;
             foreach (MapOperationReg op in ListaOps.Where(op => IsAreaOp(op) && op.OperationType != OperationType.FillFromData))
             {
-                string habitat = PolygonTypeUtils.PolygonTypeToString(PolygonTypeUtils.GetPolygonSelectionForOperation(op.OperationType));
+                string habitat = PolygonTypeUtils.PolygonTypeToString(PolygonTypeUtils.GetHabitatTypeForSelectionType(PolygonTypeUtils.GetPolygonSelectionForOperation(op.OperationType)));
                 foreach (ExPolygonF p in op.ExPolygonList.Where(p => p != null))
                 {
                     npoly++;

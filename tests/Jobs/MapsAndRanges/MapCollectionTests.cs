@@ -102,6 +102,8 @@ namespace Tests.Jobs.MapsAndRanges
             for (int j = 0; j <= 60; j++)
                 expected += 61 * MinuteKm2(1 + j / 60.0);
             Assert.Equal(expected, km2, 3);
+            // the density hull falls back to the same GDI+ path
+            Assert.Equal(expected, calc.GetDensityHullArea(hull, new HashSet<PolygonType> { PolygonType.LandSelection }, ref cancel), 3);
 
             // no allowed habitat there, and no hull at all
             Assert.Equal(0, calc.GetConvexHullArea(samples, hull, new HashSet<PolygonType> { PolygonType.SeaSelection }, ref cancel));
@@ -146,6 +148,10 @@ namespace Tests.Jobs.MapsAndRanges
             // last field: the samples' own occurrence ids
             Assert.Equal(new[] { "Species;Longitude;Latitude;Valid;Depth;Elevation;", "Lynx;1;2;1;;;", "Lynx;3;4;1;;;", "Ursus;-5.5;43.25;1;;;" },
                 File.ReadAllLines(csv).Select(l => l.Substring(0, l.LastIndexOf(';') + 1)).ToArray());
+
+            // the area of the default layer, with its habitat
+            doc.SaveSelectionsToCSV(csv, new Taxonomia(), ".", ";");
+            Assert.Equal(CustomizableMapMacroOpCollection.DefaultMapMacroOperationListName + ";Land;1;outer;0;0", File.ReadAllLines(csv)[1]);
 
             Assert.ThrowsAny<Exception>(() => CustomizableMapMacroOpCollection.FromString("not a mapping", mp));
         }
