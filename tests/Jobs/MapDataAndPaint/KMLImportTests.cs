@@ -15,6 +15,11 @@ namespace Tests.Jobs.MapDataAndPaint
 <Placemark><name>lynx pardinus</name><Polygon><outerBoundaryIs><LinearRing><coordinates>
 -5,40,0 -4,40,0 -4,41,0 -5,41,0 -5,40,0
 </coordinates></LinearRing></outerBoundaryIs></Polygon></Placemark>
+<Placemark><name>lynx pardinus</name><Polygon><outerBoundaryIs><LinearRing><coordinates>
+0,40,0 2,40,0 2,43,0 0,43,0 0,40,0
+</coordinates></LinearRing></outerBoundaryIs><innerBoundaryIs><LinearRing><coordinates>
+0.5,41,0 1.5,41,0 1.5,42,0 0.5,42,0 0.5,41,0
+</coordinates></LinearRing></innerBoundaryIs></Polygon></Placemark>
 <Placemark><name>lynx pardinus</name><Point><coordinates>-4.5,40.5,0</coordinates></Point></Placemark>
 <Placemark><name>Felis silvestris</name><Point><coordinates>2.25,41.5,0</coordinates></Point></Placemark>
 </Document></kml>";
@@ -38,7 +43,7 @@ namespace Tests.Jobs.MapDataAndPaint
                 Assert.Equal(new[] { "Felis silvestris", "Lynx pardinus" }, maps.Keys.OrderBy(k => k).ToArray());
                 MapMacroOperationList lynx = maps["Lynx pardinus"];
                 MapOperationReg fill = lynx.getList().Single(op => op.OperationType == OperationType.FillLand);
-                Assert.Equal(1.0, Clipping.GetArea(fill.ExPolygonList), 6);
+                Assert.Equal(1.0 + 5.0, Clipping.GetArea(fill.ExPolygonList), 6);   // the second one's hole (wound as its outer ring) kept
                 MapFillSampleOperation sample = lynx.getList().OfType<MapFillSampleOperation>().Single();
                 Assert.Equal(-4.5f, sample.PointSampleF.X);
                 Assert.Equal(40.5f, sample.PointSampleF.Y);
