@@ -116,7 +116,7 @@ namespace ModestRLib.Geometry
             {
                 Kml.AppendLine("<Point>");
                 string coord = "<coordinates>" + spg.X.ToString(nfi) + "," + spg.Y.ToString(nfi);
-                if (!double.IsNaN(spg.Z)) coord = coord + ", -" + spg.Z.ToString(nfi);
+                if (!double.IsNaN(spg.Z)) coord = coord + "," + (-spg.Z).ToString(nfi);
                 coord += "</coordinates>";
                 Kml.AppendLine(coord);
                 Kml.AppendLine("</Point>");
