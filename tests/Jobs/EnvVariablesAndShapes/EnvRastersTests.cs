@@ -126,6 +126,10 @@ data:
             Assert.Equal(1110, second[50].getValueAtCoords(0.5, 1.5));
             Assert.Equal(101, set3D.Single(r => r.Name == "temp(time=0)")[50].getValueAtCoords(1.5, 0.5));
 
+            // year only: both dates fall in one group
+            options.GroupBy = new List<netCDFDimId> { new netCDFDimId("time", true) };
+            Assert.Equal(new[] { "temp/time=2000" }, file.NetCDFToESRIASCSet(options, out set3D).Select(r => r.RasterData.Type).Distinct());
+
             // a group-by dimension the file does not have: the options do not apply
             options.GroupBy = new List<netCDFDimId> { new netCDFDimId("level") };
             Assert.False(file.ImportOptionsAppliable(options));

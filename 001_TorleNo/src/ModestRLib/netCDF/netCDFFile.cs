@@ -442,7 +442,7 @@ namespace ModestRLib.netCDF
                 if (importOptions.CreateTypeByVar) folders.Add(r.VarDimName);
                 if (importOptions.GroupBy != null)
                     foreach (netCDFDimId g in importOptions.GroupBy.Where(op => r.CurrentDims.ContainsKey(op.RealName)))
-                        folders.Add(g.Label + "=" + (IsTimeDim(g.RealName) ? ConvertTimeIndexToDateTimeString(currentDataset, r.CurrentDims[g.RealName], g.RealName) : r.CurrentDims[g.RealName].ToString()));
+                        folders.Add(g.Label + "=" + (IsTimeDim(g.RealName) ? (g.UseOnlyYear && ConvertTimeIndexToDateTime(currentDataset, r.CurrentDims[g.RealName], g.RealName, out DateTime gdt) ? gdt.Year.ToString() : ConvertTimeIndexToDateTimeString(currentDataset, r.CurrentDims[g.RealName], g.RealName)) : r.CurrentDims[g.RealName].ToString()));
                 r.RasterData.Type = string.Join("/", folders);
                 // a variable without the Z dimension stays a plain 2-D raster
                 if (zDim == null || (!zDim.IsConstValue && !r.CurrentDims.ContainsKey(zDim.RealName))) continue;
