@@ -237,7 +237,7 @@ namespace ModestRLib.Contributions3D
                 try
                 {
                     absenceMasKedvarsR[i] =
-                     RasterClipping.GetClippedVariable(absenceMasKedvarsR[i], presenceAndabsenceMap, ref exportingStatus, true);
+                     RasterClipping.GetClippedVariable(absenceMasKedvarsR[i], presenceAndabsenceMap, ref exportingStatus, true, false);
 
                 }
                 catch
