@@ -346,7 +346,10 @@ namespace ModestRLib
 
         protected override void OnDrawNode(DrawTreeNodeEventArgs e)
         {
-            // el dibujo es el normal del control
+            // el dibujo es el normal del control; la casilla de marcado se dibuja aquí, donde el control la espera
+            // al pulsar, porque Mono no la dibuja con OwnerDrawAll
+            if (CheckBoxes && DrawMode == TreeViewDrawMode.OwnerDrawAll)
+                ControlPaint.DrawCheckBox(e.Graphics, e.Node.Bounds.Left + 5 - Indent, e.Node.Bounds.Top + (e.Node.Bounds.Height - 11) / 2, 11, 11, e.Node.Checked ? ButtonState.Checked : ButtonState.Normal);
             e.DrawDefault = true;
             base.OnDrawNode(e);
         }
