@@ -127,6 +127,8 @@ namespace Tests.Jobs.MapDataAndPaint
             MapPaint map = NewMapPaint();
             MapMacroOperationList ops = new MapMacroOperationList();
             ops.AddOp(new MapFillSampleOperation(new PointF(10.5f, 50.5f), new[] { PolygonType.LandSelection }, false, 1000, true));
+            // a red placemark at lon -100, lat 0 (pixel 80, 90), its 16-pixel pin drawn above that point
+            ops.AddOp(MapOperationReg.CreatePlacemarkOp(new PointF(-100, 0), 4500000f / 360, Color.Red.ToArgb()));
 
             using (PictureBox pb = new PictureBox())
             {
@@ -141,6 +143,7 @@ namespace Tests.Jobs.MapDataAndPaint
                 Color c = result.GetPixel(190, 39);
                 Assert.NotEqual(Color.White.ToArgb(), c.ToArgb());
                 Assert.True(c.G > c.R && c.G > c.B);
+                Assert.Equal(Color.Red.ToArgb(), result.GetPixel(80, 80).ToArgb());
                 // the south of the world stays white
                 Assert.Equal(Color.White.ToArgb(), result.GetPixel(190, 150).ToArgb());
             }
