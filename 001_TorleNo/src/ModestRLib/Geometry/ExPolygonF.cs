@@ -377,7 +377,7 @@ namespace ModestRLib.Geometry
 						IntPoint pclipper = new IntPoint((long)(PointF.X * IFactor2), (long)(PointF.Y * IFactor2));
 						holeclipper.Add(pclipper);
 					}
-					if (Clipper.Area(holeclipper) * Clipper.Area(Result.outer) > 0) holeclipper.Reverse();
+					if (Clipper.Area(holeclipper) * Clipper.Area(Result.outer) > 0) holeclipper.Reverse(1, holeclipper.Count - 1);
 					Result.holes.Add(holeclipper);
 				}
 			}
