@@ -27,11 +27,7 @@ namespace Tests.EnvLayers
         // the habitat-areas database stays: AreasDBCache keeps the first one it opens for the whole test run
         public void Dispose()
         {
-            MapProperties mapProperties = new MapProperties();
-            mapProperties.DataFolder = folder;
-            string keep = Path.GetFullPath(mapProperties.HabitatAreasDB);
-            foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
-                if (Path.GetFullPath(file) != keep) try { File.Delete(file); } catch { }
+            LandWorld.DeleteAllButHabitatAreas(folder);
         }
 
         // 4x4 cells of 30' over lon 0..2, lat 0..2 (row 0 = south); f(row, col) gives each value
@@ -180,13 +176,7 @@ namespace Tests.EnvLayers
         [Fact]
         public void GeoOverlapOfTwoMapsSharingHalfTheirAreaWithCsvAndJson()
         {
-            // habitat-areas database: every 1-degree cell of lon 0..4, lat 0..4 is land
-            MapProperties mapProperties = new MapProperties();
-            mapProperties.DataFolder = folder;
-            ModestHighRasterizedDB habitats = ModestHighRasterizedDB.CreateHPRasterDB(mapProperties.HabitatAreasDB, 1);
-            for (int lon = 0; lon < 4; lon++)
-                for (int lat = 0; lat < 4; lat++)
-                    habitats.InsertCell(new HPDegreeRasterCell(HPDegreeRasterCell.GetCellIDFromCoords(lon + 0.5, lat + 0.5), PolygonType.Land, true, null), true);
+            MapProperties mapProperties = LandWorld.Create(folder);
             MapAreasCalculation areas = new MapAreasCalculation(mapProperties);
             RasteredMapSparseMatrix m1 = MakeMap(0, 1, 1), m2 = MakeMap(0.5, 1.5, 1);
             List<GeoOverlappingCalcParam> maps = new List<GeoOverlappingCalcParam> {

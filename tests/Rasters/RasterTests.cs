@@ -78,12 +78,7 @@ namespace Tests.Rasters
                 new System.Drawing.PointF(0.5f, 0.5f), new System.Drawing.PointF(2.5f, 0.5f), new System.Drawing.PointF(2.5f, 1.5f),
                 new System.Drawing.PointF(1.5f, 1.5f), new System.Drawing.PointF(1.5f, 2.5f), new System.Drawing.PointF(0.5f, 2.5f) });
             // the rasterizer keeps only minutes with a habitat: a habitat-areas database whose 1-degree cells are all land
-            MapProperties mapProperties = new MapProperties();
-            mapProperties.DataFolder = folder;
-            ModestHighRasterizedDB habitats = ModestHighRasterizedDB.CreateHPRasterDB(mapProperties.HabitatAreasDB, 1);
-            for (int lon = 0; lon < 4; lon++)
-                for (int lat = 0; lat < 4; lat++)
-                    habitats.InsertCell(new HPDegreeRasterCell(HPDegreeRasterCell.GetCellIDFromCoords(lon + 0.5, lat + 0.5), PolygonType.Land, true, null), true);
+            MapProperties mapProperties = LandWorld.Create(folder);
             RasterClipExportingStatus status = new RasterClipExportingStatus();
 
             EnvVarClipResult result = RasterClipping.GetEnvironmentalVarsForArea(new List<IRaster2D> { raster }, new List<ExPolygonF> { area },

@@ -29,9 +29,7 @@ namespace Tests.Jobs.EnvAnalysis
         public void Dispose()
         {
             SQLiteConnection.ClearAllPools();
-            string keep = Path.GetFullPath(new MapProperties { DataFolder = dir }.HabitatAreasDB);
-            foreach (string file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
-                if (Path.GetFullPath(file) != keep) try { File.Delete(file); } catch { }
+            LandWorld.DeleteAllButHabitatAreas(dir);
         }
 
         // 2-D layer of two variables over 4x4 cells of 30' (lon 0..2, lat 0..2): A = column, B = 10 * row, cell (3,3) without A
@@ -166,14 +164,7 @@ namespace Tests.Jobs.EnvAnalysis
             // the north half of the layer: rows 2-3 (8 cells, one of them without data)
             regions.Add(new VisualUserSelection("North", "1", new List<ModestRLib.Geometry.ExPolygonF> { new ModestRLib.Geometry.ExPolygonF(new List<System.Drawing.PointF> {
                 new System.Drawing.PointF(0, 1), new System.Drawing.PointF(2, 1), new System.Drawing.PointF(2, 2), new System.Drawing.PointF(0, 2) }) }));
-            // habitat-areas database: every 1-degree cell of lon 0..4, lat 0..4 is land (the same world the other
-            // areas' tests use, because the areas cache is process-wide)
-            MapProperties mp = new MapProperties();
-            mp.DataFolder = dir;
-            ModestHighRasterizedDB habitats = ModestHighRasterizedDB.CreateHPRasterDB(mp.HabitatAreasDB, 1);
-            for (int lon = 0; lon < 4; lon++)
-                for (int lat = 0; lat < 4; lat++)
-                    habitats.InsertCell(new HPDegreeRasterCell(HPDegreeRasterCell.GetCellIDFromCoords(lon + 0.5, lat + 0.5), PolygonType.Land, true, null), true);
+            MapProperties mp = LandWorld.Create(dir);
             // safety net: an error box would block the test
             string seen = "";
             System.Windows.Forms.Timer watchdog = new System.Windows.Forms.Timer { Interval = 20000 };

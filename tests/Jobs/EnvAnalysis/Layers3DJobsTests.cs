@@ -27,9 +27,7 @@ namespace Tests.Jobs.EnvAnalysis
         // the habitat-areas database stays: AreasDBCache keeps the first one it opens for the whole test run
         public void Dispose()
         {
-            string keep = Path.GetFullPath(new MapProperties { DataFolder = dir }.HabitatAreasDB);
-            foreach (string file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
-                if (Path.GetFullPath(file) != keep) try { File.Delete(file); } catch { }
+            LandWorld.DeleteAllButHabitatAreas(dir);
         }
 
         private static Raster3D MakeRaster3D(string name, Func<int, int, double, double> f, RasterZValueMeaning meaning = RasterZValueMeaning.Other, double z0 = 0, double z1 = 10)
@@ -204,11 +202,8 @@ namespace Tests.Jobs.EnvAnalysis
             Assert.Equal(32, rec.AusenciaStatsSummaries["T"].NumValores);
 
             // EOO: the background over the hull of the occurrences (one more, on land, off the diagonal), rasterized over
-            // the land world lon 0..4, lat 0..4 that the other areas' tests use too
-            ModestHighRasterizedDB habitats = ModestHighRasterizedDB.CreateHPRasterDB(mp.HabitatAreasDB, 1);
-            for (int lon = 0; lon < 4; lon++)
-                for (int lat = 0; lat < 4; lat++)
-                    habitats.InsertCell(new HPDegreeRasterCell(HPDegreeRasterCell.GetCellIDFromCoords(lon + 0.5, lat + 0.5), PolygonType.Land, true, null), true);
+            // the land world
+            LandWorld.Create(mp.DataFolder);
             ops.AddOp(new MapFillSampleOperation(new PointF(0.25f, 1.75f), new List<PolygonType> { PolygonType.LandSelection }, false, 1, true, 0));
             Assert.Equal(CalculoIndiceEstabilidadReturn.OK, calc.GetStabilityIndexForEOO(ops, presence, new HullingOptions { HullMode = EOOCalculationMode.ConvexHull }).ReturnCode);
 

@@ -27,20 +27,12 @@ namespace Tests.Jobs.EnvVariablesAndShapes
 
         public void Dispose()
         {
-            string keep = Path.GetFullPath(new MapProperties { DataFolder = dir }.HabitatAreasDB);
-            foreach (string file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
-                if (Path.GetFullPath(file) != keep) try { File.Delete(file); } catch { }
+            Tests.LandWorld.DeleteAllButHabitatAreas(dir);
         }
 
         private MapProperties LandWorld()
         {
-            MapProperties mp = new MapProperties();
-            mp.DataFolder = dir;
-            ModestHighRasterizedDB habitats = ModestHighRasterizedDB.CreateHPRasterDB(mp.HabitatAreasDB, 1);
-            for (int lon = 0; lon < 4; lon++)
-                for (int lat = 0; lat < 4; lat++)
-                    habitats.InsertCell(new HPDegreeRasterCell(HPDegreeRasterCell.GetCellIDFromCoords(lon + 0.5, lat + 0.5), PolygonType.Land, true, null), true);
-            return mp;
+            return Tests.LandWorld.Create(dir);
         }
 
         private static ExPolygonF Square(float x0, float y0, float x1, float y1)

@@ -23,21 +23,12 @@ namespace Tests.Jobs.MapDataAndPaint
         public void Dispose()
         {
             SQLiteConnection.ClearAllPools();
-            foreach (string file in Directory.GetFiles(folder))
-                if (Path.GetFileName(file) != "HabitatAreas.db") try { File.Delete(file); } catch { }
+            Tests.LandWorld.DeleteAllButHabitatAreas(folder);
         }
 
-        // habitat-areas database: every 1-degree cell of lon 0..4, lat 0..4 is land (the same world the other
-        // areas' tests use, because the areas cache is process-wide)
         private MapProperties LandWorld()
         {
-            MapProperties mp = new MapProperties();
-            mp.DataFolder = folder;
-            ModestHighRasterizedDB habitats = ModestHighRasterizedDB.CreateHPRasterDB(mp.HabitatAreasDB, 1);
-            for (int lon = 0; lon < 4; lon++)
-                for (int lat = 0; lat < 4; lat++)
-                    habitats.InsertCell(new HPDegreeRasterCell(HPDegreeRasterCell.GetCellIDFromCoords(lon + 0.5, lat + 0.5), PolygonType.Land, true, null), true);
-            return mp;
+            return Tests.LandWorld.Create(folder);
         }
 
         private static List<PointF> Square(float x0, float y0, float x1, float y1)

@@ -25,9 +25,7 @@ namespace Tests.Jobs.MapsAndRanges
         // the habitat-areas database stays: AreasDBCache keeps the first one it opens for the whole test run
         public void Dispose()
         {
-            string keep = Path.GetFullPath(LandWorldProps().HabitatAreasDB);
-            foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
-                if (Path.GetFullPath(file) != keep) try { File.Delete(file); } catch { }
+            Tests.LandWorld.DeleteAllButHabitatAreas(folder);
         }
 
         private MapProperties LandWorldProps()
@@ -37,16 +35,9 @@ namespace Tests.Jobs.MapsAndRanges
             return mp;
         }
 
-        // habitat-areas database: every 1-degree cell of lon 0..4, lat 0..4 is land (the same world the other
-        // areas' tests use, because the areas cache is process-wide)
         private MapProperties LandWorld()
         {
-            MapProperties mp = LandWorldProps();
-            ModestHighRasterizedDB habitats = ModestHighRasterizedDB.CreateHPRasterDB(mp.HabitatAreasDB, 1);
-            for (int lon = 0; lon < 4; lon++)
-                for (int lat = 0; lat < 4; lat++)
-                    habitats.InsertCell(new HPDegreeRasterCell(HPDegreeRasterCell.GetCellIDFromCoords(lon + 0.5, lat + 0.5), PolygonType.Land, true, null), true);
-            return mp;
+            return Tests.LandWorld.Create(folder);
         }
 
         // km² of one minute at latitude lat (its southern edge): 1.852 km * (2 pi 6378.1 / 21600) km * cos(lat)
