@@ -605,6 +605,15 @@ namespace RWizard
             obj = RCommandReference.ArgumentValues[RFE.Package + "-" + RFE.Function + "-" + RFE.FunctionVariant + "-" + RFE.Argument];
             if (obj != null)
                 ArgumentValues_Del[RFE.Package + "-" + RFE.Function + "-" + RFE.FunctionVariant + "-" + RFE.Argument] = "DEL";
+
+            // an assignment made in this editor session stands only in the editor's own tables
+            string key = RFE.Package + "-" + RFE.Function + "-" + RFE.FunctionVariant + "-" + RFE.Argument;
+            ColorDialogArguments.Remove(key);
+            FontDialogArguments.Remove(key);
+            DataArguments.Remove(key);
+            DataColumnArguments.Remove(key);
+            DataColumnValueArgs.Remove(key);
+            ArgumentValues.Remove(key);
         }
 
         private void MIResetAssigment_Click(object sender, EventArgs e)

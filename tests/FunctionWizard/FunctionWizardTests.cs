@@ -372,6 +372,58 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
         }
 
         [Fact]
+        public void ManualExtensionItemsStandAfterOkAndResetAssignmentDropsOne()
+        {
+            Fx.Ui(() =>
+            {
+                bool oldMessage = ProgramProperties.ShowManExMessage;
+                ProgramProperties.ShowManExMessage = false;
+                Fx.AutoCloseDialogs = false;
+                try
+                {
+                    // the right-clicked argument, then an item of the editor's right-click menu
+                    Action<RWFunctionEditor, string, string> menu = (ed, arg, item) =>
+                    {
+                        TreeNode args = Field<TreeView>(ed, "treeViewFunction").Nodes[0].Nodes[2].Nodes[0];
+                        ed.GetType().GetField("CurrentArg", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ed, args.Nodes.Cast<TreeNode>().First(n => n.Text == arg).Tag);
+                        ContextMenu cm = Field<ContextMenu>(ed, "CM");
+                        cm.MenuItems.Cast<MenuItem>().Concat(cm.MenuItems[1].MenuItems.Cast<MenuItem>()).First(m => m.Text == item).PerformClick();
+                    };
+                    EventHandler typed = null;
+                    typed = (s, e) =>
+                    {
+                        StringDialog d = Application.OpenForms.OfType<StringDialog>().FirstOrDefault(f => f.Visible);
+                        if (d == null) return;
+                        Application.Idle -= typed;
+                        d.richTextBox1.Text = "the fitting method";
+                        d.DialogResult = DialogResult.OK;
+                    };
+                    Application.Idle += typed;
+                    RWFunctionEditor first = Open(ReadLm(), new Hashtable());
+                    menu(first, "method", "Edit description");
+                    menu(first, "model", "Assign to multi color selection dialog");
+                    Call(first, "btAccept_Click", first, EventArgs.Empty);
+                    Assert.Equal("the fitting method", RCommandReference.ArgumentDescriptions["stats-lm-lm-method"]);
+                    Assert.Equal("Multi", RCommandReference.ColorDialogArguments["stats-lm-lm-model"]);
+
+                    RWFunctionEditor second = Open(ReadLm(), new Hashtable());
+                    menu(second, "singular.ok", "Assign to multi color selection dialog");
+                    menu(second, "singular.ok", "Reset assignment");
+                    Call(second, "btAccept_Click", second, EventArgs.Empty);
+                    Assert.False(RCommandReference.ColorDialogArguments.ContainsKey("stats-lm-lm-singular.ok"));
+                }
+                finally
+                {
+                    ProgramProperties.ShowManExMessage = oldMessage;
+                    Fx.AutoCloseDialogs = true;
+                    RCommandReference.ArgumentDescriptions.Remove("stats-lm-lm-method");
+                    RCommandReference.ColorDialogArguments.Remove("stats-lm-lm-model");
+                    RCommandReference.ColorDialogArguments.Remove("stats-lm-lm-singular.ok");
+                }
+            });
+        }
+
+        [Fact]
         public void HelpButtonAsksForTheHelpOfTheShownForm()
         {
             Fx.Ui(() =>
