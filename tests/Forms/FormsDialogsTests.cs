@@ -69,6 +69,11 @@ namespace Tests.Forms
         public void SelectionsManager_NewSelection_IsStoredInTheDatabase()
         {
             string dbFile = Path.Combine(dir, "user.MRPreselDB");
+            // two stored nodes with their own previews (default preview off), exported one after the other
+            ModestRSelectionsDB islands = ModestRSelectionsDB.CreateSelectionsDB(dbFile);
+            string finalName;
+            islands.InsertSelection("Mallorca", "", -1, Square(2, 39, 2), Square(2, 39, 1), null, false, false, false, true, out finalName);
+            islands.InsertSelection("Menorca", "", -1, Square(4, 40, 1), Square(4, 40, 0.5f), null, false, false, false, true, out finalName);
             using (SelectionsManager sm = new SelectionsManager(MapMakerDefaultOpts.LoadDefaults(), dbFile))
             {
                 sm.Show();
@@ -83,18 +88,27 @@ namespace Tests.Forms
                 Find<TextBox>(sm, "tbName").Text = "Otra";
                 Find<Button>(sm, "btSaveChanges").PerformClick();
                 TreeView tree = Find<TreeView>(sm, "treeViewSelections");
-                tree.SelectedNode = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "Zona de prueba");
-                string kml = Path.Combine(dir, "zona.kml");
                 Func<Control, IEnumerable<Control>> all = null;
                 all = c => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(all(x)));
-                WhenShown<Form>(f =>
+                Func<string, string, string> export = (node, button) =>
                 {
-                    WhenShown<Form>(box => box.Close(), box => box.Text == "Information");
-                    all(f).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = kml;
-                    ((IButtonControl)f.AcceptButton).PerformClick();
-                }, f => f != sm);
-                Find<Button>(sm, "btExport").PerformClick();
-                Assert.Contains("-5,40,100", File.ReadAllText(kml));
+                    tree.SelectedNode = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == node);
+                    string kml = Path.Combine(dir, node + ".kml");
+                    WhenShown<Form>(f =>
+                    {
+                        WhenShown<Form>(box => box.Close(), box => box.Text == "Information");
+                        all(f).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = kml;
+                        ((IButtonControl)f.AcceptButton).PerformClick();
+                    }, f => f != sm);
+                    Assert.True(Find<Button>(sm, button).Enabled);
+                    Find<Button>(sm, button).PerformClick();
+                    return File.ReadAllText(kml);
+                };
+                Assert.Contains("-5,40,100", export("Zona de prueba", "btExport"));
+                Assert.Contains("2,39,", export("Mallorca", "btExportPreview"));
+                string menorca = export("Menorca", "btExportPreview");
+                Assert.Contains("4,40,", menorca);
+                Assert.DoesNotContain("2,39,", menorca);
                 sm.Close();
             }
 

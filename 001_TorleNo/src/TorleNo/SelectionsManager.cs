@@ -517,7 +517,8 @@ namespace TorleNo
             btEditVar.Enabled = false;
 
             ClearForm();
-            CurrentSelectionData = null;
+            _CurrentSelectionData = null;
+            _CurrentPreviewData = null;
 
             // The root can receive new or imported shapes but cannot be edited or deleted from
             // here.
