@@ -18,9 +18,17 @@ namespace TorleNo
 
         string HPRasterDBName = "";
 
+        // conexión de lectura de celdas, abierta en la primera lectura y usada bajo bloqueo
+        SQLiteConnection conexionReadCells = null;
+
         public ModestHighRasterizedDB(string file)
         {
             HPRasterDBName = file;
+        }
+
+        ~ModestHighRasterizedDB()
+        {
+            SafeCloseConection(conexionReadCells);
         }
 
         public override string GetDBFileName()
@@ -122,18 +130,19 @@ namespace TorleNo
         /// <exception cref="Exception">si la celda no está en la BD</exception>
         public HPDegreeRasterCell UnCachedGetHPRasterCell(int cellId)
         {
-            SQLiteConnection conexion = ConexionBD();
-            conexion.Open();
-            try
+            object data;
+            lock (this)
             {
-                object data = ADOHelper.ExecuteScalar(conexion, "select data from HPCells where CellID=@CellID", cellId);
-                if (data == null || data == DBNull.Value) throw new Exception("Cell " + cellId.ToString() + " not found in database " + Path.GetFileName(GetDBFileName()));
-                return HPDegreeRasterCell.UnPack(UnPackCell(ZipUtils.DeCompress((byte[])data)));
+                if ((conexionReadCells == null) || (conexionReadCells.State != ConnectionState.Open))
+                {
+                    SafeCloseConection(conexionReadCells);
+                    conexionReadCells = ConexionBD();
+                    conexionReadCells.Open();
+                }
+                data = ADOHelper.ExecuteScalar(conexionReadCells, "select data from HPCells where CellID=@CellID", cellId);
             }
-            finally
-            {
-                SafeCloseConection(conexion);
-            }
+            if (data == null || data == DBNull.Value) throw new Exception("Cell " + cellId.ToString() + " not found in database " + Path.GetFileName(GetDBFileName()));
+            return HPDegreeRasterCell.UnPack(UnPackCell(ZipUtils.DeCompress((byte[])data)));
         }
 
         #region Empaquetado de celdas
