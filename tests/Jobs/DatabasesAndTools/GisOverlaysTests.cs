@@ -18,58 +18,6 @@ namespace Tests.Jobs.DatabasesAndTools
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "tools_gis_" + Guid.NewGuid().ToString("N"));
 
-        // the world (-180..180, -90..90) shown on 720 x 360 pixels: 2 pixels per degree
-        private class GisHost : Form, ModestRGISMainForm
-        {
-            public readonly Label label = new Label { AutoSize = true };
-            public readonly Xurxo.XuUserControl gl = new Xurxo.XuUserControl { Size = new Size(720, 360) };
-            public readonly MapProperties mapProperties = new MapProperties();
-            public readonly VisualUserSelectionList shapes = new VisualUserSelectionList();
-            public MapPaint map;
-
-            public GisHost(string dataFolder)
-            {
-                mapProperties.DataFolder = dataFolder;
-                Controls.Add(gl);
-                Controls.Add(label);
-                map = new MapPaint(gl, mapProperties);
-                map.XuGL.EnableOrthogonalProjection(-180, 180, -90, 90);
-            }
-
-            public void EnableDisableAndBlock(bool enable) { }
-            public void EnableDisable(bool enable) { }
-            public MapPaint getWorldMap() { return map; }
-            public MapProperties getMapProperties() { return mapProperties; }
-            public Xurxo.XuUserControl getxuUserControl1() { return gl; }
-            public Color GetVisualSelectionFill() { return Color.Red; }
-            public Color GetVisualSelectionColor() { return Color.Red; }
-            public void SetShowVisualTemplates(bool value, bool repaint = true) { }
-            public void ResetVisualSelection() { }
-            public VisualUserSelectionList getListaSeleccionesConClave() { return shapes; }
-            public void HighlightSelections(VisualUserSelectionList vs) { }
-            public void RefreshVisualTemplatesColorAndShowScale(bool recalculateScale) { }
-            public void ResetVisualSelectionsColorScale() { }
-            public bool UsingTemplatesColorScale() { return false; }
-            public bool ShowCoordsAtMousePosition { get { return true; } }
-            public bool ShowSelectionNamesAtMousePosition { get { return true; } }
-            public List<IRaster2D> VariablesMedioAmbientalesEnCursor { get; set; }
-            public void SaveDefaults() { }
-            public DefaultOptsObject getDefaultOptions() { return null; }
-            public Form getForm() { return this; }
-            public Label getLabelCoords() { return label; }
-            public void ShowEnvLayerTemplate(VisualRasterTemplate template, CoordsRectangle zoomArea) { }
-            public void ShowEnvPolarLayerTemplate(EnvironmentalPolarMatrix2D polarMatrix, KernelSmoothOptions.VisualStencil visualStenciling, HashSet<PolygonType> validhabitats) { }
-            public VisualRasterTemplate CurrentVisualRasterTemplate { get; set; }
-            public ColorScale CurrentColorScale { get { return null; } }
-            public bool Internalchange { get; set; }
-            public bool ColorScaleShown;
-            public void ShowColorScale(bool value, bool repaintMap) { ColorScaleShown = value; }
-            public void SetShowVisualRasters(bool value, bool repaint) { }
-            public int ColorScaleLabelsValue { get; set; }
-            public void DoResize() { }
-            public MRSelectionNode.NameMode ShapeNameStyle { get { return default(MRSelectionNode.NameMode); } }
-        }
-
         public GisOverlaysTests()
         {
             Directory.CreateDirectory(Path.Combine(folder, "VisualData"));
@@ -86,8 +34,10 @@ namespace Tests.Jobs.DatabasesAndTools
             string asc = Path.Combine(folder, "temp.asc");
             // 3 x 2 one-degree cells from (-10, 40); the first line is the northern row
             File.WriteAllLines(asc, new[] { "ncols 3", "nrows 2", "xllcorner -10", "yllcorner 40", "cellsize 1", "NODATA_value -9999", "1 2 3", "4 5 6" });
-            using (GisHost host = new GisHost(folder))
+            // the world (-180..180, -90..90) shown on 720 x 360 pixels: 2 pixels per degree
+            using (GisHost host = new GisHost(new MapProperties { DataFolder = folder }, 720, 360))
             {
+                host.map.XuGL.EnableOrthogonalProjection(-180, 180, -90, 90);
                 host.Show();
                 host.shapes.Add(new VisualUserSelection("Iberia", "1", new List<ExPolygonF> { new ExPolygonF(new List<PointF> {
                     new PointF(-10, 35), new PointF(0, 35), new PointF(0, 45), new PointF(-10, 45) }) }));

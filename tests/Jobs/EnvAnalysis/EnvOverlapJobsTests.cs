@@ -119,44 +119,6 @@ namespace Tests.Jobs.EnvAnalysis
                 new ExtendedTaxonomyLevel(TaxonomyLevel.Genus), TaxonomyLevel.Family, false, null, false, false, ref cancel));
         }
 
-        // the GIS main window the viewer is handed (the test acts as that caller)
-        private class GisHost : System.Windows.Forms.Form, ModestRGISMainForm
-        {
-            private readonly MapProperties mapProperties;
-            public GisHost(MapProperties mp) { mapProperties = mp; }
-            public void EnableDisableAndBlock(bool enable) { }
-            public void EnableDisable(bool enable) { }
-            public MapPaint getWorldMap() { return null; }
-            public MapProperties getMapProperties() { return mapProperties; }
-            public Xurxo.XuUserControl getxuUserControl1() { return null; }
-            public System.Drawing.Color GetVisualSelectionFill() { return System.Drawing.Color.Red; }
-            public System.Drawing.Color GetVisualSelectionColor() { return System.Drawing.Color.Red; }
-            public void SetShowVisualTemplates(bool value, bool repaint = true) { }
-            public void ResetVisualSelection() { }
-            public VisualUserSelectionList getListaSeleccionesConClave() { return new VisualUserSelectionList(); }
-            public void HighlightSelections(VisualUserSelectionList vs) { }
-            public void RefreshVisualTemplatesColorAndShowScale(bool recalculateScale) { }
-            public void ResetVisualSelectionsColorScale() { }
-            public bool UsingTemplatesColorScale() { return false; }
-            public bool ShowCoordsAtMousePosition { get { return true; } }
-            public bool ShowSelectionNamesAtMousePosition { get { return true; } }
-            public List<IRaster2D> VariablesMedioAmbientalesEnCursor { get; set; }
-            public void SaveDefaults() { }
-            public DefaultOptsObject getDefaultOptions() { return null; }
-            public System.Windows.Forms.Form getForm() { return this; }
-            public System.Windows.Forms.Label getLabelCoords() { return null; }
-            public void ShowEnvLayerTemplate(VisualRasterTemplate template, CoordsRectangle zoomArea) { }
-            public void ShowEnvPolarLayerTemplate(EnvironmentalPolarMatrix2D polarMatrix, KernelSmoothOptions.VisualStencil visualStenciling, HashSet<PolygonType> validhabitats) { }
-            public VisualRasterTemplate CurrentVisualRasterTemplate { get; set; }
-            public ModestRLib.ColorUtils.ColorScale CurrentColorScale { get { return null; } }
-            public bool Internalchange { get; set; }
-            public void ShowColorScale(bool value, bool repaintMap) { }
-            public void SetShowVisualRasters(bool value, bool repaint) { }
-            public int ColorScaleLabelsValue { get; set; }
-            public void DoResize() { }
-            public MRSelectionNode.NameMode ShapeNameStyle { get { return default(MRSelectionNode.NameMode); } }
-        }
-
         [Fact]
         public void L23_ChoosingARegionBuildsItsDataPresenceAndDensityMaps()
         {

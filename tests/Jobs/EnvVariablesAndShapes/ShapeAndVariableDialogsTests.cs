@@ -29,55 +29,6 @@ namespace Tests.Jobs.EnvVariablesAndShapes
         private readonly string dir = Path.Combine(Path.GetTempPath(), "envvars_gui_" + Guid.NewGuid().ToString("N"));
         private static Exception idleError;
 
-        private class GisHost : Form, ModestRGISMainForm
-        {
-            public readonly Label label = new Label();
-            public readonly Xurxo.XuUserControl gl = new Xurxo.XuUserControl { Size = new Size(360, 180) };
-            public readonly MapProperties mapProperties = new MapProperties();
-            public readonly VisualUserSelectionList shapes = new VisualUserSelectionList();
-            public MapPaint map;
-            public int defaultsSaved;
-
-            public GisHost(MapProperties mp)
-            {
-                mapProperties = mp;
-                Controls.Add(gl);
-                map = new MapPaint(gl, mapProperties);
-            }
-
-            public void EnableDisableAndBlock(bool enable) { }
-            public void EnableDisable(bool enable) { }
-            public MapPaint getWorldMap() { return map; }
-            public MapProperties getMapProperties() { return mapProperties; }
-            public Xurxo.XuUserControl getxuUserControl1() { return gl; }
-            public Color GetVisualSelectionFill() { return Color.Red; }
-            public Color GetVisualSelectionColor() { return Color.Red; }
-            public void SetShowVisualTemplates(bool value, bool repaint = true) { }
-            public void ResetVisualSelection() { }
-            public VisualUserSelectionList getListaSeleccionesConClave() { return shapes; }
-            public void HighlightSelections(VisualUserSelectionList vs) { }
-            public void RefreshVisualTemplatesColorAndShowScale(bool recalculateScale) { }
-            public void ResetVisualSelectionsColorScale() { }
-            public bool UsingTemplatesColorScale() { return false; }
-            public bool ShowCoordsAtMousePosition { get { return true; } }
-            public bool ShowSelectionNamesAtMousePosition { get { return true; } }
-            public List<IRaster2D> VariablesMedioAmbientalesEnCursor { get; set; }
-            public void SaveDefaults() { defaultsSaved++; }
-            public DefaultOptsObject getDefaultOptions() { return null; }
-            public Form getForm() { return this; }
-            public Label getLabelCoords() { return label; }
-            public void ShowEnvLayerTemplate(VisualRasterTemplate template, CoordsRectangle zoomArea) { }
-            public void ShowEnvPolarLayerTemplate(EnvironmentalPolarMatrix2D polarMatrix, KernelSmoothOptions.VisualStencil visualStenciling, HashSet<PolygonType> validhabitats) { }
-            public VisualRasterTemplate CurrentVisualRasterTemplate { get; set; }
-            public ColorScale CurrentColorScale { get { return null; } }
-            public bool Internalchange { get; set; }
-            public void ShowColorScale(bool value, bool repaintMap) { }
-            public void SetShowVisualRasters(bool value, bool repaint) { }
-            public int ColorScaleLabelsValue { get; set; }
-            public void DoResize() { }
-            public MRSelectionNode.NameMode ShapeNameStyle { get { return default(MRSelectionNode.NameMode); } }
-        }
-
         public ShapeAndVariableDialogsTests() { Directory.CreateDirectory(Path.Combine(dir, "VisualData")); }
 
         public void Dispose()
