@@ -12,7 +12,7 @@ namespace MathUtils
         }
         public IndicesSimilitudMatricesProb2x2 GetCopy(bool reversed = false)
         {
-            var ret = new IndicesSimilitudMatricesProb2x2(true);
+            var ret = new IndicesSimilitudMatricesProb2x2(normalizedMatrixes);
             ret.EuclideanDistance = EuclideanDistance;
             ret.Intersection = Intersection;
             ret.BrayCurtis = BrayCurtis;
