@@ -54,6 +54,9 @@ namespace MathUtils
         public double FisherLowerTailMidP;
         public double FisherLowerTailMidPCorrected;
 
+        [System.NonSerialized]
+        private bool teoricaReversed = false;
+
         public IndicesSimilitudTablasContigencia2x2Record()
         {
         }
@@ -72,6 +75,7 @@ namespace MathUtils
             ret.CorrelationCoef = CorrelationCoef;
             ret.YuleQ = YuleQ;
             ret.CramerV = CramerV;
+            ret.teoricaReversed = teoricaReversed != reversed;
             if (reversed)
             {
                 ret.TotalMap2Cells = TotalMap1Cells;
@@ -107,7 +111,7 @@ namespace MathUtils
             get
             {
                 if (ChiCuadradoResult == null || ChiCuadradoResult.Teorica == null) return 0;
-                else return (ChiCuadradoResult.Teorica[2] * 100.0 / (ChiCuadradoResult.Teorica[0] + ChiCuadradoResult.Teorica[2]));
+                else return (ChiCuadradoResult.Teorica[2] * 100.0 / (ChiCuadradoResult.Teorica[teoricaReversed ? 1 : 0] + ChiCuadradoResult.Teorica[2]));
             }
 
         }
@@ -117,7 +121,7 @@ namespace MathUtils
             get
             {
                 if (ChiCuadradoResult == null || ChiCuadradoResult.Teorica == null) return 0;
-                else return (ChiCuadradoResult.Teorica[2] * 100.0 / (ChiCuadradoResult.Teorica[1] + ChiCuadradoResult.Teorica[2]));
+                else return (ChiCuadradoResult.Teorica[2] * 100.0 / (ChiCuadradoResult.Teorica[teoricaReversed ? 0 : 1] + ChiCuadradoResult.Teorica[2]));
             }
         }
 
