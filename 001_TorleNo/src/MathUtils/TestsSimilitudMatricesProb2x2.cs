@@ -91,8 +91,8 @@ namespace MathUtils
             {
                 for (int j = 0; j < freq_mat1.GetLength(1); j++)
                 {
-                    terminosX[i] += (freq_mat1[i, j] * freq_mat1[i, j]) - media1 * media1;
-                    terminosY[i] += (freq_mat2[i, j] * freq_mat2[i, j]) - media2 * media2;
+                    terminosX[i] += ((double)freq_mat1[i, j] * freq_mat1[i, j]) - media1 * media1;
+                    terminosY[i] += ((double)freq_mat2[i, j] * freq_mat2[i, j]) - media2 * media2;
                     terminosXY[i] += (freq_mat1[i, j] - media1) * (freq_mat2[i, j] - media2);
                 }
             });
