@@ -487,6 +487,8 @@ namespace ModestRLib.ColorUtils
                 gr.FillRectangle(new System.Drawing.SolidBrush(System.Drawing.Color.White), 0, 0, finalImage.Width, finalImage.Height);
                 gr.DrawImage(mapImage, 0, 0, mapImage.Width, mapImage.Height);
                 gr.DrawImage(colorScale, mapImage.Width + 5, vMargin, colorScale.Width, colorScale.Height);
+                gr.Dispose();
+                colorScale.Dispose();
 
                 return finalImage;
             }

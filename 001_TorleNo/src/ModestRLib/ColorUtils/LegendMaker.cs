@@ -34,26 +34,35 @@ namespace ModestRLib.ColorUtils
                     Graphics A = Graphics.FromImage(nm);
                     A.DrawImage(image, 0, 0);
                     A.DrawImage(legend, legendparams.Marge.Width, image.Height);
+                    A.Dispose();
+                    legend.Dispose();
                     return nm;
                 case LegendParams.LegendPosition.Up:
                     Bitmap ZA = ImageUtils.CreateWhiteBitmap(Math.Max(image.Width, legend.Width), image.Height + legend.Height);
                     Graphics Up = Graphics.FromImage(ZA);
                     Up.DrawImage(image, 0, legend.Height);
                     Up.DrawImage(legend, legendparams.Marge.Width, 0);
+                    Up.Dispose();
+                    legend.Dispose();
                     return ZA;
                 case LegendParams.LegendPosition.Left:
                     Bitmap nm2 = ImageUtils.CreateWhiteBitmap(image.Width + legend.Width, Math.Max(image.Height, legend.Height));
                     Graphics B = Graphics.FromImage(nm2);
                     B.DrawImage(legend, 0, legendparams.Marge.Height);
                     B.DrawImage(image, legend.Width, 0);
+                    B.Dispose();
+                    legend.Dispose();
                     return nm2;
                 case LegendParams.LegendPosition.Right:
                     Bitmap nm3 = ImageUtils.CreateWhiteBitmap(image.Width + legend.Width, Math.Max(image.Height, legend.Height));
                     Graphics C = Graphics.FromImage(nm3);
                     C.DrawImage(image, 0, 0);
                     C.DrawImage(legend, image.Width, legendparams.Marge.Height);
+                    C.Dispose();
+                    legend.Dispose();
                     return nm3;
                 default:
+                    legend.Dispose();
                     throw new Exception("AddLegendTo: position not supported");
             }
         }
@@ -77,6 +86,8 @@ namespace ModestRLib.ColorUtils
                 int seph2 = (int)Math.Ceiling(G.MeasureString("XX", labelFont).Width);
                 int sepw = (int)Math.Ceiling(G.MeasureString("X", labelFont).Width * 0.5);
                 int jump = maxWidthi + seph2 + sepw * 2;
+                G.Dispose();
+                legend.Dispose();
                 legend = new Bitmap(jump * numColumns, ppxw * numRows + seph * 2);
                 G = Graphics.FromImage(legend);
                 Brush textBrush = new SolidBrush(Color.Black);
@@ -103,6 +114,8 @@ namespace ModestRLib.ColorUtils
                     r++;
                     if (r == numRows) { y++; r = 0; }
                 }
+                textBrush.Dispose();
+                G.Dispose();
                 return legend;
             }
             finally
