@@ -36,9 +36,11 @@ namespace ModestRLib.Comunes_y_Otros
             string SearchUrl = BaseURL+ "latlng=" + p.Y.ToString(formato)  + "," + p.X.ToString(formato)
                 + "&sensor=false";
 
-            webClient = new System.Net.WebClient();
-            string JSONResult = webClient.DownloadString(new Uri(SearchUrl));
-            return ExtractAddress(JSONResult);
+            using (webClient = new System.Net.WebClient())
+            {
+                string JSONResult = webClient.DownloadString(new Uri(SearchUrl));
+                return ExtractAddress(JSONResult);
+            }
         }
 
         private string ExtractAddress(string JSONResult)
