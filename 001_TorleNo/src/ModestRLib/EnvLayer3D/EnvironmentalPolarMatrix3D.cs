@@ -68,7 +68,7 @@ namespace ModestRLib.EnvLayer3D
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return this.Name.GetHashCode();
         }
 
         public EnvironmentalPolarMatrix3D As3DLayer()
@@ -104,6 +104,7 @@ namespace ModestRLib.EnvLayer3D
             }
             ret.name = this.name;
             ret.description = this.description;
+            ret._ZValueType = this._ZValueType;
             ret.VarCurrentToOriginal = new Dictionary<string,string>(this.VarCurrentToOriginal);
             ret.UsedVarList = this.UsedVarList.ToList();
             return ret;
