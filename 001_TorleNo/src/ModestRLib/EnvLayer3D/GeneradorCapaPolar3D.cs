@@ -71,7 +71,7 @@ namespace ModestRLib.EnvLayer3D
                 finalMap.Add(zValue, intermediateMap);
 
                 // report progress
-                Estadotarea.ProgressPercent = zValueIndex * 100 / numZValues;
+                Estadotarea.ProgressPercent = (zValueIndex + 1) * 100 / numZValues;
 
                 // next value
                 zValueIndex++;
