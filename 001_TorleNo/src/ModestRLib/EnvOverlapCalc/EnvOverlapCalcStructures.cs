@@ -203,7 +203,7 @@ namespace ModestRLib.EnvOverlapCalc
             {
                 for (int j = 0; j < RichnessMatrix.GetLength(1); j++)
                 {
-                    if (probMatrix[i, j] > 0) RichnessMatrix[i, j]++;
+                    if (probMatrix[i, j] > 0) RichnessMatrix[i, j] = Math.Max(RichnessMatrix[i, j], 0) + 1;
                 }
             });
         }
@@ -241,7 +241,15 @@ namespace ModestRLib.EnvOverlapCalc
             }
 
             filename = Path.ChangeExtension(filename, ".JPG");
-            ImageUtils.saveJpegFile(filename, res, 100L);
+            try
+            {
+                ImageUtils.saveJpegFile(filename, res, 100L);
+            }
+            finally
+            {
+                if (res != null && !ReferenceEquals(res, backgroundImage)) res.Dispose();
+                backgroundImage?.Dispose();
+            }
         }
     }
 
