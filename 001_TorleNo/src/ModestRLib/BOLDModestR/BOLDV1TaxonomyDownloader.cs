@@ -17,6 +17,8 @@ namespace ModestRLib.BOLDModestR
         }
 
         private WebClient webClient;        
+        private readonly object downloadLock = new object();
+        private int downloadGeneration;
         private string URLGetTaxonInfoBase = BOLDV1ServiceParser.BOLDBaseURL + "index.php/API_Tax/TaxonSearch?taxName=";
         private string URLGetTaxonData = BOLDV1ServiceParser.BOLDBaseURL + "index.php/API_Tax/TaxonData?taxId=[TAXID]&dataTypes=basic,images";
 
@@ -89,7 +91,8 @@ namespace ModestRLib.BOLDModestR
 
             LogData.AddLine(status.CurrentStepMsg + " URL:" + CheckNameURL, true);
 
-            Task t = new Task(() => DownLoadDataFromBOLD(CheckNameURL));
+            int generation = downloadGeneration;
+            Task t = new Task(() => { lock (downloadLock) { if (generation == downloadGeneration) DownLoadDataFromBOLD(CheckNameURL); } });
             t.Start();
             return status;
         }
@@ -103,7 +106,8 @@ namespace ModestRLib.BOLDModestR
             status.CurrentStepMsg = "Getting taxonomy info for " + taxonID.ToString();
             LogData.AddLine(status.CurrentStepMsg + " URL:" + CheckTaxonInfoURL, true);
 
-            Task t = new Task(() => DownLoadDataFromBOLD(CheckTaxonInfoURL));            
+            int generation = downloadGeneration;
+            Task t = new Task(() => { lock (downloadLock) { if (generation == downloadGeneration) DownLoadDataFromBOLD(CheckTaxonInfoURL); } });            
             t.Start();           
         }
 
@@ -227,14 +231,20 @@ namespace ModestRLib.BOLDModestR
 
         protected void CancelCurrentTask()
         {
-            if(webClient!=null)
-                webClient.CancelAsync();
+            lock (downloadLock)
+            {
+                downloadGeneration++;
+                if(webClient!=null)
+                    webClient.CancelAsync();
+            }
             status.CurrentStep = Steps.Finished;
         }
 
         private void DownLoadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
         {
             Application.ThreadException -= new ThreadExceptionEventHandler(Application_ThreadException);
+            ((WebClient)sender).DownloadStringCompleted -= DownLoadStringCompleted;
+            ((WebClient)sender).Dispose();
             if (!e.Cancelled)
             {
                 _LocalData = null;

@@ -15,6 +15,8 @@ namespace ModestRLib.GBIFModestR
         public enum Steps { CheckNameAndSynonym, GetTaxoInfo, Finished };
 
         private WebClient webClient;
+        private readonly object downloadLock = new object();
+        private int downloadGeneration;
         private ModestRLib.Dialogs.LogForm LogData = new ModestRLib.Dialogs.LogForm();
 
         /// <summary>
@@ -120,7 +122,8 @@ namespace ModestRLib.GBIFModestR
             status.CurrentStepMsg = "Getting synonyms and inclusions for " + SpeciesName;
             LogData.AddLine(status.CurrentStepMsg + " URL:" + CheckNameAndSynonymsURL, true);
            
-            var t = new Task(() => DownLoadDataFromGBIF(CheckNameAndSynonymsURL));
+            int generation = downloadGeneration;
+            var t = new Task(() => { lock (downloadLock) { if (generation == downloadGeneration) DownLoadDataFromGBIF(CheckNameAndSynonymsURL); } });
             t.Start();
 
             return status;
@@ -131,11 +134,13 @@ namespace ModestRLib.GBIFModestR
             CancelCurrentTask();
             CurrentDownloadSpecies = SpeciesName;
             CheckIsSpeciesName(CurrentDownloadSpecies);          
+            status.Canceled = false;
             status.CurrentStep = Steps.GetTaxoInfo;
             status.CurrentStepMsg = "Getting taxonomy info for " + SpeciesName;
             LogData.AddLine(status.CurrentStepMsg + " URL:" + CheckTaxonInfoForNameURL, true);
             
-            var t = new Task(() => DownLoadDataFromGBIF(CheckTaxonInfoForNameURL));
+            int generation = downloadGeneration;
+            var t = new Task(() => { lock (downloadLock) { if (generation == downloadGeneration) DownLoadDataFromGBIF(CheckTaxonInfoForNameURL); } });
             t.Start();
         }
 
@@ -339,14 +344,20 @@ namespace ModestRLib.GBIFModestR
 
         protected void CancelCurrentTask()
         {
-            if(webClient!=null)
-                webClient.CancelAsync();
+            lock (downloadLock)
+            {
+                downloadGeneration++;
+                if(webClient!=null)
+                    webClient.CancelAsync();
+            }
             status.CurrentStep = Steps.Finished;
         }
 
         private void DownLoadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
         {
             Application.ThreadException -= new System.Threading.ThreadExceptionEventHandler(Application_ThreadException);
+            ((WebClient)sender).DownloadStringCompleted -= DownLoadStringCompleted;
+            ((WebClient)sender).Dispose();
             if (e.Cancelled == false)
             {
                 _LocalData = null;
