@@ -50,9 +50,12 @@ namespace ModestRLib.Geometry
 			if (list1 == null && list2 == null) return true;
 			if (list1 == null || list2 == null) return false;
 			if (list1.Count() != list2.Count()) return false;
+			List<ExPolygonF> remaining = new List<ExPolygonF>(list2);
 			foreach (ExPolygonF p in list1)
 			{
-				if (!list2.Exists(op => p.Equals(op))) return false;
+				int idx = remaining.FindIndex(op => p.Equals(op));
+				if (idx < 0) return false;
+				remaining.RemoveAt(idx);
 			}
 			return true;
 		}
@@ -245,7 +248,22 @@ namespace ModestRLib.Geometry
 				sbr.Append(outer[0].X.ToString(numberFormatInfo) + " " + outer[0].Y.ToString(numberFormatInfo) + ",");
 			}
 			sbr.Remove(sbr.Length - 1, 1);
-			sbr.Append("))");
+			sbr.Append(")");
+			foreach (List<PointF> hole in (this.holes ?? new List<List<PointF>>()).Where(h => h != null && h.Count > 0))
+			{
+				sbr.Append(",(");
+				foreach (PointF p in hole)
+				{
+					sbr.Append(p.X.ToString(numberFormatInfo) + " " + p.Y.ToString(numberFormatInfo) + ",");
+				}
+				if (hole[0] != hole[hole.Count - 1])
+				{
+					sbr.Append(hole[0].X.ToString(numberFormatInfo) + " " + hole[0].Y.ToString(numberFormatInfo) + ",");
+				}
+				sbr.Remove(sbr.Length - 1, 1);
+				sbr.Append(")");
+			}
+			sbr.Append(")");
 
 			return sbr.ToString();
 		}
@@ -512,7 +530,7 @@ namespace ModestRLib.Geometry
 				if (includeHoles) line += CSVFieldSeparator + "1";
 				contenido.Add(line);
 			}
-			if (closepolygon)
+			if (closepolygon && this.outer.Count > 0)
 			{
 				string line = ((double)this.outer[0].X).ToString(numberfomratinfo) + CSVFieldSeparator + ((double)this.outer[0].Y).ToString(numberfomratinfo);
 				if (includeHoles) line += CSVFieldSeparator + "1";
@@ -528,7 +546,7 @@ namespace ModestRLib.Geometry
 						PointD pd = new PointD(p.X, p.Y);
 						contenido.Add(pd.x.ToString(numberfomratinfo) + CSVFieldSeparator + pd.y.ToString(numberfomratinfo) + CSVFieldSeparator + "0");
 					}
-					if (closepolygon)
+					if (closepolygon && hole.Count > 0)
 					{
 						contenido.Add(((double)hole[0].X).ToString(numberfomratinfo) + CSVFieldSeparator + ((double)hole[0].Y).ToString(numberfomratinfo) + CSVFieldSeparator + "0");
 					}
@@ -550,6 +568,7 @@ namespace ModestRLib.Geometry
 			foreach (string line in data)
 			{
 				string[] words = line.Split(charsplit, StringSplitOptions.RemoveEmptyEntries);
+				if (words.Length < 2) continue;
 				float lat = float.Parse(words[coordY].Replace("\"", ""), NFormat);
 				float lon = float.Parse(words[coordX].Replace("\"", ""), NFormat);
 				r.outer.Add(new PointF(lon, lat));
@@ -738,7 +757,7 @@ namespace ModestRLib.Geometry
 			while (k < pointList.Count)
 			{
 				int start = k;
-				while (k < pointList.Count && (ref0.X == pointList[k].X || ref0.Y == pointList[k].Y))
+				while (k < pointList.Count && ((ref0.X == pointList[k].X && ref0.X == pointList[start].X) || (ref0.Y == pointList[k].Y && ref0.Y == pointList[start].Y)))
 				{
 					k++;
 				}
@@ -759,7 +778,7 @@ namespace ModestRLib.Geometry
 			ExPolygonF[] resultR = expolyList.ToArray();
 			Parallel.For(0, expolyList.Count(), i =>
 	        {
-				resultR[i].Clean();
+				if (resultR[i] != null) resultR[i].Clean();
 	        });
 			List<ExPolygonF> resultL = resultR.ToList();
 			resultL.RemoveAll(p => p == null || p.outer == null || p.outer.Count < 3);
