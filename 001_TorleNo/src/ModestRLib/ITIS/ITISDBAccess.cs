@@ -144,8 +144,16 @@ namespace ModestRLib.ITIS
 
             //Transacciones
             string txsql = "BEGIN transaction";
-            SQLiteCommand uncomandotx = new SQLiteCommand(txsql, conexionModestRTransaction);
-            uncomandotx.ExecuteNonQuery();
+            try
+            {
+                using (SQLiteCommand uncomandotx = new SQLiteCommand(txsql, conexionModestRTransaction))
+                    uncomandotx.ExecuteNonQuery();
+            }
+            catch
+            {
+                ModestRDBBaseClass.SafeCloseConection(conexionModestRTransaction);
+                throw;
+            }
 
             return conexionModestRTransaction;
         }
@@ -154,25 +162,31 @@ namespace ModestRLib.ITIS
         public bool CloseTrans(SQLiteConnection conexionModestRTransaction, bool commit)
         {
             string txsql = "COMMIT transaction";
-            SQLiteCommand uncomandotx;
+            SQLiteCommand uncomandotx = null;
             bool returnvalue = true;
             if (!commit)
                 txsql = "ROLLBACK transaction";
             try
             {
-                uncomandotx = new SQLiteCommand(txsql, conexionModestRTransaction);
-                uncomandotx.ExecuteNonQuery();
+                try
+                {
+                    uncomandotx = new SQLiteCommand(txsql, conexionModestRTransaction);
+                    uncomandotx.ExecuteNonQuery();
+                }
+                catch
+                {
+                    if (uncomandotx != null) uncomandotx.Dispose();
+                    txsql = "ROLLBACK transaction";
+                    uncomandotx = new SQLiteCommand(txsql, conexionModestRTransaction);
+                    uncomandotx.ExecuteNonQuery();
+                    returnvalue = false;
+                }
             }
-            catch
+            finally
             {
-                txsql = "ROLLBACK transaction";
-                uncomandotx = new SQLiteCommand(txsql, conexionModestRTransaction);
-                uncomandotx.ExecuteNonQuery();
-                returnvalue = false;
+                if (uncomandotx != null) uncomandotx.Dispose();
+                ModestRDBBaseClass.SafeCloseConection(conexionModestRTransaction);
             }
-
-            uncomandotx.Dispose();
-            ModestRDBBaseClass.SafeCloseConection(conexionModestRTransaction);
             return returnvalue;
         }
 
