@@ -485,6 +485,7 @@ namespace ModestRLib.MRGrapherJSON
             StreamWriter sw = MyProc2.StandardInput;
             sw.Write(JSONdata);
             sw.Close();
+            MyProc2.Dispose();
         }
 
         public static string ReplaceInvalidJSONChars(string s)
