@@ -60,6 +60,7 @@ namespace ModestRLib
                 lock (lockFlag)
                 {
                     MapDetailLevel DetailLevel = MapDetailLevel.Low;
+                    lastSelectedRegion = new CoordsRectangle(0, 0, 0, 0);
                     _worldMap.UpdateView(new PointF(0, 1), new PointF(0, 1), ref DetailLevel, null, null, true, false);
                 }
             }
@@ -121,6 +122,9 @@ namespace ModestRLib
                     worldMap.XuGL.ClearColor = new JColor(Color.White);
 
 
+                    if (LastMapBase != null)
+                        LastMapBase.Dispose();
+                    LastMapBase = null;
                     if (useFastRepaint)
                     {
                         worldMap.RenderBaseMap(RegionInImage);
@@ -185,6 +189,7 @@ namespace ModestRLib
 
 
 
+                    GraphicsWithRaster.Dispose();
                     RegionInImage.Image = BitmapWithRaster;
                     if (CurrentColorScale != null & ShowRasterColorScale)
                     {
@@ -224,9 +229,9 @@ namespace ModestRLib
                 ColorScale cs = null;
                 if (RasterGridOptions != null && (RasterGridOptions.SelectedRaster != null || RasterGridOptions.ListaSeleccionesConClave != null))
                 {
+                    LoadRaster(null, RasterGridOptions);
                     if (RasterGridOptions.SelectedRaster != null)
                     {
-                        LoadRaster(null, RasterGridOptions);
 
                         vr = RasterGridOptions.SelectedRaster.GetRasterTemplate(
                         RasterGridOptions.RasterTransparency,
@@ -299,6 +304,9 @@ namespace ModestRLib
                     worldMap.XuGL.ClearColor = new JColor(Color.White);
 
 
+                    if (LastMapBase != null)
+                        LastMapBase.Dispose();
+                    LastMapBase = null;
                     if (useFastRepaint)
                     {
                         worldMap.RenderBaseMap(RegionInImage);
@@ -358,6 +366,7 @@ namespace ModestRLib
 
 
 
+                    GraphicsWithRaster.Dispose();
                     RegionInImage.Image = BitmapWithRaster;
                     if (CurrentColorScale != null & ShowRasterColorScale)
                         RegionInImage.Image = AddRasterColorScale(CurrentColorScale, RegionInImage.Image, CurrentColorScale.NumLabelsToShow);
@@ -469,13 +478,18 @@ namespace ModestRLib
                     s.FileName = TaxonomiaEspecie.Especie;
 
                 if (DialogControlerWF.ShowDialogWF(s) == DialogResult.Cancel)
+                {
+                    s.Dispose();
                     return false;
+                }
 
                 fname = s.FileName;
+                s.Dispose();
                 OutputFolder = fname;
             }
             else
             {
+                s.Dispose();
                 if (ImageFormat == ExportMapAsImageOptionsForm.ImageFormat.JPEG)
                 {//formato jpeg
                     fname = Path.Combine(OutputFolder,TaxonomiaEspecie.Especie + ".jpg");
