@@ -1313,9 +1313,9 @@ namespace ModestRLib
                 else
                 {
                     gbZDOcurrencesDefaultValues.Enabled = true;
-                    // Falls back to mean Z when neither mean Z nor custom is checked, so the group
+                    // Falls back to mean Z when no fill-in radio is checked, so the group
                     // has a choice once enabled.
-                    if (!rbZDUseMeanZ.Checked && !rbZDUseCustomZ.Checked)
+                    if (!rbZDUseMeanZ.Checked && !rbZDUseCustomZ.Checked && !rbZDUseMeanEnvValues.Checked)
                     {
                         rbZDUseMeanZ.Checked = true;
                         rbZDUseCustomZ.Checked = false;
@@ -1329,7 +1329,7 @@ namespace ModestRLib
                 // all occurrences.
                 cbZDUseZIfExists.Text = "Use occurrences Z value if exists";
                 gbZDOcurrencesDefaultValues.Enabled = true;
-                if (!rbZDUseMeanZ.Checked && !rbZDUseCustomZ.Checked)
+                if (!rbZDUseMeanZ.Checked && !rbZDUseCustomZ.Checked && !rbZDUseMeanEnvValues.Checked)
                 {
                     rbZDUseMeanZ.Checked = true;
                     rbZDUseCustomZ.Checked = false;
@@ -1555,7 +1555,21 @@ namespace ModestRLib
             // against the adjusted range the calculation will use.
             if ( NOOContrib3DCalcParams.UseCustomValue(SelectedSamplesZValueModes))
             {
-                if (!this.AdjustedSelectedZRange.Contains(SelectedZCustomValue))
+                double customZ;
+                try
+                {
+                    customZ = SelectedZCustomValue;
+                }
+                catch
+                {
+                    errmsg = "Error: selected custom Z value is not valid. Please check the date&time format";
+                    if (showErrorMessages)
+                    {
+                        MessageBoxWF.Show(this, errmsg, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    }
+                    return false;
+                }
+                if (!this.AdjustedSelectedZRange.Contains(customZ))
                 {
                     errmsg = "Error: Selected custom Z value is out of the selected Z range for NOO calculation.";
                     if (showErrorMessages)
@@ -1655,7 +1669,21 @@ namespace ModestRLib
 
             if (NOOContrib3DCalcParams.UseCustomValue(SelectedSamplesZValueModes))
             {
-                if (!this.AdjustedSelectedZRange.Contains(SelectedZCustomValue))
+                double customZ;
+                try
+                {
+                    customZ = SelectedZCustomValue;
+                }
+                catch
+                {
+                    errmsg = "Error: selected custom Z value is not valid. Please check the date&time format";
+                    if (showErrorMessages)
+                    {
+                        MessageBoxWF.Show(this, errmsg, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    }
+                    return false;
+                }
+                if (!this.AdjustedSelectedZRange.Contains(customZ))
                 {
                     errmsg = "Error: Selected custom Z value is out of the selected Z range for NOO calculation.";
                     if (showErrorMessages)
