@@ -114,6 +114,7 @@ namespace ModestRLib
             if (newvars == null || newvars.Count != Original3DVars.Count) throw new Exception("Error NOOContrib3DCalcParams:ReplaceVarsByName. Cannot replace by a list with a different number of vars");
             if (newvars.Exists(v => !Original3DVars.Exists(v2 => v2.Name == v.Name))) throw new Exception("Error NOOContrib3DCalcParams:ReplaceVarsByName. Some vars don't have the same names");
             _Original3DVars = newvars;
+            _MeanRastersByVar = null;
             if (_Selected3DVars.Any())
             {
                 var lz = _Selected3DVars.First().ZValueList;
@@ -124,6 +125,7 @@ namespace ModestRLib
         {
             if (newvars == null || newvars.Count != Original3DVars.Count) throw new Exception("Error NOOContrib3DCalcParams:ReplaceVarsByName. Cannot replace by a list with a different number of vars");
             _Original3DVars = newvars;
+            _MeanRastersByVar = null;
             if (_Selected3DVars.Any())
             {
                 var lz = _Selected3DVars.First().ZValueList;
@@ -326,7 +328,7 @@ namespace ModestRLib
                 //Igual que el anterior, pero la media se guarda en una capa, la capa media, para ser usada por NOO
                 case SamplesZValueModes.UseMeanEnvVarForOccurrencesWithMissingZ:
                     lr.SamplesWithZValue = listaNotNull.Select(s => new Point3D(s.PointSampleF.X, s.PointSampleF.Y, SampleZValue(s, zMeaning))).ToList();
-                    if (listaNotNull != null && listaNotNull.Count > 0)
+                    if (listaNull != null && listaNull.Count > 0)
                     {
                         lr.SamplesForMeanEnvLayer = listaNull.Select(s => new Point3D(s.PointSampleF.X, s.PointSampleF.Y, lr._ZforMeanLayers)).ToList();
                     }
