@@ -52,7 +52,7 @@ namespace ModestRLib.Rasters
                             ActiveWaitForm.RefreshWaitForm("Canceling task. Please wait...");
                         }
                     }
-                }, stopupdateToken);
+                });
 
             t.Start();
 
@@ -436,7 +436,7 @@ namespace ModestRLib.Rasters
             }
 
             //Now process each one
-            int clippedvars = 0;
+            int clippedvars = result.clippedVarsList.Count;
             foreach (Raster3D varambi in listaVarsToProcess)
             {                
                 Application.DoEvents();

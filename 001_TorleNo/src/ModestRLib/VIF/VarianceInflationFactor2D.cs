@@ -333,7 +333,7 @@ namespace ModestRLib.VIF
                     Thread.Sleep(100);
                 }
 
-            }, stopupdateToken);
+            });
             taskupdateprogress.Start();
            
             try
