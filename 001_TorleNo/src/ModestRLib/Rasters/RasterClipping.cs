@@ -34,7 +34,7 @@ namespace ModestRLib.Rasters
                         ActiveWaitForm.RefreshWaitForm("Canceling task. Please wait...");
                     }
                 }
-            }, stopupdateToken);
+            });
             t.Start();
             return t;
         }
@@ -98,7 +98,7 @@ namespace ModestRLib.Rasters
                         ActiveWaitForm.RefreshWaitForm("Canceling task. Please wait...");
                     }
                 }
-            }, stopupdateToken);
+            });
             t.Start();
             return t;
         }
@@ -419,7 +419,7 @@ namespace ModestRLib.Rasters
                 CoordsRectangle rect = CoordsRectangle.From(Area);
                 for (int i = 0; i < listaVariablesAmb.Count; i++)
                 {
-                    if (rect.ContainsOrColinear(listaVariablesAmb[i].getBounds()))
+                    if (listaVarsAProcesar.Contains(listaVariablesAmb[i]) && rect.ContainsOrColinear(listaVariablesAmb[i].getBounds()))
                     {
                         result.ClippedVarsDict.Add(listaVariablesAmb[i], listaVariablesAmb[i]);
                         listaVarsAProcesar.Remove(listaVariablesAmb[i]);
@@ -513,7 +513,7 @@ namespace ModestRLib.Rasters
                 CoordsRectangle rect = CoordsRectangle.From(Area);
                 for (int i = 0; i < listaVariablesAmb.Count; i++)
                 {
-                    if (rect.ContainsOrColinear(listaVariablesAmb[i].getBounds()))
+                    if (listaVarsAProcesar.Contains(listaVariablesAmb[i]) && rect.ContainsOrColinear(listaVariablesAmb[i].getBounds()))
                     {
                         result.ClippedVarsDict.Add(listaVariablesAmb[i], listaVariablesAmb[i]);
                         listaVarsAProcesar.Remove(listaVariablesAmb[i]);
@@ -815,7 +815,7 @@ namespace ModestRLib.Rasters
                     }
                 });
             }
-            exportingStatus.Step++;
+            lock (exportingStatus) exportingStatus.Step++;
             if (exportingStatus.Canceled)
                 return null;
             if (allnullValues && throwOnAllNullValues)
@@ -951,7 +951,7 @@ namespace ModestRLib.Rasters
                                             matrixByZ[i][localx, localy] = varvalues[i];
                                         }
                                         signalmatrix[localx, localy] = 1;
-                                        if (allnullValues && (varvalues.Any((v)=> v!=varAmb.NoDataValue) && varvalues.Any((v) => !Double.IsNaN(v)))) allnullValues = false;
+                                        if (allnullValues && varvalues.Any((v) => v != varAmb.NoDataValue && !Double.IsNaN(v))) allnullValues = false;
                                     }
                                 }
                                 if (exportingStatuslocal.Canceled) return;
