@@ -92,7 +92,8 @@ namespace ModestRLib.Shapefile {
                             mapOperationReg.Consolidated = true;
                         } else {
                             if (mapPaint == null) mapPaint = new MapPaint(new UserControl(), mapProperties);
-                            mapOperationReg = mapPaint.TryPerformFillOperation(mapOperationReg, false, out AreaError);
+                            mapOperationReg = mapPaint.TryPerformFillOperation(mapOperationReg, false, out bool fillError);
+                            AreaError |= fillError;
                         }
                         mapfiledata.AddOp(mapOperationReg);
                     }
