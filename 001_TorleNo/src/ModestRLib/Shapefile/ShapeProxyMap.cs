@@ -41,6 +41,7 @@ namespace ModestRLib.Shapefile {
                 string sColumn_ = sColumn;
                 if (string.IsNullOrWhiteSpace(sColumn)) {
                     sColumn_ = "Value" + dataColumnCounter.ToString();
+                    this.dataColumns[dataColumnCounter] = sColumn_;
                 }
                 col = new DataColumn(sColumn_);
                 sampleFeatures.DataTable.Columns.Add(col);
