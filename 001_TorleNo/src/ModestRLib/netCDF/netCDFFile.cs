@@ -729,7 +729,7 @@ namespace ModestRLib.netCDF
             v = 0;
             try
             {
-                return double.TryParse(currentDataset.Metadata[VarName].ToString(), out v);
+                return double.TryParse(Convert.ToString(currentDataset.Metadata[VarName], System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out v);
             }
             catch
             {

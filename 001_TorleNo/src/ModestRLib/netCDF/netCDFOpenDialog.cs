@@ -18,6 +18,7 @@ using Microsoft.Research.Science.Data;
 using TorleNo;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 
 namespace ModestRLib.netCDF
 {
@@ -849,9 +850,9 @@ namespace ModestRLib.netCDF
                 foreach (var pair in currentnetCDFFile.Dataset.Metadata)
                 {
                     double val;
-                    // The parse follows the current culture, so whether a value such as "10.5"
-                    // counts as numeric depends on the system's decimal separator.
-                    if (double.TryParse(pair.Value.ToString(),out val))
+                    // The parse uses the invariant culture, so a value such as "10.5" is read
+                    // the same way whatever the system's decimal separator is.
+                    if (double.TryParse(Convert.ToString(pair.Value, CultureInfo.InvariantCulture), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val))
                     {
                         if(!first)
                         {
