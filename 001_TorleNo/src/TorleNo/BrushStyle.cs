@@ -147,7 +147,7 @@ namespace TorleNo {
 				return false;
 			if (other.ForeColor != ForeColor)
 				return false;
-			if (Solid && other.BackColor != BackColor)
+			if (!Solid && other.BackColor != BackColor)
 				return false;
 			if (!Solid && other.hatchStyle != hatchStyle)
 				return false;
