@@ -35,7 +35,7 @@ namespace TorleNo
                 }
                 string linea = myString.ToString();
                 if (linea.EndsWith(CSVFieldSeparator))
-                    linea = linea.Remove(linea.Length - 1);
+                    linea = linea.Remove(linea.Length - CSVFieldSeparator.Length);
                 datos.Add(linea);
             }
             return datos;
@@ -61,7 +61,7 @@ namespace TorleNo
                 }
                 string linea = myString.ToString();
                 if (linea.EndsWith(CSVFieldSeparator))
-                    linea = linea.Remove(linea.Length - 1);
+                    linea = linea.Remove(linea.Length - CSVFieldSeparator.Length);
                 datos.Add(linea);
             }
             return datos;
@@ -87,7 +87,7 @@ namespace TorleNo
                 }
                 string linea = myString.ToString();
                 if (linea.EndsWith(CSVFieldSeparator))
-                    linea = linea.Remove(linea.Length - 1);
+                    linea = linea.Remove(linea.Length - CSVFieldSeparator.Length);
                 datos.Add(linea);
             }
             return datos;
@@ -108,7 +108,7 @@ namespace TorleNo
                 }
                 string linea = myString.ToString();
                 if (linea.EndsWith(CSVFieldSeparator))
-                    linea = linea.Remove(linea.Length - 1);
+                    linea = linea.Remove(linea.Length - CSVFieldSeparator.Length);
                 datos.Add(linea);
             }
             return datos;
@@ -130,7 +130,7 @@ namespace TorleNo
             {
                 myString.Append("\"" + cabeceras[col].ToString() + "\";");
             }
-            datos.Add(myString.ToString());
+            datos.Add(myString.ToString().TrimEnd(';'));
 
             for (int row = 0; row <= series[0].GetUpperBound(0); row++)
             {
@@ -188,8 +188,10 @@ namespace TorleNo
                 }
                 if (d is string)
                 {
-                    linea += "\"" + d.ToString() + "\"" + FieldSeparator;
+                    linea += "\"" + d.ToString().Replace("\"", "\"\"") + "\"" + FieldSeparator;
                 }
+                if (!(d == null || d is float || d is double || d is int || d is long || d is byte || d is short || d is string))
+                    linea += Convert.ToString(d, formato) + FieldSeparator;
             }
             if (linea.EndsWith(FieldSeparator)) linea = linea.Substring(0, linea.Length - FieldSeparator.Length);
             return linea;
@@ -254,7 +256,7 @@ namespace TorleNo
                         i++;
                     }
                     toAdd = CSVstring.Substring(st, i - st);
-                    toAdd = toAdd.Replace("\"\"", "\"");  // Carry through doubled "'s
+                    toAdd = toAdd.Replace(new string(FieldDelimiter, 2), FieldDelimiter.ToString());  // Carry through doubled delimiters
                 }
                 else
                 {
@@ -266,7 +268,7 @@ namespace TorleNo
                
                 //go past separator
                 while (i < CSVstring.Length && CSVstring[i] != FieldSeparator) i++;
-                if (i < CSVstring.Length) i++; 
+                if (i < CSVstring.Length && ++i == CSVstring.Length) retorno.Add("");
             }
             return retorno;
         }

@@ -94,11 +94,13 @@ namespace Tests.Jobs.MapsAndRanges
             Assert.Equal(new List<string> { "\"1\"|\"3\"", "\"2\"|\"4\"" },
                 CSVUtils.ConvertMatrixToCSV(new int[,] { { 1, 2 }, { 3, 4 } }, "|", "\""));
             Assert.Equal(new List<string> { "1;2", "3;4" }, CSVUtils.ConvertTransposedMatrixToCSV(new int[,] { { 1, 2 }, { 3, 4 } }));
-            Assert.Equal(new List<string> { "\"a\";\"b\";", "\"1\";\"3\"", "\"2\";\"4\"" },
+            Assert.Equal(new List<string> { "\"a\";\"b\"", "\"1\";\"3\"", "\"2\";\"4\"" },
                 CSVUtils.ConvertMatrixToCSV(new int[][] { new[] { 1, 2 }, new[] { 3, 4 } }, new[] { "a", "b" }));
 
             // NaN and null give empty fields, strings are quoted
             Assert.Equal("\"sp\";1.23;;7;", CSVUtils.DataToCSV(new object[] { "sp", 1.234, double.NaN, 7, null }, ";", "."));
+            Assert.Equal("\"x\"\"y\";2", CSVUtils.DataToCSV(new object[] { "x\"y", (decimal)2 }, ";", "."));
+            Assert.Equal(new List<string> { "a", "b", "" }, CSVUtils.CSVToData("a;b;", ';'));
             Assert.Equal(new List<string> { "a;b", "3", "x\"y", "" }, CSVUtils.CSVToData("\"a;b\";3;\"x\"\"y\";\"\"", ';'));
             Assert.Empty(CSVUtils.CSVToData("", ';'));
         }
