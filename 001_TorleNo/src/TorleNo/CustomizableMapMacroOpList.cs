@@ -257,6 +257,7 @@ namespace TorleNo
             cmmol.CustomProperties = CustomProperties;
             cmmol.name = name;
             cmmol.sID = sID;
+            cmmol._UniqueID = _UniqueID;
             cmmol.RasteredMapDataRecord = RasteredMapDataRecord;
             return cmmol;
         }
