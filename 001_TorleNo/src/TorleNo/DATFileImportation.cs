@@ -191,7 +191,7 @@ namespace TorleNo
 
             keysByName.Add(Country.Country, k);
 
-            foreach (DATFileSection section in FullData.Values)
+            foreach (DATFileSection section in FullData.Values.OrderBy(op => op.LevelNum))
             {
                 string subkeys = Country.Country;
                 long padre = k;
