@@ -266,7 +266,7 @@ namespace TorleNo
                         }
 
                         #endregion
-                        progressindex++;
+                        System.Threading.Interlocked.Increment(ref progressindex);
                         
                     }
                     catch (Exception Except)
@@ -443,7 +443,7 @@ namespace TorleNo
                     Parallel.For(init, final, lat =>
                     {
 
-                        numareaIndex++;
+                        System.Threading.Interlocked.Increment(ref numareaIndex);
 
                         if (ShowProgress)
                         {
@@ -561,7 +561,7 @@ namespace TorleNo
                             float baseCoord2 = (float)CoordsUtils.LinearMinuteToCoord(pointY, CoordType.Latitude) + 0.008333334f;
                             PointF pointF = new PointF(baseCoord1, baseCoord2);
 
-                            numareaIndex++;
+                            System.Threading.Interlocked.Increment(ref numareaIndex);
                             if (ShowProgress)
                             {
                                 if (numareaIndex % 10000 == 0)
@@ -682,14 +682,14 @@ namespace TorleNo
                                                     ActiveWaitForm.SetPanelProgressBar("Checking areas. Please wait...", maxCount, progressindicator, true, true);
                                             }
 
-                                            progressindicator++;
+                                            System.Threading.Interlocked.Increment(ref progressindicator);
                                             if (progressindicator > maxCount/2)
                                                 maxCount += 100;
 
                                             CoordsRange actualranges = new CoordsRange(Int16.MinValue, Int16.MinValue);
                                             Dictionary<int, List<CoordsRange>> tolerateCoordsLatValue = new Dictionary<int, List<CoordsRange>>();
                                             int initLatitude = Math.Max(polyBounds.MinuteDown - 1, 0);
-                                            int maxlatitude = Math.Min(polyBounds.MinuteUp + 1, 10800);
+                                            int maxlatitude = Math.Min(polyBounds.MinuteUp + 1, 10799);
 
                                             for (int latitude = initLatitude; latitude <= maxlatitude; latitude++)
                                             {
