@@ -46,6 +46,7 @@ namespace TorleNo
         private static char[] Separators = { ' ', '\n', '\t', '\r' };
 
         private System.IO.FileStream FicheroASCII = null;
+        private readonly object CerrojoFichero = new object();
 
         ~ESRIASCIICache()
         {
@@ -139,6 +140,11 @@ namespace TorleNo
                 int idxComienzo = i;     //we start where the data begins
 
                 int idx = idxComienzo;
+                byte[] marca = new byte[3];
+                int nmarca;
+                using (FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    nmarca = fs.Read(marca, 0, marca.Length);
+                if (nmarca == 3 && marca[0] == 0xEF && marca[1] == 0xBB && marca[2] == 0xBF) i += 3;
                 metodo.RowIndexMatrix[irowCoord, colgroup] = (int)i;
                 
                 string sAux = "";
@@ -183,7 +189,7 @@ namespace TorleNo
                             }
                         }
                     }
-                    if (EOF) break;
+                    if (EOF && sAux.Length == 0) break;
                     try
                     {
                         double aux2 = double.Parse(sAux.Trim(),FormatoNumero);
@@ -286,9 +292,12 @@ namespace TorleNo
 
         public double getValueAtMatrixPos(int irowCoord, int icolCoordn)
         {
-            if (FicheroASCII == null)
+            lock (CerrojoFichero)
             {
-                FicheroASCII = new System.IO.FileStream(NombreFicheroAscii, System.IO.FileMode.Open, System.IO.FileAccess.Read,System.IO.FileShare.ReadWrite);
+                if (FicheroASCII == null)
+                {
+                    FicheroASCII = new System.IO.FileStream(NombreFicheroAscii, System.IO.FileMode.Open, System.IO.FileAccess.Read,System.IO.FileShare.ReadWrite);
+                }
             }
             int igroup = (int)(icolCoordn / GroupValuesInCol);
             int irelpos = icolCoordn % GroupValuesInCol;
@@ -317,7 +326,7 @@ namespace TorleNo
 
             byte[] cadena = new byte[longMuestra];
 
-            lock (FicheroASCII)
+            lock (CerrojoFichero)
             {
                 try
                 {
