@@ -530,7 +530,7 @@ namespace TorleNo
             Parallel.For(0, nrows, () => new List<ClipperLib.ExPolygon>(),
             (i, loop, subtotal) =>
             {
-                pStep++;
+                System.Threading.Interlocked.Increment(ref pStep);
                 if (showWait)
                 {
                     if (allowCancel && ActiveWaitForm.Cancel)
@@ -796,7 +796,7 @@ namespace TorleNo
             StringBuilder datalines = new StringBuilder("0" + FieldDelimiter, datamatrix.GetUpperBound(0) * 5);
             for (int icol = 0; icol <= datamatrix.GetUpperBound(0); icol++)
             {
-                double vdata = CoorsRegion.Left + MinutesPrecision * (icol + 1.0) / 60.0;
+                double vdata = CoorsRegion.Left + MinutesPrecision * icol / 60.0;
                 datalines.Append(vdata.ToString(formato) + FieldDelimiter);
             }
             datalines.Remove(datalines.Length - FieldDelimiter.Length, FieldDelimiter.Length);
