@@ -41,7 +41,11 @@ namespace TorleNo
                     Dictionary<IRaster2D, IRaster2D> result = new Dictionary<IRaster2D, IRaster2D>();
                     Parallel.ForEach(origVars, (v) =>
                     {
-                        VarMaskedByHabitat vMasked = this.FirstOrDefault(op => op.VariableOriginal == v && op.Habitats.SetEquals(Habitats));
+                        VarMaskedByHabitat vMasked;
+                        lock (result)
+                        {
+                            vMasked = this.FirstOrDefault(op => op.VariableOriginal == v && op.Habitats.SetEquals(Habitats));
+                        }
                         if (vMasked != null)
                         {
                             lock (result)
@@ -201,7 +205,7 @@ namespace TorleNo
                         }
                         imaskedByHabs.SetNullValueAtMatrixPos(varWithCellsToExclude.CellsChecked);
                         }
-                        numareaIndex = numareaIndex + 1;
+                        System.Threading.Interlocked.Increment(ref numareaIndex);
                         if (AllowCancel)
                         {
                             if (ActiveWaitForm.Cancel == false)
@@ -315,7 +319,7 @@ namespace TorleNo
                                     "Cannot continue checking."); }
                             }
                         }
-                        progressindex++;
+                        System.Threading.Interlocked.Increment(ref progressindex);
                     }
                     catch (Exception e)
                     {
@@ -408,7 +412,7 @@ namespace TorleNo
                                 var = EnvironmentalVarRanges.First(op => op.variableAmbiental == v);
                             }
                         }
-                        progressindex++;
+                        System.Threading.Interlocked.Increment(ref progressindex);
                     }
                     catch (Exception e)
                     {
@@ -591,7 +595,7 @@ namespace TorleNo
                         {
                             int minutelat = (int)(minuteLatInit + (((double)(iterlat)) * CellSizeMinutes));
                             if (minutelat > 180 * 60) return;
-                            numareaIndex = numareaIndex + 1;
+                            System.Threading.Interlocked.Increment(ref numareaIndex);
 
                             if (ShowProgress && (minutelat % 100 == 0)) ActiveWaitForm.SetPanelProgressBar("Getting ranges . Please wait...",
                             totalOps, numareaIndex,
@@ -633,12 +637,18 @@ namespace TorleNo
                         }
                         );
                         envVarsummary.UpdateRange();
-                        if (ClearTmpValues) envVarsummary.ClearTmpValues(false);
                     }
                 );
                 }
             }
             );
+            if (ClearTmpValues)
+            {
+                foreach (var envVarRange in lEnvironmentalVarRanges.Where(op => op.variableAmbiental.AppliableOnAreas))
+                {
+                    envVarRange.ClearTmpValues(false);
+                }
+            }
             if (AllowCancel && ActiveWaitForm.Cancel)
             {
                 Canceled = true;

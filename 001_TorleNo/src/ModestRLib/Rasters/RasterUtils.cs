@@ -119,7 +119,7 @@ namespace ModestRLib.Rasters
                         }
                         res = ReScaleVars(new List<IRaster2D> { v }, newCellSizeMinutes, rescaleMode, forceCopy);
                         lock (loadedVars) { loadedVars.Add(v, res[v]); }
-                        progressindex++;
+                        System.Threading.Interlocked.Increment(ref progressindex);
                     }
                     catch(Exception ex)
                     {
