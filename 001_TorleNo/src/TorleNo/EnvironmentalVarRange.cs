@@ -689,7 +689,7 @@ namespace TorleNo
             if (range > 0)
                 return OriginalMinValue - range * TolerancePercent / 100.0;
             else
-                return OriginalMinValue - OriginalMinValue * TolerancePercent / 100.0;                
+                return OriginalMinValue - Math.Abs(OriginalMinValue) * TolerancePercent / 100.0;                
         }
 
         public double GetMaxTolerance()
@@ -699,7 +699,7 @@ namespace TorleNo
             if (range > 0)
                 return OriginalMaxValue + range * TolerancePercent / 100.0;
             else
-                return OriginalMaxValue + OriginalMaxValue * TolerancePercent / 100.0;
+                return OriginalMaxValue + Math.Abs(OriginalMaxValue) * TolerancePercent / 100.0;
         }
 
         public void GetEffectiveAcceptedRange(out double effectiveMin, out double effectiveMax)
