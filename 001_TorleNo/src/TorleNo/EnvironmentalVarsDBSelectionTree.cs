@@ -239,14 +239,11 @@ namespace TorleNo
         /// <param name="variablesAmbientalesDB"></param>
         public void SetVariablesAmbientales(ModestREnvDataDB variablesAmbientalesDB, bool showEmptyEnvVarsDB)
         {
-            // The variable cache is cleared only when the database is null. Otherwise an already
-            // loaded list and the types cache are kept. RepopulateTreeView(true, true) is the call
-            // that clears both.
+            // The variable cache and the types cache are both cleared, so the next read goes back
+            // to the new database.
             this.variablesAmbientalesDB = variablesAmbientalesDB;
-            if (variablesAmbientalesDB == null)
-            {
-                _currentVariablesList = null;
-            }
+            _currentVariablesList = null;
+            _currentTypesList = null;
             showEmptyEnvVarsDBMessage = showEmptyEnvVarsDB;
             PopulateTreeView();
         }
@@ -254,9 +251,10 @@ namespace TorleNo
         public void SetVariablesAmbientales(ModestREnvDataDB variablesAmbientalesDB, Dictionary<string, IRaster2D> AdditionalVarList, bool showEmptyEnvVarsDB)
         {
             this.variablesAmbientalesDB = variablesAmbientalesDB;
-            // Unlike the two-argument overload, this one always drops the variable cache, so the
-            // next read merges the new AdditionalVarList into a fresh database list.
+            // Both caches are dropped, so the next read merges the new AdditionalVarList into a
+            // fresh database list.
             this._currentVariablesList = null;
+            this._currentTypesList = null;
             this.AdditionalVarList = AdditionalVarList;
             this.showEmptyEnvVarsDBMessage = showEmptyEnvVarsDB;
             showEmptyEnvVarsDBMessage = showEmptyEnvVarsDB;
@@ -397,7 +395,7 @@ namespace TorleNo
                     MessageBoxWF.Show(this.Parent, "Warning: there aren't any environmental data currently integrated in ModestR. Go to Options/Manage Environmental Variables to add new variables.", "Information", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     showEmptyEnvVarsDBMessage = false;
                 }
-                if (this.ShowOnly3DDatasets && !variablesAmbientalesDB.Type3DExists())
+                if (this.ShowOnly3DDatasets && (variablesAmbientalesDB == null || !variablesAmbientalesDB.Type3DExists()))
                 {
                     MessageBoxWF.Show(this.Parent, "Warning: there aren't any 3D environmental dataset currently integrated in ModestR. Go to Options/Manage Environmental Variables to add new variables.", "Information", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     showEmptyEnvVarsDBMessage = false;
