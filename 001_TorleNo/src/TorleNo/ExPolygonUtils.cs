@@ -164,10 +164,13 @@ namespace TorleNo
 			if (list1 == null || list2 == null) return false;
 			if (list1.Count() != list2.Count()) return false;
 
+			List<ExPolygon> remaining = new List<ExPolygon>(list2);
 			foreach (ExPolygon epoly in list1)
 			{
-				if (!list2.Exists(op => epoly.IsEqualTo(op)))
+				int idx = remaining.FindIndex(op => epoly.IsEqualTo(op));
+				if (idx < 0)
 					return false;
+				remaining.RemoveAt(idx);
 			}
 
 			return true;
