@@ -118,12 +118,12 @@ namespace TorleNo
         {
             List<int[]> nCellsAffected = new List<int[]>();
             float iMin = (BBMin.X - MinX) / CellWidth;
-            int iMinI = (int)Math.Round(iMin); if (iMinI < 0) iMinI = 0;
+            int iMinI = (int)Math.Floor(iMin); if (iMinI < 0) iMinI = 0;
             float iMax = (BBmax.X - MinX) / CellWidth;
             int iMaxI = (int)Math.Round(iMax);
             if (iMaxI >= nStepsX) iMaxI = nStepsX - 1;
             float jMin = (BBMin.Y - MinY) / CellHeight;
-            int jMinI = (int)Math.Round(jMin); if (jMinI < 0) jMinI = 0;
+            int jMinI = (int)Math.Floor(jMin); if (jMinI < 0) jMinI = 0;
             float jMax = (BBmax.Y - MinY) / CellHeight;
             int jMaxI = (int)Math.Round(jMax);     
             if (jMaxI >= nStepsY) jMaxI = nStepsY - 1;
@@ -141,12 +141,12 @@ namespace TorleNo
         {
             List<int[]> nCellsAffected = new List<int[]>();
             double iMin = (BBMin.x - MinX) / CellWidth;
-            int iMinI = (int)Math.Round(iMin); if (iMinI < 0) iMinI = 0;
+            int iMinI = (int)Math.Floor(iMin); if (iMinI < 0) iMinI = 0;
             double iMax = (BBmax.x - MinX) / CellWidth;
             int iMaxI = (int)Math.Round(iMax);
             if (iMaxI >= nStepsX) iMaxI = nStepsX - 1;
             double jMin = (BBMin.y - MinY) / CellHeight;
-            int jMinI = (int)Math.Round(jMin); if (jMinI < 0) jMinI = 0;
+            int jMinI = (int)Math.Floor(jMin); if (jMinI < 0) jMinI = 0;
             double jMax = (BBmax.y - MinY) / CellHeight;
             int jMaxI = (int)Math.Round(jMax);
             if (jMaxI >= nStepsY) jMaxI = nStepsY - 1;
@@ -199,14 +199,20 @@ namespace TorleNo
             //Create an instance of BinaryFormatter to deserialize a FMapRaster2 object
             //back into usable form. You have to create the instance to line up
             //with the set of serialization data read in from the stream FileStream.
+            try
+            {
             IFormatter formatter = new BinaryFormatter();
             formatter.Binder = new FMapRaster2DeserializationBinder();
             object ob = formatter.Deserialize(fs);
             //Convert the object back to its original type; note that it must
             //be explicitly converted - it will not automatically do it.
             f2r = (FMapRaster2)ob;
+            }
+            finally
+            {
             fs.Close();
             fs.Dispose();
+            }
 
             return f2r;
         }    }
