@@ -114,7 +114,7 @@ namespace TorleNo
 
             WaitformThreaded.Showing = false;
 
-            DialogControlerWF.ShowDialogWF(this, owner);
+            if (!this.IsDisposed) DialogControlerWF.ShowDialogWF(this, owner);
         }
 
         #region Set-Get Methods
@@ -223,7 +223,7 @@ namespace TorleNo
             if (result.NetConnectionError)
             {
                 NetError();
-                StartDownloadNextSpecies();
+                if (!Canceled) StartDownloadNextSpecies();
             }
             else if (result.NotFound)
             {
@@ -232,7 +232,7 @@ namespace TorleNo
                 if (!CurrentDownloadOptions.BatchMode)
                 {
                     NameNotFoundError();
-                    StartDownloadNextSpecies();
+                    if (!Canceled) StartDownloadNextSpecies();
                 } else
                 {
                     StartGetTaxoInfo();
@@ -411,12 +411,12 @@ namespace TorleNo
             if (result.NetConnectionError)
             {
                 NameNetError();
-                this.StartDownloadNextSpecies();
+                if (!Canceled) this.StartDownloadNextSpecies();
             }
             else if (result.TaxonomyInfo == null)
             {
                 NameNotFoundError();
-                this.StartDownloadNextSpecies();
+                if (!Canceled) this.StartDownloadNextSpecies();
             }
             else
             {
