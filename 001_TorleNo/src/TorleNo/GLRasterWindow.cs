@@ -166,10 +166,11 @@ namespace TorleNo
             Thread currentThread = null;
             result = null;
             IEnumerable<long> resultl = null;
+            bool cancelled = false;
             Task FillTask = new Task(() =>
             {
                 currentThread = Thread.CurrentThread;
-                resultl = AddSelectionPolygons(ExPolygonList, PresenceColor, SelectionsLayerDown, DownZVal);
+                resultl = AddSelectionPolygons(ExPolygonList?.TakeWhile(p => !cancelled), PresenceColor, SelectionsLayerDown, DownZVal);
             });
 
             FillTask.Start();
@@ -181,9 +182,15 @@ namespace TorleNo
             }
             if (!FillTask.Wait(100))
             {
+                cancelled = true;
                 try
                 {
-                    currentThread.Abort();
+                    currentThread?.Abort();
+                }
+                catch { }
+                try
+                {
+                    FillTask.Wait();
                 }
                 catch { }
                 return false;
