@@ -104,12 +104,13 @@ namespace TorleNo
                 CoordsRange CurrRange = InternalPolyMatrix[polytype][(short)mLatitude][j];
                 if(CurrRange.IntersectWith(NewRange) || CurrRange.IsContiguousWith(NewRange))
                 {
-                    CurrRange = (CoordsRange)CoordsRange.AddRanges(NewRange, CurrRange);
-                    InternalPolyMatrix[polytype][(short)mLatitude][j] = CurrRange;
+                    NewRange = (CoordsRange)CoordsRange.AddRanges(NewRange, CurrRange);
+                    InternalPolyMatrix[polytype][(short)mLatitude].RemoveAt(j);
+                    j--;
                     Agregado = true;
                 }
             }
-            if(!Agregado) InternalPolyMatrix[polytype][(short)mLatitude].Add(NewRange);
+            InternalPolyMatrix[polytype][(short)mLatitude].Add(NewRange);
         }
 
         public bool PointIsOccupiedF(double coordLatitude, double coordLongitude, PolygonType polytype)
