@@ -64,7 +64,7 @@ namespace TorleNo
                         return conhull.TestCilindricConvexHull(operationList, HullShapeOptions.IncludeAreas, HullShapeOptions.IncludeSamples, false);
                     case EOOCalculationMode.ConcaveHull:
                         var concahull = new ConvexConcaveHull();
-                        return concahull.TestAlphaShapeHullNotNull(operationList, HullShapeOptions.AlphaValue, ConvexConcaveHull.DistanceStyle.Euclidean, ref ExternCancel);
+                        return concahull.TestAlphaShapeHullNotNull(operationList, HullShapeOptions.AlphaValue, HullShapeOptions.DistanceStyle, ref ExternCancel);
                     case EOOCalculationMode.DensityEstimation:
                         return KernelSmooth.TestHullAppliableToMap(operationList, HullShapeOptions.DensityHullOptions.AvoidDuplicatedSamples);
                     default:
@@ -391,24 +391,26 @@ namespace TorleNo
                         operationList.ClearSelectionOps();
 
                     }
-
-                    List<MapFillSampleOperation> OrphanSamples = null;
-
-                    if (hullingOptions.KeepOrphanSamples && orphanPoints != null && orphanPoints.Count > 0)
+                    if (hullingOptions.IncludeSamples)
                     {
-                        OrphanSamples = new List<MapFillSampleOperation>();
-                        foreach (var sample in operationList.GetSampleOps(true))
+                        List<MapFillSampleOperation> OrphanSamples = null;
+
+                        if (hullingOptions.KeepOrphanSamples && orphanPoints != null && orphanPoints.Count > 0)
                         {
-                            if (orphanPoints.Contains(sample.PointSampleF))
-                                OrphanSamples.Add(sample);
+                            OrphanSamples = new List<MapFillSampleOperation>();
+                            foreach (var sample in operationList.GetSampleOps(true))
+                            {
+                                if (orphanPoints.Contains(sample.PointSampleF))
+                                    OrphanSamples.Add(sample);
+                            }
                         }
-                    }
-                    operationList.ClearSampleOps();
-                    if (OrphanSamples != null)
-                    {
-                        foreach (var sample in OrphanSamples)
+                        operationList.ClearSampleOps();
+                        if (OrphanSamples != null)
                         {
-                            operationList.AddOp(sample);
+                            foreach (var sample in OrphanSamples)
+                            {
+                                operationList.AddOp(sample);
+                            }
                         }
                     }
                 }
