@@ -176,7 +176,8 @@ namespace TorleNo
                             {
                                 if (mp == null)
                                     mp = new MapPaint(new UserControl(), mapProperties);
-                                mr1 = mp.TryPerformFillOperation(mr1, false, out errorenMapPolyop);
+                                mr1 = mp.TryPerformFillOperation(mr1, false, out bool errorFill);
+                                errorenMapPolyop |= errorFill;
                                 if (errorenMapPolyop & MakeUnionpolys)
                                 {
                                     MakeUnionpolys = false;
@@ -471,7 +472,13 @@ namespace TorleNo
 
                     if (mapfiledata != null)
                     {
-                        taxonMaps.Add(taxon, mapfiledata.Consolidate());                        
+                        if (taxonMaps.TryGetValue(taxon, out MapMacroOperationList prevMap))
+                        {
+                            prevMap.AddOpList(mapfiledata);
+                            taxonMaps[taxon] = prevMap.Consolidate();
+                        }
+                        else
+                            taxonMaps.Add(taxon, mapfiledata.Consolidate());
                         ImportedSpecies.Add(taxonTmp);
                     }
                     if (!string.IsNullOrEmpty(message))
@@ -588,7 +595,8 @@ namespace TorleNo
                             {
                                 if (mp == null)
                                     mp = new MapPaint(new UserControl(), mapProperties);
-                                mr1 = mp.TryPerformFillOperation(mr1, false, out errorenMapPolyop);
+                                mr1 = mp.TryPerformFillOperation(mr1, false, out bool errorFill);
+                                errorenMapPolyop |= errorFill;
                                 if (errorenMapPolyop & MakeUnionpolys)
                                 {
                                     MakeUnionpolys = false;
@@ -633,9 +641,10 @@ namespace TorleNo
                 }
 
                 if ((PointResult == null || PointResult.Importados == 0) && 
-                    (polygonsInicial == null || polygonsInicial.Count == 0))
+                    (polygonsInicial == null || polygonsInicial.Count == 0 || ModestRLib.Geometry.GeometryUtils.CheckAreaIsTooSmall(polygonsInicial)))
                 {
-                    Errormessage = "No importable data has been found in file.";
+                    if (string.IsNullOrEmpty(Errormessage))
+                        Errormessage = "No importable data has been found in file.";
                     return null;
                 }
 
