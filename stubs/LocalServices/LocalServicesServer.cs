@@ -902,7 +902,7 @@ namespace LocalServices
             {
                 rdf = new XElement(Rdf + "RDF", new XAttribute(XNamespace.Xmlns + "rdf", Rdf.NamespaceName), new XAttribute(XNamespace.Xmlns + "dwc", DwcNs.NamespaceName),
                     new XElement(Rdf + "Description", new XAttribute(Rdf + "about", rec.lsid),
-                        new XElement(DwcNs + "ScientificName", t.name),
+                        new XElement(DwcNs + "scientificName", t.name),
                         words.Length > 1 ? new XElement(DwcNs + "genus", words[0]) : null,
                         words.Length > 1 ? new XElement(DwcNs + "specificEpithet", words[1]) : null,
                         new XElement(DwcNs + "scientificNameAuthorship", t.author ?? ""),

@@ -331,7 +331,8 @@ namespace TorleNo
 				_CurrentStep = "Connecting to LSID authority server";
 				_CurrentStepCount = 1;
 				authorityServer=null;
-				Ping pingSender = new Ping();
+				using (Ping pingSender = new Ping())
+				{
 				string ARIserver = string.Format(LSIDAuthorityServer1, Authority);
 			    PingReply reply = null;
 				try
@@ -355,6 +356,7 @@ namespace TorleNo
 				}
 				catch{}
 				return null;
+				}
 			}
 			catch (Exception )
 			{
@@ -480,6 +482,7 @@ namespace TorleNo
 			}
 			finally
 			{
+				if (sender is WebClient) ((WebClient)sender).Dispose();
 			}
         }
 
@@ -489,6 +492,8 @@ namespace TorleNo
         /// <param name="XMLData">Buffer con la cadena a procesar</param>
         private void ParseLSIDAuthorityWSDL(string XMLData)
         {
+            try
+            {
             XMLData = XMLUtils.EliminarXmlCharsInvalidos(XMLData);
             
             XElement xmldata = XElement.Parse(XMLData);
@@ -510,6 +515,18 @@ namespace TorleNo
                     lsidserv.Ports.Add(lsidport);
                 }
                 _AuthorityWebServices.Add(lsidserv);
+            }
+            }
+            catch (Exception ex)
+            {
+                LastLSIDevent = new LSIDResolveCompletedEventArgs();
+                LastLSIDevent.Error = true;
+                LastLSIDevent.ErrorMsg = ex.Message;
+                if (LSIDResolveCompleted != null)
+                {
+                    LSIDResolveCompleted(this, LastLSIDevent);
+                }
+                return;
             }
             if (_AuthorityWebServices.Count == 0)
             {
@@ -590,6 +607,7 @@ namespace TorleNo
 			}
 			finally
 			{
+				if (sender is WebClient) ((WebClient)sender).Dispose();
 			}
         }
 
@@ -599,6 +617,8 @@ namespace TorleNo
         /// <param name="XMLData">Buffer con la cadena a procesar</param>
         private void ParseLSIDMetadataWSDL(string XMLData)
         {
+            try
+            {
             XMLData = XMLUtils.EliminarXmlCharsInvalidos(XMLData);
 
             XElement xmldata = XElement.Parse(XMLData);
@@ -619,6 +639,18 @@ namespace TorleNo
                     lsidserv.Ports.Add(lsidport);
                 }
                 _DataWebServices.Add(lsidserv);
+            }
+            }
+            catch (Exception ex)
+            {
+                LastLSIDevent = new LSIDResolveCompletedEventArgs();
+                LastLSIDevent.Error = true;
+                LastLSIDevent.ErrorMsg = ex.Message;
+                if (LSIDResolveCompleted != null)
+                {
+                    LSIDResolveCompleted(this, LastLSIDevent);
+                }
+                return;
             }
             if (_DataWebServices.Count == 0)
             {
@@ -698,6 +730,7 @@ namespace TorleNo
 			}
 			finally
 			{
+				if (sender is WebClient) ((WebClient)sender).Dispose();
 			}
         }
 
@@ -716,6 +749,16 @@ namespace TorleNo
             }
             else if (nameSpace == "itis_tsn")
                 ParseLSIDMetadataITIS_TSNAnswer(XMLData);
+            else
+            {
+                LastLSIDevent = new LSIDResolveCompletedEventArgs();
+                LastLSIDevent.Error = true;
+                LastLSIDevent.ErrorMsg = "LSID namespace not supported: " + this.nameSpace;
+                if (LSIDResolveCompleted != null)
+                {
+                    LSIDResolveCompleted(this, LastLSIDevent);
+                }
+            }
             
         }
 
@@ -790,7 +833,7 @@ namespace TorleNo
 				}
 				else
 				{
-					_LSIDResult.NameComplete = taxonrdf.Element(dwcNS + "ScientificName").Value;
+					_LSIDResult.NameComplete = taxonrdf.Element(dwcNS + "scientificName").Value;
 				}
                 _LSIDResult.RankString = taxonrdf.Element(dwcNS + "taxonRank").Value;
 
