@@ -128,7 +128,10 @@ namespace TorleNo
                     double temp = (richnessMatrix[i, j] - result[j]) * (richnessMatrix[i, j] - result[j]);
                     sdresult[j] = sdresult[j] + temp;
                 }
-                sdresult[j] = Math.Sqrt(sdresult[j] / (richnessMatrix.GetLength(0) - 1));
+                if (richnessMatrix.GetLength(0) > 1)
+                    sdresult[j] = Math.Sqrt(sdresult[j] / (richnessMatrix.GetLength(0) - 1));
+                else
+                    sdresult[j] = 0;
             }
 
             return sdresult;
