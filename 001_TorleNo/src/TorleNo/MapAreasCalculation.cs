@@ -127,8 +127,14 @@ namespace TorleNo
              }
            }
          }, cancellationTokenSource.Token);
-        result = GetAreasByType(Area, mapProperties, out THErastered, ref lCancelraster);
-        cancellationTokenSource.Cancel();
+        try
+        {
+          result = GetAreasByType(Area, mapProperties, out THErastered, ref lCancelraster);
+        }
+        finally
+        {
+          cancellationTokenSource.Cancel();
+        }
         rasteredMap = THErastered; 
 
       }
@@ -179,7 +185,11 @@ namespace TorleNo
       Canceled = false ;
 
       if (bounds.Width < 30 && bounds.Height < 30)
-        return GetMapZoneAreasByType(bounds, mapProperties, ShowProgress); // No processing on small parts
+      {
+        Dictionary<PolygonType, double> smallResult = GetMapZoneAreasByType(bounds, mapProperties, ShowProgress); // No processing on small parts
+        Canceled = smallResult == null;
+        return smallResult;
+      }
 
       int maxSteps = bounds.MinuteUp + 1 - bounds.MinuteDown;
       if (ShowProgress)
@@ -208,11 +218,14 @@ namespace TorleNo
                subtotal.Add(type, auxSubresult[type]);
 
            }
-           step++;
+           int currentStep = System.Threading.Interlocked.Increment(ref step);
            if (ShowProgress)
-             ActiveWaitForm.SetPanelProgressBar("Calculating areas in selected zone", maxSteps, step, true, false);
+             ActiveWaitForm.SetPanelProgressBar("Calculating areas in selected zone", maxSteps, currentStep, true, false);
            if (ShowProgress && ActiveWaitForm.Cancel || CancelProcess)
+           {
+             loop.Stop();
              return subtotal;
+           }
            return subtotal;
          },
          (x) =>
@@ -317,7 +330,7 @@ namespace TorleNo
            {
              ZoneInMinuteCells bottomUp = new ZoneInMinuteCells((int)range.Init, (int)range.End, (int)Latitude, (int)Latitude);
              Dictionary<PolygonType, double> auxSubresult = GetMapZoneAreasByType(bottomUp, mapProperties, false);
-             if (auxSubresult.ContainsKey(Habitattype))
+             if (auxSubresult != null && auxSubresult.ContainsKey(Habitattype))
                subtotal += auxSubresult[Habitattype];
 
            }
