@@ -384,9 +384,10 @@ namespace TorleNo
     public static void SetMRFinderDefaultOpts(MRFinderDefaultOpts DefaultOptions)
     {
 
+        bool hasTransparencySelection = DefaultOptions.ContainsKeyApp("TransparencySelection");
         MapMakerDefaultOpts.SetMapMakerDefaults(DefaultOptions);
 
-        if (!DefaultOptions.ContainsKeyApp("TransparencySelection")) DefaultOptions.TransparencySelection  = 40;
+        if (!hasTransparencySelection) DefaultOptions.TransparencySelection  = 40;
 
 
     }
