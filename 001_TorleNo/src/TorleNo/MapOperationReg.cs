@@ -95,7 +95,7 @@ namespace TorleNo
                     i++;
                 }
             }
-            else if ((_UserSeleccionPoints == null) || (otherOpReg._UserSeleccionPoints == null)) return false;
+            else if ((_UserSeleccionPoints != null) || (otherOpReg._UserSeleccionPoints != null)) return false;
 
 
             if ((_ResultingExPolygonList != null) && (otherOpReg._ResultingExPolygonList != null))
@@ -109,7 +109,7 @@ namespace TorleNo
                     i++;
                 }
             }
-            else return false;
+            else if ((_ResultingExPolygonList != null) || (otherOpReg._ResultingExPolygonList != null)) return false;
 
             switch (OpType)
             {
@@ -152,6 +152,7 @@ namespace TorleNo
             {
                 if (op._GraphObjectIDSelection != null)
                     _GraphObjectIDSelection = new List<long>(op._GraphObjectIDSelection);
+                else _GraphObjectIDSelection = null;
                 if (op._UserSeleccionPoints != null)
                 {
                     _UserSeleccionPoints = new List<PointF>();
@@ -160,6 +161,7 @@ namespace TorleNo
                         _UserSeleccionPoints.Add(new PointF( p.X, p.Y));
                     }
                 }
+                else _UserSeleccionPoints = null;
                 if( op._ResultingExPolygonList != null)
                 {
                     _ResultingExPolygonList = new List<ExPolygonF>();
@@ -170,6 +172,7 @@ namespace TorleNo
                         _ResultingExPolygonList.Add( p);
                     }
                 }
+                else _ResultingExPolygonList = null;
             }
         }
 
