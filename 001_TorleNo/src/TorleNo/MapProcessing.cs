@@ -275,12 +275,18 @@ namespace TorleNo
 
             // Reading binary data from a file
             FileStream TestFileStream = new FileStream(FileName, FileMode.Open);
-            System.Runtime.Serialization.IFormatter deserializer = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-            deserializer.Binder = new MapRasterDeserializationBinder();
-            Object anObject = deserializer.Deserialize(TestFileStream);
-            theObject = (MapRaster)anObject;
-            TestFileStream.Close();
-            TestFileStream.Dispose();
+            try
+            {
+                System.Runtime.Serialization.IFormatter deserializer = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                deserializer.Binder = new MapRasterDeserializationBinder();
+                Object anObject = deserializer.Deserialize(TestFileStream);
+                theObject = (MapRaster)anObject;
+            }
+            finally
+            {
+                TestFileStream.Close();
+                TestFileStream.Dispose();
+            }
 
             return theObject;
         }
