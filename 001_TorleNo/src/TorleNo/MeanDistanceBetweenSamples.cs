@@ -33,7 +33,7 @@ namespace TorleNo
             {
                 var exp = operationList.GetAllExPolygons();
 
-                double diviser = listaMuestras.Count;
+                double diviser = Math.Max(1, listaMuestras.Count - 1);
 
                 MeanDistances = new ConcurrentDictionary<int, double>();
                 Parallel.ForEach(listaMuestras, (PointF sampleA) =>

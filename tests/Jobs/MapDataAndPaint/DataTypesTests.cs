@@ -89,13 +89,13 @@ namespace Tests.Jobs.MapDataAndPaint
             Assert.Equal(40.25, new LatitudinalDispersion().getValueAtCoords(-3.5, 40.25));
             Assert.Equal(-3.5, new LongitudinalDispersion().getValueAtCoords(-3.5, 40.25));
 
-            // three occurrences on the equator one degree apart: 1 degree = 6371 * pi / 180 km
+            // three occurrences on the equator one degree apart (1 degree = 6371 * pi / 180 km): mean distance to the two others
             MeanDistanceBetweenSamples md = new MeanDistanceBetweenSamples();
             Assert.False(md.IsLoaded());
             md.LoadVariable(Samples(new PointF(10.5f, 0), new PointF(11.5f, 0), new PointF(12.5f, 0)));
             double deg = 6371 * Math.PI / 180;
-            Assert.Equal(deg * (0 + 1 + 2) / 3, md.getValueAtCoords(10.5, 0), 3);
-            Assert.Equal(deg * (1 + 0 + 1) / 3, md.getValueAtCoords(11.5, 0), 3);
+            Assert.Equal(deg * (0 + 1 + 2) / 2, md.getValueAtCoords(10.5, 0), 3);
+            Assert.Equal(deg * (1 + 0 + 1) / 2, md.getValueAtCoords(11.5, 0), 3);
             Assert.True(double.IsNaN(md.getValueAtCoords(50.5, 0)));
             // cell means are not supported by design
             Assert.ThrowsAny<Exception>(() => md.getMeanValueForCell(10, 1, 60));
