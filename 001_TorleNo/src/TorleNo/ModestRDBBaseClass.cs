@@ -28,7 +28,15 @@ namespace TorleNo
             Conexion1.Open();
             string Cadena = "BEGIN transaction";
             SQLiteCommand Comando = new SQLiteCommand(Cadena, Conexion1);
-            Comando.ExecuteNonQuery();
+            try
+            {
+                Comando.ExecuteNonQuery();
+            }
+            catch
+            {
+                SafeCloseConection(Conexion1);
+                throw;
+            }
             return Conexion1;
         }
         public virtual bool CloseTrans(SQLiteConnection conexionModestRTransaction, bool commit)
@@ -46,7 +54,15 @@ namespace TorleNo
             {
                 Cadena = "ROLLBACK transaction";
                 Comando = new SQLiteCommand(Cadena, conexionModestRTransaction);
-                Comando.ExecuteNonQuery();
+                try
+                {
+                    Comando.ExecuteNonQuery();
+                }
+                catch
+                {
+                    SafeCloseConection(conexionModestRTransaction);
+                    throw;
+                }
                 ret = false;
             }
             Comando.Dispose();
@@ -71,11 +87,17 @@ namespace TorleNo
         public virtual void Vacuum()
         {
             SQLiteConnection conex = ConexionBD();
-            conex.Open();
-            string sql = "VACUUM";
-            SQLiteCommand command = new SQLiteCommand(sql, conex);
-            command.ExecuteNonQuery();
-            SafeCloseConection(conex);
+            try
+            {
+                conex.Open();
+                string sql = "VACUUM";
+                SQLiteCommand command = new SQLiteCommand(sql, conex);
+                command.ExecuteNonQuery();
+            }
+            finally
+            {
+                SafeCloseConection(conex);
+            }
         }
 
         public bool CheckTableExists(string table)
