@@ -132,7 +132,9 @@ namespace TorleNo
             }
             catch
             {
-                throw new Exception("Error: this layer name already exists. Use another name.");
+                long num = (long)ADOHelper.ExecuteScalar(cnn, "select count(*) from " + getTableFor(LayerData) + " where Name=@Name", LayerData.Name);
+                if (num > 0) throw new Exception("Error: this layer name already exists. Use another name.");
+                throw;
             }
             finally
             {
@@ -148,6 +150,8 @@ namespace TorleNo
         {
             SQLiteConnection cnn = ConexionEnvLayerDB();
             cnn.Open();
+            try
+            {
             string sql = "select * from " + getTableFor(t) + " where Name=@Name";
             DataSet ds = ADOHelper.ExecuteDataSet(cnn, sql, name);
             DataRow data = ds.Tables[0].Rows[0];
@@ -166,8 +170,12 @@ namespace TorleNo
 
             envLayer.Name = data["Name"].ToString();
             envLayer.Description = data["Description"].ToString();
-            SafeCloseConection(cnn);
             return envLayer;
+            }
+            finally
+            {
+                SafeCloseConection(cnn);
+            }
 
         }
 
@@ -258,10 +266,16 @@ namespace TorleNo
         {
             SQLiteConnection cnn = ConexionEnvLayerDB();
             cnn.Open();
-            string sql = "select count(*) from " + getTableFor(t) + " where Name=@Name";
-            long num = (long)ADOHelper.ExecuteScalar(cnn, sql, name.Trim());
-            SafeCloseConection(cnn);
-            return num > 0;
+            try
+            {
+                string sql = "select count(*) from " + getTableFor(t) + " where Name=@Name";
+                long num = (long)ADOHelper.ExecuteScalar(cnn, sql, name.Trim());
+                return num > 0;
+            }
+            finally
+            {
+                SafeCloseConection(cnn);
+            }
         }
 
         public bool Env2DLayerExists(string name)
@@ -326,6 +340,8 @@ namespace TorleNo
             if (EnvLayersToDelete == null || EnvLayersToDelete.Count == 0) return;
             SQLiteConnection cnn = ConexionEnvLayerDB();
             cnn.Open();
+            try
+            {
             string sql;
             SQLiteCommand cmd;
 
@@ -342,7 +358,11 @@ namespace TorleNo
             sql = "DELETE FROM " + getTableFor(t) + " WHERE Name IN (" + idList + ")"; ;
             cmd = new SQLiteCommand(sql, cnn);
             cmd.ExecuteNonQuery();
-            SafeCloseConection(cnn);
+            }
+            finally
+            {
+                SafeCloseConection(cnn);
+            }
         }
 
         public void DeleteEnv2DLayers(List<string> envLayersToDelete)
@@ -413,7 +433,7 @@ namespace TorleNo
                 List<string> full3DTypesList = envVarMemoryDB.Get3DTypeIDs().Values.ToList();
                 List<EnvironmentalLayerDescrip> full2DList = GetFull2DList();
                 List<string> envLayersToDelete = new List<string>();
-                foreach (EnvironmentalLayerDescrip op in full2DList)
+                foreach (EnvironmentalLayerDescrip op in full2DList ?? new List<EnvironmentalLayerDescrip>())
                 {
                     if (op.OrigVarList.Exists(v => !fullVarsList.Contains(v)))
                         envLayersToDelete.Add(op.Name);
