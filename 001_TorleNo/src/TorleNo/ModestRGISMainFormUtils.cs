@@ -218,7 +218,7 @@ namespace TorleNo
 
                 if (!String.IsNullOrWhiteSpace(CurrentSelectionFile))
                 {
-                    dialogoSave.FileName = System.IO.Path.ChangeExtension(CurrentSelectionFile + " areasreport", "CSV");
+                    dialogoSave.FileName = System.IO.Path.ChangeExtension(CurrentSelectionFile, null) + " areasreport.CSV";
                 }
                 else
                 {
