@@ -415,7 +415,7 @@ namespace TorleNo
             }
 
             islandsPass.RenderStates = new RenderStates();
-            islandsPass.RenderStates.ClearStencilBuffer = true;
+            islandsPass.RenderStates.ClearStencilBuffer = false;
             islandsPass.RenderStates.StencilFunction = OpenGLStencilFunction.Always;
             islandsPass.RenderStates.StencilRef = 1;
             islandsPass.RenderStates.StencilMask = 1;
