@@ -412,7 +412,7 @@ namespace TorleNo
             int offsetCumuledDataY = (IntersectionZoneMinuteBounds.MinuteDown - SelectedAreaMinuteBounds.MinuteDown) / precisionMinutes;
             int AnchoCumuledData = 1 + (IntersectionZoneMinuteBounds.MinuteRight - SelectedAreaMinuteBounds.MinuteLeft) / precisionMinutes - offsetCumuledDataX;
             int AltoCumuledData = 1 + (IntersectionZoneMinuteBounds.MinuteUp - SelectedAreaMinuteBounds.MinuteDown) / precisionMinutes - offsetCumuledDataY;
-            short[,] cumuledData = new short[AnchoCumuledData, AltoCumuledData];
+            int[,] cumuledData = new int[AnchoCumuledData, AltoCumuledData];
             foreach (var polytype in polytypesToCount)
             {
                 if (Cancel)
@@ -564,7 +564,7 @@ namespace TorleNo
             int offsetCumuledDataY = (IntersectionZoneMinuteBounds.MinuteDown - SelectedAreaMinuteBounds.MinuteDown) / precisionMinutes;
             int AnchoCumuledData = 1 + (IntersectionZoneMinuteBounds.MinuteRight - SelectedAreaMinuteBounds.MinuteLeft) / precisionMinutes - offsetCumuledDataX;
             int AltoCumuledData = 1 + (IntersectionZoneMinuteBounds.MinuteUp - SelectedAreaMinuteBounds.MinuteDown) / precisionMinutes - offsetCumuledDataY;
-            short[,] cumuledData = new short[AnchoCumuledData, AltoCumuledData];
+            int[,] cumuledData = new int[AnchoCumuledData, AltoCumuledData];
             foreach (var polytype in polytypesToCount)
             {
                 var occupiedRangesDictionary = mapa.GetOcuppiedRanges(polytype);
