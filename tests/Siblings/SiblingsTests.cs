@@ -41,17 +41,17 @@ namespace Tests.Siblings
             RunProcessing run = new RunProcessing();
             run.StartExternProcessing(args, true);
 
-            MapProcessingResults results;
-            Assert.True(run.ExternMapProcessingEnded(60000, out results));
-            Assert.Equal(MapProcessingResults.ExitCodes.NotDone, results.ResultCode);
-            Assert.Equal("Unexpected error", results.ResultMessage);   // what the caller says for any code but MapEmpty/MapProcessed
-
             Process p = run.GetExternMapProcessing();
             string file = p.StartInfo.Arguments.Trim('"');
             MapProcessingArgs handed = (MapProcessingArgs)Utils.FileUnSerializeObject(file);
             Assert.Equal(42, handed.SpeciesID);
             Assert.Equal(FormWindowState.Minimized, handed.WindowState);
-            File.Delete(file);
+
+            MapProcessingResults results;
+            Assert.True(run.ExternMapProcessingEnded(60000, out results));
+            Assert.Equal(MapProcessingResults.ExitCodes.NotDone, results.ResultCode);
+            Assert.Equal("Unexpected error", results.ResultMessage);   // what the caller says for any code but MapEmpty/MapProcessed
+            Assert.False(File.Exists(file));   // the args file is removed once the results are read
         }
 
         // the 3D viewer gets "-KS <data file> <name>" with the name's quotes and trailing slashes dropped

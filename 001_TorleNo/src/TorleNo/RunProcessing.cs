@@ -37,6 +37,7 @@ namespace TorleNo
         public void CancelExternProcessing()
         {
             SystemUtils.CancelDOSProcess(ExternMapProcessing);
+            try { File.Delete(tmpfilename); } catch { }
         }
 
         public bool ExternMapProcessingEnded(int timeout, out MapProcessingResults ExitResults)
@@ -57,6 +58,7 @@ namespace TorleNo
             else
             {
                 ExitResults = MapProcessingResults.LoadFromFile(tmpfilename);
+                try { File.Delete(tmpfilename); } catch { }
                 if (ExitResults == null)
                 {
                     ExitResults = new MapProcessingResults();
