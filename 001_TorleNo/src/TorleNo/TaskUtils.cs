@@ -168,7 +168,7 @@ namespace TorleNo
             while (!task.Wait(200))
             {
                 Application.DoEvents();
-                if (!ActiveWaitForm.Cancel && taskThread!=null)
+                if (!ActiveWaitForm.Cancel || taskThread==null)
                 {
                     WaitformThreaded.ShowWaitForm(waitMessage, waitMessage + ". Please wait...", callingForm, Cancelable, Cancelable);
                 }
