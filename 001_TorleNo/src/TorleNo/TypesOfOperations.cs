@@ -371,6 +371,8 @@ namespace TorleNo
 		protected string AppDefaultsFileName;
 		protected Dictionary<string, object> GlobalDefaultOptions;
 		protected Dictionary<string, object> AppDefaultOptions;
+		private bool globalDefaultsUnreadable = false;
+		private bool appDefaultsUnreadable = false;
 
 		#region Static id
 		private const string DecimalSeparator_key = "DecimalSeparator";
@@ -406,7 +408,9 @@ namespace TorleNo
 			}
 			catch
 			{
+				globalDefaultsUnreadable = File.Exists(GlobalDefaultsFileName);
 				GlobalDefaultOptions = new Dictionary<string, object>();
+				try { SetGlobalDefaults(); } catch { }
 			}
 
 			try
@@ -439,6 +443,7 @@ namespace TorleNo
 			}
 			catch
 			{
+				appDefaultsUnreadable = File.Exists(AppDefaultsFileName);
 				AppDefaultOptions = new Dictionary<string, object>();
 			}
 
@@ -597,8 +602,10 @@ namespace TorleNo
 		public void SaveDefaults()
 		{
 			try {
-				Utils.SaveDefaults(AppDefaultOptions, AppDefaultsFileName);
-				Utils.SaveDefaults(GlobalDefaultOptions, GlobalDefaultsFileName);
+				if (appDefaultsUnreadable == false)
+					Utils.SaveDefaults(AppDefaultOptions, AppDefaultsFileName);
+				if (globalDefaultsUnreadable == false)
+					Utils.SaveDefaults(GlobalDefaultOptions, GlobalDefaultsFileName);
 			} catch { }
 		}
 
