@@ -81,7 +81,7 @@ namespace TorleNo
                                 LoadVariablesAmbientalesXMLV1Old(XMLConfigFile);
                                 break;
                             }
-                            catch { }
+                            catch { ListaVariables.Clear(); VarTypes.Clear(); }
                             try
                             {
                                 LoadVariablesAmbientalesXMLV2(XMLConfigFile);
@@ -112,9 +112,10 @@ namespace TorleNo
                 ActiveWaitForm.SetPanelProgressBar("Importing '" + op.Name + "'", (int)max, (int)i++, false) ;
 
                 int n = 2;
+                string baseName = op.Name;
                 while (ListaVariables.Exists(v => v.Name == op.Name))
                 {
-                    op.Name = op.Name + "(" + n.ToString() + ")";
+                    op.Name = baseName + "(" + n.ToString() + ")";
                     n++;
                 }
                 ListaVariables.Add(op);
@@ -126,7 +127,7 @@ namespace TorleNo
         {
             int i = 0;
             int max = XMLConfigFile.Element("modestRenvironmentaldata").Descendants("variable").Count();
-            Parallel.ForEach(XMLConfigFile.Element("modestRenvironmentaldata").Elements("type"), vargroup =>
+            foreach (XElement vargroup in XMLConfigFile.Element("modestRenvironmentaldata").Elements("type"))
             {
                 string vartype = Taxonomia.SetFirstUpper(vargroup.Element("TypeName").Value);
                 lock (VarTypes)
@@ -143,15 +144,16 @@ namespace TorleNo
                     lock (ListaVariables)
                     {
                         int n = 2;
+                        string baseName = op.Name;
                         while (ListaVariables.Exists(v => v.Name == op.Name))
                         {
-                            op.Name = op.Name + "(" + n.ToString() + ")";
+                            op.Name = baseName + "(" + n.ToString() + ")";
                             n++;
                         }
                         ListaVariables.Add(op);
                     }
                 }
-            });
+            }
             CheckTypes();
         }
 
@@ -192,6 +194,7 @@ namespace TorleNo
 
             if (!File.Exists(envVar.FileName)) return null; //Archivo no existe
 
+            if (variable.Element("format") == null) return null;
             String format = variable.Element("format").Value.ToLower();
             envVar.FileFormat = format == "csv" ?
                   RasterUtils.EnvVarFileFormat.CSV :
