@@ -65,6 +65,7 @@ namespace TorleNo {
                 CheckVersions(mapProperties, _ConfirmUpdated);
             } catch {
                 MessageBoxWF.Show(null, "Net connection error. Cannot check for updates. Verify if you have full access to Internet.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                closewaitform = true;
             }
         }
 
@@ -145,6 +146,7 @@ namespace TorleNo {
 
             }catch (Exception ep) {
                 MessageBoxWF.Show(null, "Net connection error. Cannot check for updates. Verify if you have full access to Internet.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                closewaitform = true;
             }
         }
 
@@ -307,6 +309,7 @@ namespace TorleNo {
                     {
                         filetag = xup.Element("filetag").Value.Trim();
                         platform = getPlatform(xup.Element("platform"));
+                        IsOnlyFreshWater = false;
                         if (xup.Element("OnlyFreshWater") != null) {
                             IsOnlyFreshWater = xup.Element("OnlyFreshWater").Value.Trim() == "1";
                         }
