@@ -38,7 +38,7 @@ namespace RWizard
             {
                 string replace = "[" + key + "]";
                 string with;
-                if (IsRealNumber(args[key]))
+                if (IsNumber(args[key]))
                     with= Convert.ToDouble(args[key]).ToString(culture);
                 else
                 {
