@@ -20,9 +20,11 @@ namespace RWizard
             int sourceHeight = image.Height;
 
             System.Drawing.Image newImage = new System.Drawing.Bitmap((int)((float)sourceWidth * percentResize / 100f), (int)((float)sourceHeight * percentResize / 100f));
-            System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(newImage);
+            using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(newImage))
+            {
             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             g.DrawImage(image, new System.Drawing.Rectangle(0, 0, (int)((float)sourceWidth * percentResize / 100f), (int)((float)sourceHeight * percentResize / 100f)), 0, 0, sourceWidth, sourceHeight, System.Drawing.GraphicsUnit.Pixel);
+            }
 
             return newImage;
         }
