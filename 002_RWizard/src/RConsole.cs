@@ -22,11 +22,13 @@ namespace RWizard
 
         string ICharacterDevice.ReadConsole(string prompt, int capacity, bool history)
         {
-            StringDialog stringDialog1 = new StringDialog();
-            stringDialog1.button2.Hide();
-            stringDialog1.Text = prompt;
-            stringDialog1.ShowDialog();
-            return stringDialog1.richTextBox1.Text;
+            using (StringDialog stringDialog1 = new StringDialog())
+            {
+                stringDialog1.button2.Hide();
+                stringDialog1.Text = prompt;
+                stringDialog1.ShowDialog();
+                return stringDialog1.richTextBox1.Text;
+            }
         }
 
         void ICharacterDevice.WriteConsole(string output, int length, RDotNet.Internals.ConsoleOutputType outputType)
