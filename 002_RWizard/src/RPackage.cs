@@ -62,7 +62,9 @@ namespace RWizard
                         this.Data.Add(man);
                 }
                 catch (Exception)
-                { }
+                {
+                    error += s + Environment.NewLine;
+                }
             }
 
             return error;
