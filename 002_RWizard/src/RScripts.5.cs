@@ -424,6 +424,8 @@ namespace RWizard
             int openBraces = 0;
             bool insideComment = false;
             bool insideQuotes = false;
+            bool insideSingleQuotes = false;
+            bool hashOnLine = false;
             Stack<int> openBracketsStack = new Stack<int>();
             Stack<int> openBracesStack = new Stack<int>();
             Stack<int> openQuotesStack = new Stack<int>();
@@ -435,6 +437,7 @@ namespace RWizard
                 {
                     case '\n':
                         insideComment = false;
+                        hashOnLine = false;
                         CurrentToken += "\n";
                         if (StatementeComplete(openBrackets, openBraces, insideQuotes))
                         {
@@ -471,10 +474,21 @@ namespace RWizard
                         break;
                     case '#':
                         CurrentToken += "#";
+                        if (!insideQuotes) hashOnLine = true;
                         if (openBrackets == 0 && !insideQuotes)
                         {
                             insideComment = true;
                         }
+                        break;
+                    case '\'':
+                        if (!insideComment && !hashOnLine && (!insideQuotes || insideSingleQuotes) && !(cidx > 0 && ScriptText[cidx - 1] == '\\'))
+                        {
+                            insideSingleQuotes = !insideSingleQuotes;
+                            insideQuotes = insideSingleQuotes;
+                            if (insideQuotes && min_quote_line == -1)
+                                min_quote_line = LineCount;
+                        }
+                        CurrentToken += "'";
                         break;
                     case '\"':
                         if (!insideComment)
@@ -488,7 +502,7 @@ namespace RWizard
                                     escaped = true;
                                 }
                             }
-                            if (!escaped)
+                            if (!escaped && !insideSingleQuotes)
                             {
                                 insideQuotes = !insideQuotes;
                             }
@@ -548,7 +562,7 @@ namespace RWizard
                                     min_accolade_line = LineCount;
                                     if (LineNumberBlockBegin > LineCount)
                                     {
-                                        if (LineNumberBlockBegin == -1)
+                                        if (LineNumberBlockBegin == Int32.MaxValue)
                                             LineNumberBlockBegin = LineCount;
                                     }
                                 }
@@ -616,7 +630,7 @@ namespace RWizard
                                 li.Add(openBracesStack.Pop());
                             throw new ParserException("corresponding \"}\" not found.", li);
                         }
-                        throw new ParserException("Statement not finished", cidx);
+                        throw new ParserException("Statement not finished", LineCount);
                     }
                     cidx++;
                     if (!(cidx < ScriptText.Length))
@@ -738,12 +752,25 @@ namespace RWizard
         // extract args correctly although there are no comas between arguments:
         // everything before the first sep, collapse or deparse.level parameter is one argument
         //
+        private static int IndexOfParam(string Args, string Name)
+        {
+            int i = Args.IndexOf(Name);
+            while (i != -1)
+            {
+                bool startOk = i == 0 || !(char.IsLetterOrDigit(Args[i - 1]) || Args[i - 1] == '.' || Args[i - 1] == '_');
+                string rest = Args.Substring(i + Name.Length).TrimStart();
+                if (startOk && rest.StartsWith("=") && !rest.StartsWith("==")) return i;
+                i = Args.IndexOf(Name, i + 1);
+            }
+            return -1;
+        }
+
         public string[] ExtractArguments2(string Args, out List<int> LineBreakOffsets)
         {
             LineBreakOffsets = new List<int>();
             List<string> li = new List<string>();
             string a = Args;
-            int idxSep = Args.IndexOf("sep");
+            int idxSep = IndexOfParam(Args, "sep");
             idxSep = CheckValid(Args, idxSep);
             int idxCollapse = Args.IndexOf("collapse");
             idxCollapse = CheckValid(Args, idxCollapse);
@@ -919,14 +946,16 @@ namespace RWizard
             int curl = 0;
             int idx = 0;
             string ArgB = Arg;
+            bool quotes = false;
             for (int i = 0; i < ArgB.Length; i++)
             {
                 char ch = ArgB[i];
+                if (ch == '"') quotes = !quotes;
                 if (ch == '(') open++;
                 if (ch == ')') open--;
                 if (ch == '{') curl++;
                 if (ch == '}') curl--;
-                if (ch == '=')
+                if (ch == '=' && !quotes)
                 {
                     if (open == 0 && curl == 0)
                     {
@@ -935,6 +964,7 @@ namespace RWizard
                         //comparism "=="
                         char ch2 = Arg[idx + 1];
                         if (ch2 == '=') return -1;
+                        if (idx > 0 && "!<>".IndexOf(Arg[idx - 1]) != -1) return -1;
                         return idx;
                     }
                 }
@@ -1145,6 +1175,7 @@ namespace RWizard
             Editor.HelpRequested += new HelpRequestedEventHandler(funcEditor_HelpRequested);
             Editor.ManualUpdatRequest += new ManualUpdatRequestEventHandler(funcEditor_ManualUpdatRequest);
             Editor.ShowDialog();
+            Editor.Dispose();
             ResetSelections();
         }
 

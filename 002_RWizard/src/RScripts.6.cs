@@ -928,6 +928,7 @@ namespace RWizard
             functionEditor.HelpRequested += new HelpRequestedEventHandler(funcEditor_HelpRequested);
             functionEditor.ManualUpdatRequest += new ManualUpdatRequestEventHandler(funcEditor_ManualUpdatRequest);
             functionEditor.ShowDialog();
+            functionEditor.Dispose();
 
             ResetSelections();
             return;
