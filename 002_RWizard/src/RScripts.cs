@@ -394,6 +394,7 @@ namespace RWizard
                     else
                     {
                         string path = Helper.DoSaveFileDialog(ProgramProperties.Workfolder, "R Scripts(*.R)|*.r|Text Documents(*.txt)|*.txt|All Files(*.*)|*.*", CurrentTab.Text.Trim(new char[] { ' ', '*' }));
+                        if (path == "") return;
                         if (path != "")
                         {
                             string s = CurrentScriptTextBox.Text;
@@ -422,6 +423,7 @@ namespace RWizard
 
             ScriptTextBoxes.RemoveAt(tabControlScripts.SelectedIndex);
             tabControlScripts.TabPages.RemoveAt(tabControlScripts.SelectedIndex);
+            CurrentTab.Dispose();
             if (tabControlScripts.TabPages.Count == 0)
             {
                 string Name = "Script" + (tabControlScripts.TabPages.Count + 1).ToString();
