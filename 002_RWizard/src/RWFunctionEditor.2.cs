@@ -290,6 +290,7 @@ namespace RWizard
                     labelFunction.Text = Rfunction.NameSection + " Parameters: ";
                     Graphics g = CreateGraphics();
                     SizeF size = g.MeasureString(labelFunction.Text, labelFunction.Font);
+                    g.Dispose();
                     labelFunction.Width = (int)size.Width + 50;
 
                     int i = 0;
@@ -1182,6 +1183,7 @@ namespace RWizard
                         panelArguments.Dock = DockStyle.Fill;
                         Graphics g = CreateGraphics();
                         SizeF size = g.MeasureString(labelFN2.Text, labelFN2.Font);
+                        g.Dispose();
                         labelFN2.Width = (int)size.Width + 50;
 
                         int i = 0;
