@@ -48,6 +48,7 @@ namespace RWizard
                         
                         List<string> ListVals = this.RWizard.EvaluateIntern(Command);
                         string readVal = ListVals[0];
+                        Command = readVal;
 
                         string comm = "class(" + readVal + ")";
 
@@ -132,6 +133,7 @@ namespace RWizard
 
                                 if (NothingSelected)
                                 {
+                                    DeleteTempFolders(path, tempDir);
                                     HideWait();
                                     return;
                                 }
@@ -148,7 +150,11 @@ namespace RWizard
                                 else
                                 {
                                     DialogResult result = ImportShapeFileForm.ShowDialog();
-                                    if (result == DialogResult.Cancel) return;
+                                    if (result == DialogResult.Cancel)
+                                    {
+                                        DeleteTempFolders(path, tempDir);
+                                        return;
+                                    }
 
                                     foreach (long id in listID)
                                     {
@@ -183,6 +189,7 @@ namespace RWizard
                                 }
 
                                 Command = newCommand;
+                                DeleteTempFolders(path, tempDir);
 
                             }
 
@@ -229,6 +236,7 @@ namespace RWizard
                       
                         if (NothingSelected2)
                         {
+                            DeleteTempFolders(tempDir2);
                             HideWait();
                             return;
                         }
@@ -247,7 +255,11 @@ namespace RWizard
                         else
                         {
                             DialogResult result = ImportShapeFileForm2.ShowDialog();
-                            if (result == DialogResult.Cancel) return;
+                            if (result == DialogResult.Cancel)
+                            {
+                                DeleteTempFolders(tempDir2);
+                                return;
+                            }
 
                             foreach (long id in listID2)
                             {
@@ -283,6 +295,7 @@ namespace RWizard
                         }
 
                         Command = newCommand2;
+                        DeleteTempFolders(tempDir2);
                         
                         
             
@@ -452,7 +465,7 @@ namespace RWizard
             {
                 Hashtable VariantArgs = new Hashtable();
 
-                if (CurrentFnArgTextBox.Text == "NULL")
+                if (CurrentFnArgTextBox.Text == "NULL" || CurrentFnArgTextBox.Text.Length < 3)
                 {
                     foreach (KeyValuePair<string, string> V in argFn.ArgumentsToSet)
                     {
@@ -489,7 +502,8 @@ namespace RWizard
                 fe.ShowData = false;
                 fe.RWizard = this.RWizard;
                 fe.VectorVersion = true;
-                fe.CommandCreated += new CommandCreatedEventHandler(funcEditor_CommandCreated);
+                TextBox targetBox = CurrentFnArgTextBox;
+                fe.CommandCreated += new CommandCreatedEventHandler((s, cmd) => targetBox.Text = cmd[3]);
                 fe.HelpRequested += new HelpRequestedEventHandler(funcEditor_HelpRequested);
                 fe.Show();
                 fe.WindowState = FormWindowState.Maximized;
@@ -688,6 +702,19 @@ namespace RWizard
         }
 
         #region Helper Methods
+
+        private static void DeleteTempFolders(params string[] folders)
+        {
+            foreach (string folder in folders)
+            {
+                try
+                {
+                    if (Directory.Exists(folder)) Directory.Delete(folder, true);
+                }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+            }
+        }
 
         public string CurrentCommand(bool VectorVersion)
         {
@@ -987,7 +1014,7 @@ namespace RWizard
             richTextBoxCurrentCommand.BackColor = System.Drawing.Color.White;
 
 
-            return Command;
+            return richTextBoxCurrentCommand.Text;
         }
 
         #endregion Helper Methods
