@@ -121,14 +121,30 @@ namespace RWizard
 							// remove comments
 							string clean_script = "";
 							bool inside_string = false;
+							char quote_char = '"';
 							for (int CharIndex = 0; CharIndex < bs.Length; CharIndex++)
 							{
 								char C = bs[CharIndex];
 								switch (C)
 								{
 									case '"':
-										inside_string = !inside_string;
+									case '\'':
+										if (!inside_string)
+										{
+											inside_string = true;
+											quote_char = C;
+										}
+										else if (C == quote_char)
+											inside_string = false;
 										clean_script += C;
+										break;
+									case '\\':
+										clean_script += C;
+										if (inside_string && CharIndex + 1 < bs.Length)
+										{
+											CharIndex++;
+											clean_script += bs[CharIndex];
+										}
 										break;
 									case '#':
 										if (!inside_string)
@@ -235,14 +251,30 @@ namespace RWizard
 						// remove comments
 						string clean_script = "";
 						bool inside_string = false;
+						char quote_char = '"';
 						for (int CharIndex = 0; CharIndex < sl.Length; CharIndex++)
 						{
 							char C = sl[CharIndex];
 							switch (C)
 							{
 								case '"':
-									inside_string = !inside_string;
+								case '\'':
+									if (!inside_string)
+									{
+										inside_string = true;
+										quote_char = C;
+									}
+									else if (C == quote_char)
+										inside_string = false;
 									clean_script += C;
+									break;
+								case '\\':
+									clean_script += C;
+									if (inside_string && CharIndex + 1 < sl.Length)
+									{
+										CharIndex++;
+										clean_script += sl[CharIndex];
+									}
 									break;
 								case '#':
 									if (!inside_string)
@@ -408,14 +440,30 @@ namespace RWizard
 							// remove comments
 							string clean_script = "";
 							bool inside_string = false;
+							char quote_char = '"';
 							for (int CharIndex = 0; CharIndex < no_spaces_allowed.Length; CharIndex++)
 							{
 								char C = no_spaces_allowed[CharIndex];
 								switch (C)
 								{
 									case '"':
-										inside_string = !inside_string;
+									case '\'':
+										if (!inside_string)
+										{
+											inside_string = true;
+											quote_char = C;
+										}
+										else if (C == quote_char)
+											inside_string = false;
 										clean_script += C;
+										break;
+									case '\\':
+										clean_script += C;
+										if (inside_string && CharIndex + 1 < no_spaces_allowed.Length)
+										{
+											CharIndex++;
+											clean_script += no_spaces_allowed[CharIndex];
+										}
 										break;
 									case '#':
 										if (!inside_string)
@@ -486,9 +534,9 @@ namespace RWizard
 				{
 					Engine.EvaluateScriptMode(script, true, ROutput);
 
-					SelectLine(PE.LineNumber, Color.Red);
+					SelectLine(PE.LineNumber - 1 + StartLine, Color.Red);
 
-					MessageBox.Show("Line number " + (PE.LineNumber + 1) + Environment.NewLine + PE.Reason,
+					MessageBox.Show("Line number " + (PE.LineNumber + StartLine) + Environment.NewLine + PE.Reason,
 						"Parse error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 					ResetSelections();
 					return;
@@ -523,14 +571,30 @@ namespace RWizard
 						// remove comments
 						string clean_script = "";
 						bool inside_string = false;
+						char quote_char = '"';
 						for (int CharIndex = 0; CharIndex < no_spaces_allowed.Length; CharIndex++)
 						{
 							char C = no_spaces_allowed[CharIndex];
 							switch (C)
 							{
 								case '"':
-									inside_string = !inside_string;
+								case '\'':
+									if (!inside_string)
+									{
+										inside_string = true;
+										quote_char = C;
+									}
+									else if (C == quote_char)
+										inside_string = false;
 									clean_script += C;
+									break;
+								case '\\':
+									clean_script += C;
+									if (inside_string && CharIndex + 1 < no_spaces_allowed.Length)
+									{
+										CharIndex++;
+										clean_script += no_spaces_allowed[CharIndex];
+									}
 									break;
 								case '#':
 									if (!inside_string)
