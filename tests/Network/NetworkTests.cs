@@ -120,6 +120,8 @@ namespace Tests.Network
             Assert.Contains("Please check species spelling", unknown[10]);
             string[] genus = Fields(lines.Single(l => l.Contains("\"Parus\"")));
             Assert.Contains("only species/subspecies names", genus[10]);
+            // a list holding only the refused name ends at once with its row
+            Assert.Equal(2, RunGBIFTaxonomy("Parus").Count);
         }
 
         [Fact]

@@ -40,6 +40,15 @@ namespace Tests.RScripts
             });
             Assert.Equal(new[] { "mean", "print" }, Fx.Ui(() => Texts(Fns.Nodes)));
             Assert.Equal(new[] { "sum" }, Fx.Ui(() => Texts(Fns.Nodes[1].Nodes)));
+
+            // a double quote inside single quotes opens no string, nor does an apostrophe in a comment
+            TreeView Quoted = Fx.Ui(() =>
+            {
+                S.AddNewScript("", "fntreequoted", "s <- 'x \"y'; print(s)\nplot(1,  # don't\n  2)\n");
+                S.UpdateFnTree();
+                return RScriptsFixture.Field<TreeView>(S, "treeViewRParseFns");
+            });
+            Assert.Equal(new[] { "print", "plot" }, Fx.Ui(() => Texts(Quoted.Nodes)));
         }
 
         [Fact]

@@ -54,6 +54,16 @@ namespace Tests.RScripts
                 Fx.Ui(() => S.Execute_Click(null, EventArgs.Empty));
                 Assert.Equal("43", Fx.R(V + "b"));
             }
+
+            // a single-quoted '#' or ';' is text, not a comment or the end of the statement
+            Fx.Ui(() =>
+            {
+                S.toolStripComboBoxEvalMethod.SelectedIndex = 1;
+                S.AddNewScript("", "quoted", "rs_sq <- 'a#b;c'\n");
+                Caret(0);
+                S.Execute_Click(null, EventArgs.Empty);
+            });
+            Assert.Equal("5", Fx.R("nchar(rs_sq)"));
             Fx.Ui(() => S.toolStripComboBoxEvalMethod.SelectedIndex = 1);
         }
 
@@ -145,6 +155,32 @@ namespace Tests.RScripts
                 ProgramProperties.UseRParser = false;
             }
             lock (Fx.DialogTexts) Assert.Contains(Fx.DialogTexts, t => t.StartsWith("Parse error") && t.Contains("Line number 3") && t.Contains("unexpected end of input"));
+        }
+
+        [Fact]
+        public void RParserErrorInASelectionNamesTheScriptLine()
+        {
+            try
+            {
+                Fx.Ui(() =>
+                {
+                    ProgramProperties.UseRParser = true;
+                    S.toolStripComboBoxEvalMethod.SelectedIndex = 1;
+                    S.AddNewScript("", "rparserselection", "a <- 1\nb <- 2\nc <- 3\nd <- 4 +* 2\n");
+                });
+                lock (Fx.DialogTexts) Fx.DialogTexts.Clear();
+                Fx.Ui(() =>
+                {
+                    int Start = S.CurrentScriptTextBox.GetFirstCharIndexFromLine(2);
+                    S.CurrentScriptTextBox.Select(Start, S.CurrentScriptTextBox.TextLength - Start);
+                    S.Execute_Click(null, EventArgs.Empty);
+                });
+            }
+            finally
+            {
+                ProgramProperties.UseRParser = false;
+            }
+            lock (Fx.DialogTexts) Assert.Contains(Fx.DialogTexts, t => t.StartsWith("Parse error") && t.Contains("Line number 4" + Environment.NewLine));
         }
 
         private static IEnumerable<TreeNode> All(TreeNodeCollection Nodes)

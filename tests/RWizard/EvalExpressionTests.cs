@@ -13,6 +13,8 @@ namespace Tests.RWizardTests
             Assert.Equal(6.0, EvalExpression.EvaluateAsDouble("[x] * 2 + 1", row));
             Assert.True(EvalExpression.EvaluateAsBool("[name] = 'O''Brien' AND [x] > 2", row));
             Assert.False(EvalExpression.EvaluateAsBool("[x] < 1", row));
+            // an integer cell is a number, not text
+            Assert.Equal(4.0, EvalExpression.EvaluateAsDouble("[n] + 1", new Dictionary<string, object> { { "n", 3 } }));
         }
     }
 }

@@ -86,6 +86,12 @@ namespace Tests.Rasters
 
             Assert.Empty(result.errorList);
             IRaster2D clipped = result.ClippedVarsDict[raster];
+            // the same variable twice, over a rectangle that holds it, is clipped once
+            InMemoryRaster small = MakeRaster("w", 2, 2, 1, 1, (r, c) => r + c);
+            ExPolygonF square = new ExPolygonF(new List<System.Drawing.PointF> {
+                new System.Drawing.PointF(0.5f, 0.5f), new System.Drawing.PointF(3.5f, 0.5f), new System.Drawing.PointF(3.5f, 3.5f), new System.Drawing.PointF(0.5f, 3.5f) });
+            Assert.Single(RasterClipping.GetEnvironmentalVarsForArea(new List<IRaster2D> { small, small }, new List<ExPolygonF> { square },
+                mapProperties, false, ref status).ClippedVarsDict);
             // cells touched by the L: (row,col) = (0,0..2), (1,0..2), (2,0..1)
             var inside = new List<Tuple<int, int>>();
             for (int r = 0; r < 4; r++)

@@ -80,6 +80,15 @@ namespace Tests.Jobs.DatabasesAndTools
             Assert.Equal(new[] { 0, 1, 1, 2 }, richness.Cast<int>().OrderBy(v => v).ToArray());
             Assert.All(analizer.getRarityMatrix().Cast<double>(), v => Assert.False(double.IsInfinity(v)));
             Assert.False(analizer.AddMapToRichness(new MapaEspecies()));   // a map without raster counts nothing
+
+            // a 4-degree cell holds 57,600 minutes, more than a short counts
+            RichnessMapAnalizer coarse = new RichnessMapAnalizer(240, new CoordsRectangle(0, 4, 4, 0));
+            RasteredMapSparseMatrix whole = new RasteredMapSparseMatrix();
+            AddBlock(whole, 0, 4, 0, 4, PolygonType.LandSelection);
+            MapaEspecies wholeMap = new MapaEspecies();
+            wholeMap.SetRawRasterData(ZipUtils.Compress(whole.Pack()));
+            Assert.True(coarse.AddMapToRichness(wholeMap, new HashSet<PolygonType> { PolygonType.LandSelection }, CountRichness.IfSpeciesOcuppiesAtLeast1x1Cells, 1));
+            Assert.Equal(1, coarse.getRichnessMatrix()[0, 0]);
         }
 
         // T64: the processor is a sibling program that is not in the repo; the launcher reports it cannot start it

@@ -101,6 +101,8 @@ namespace Tests.Jobs.EnvAnalysis
             // inverse = [[2,-2],[-2,10/3]]; mu = (2.5, 1.5): 12.5 - 15 + 7.5 = 5
             Assert.Equal(Math.Sqrt(5), TestsSimilitudMatricesProb2x2.MahalanobisDist(m1, m2, 4, cov), 8);
             Assert.Throws<Exception>(() => TestsSimilitudMatricesProb2x2.MahalanobisDist(m1, new int[3, 2], 4, cov));
+            // counts above 46340 square past int
+            Assert.Equal(0, TestsSimilitudMatricesProb2x2.MatrizCovarianzas(new int[,] { { 50000 } }, new int[,] { { 0 } }, 1)[0, 0], 6);
         }
 
         [Fact]
@@ -130,6 +132,13 @@ namespace Tests.Jobs.EnvAnalysis
             Assert.Equal(0, empty.SorensenReal);
             Assert.Equal(0, empty.CorrelationCoef);
             Assert.Equal(0, empty.ChiCuadrado);
+
+            // the reversed copy gives each map its own expected overlap, and reversing twice gives them back
+            IndicesSimilitudTablasContigencia2x2Record t = TestsSimilitudTablasContigencia2x2.IndicesSimilitudTablaContingenciaBidim(1, 3, 2, 4);
+            Assert.NotEqual(t.TotalMap1ExpectedOverlapPercent, t.TotalMap2ExpectedOverlapPercent);
+            Assert.Equal(t.TotalMap2ExpectedOverlapPercent, t.GetCopy(true).TotalMap1ExpectedOverlapPercent, 10);
+            Assert.Equal(t.TotalMap1ExpectedOverlapPercent, t.GetCopy(true).TotalMap2ExpectedOverlapPercent, 10);
+            Assert.Equal(t.TotalMap1ExpectedOverlapPercent, t.GetCopy(true).GetCopy(true).TotalMap1ExpectedOverlapPercent, 10);
         }
 
         [Fact]

@@ -67,6 +67,8 @@ namespace Tests.Jobs.MapDataAndPaint
             Assert.True(text.IsEqualTo(MapOperationReg.FromXML(text.ToXML())));
             MapTextAddReg other = MapOperationReg.CreateTextOp(new[] { new PointF(1, 2) }, "Lynx", Color.Red.ToArgb(), new Font(FontFamily.GenericSansSerif, 14f));
             Assert.False(text.IsEqualTo(other));
+            MapOperationReg placemark = MapOperationReg.CreatePlacemarkOp(new PointF(1, 2), 10, Color.Red.ToArgb());
+            Assert.True(placemark.IsEqualTo(MapOperationReg.UnPack(placemark.Pack())));
 
             MapFillSampleOperation sample = new MapFillSampleOperation(new PointF(-3.5f, 40.25f), new[] { PolygonType.LandSelection }, false, 100, true);
             sample.Size = 1.5f;

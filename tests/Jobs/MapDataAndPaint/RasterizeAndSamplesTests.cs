@@ -118,6 +118,13 @@ namespace Tests.Jobs.MapDataAndPaint
             Assert.Equal(PolygonType.Sea, back.GetPointTypeAt(20.5, 30.75));
             // a point of another cell is refused
             Assert.ThrowsAny<Exception>(() => cell.GetPointTypeAt(22.5, 30.25));
+
+            // a range over two earlier ones becomes one range: 0..30 is 31 pixels
+            HPDegreeCellSparseMatrix m = new HPDegreeCellSparseMatrix(60);
+            m.AddOccupiedRangeL(0, 0, 10, PolygonType.Land);
+            m.AddOccupiedRangeL(0, 20, 30, PolygonType.Land);
+            m.AddOccupiedRangeL(0, 5, 25, PolygonType.Land);
+            Assert.Equal(31, m.GetHabitatPixelsAtMinuteCellM(0, 0, out int empty)[PolygonType.Land]);
         }
 
         [Fact]

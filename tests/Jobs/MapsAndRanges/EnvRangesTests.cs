@@ -63,6 +63,15 @@ namespace Tests.Jobs.MapsAndRanges
             range.SelectedValidationStyle = EnvironmentalVarRange.ValidationMode.Custom;
             range.GetEffectiveAcceptedRange(out min, out max);
             Assert.Equal(new[] { 10.0, 30.0 }, new[] { min, max });
+
+            // one negative value: the band of 10 % lies around it
+            EnvironmentalVarRange single = new EnvironmentalVarRange(new InMemoryRaster("neg", "test", new double[,] { { -5, -5 }, { -5, -5 } }, new CoordsRectangle(0, 1, 1, 0), 30, -9999, true, RasterZValueMeaning.Other));
+            single.AddValueAtCoords(0.25, 0.25);
+            single.TolerancePercent = 10;
+            single.UpdateRange();
+            single.SelectedValidationStyle = EnvironmentalVarRange.ValidationMode.Tolerance;
+            single.GetEffectiveAcceptedRange(out min, out max);
+            Assert.Equal(new[] { -5.5, -4.5 }, new[] { min, max });
         }
 
         [Fact]
@@ -168,6 +177,8 @@ namespace Tests.Jobs.MapsAndRanges
             Assert.Equal(new long[] { a }, lod.GetAffectedPolygons(new PointF(5.5f, 6.5f), new PointF(5.6f, 6.6f)).ToArray());
             Assert.Empty(lod.GetAffectedPolygons(new PointF(15, 15), new PointF(16, 16)));
             Assert.Equal(new long[] { a, b }, lod.GetAffectedPolygons(new PointF(0, 0), new PointF(40, 20)).OrderBy(x => x).ToArray());
+            // a box inside one cell touches that cell
+            Assert.Contains(lod.GetAffectedCells(new PointF(2.6f, 3.6f), new PointF(2.8f, 3.8f)), c => c[0] == 2 && c[1] == 3);
 
             // deleting saves LODRaster.dat, which reads back through its type-checking binder
             lod.DeletePg(a);

@@ -124,6 +124,13 @@ namespace Tests.Jobs.MapsAndRanges
             Assert.Equal(3, grid.getValueAtMatrixPos(1, 2));
             Assert.True(double.IsNaN(grid.getValueAtCoords(9.9, 40.2)));
 
+            // a byte-order mark and no line end after the last value
+            ESRIASCIICache marked = ESRIASCIICache.ReadFromFile(Write("bom.asc",
+                "ncols 3\nnrows 2\nxllcorner 10\nyllcorner 40\ncellsize 0.5\nNODATA_value -9999\n1 2 3\n4 -9999 6.5", new UTF8Encoding(true)), false, false);
+            Assert.Equal(4, marked.getValueAtMatrixPos(0, 0));
+            Assert.Equal(6.5, marked.getValueAtMatrixPos(0, 2));
+            Assert.Equal(3, marked.getValueAtMatrixPos(1, 2));
+
             string bad = Write("bad.asc", "this is not a grid\n1 2 3\n");
             Assert.ThrowsAny<Exception>(() => ESRIASCIICache.ReadFromFile(bad, false, false));
         }
