@@ -16,7 +16,6 @@ namespace RWizard
         {
             if (CurrentFnNode == null) return;
             int startLine = CurrentScriptTextBox.VerticalPosition;
-            startLine = CurrentScriptTextBox.VerticalPosition;
 
             TreeNode TNFn = this.CurrentFnNode;
             TreeNode TNState = TNFn.Parent;

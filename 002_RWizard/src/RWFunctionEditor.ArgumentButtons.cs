@@ -515,11 +515,6 @@ namespace RWizard
             onHelpRequested(sender, Command);
         }
 
-        private void funcEditor_CommandCreated(object sender, string[] Command)
-        {
-            CurrentFnArgTextBox.Text = Command[3];
-        }
-
         #endregion Button Methods
 
         private void tabControl1_Selected(object sender, TabControlEventArgs e)

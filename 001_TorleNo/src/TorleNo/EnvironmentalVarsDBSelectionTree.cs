@@ -257,7 +257,6 @@ namespace TorleNo
             this._currentTypesList = null;
             this.AdditionalVarList = AdditionalVarList;
             this.showEmptyEnvVarsDBMessage = showEmptyEnvVarsDB;
-            showEmptyEnvVarsDBMessage = showEmptyEnvVarsDB;
             PopulateTreeView();
         }
 

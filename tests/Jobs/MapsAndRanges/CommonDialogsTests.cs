@@ -157,7 +157,7 @@ namespace Tests.Jobs.MapsAndRanges
             Assert.Equal("Lynx pardinus", value);
         }
 
-        // T25: the Prefilter passed in comes back checked (gaps 6.8)
+        // T25: the Prefilter passed in comes back checked
         [Fact]
         public void SelectTaxonomyList_PrefilterFamilyIsCheckedAndGivesItsSpecies()
         {
