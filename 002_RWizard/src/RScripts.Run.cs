@@ -118,54 +118,7 @@ namespace RWizard
 						}
 						else
 						{
-							// remove comments
-							string clean_script = "";
-							bool inside_string = false;
-							char quote_char = '"';
-							for (int CharIndex = 0; CharIndex < bs.Length; CharIndex++)
-							{
-								char C = bs[CharIndex];
-								switch (C)
-								{
-									case '"':
-									case '\'':
-										if (!inside_string)
-										{
-											inside_string = true;
-											quote_char = C;
-										}
-										else if (C == quote_char)
-											inside_string = false;
-										clean_script += C;
-										break;
-									case '\\':
-										clean_script += C;
-										if (inside_string && CharIndex + 1 < bs.Length)
-										{
-											CharIndex++;
-											clean_script += bs[CharIndex];
-										}
-										break;
-									case '#':
-										if (!inside_string)
-										{
-											while (CharIndex < bs.Length && bs[CharIndex] != '\n')
-												CharIndex++;
-											if (CharIndex < bs.Length)
-												if (bs[CharIndex] == '\n')
-													clean_script += "\n";
-										}
-										else
-										{
-											clean_script += C;
-										}
-										break;
-
-									default:
-										clean_script += C;
-										break;
-								}
-							}
+							string clean_script = RemoveComments(bs);
 
 							bool result = Execute(clean_script);
 							if (result == false) break;
@@ -248,54 +201,7 @@ namespace RWizard
 					}
 					else
 					{
-						// remove comments
-						string clean_script = "";
-						bool inside_string = false;
-						char quote_char = '"';
-						for (int CharIndex = 0; CharIndex < sl.Length; CharIndex++)
-						{
-							char C = sl[CharIndex];
-							switch (C)
-							{
-								case '"':
-								case '\'':
-									if (!inside_string)
-									{
-										inside_string = true;
-										quote_char = C;
-									}
-									else if (C == quote_char)
-										inside_string = false;
-									clean_script += C;
-									break;
-								case '\\':
-									clean_script += C;
-									if (inside_string && CharIndex + 1 < sl.Length)
-									{
-										CharIndex++;
-										clean_script += sl[CharIndex];
-									}
-									break;
-								case '#':
-									if (!inside_string)
-									{
-										while (CharIndex < sl.Length && sl[CharIndex] != '\n')
-											CharIndex++;
-										if (CharIndex < sl.Length)
-											if (sl[CharIndex] == '\n')
-												clean_script += "\n";
-									}
-									else
-									{
-										clean_script += C;
-									}
-									break;
-
-								default:
-									clean_script += C;
-									break;
-							}
-						}
+						string clean_script = RemoveComments(sl);
 
 						bool result = Execute(clean_script);
 						if (result == false) break;
@@ -437,54 +343,7 @@ namespace RWizard
 						{
 							string no_spaces_allowed = sl;
 
-							// remove comments
-							string clean_script = "";
-							bool inside_string = false;
-							char quote_char = '"';
-							for (int CharIndex = 0; CharIndex < no_spaces_allowed.Length; CharIndex++)
-							{
-								char C = no_spaces_allowed[CharIndex];
-								switch (C)
-								{
-									case '"':
-									case '\'':
-										if (!inside_string)
-										{
-											inside_string = true;
-											quote_char = C;
-										}
-										else if (C == quote_char)
-											inside_string = false;
-										clean_script += C;
-										break;
-									case '\\':
-										clean_script += C;
-										if (inside_string && CharIndex + 1 < no_spaces_allowed.Length)
-										{
-											CharIndex++;
-											clean_script += no_spaces_allowed[CharIndex];
-										}
-										break;
-									case '#':
-										if (!inside_string)
-										{
-											while (CharIndex < no_spaces_allowed.Length && no_spaces_allowed[CharIndex] != '\n')
-												CharIndex++;
-											if (CharIndex < no_spaces_allowed.Length)
-												if (no_spaces_allowed[CharIndex] == '\n')
-													clean_script += "\n";
-										}
-										else
-										{
-											clean_script += C;
-										}
-										break;
-
-									default:
-										clean_script += C;
-										break;
-								}
-							}
+							string clean_script = RemoveComments(no_spaces_allowed);
 
 							bool result = Execute(clean_script);
 							if (result == false)
@@ -568,54 +427,7 @@ namespace RWizard
 					{
 						string no_spaces_allowed = sl;
 
-						// remove comments
-						string clean_script = "";
-						bool inside_string = false;
-						char quote_char = '"';
-						for (int CharIndex = 0; CharIndex < no_spaces_allowed.Length; CharIndex++)
-						{
-							char C = no_spaces_allowed[CharIndex];
-							switch (C)
-							{
-								case '"':
-								case '\'':
-									if (!inside_string)
-									{
-										inside_string = true;
-										quote_char = C;
-									}
-									else if (C == quote_char)
-										inside_string = false;
-									clean_script += C;
-									break;
-								case '\\':
-									clean_script += C;
-									if (inside_string && CharIndex + 1 < no_spaces_allowed.Length)
-									{
-										CharIndex++;
-										clean_script += no_spaces_allowed[CharIndex];
-									}
-									break;
-								case '#':
-									if (!inside_string)
-									{
-										while (CharIndex < no_spaces_allowed.Length && no_spaces_allowed[CharIndex] != '\n')
-											CharIndex++;
-										if (CharIndex < no_spaces_allowed.Length)
-											if (no_spaces_allowed[CharIndex] == '\n')
-												clean_script += "\n";
-									}
-									else
-									{
-										clean_script += C;
-									}
-									break;
-
-								default:
-									clean_script += C;
-									break;
-							}
-						}
+						string clean_script = RemoveComments(no_spaces_allowed);
 
 						bool result = Execute(clean_script);
 						if (result == false)
@@ -632,6 +444,62 @@ namespace RWizard
 			}
 
 			rDataUC.RefreshVariables();
+		}
+
+		/// <summary>
+		/// Drops each comment (from an unquoted # to the end of its line, the line end kept); text in single or
+		/// double quotes, escapes included, is kept as it is.
+		/// </summary>
+		private static string RemoveComments(string script)
+		{
+			string clean_script = "";
+			bool inside_string = false;
+			char quote_char = '"';
+			for (int CharIndex = 0; CharIndex < script.Length; CharIndex++)
+			{
+				char C = script[CharIndex];
+				switch (C)
+				{
+					case '"':
+					case '\'':
+						if (!inside_string)
+						{
+							inside_string = true;
+							quote_char = C;
+						}
+						else if (C == quote_char)
+							inside_string = false;
+						clean_script += C;
+						break;
+					case '\\':
+						clean_script += C;
+						if (inside_string && CharIndex + 1 < script.Length)
+						{
+							CharIndex++;
+							clean_script += script[CharIndex];
+						}
+						break;
+					case '#':
+						if (!inside_string)
+						{
+							while (CharIndex < script.Length && script[CharIndex] != '\n')
+								CharIndex++;
+							if (CharIndex < script.Length)
+								if (script[CharIndex] == '\n')
+									clean_script += "\n";
+						}
+						else
+						{
+							clean_script += C;
+						}
+						break;
+
+					default:
+						clean_script += C;
+						break;
+				}
+			}
+			return clean_script;
 		}
 
 		public void SetFnLabelBackColor(Color C)
