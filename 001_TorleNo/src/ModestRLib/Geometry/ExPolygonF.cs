@@ -237,32 +237,23 @@ namespace ModestRLib.Geometry
 
 			NumberFormatInfo numberFormatInfo = CultureInfo.InvariantCulture.NumberFormat;
 			StringBuilder sbr = new StringBuilder();
-			sbr.Append("POLYGON((");
-			foreach (PointF p in this.outer)
+			sbr.Append("POLYGON(");
+			// the outer ring, then each hole: Polygon((0 0,1 1,1 0, 0 0),(...))
+			foreach (List<PointF> ring in new[] { this.outer }.Concat((this.holes ?? new List<List<PointF>>()).Where(h => h != null && h.Count > 0)))
 			{
-				sbr.Append(p.X.ToString(numberFormatInfo) + " " + p.Y.ToString(numberFormatInfo) + ",");
-			}
-			//Polygon((0 0,1 1,1 0, 0 0))
-			if (this.outer[0] != this.outer[this.outer.Count - 1])
-			{
-				sbr.Append(outer[0].X.ToString(numberFormatInfo) + " " + outer[0].Y.ToString(numberFormatInfo) + ",");
-			}
-			sbr.Remove(sbr.Length - 1, 1);
-			sbr.Append(")");
-			foreach (List<PointF> hole in (this.holes ?? new List<List<PointF>>()).Where(h => h != null && h.Count > 0))
-			{
-				sbr.Append(",(");
-				foreach (PointF p in hole)
+				sbr.Append("(");
+				foreach (PointF p in ring)
 				{
 					sbr.Append(p.X.ToString(numberFormatInfo) + " " + p.Y.ToString(numberFormatInfo) + ",");
 				}
-				if (hole[0] != hole[hole.Count - 1])
+				if (ring[0] != ring[ring.Count - 1])
 				{
-					sbr.Append(hole[0].X.ToString(numberFormatInfo) + " " + hole[0].Y.ToString(numberFormatInfo) + ",");
+					sbr.Append(ring[0].X.ToString(numberFormatInfo) + " " + ring[0].Y.ToString(numberFormatInfo) + ",");
 				}
 				sbr.Remove(sbr.Length - 1, 1);
-				sbr.Append(")");
+				sbr.Append("),");
 			}
+			sbr.Remove(sbr.Length - 1, 1);
 			sbr.Append(")");
 
 			return sbr.ToString();
