@@ -1553,32 +1553,8 @@ namespace ModestRLib
 
             // Only modes that use a custom Z need the value inside the range, and it is tested
             // against the adjusted range the calculation will use.
-            if ( NOOContrib3DCalcParams.UseCustomValue(SelectedSamplesZValueModes))
-            {
-                double customZ;
-                try
-                {
-                    customZ = SelectedZCustomValue;
-                }
-                catch
-                {
-                    errmsg = "Error: selected custom Z value is not valid. Please check the date&time format";
-                    if (showErrorMessages)
-                    {
-                        MessageBoxWF.Show(this, errmsg, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    }
-                    return false;
-                }
-                if (!this.AdjustedSelectedZRange.Contains(customZ))
-                {
-                    errmsg = "Error: Selected custom Z value is out of the selected Z range for NOO calculation.";
-                    if (showErrorMessages)
-                    {
-                        MessageBoxWF.Show(this, errmsg, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    }
-                    return false;
-                }
-            }
+            if (!CheckCustomZValue(ref errmsg, showErrorMessages))
+                return false;
 
             // At least one Z level of the source must fall inside the adjusted range. Example:
             // with levels 0, 10, 50 and 100 and an adjusted range of 20 to 40, none qualifies and
@@ -1636,6 +1612,40 @@ namespace ModestRLib
         /// Runs the same range, custom-value and Z-level checks as CheckValidOptionsForMap, for use
         /// without a map: no occurrence check runs and no parameters are built.
         /// </summary>
+        /// <summary>
+        /// With a mode that uses a custom Z, the value must read (a date and time when Z is one) and lie
+        /// inside the adjusted Z range; otherwise errmsg tells why, shown too when showErrorMessages.
+        /// </summary>
+        private bool CheckCustomZValue(ref string errmsg, bool showErrorMessages)
+        {
+            if (!NOOContrib3DCalcParams.UseCustomValue(SelectedSamplesZValueModes))
+                return true;
+            double customZ;
+            try
+            {
+                customZ = SelectedZCustomValue;
+            }
+            catch
+            {
+                errmsg = "Error: selected custom Z value is not valid. Please check the date&time format";
+                if (showErrorMessages)
+                {
+                    MessageBoxWF.Show(this, errmsg, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
+                return false;
+            }
+            if (!this.AdjustedSelectedZRange.Contains(customZ))
+            {
+                errmsg = "Error: Selected custom Z value is out of the selected Z range for NOO calculation.";
+                if (showErrorMessages)
+                {
+                    MessageBoxWF.Show(this, errmsg, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
+                return false;
+            }
+            return true;
+        }
+
         public bool CheckValidRangesWithoutMap(out string errmsg, bool showErrorMessages = true)
         {
             errmsg = "";
@@ -1667,32 +1677,8 @@ namespace ModestRLib
                 return false;
             }
 
-            if (NOOContrib3DCalcParams.UseCustomValue(SelectedSamplesZValueModes))
-            {
-                double customZ;
-                try
-                {
-                    customZ = SelectedZCustomValue;
-                }
-                catch
-                {
-                    errmsg = "Error: selected custom Z value is not valid. Please check the date&time format";
-                    if (showErrorMessages)
-                    {
-                        MessageBoxWF.Show(this, errmsg, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    }
-                    return false;
-                }
-                if (!this.AdjustedSelectedZRange.Contains(customZ))
-                {
-                    errmsg = "Error: Selected custom Z value is out of the selected Z range for NOO calculation.";
-                    if (showErrorMessages)
-                    {
-                        MessageBoxWF.Show(this, errmsg, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    }
-                    return false;
-                }
-            }
+            if (!CheckCustomZValue(ref errmsg, showErrorMessages))
+                return false;
 
             if (!CurrentZDimensionList.Exists(v => this.AdjustedSelectedZRange.Contains(v)))
             {
