@@ -724,12 +724,20 @@ namespace ModestRLib.netCDF
             }
         }
 
+        /// <summary>
+        /// Reads a metadata value as a number the same way whatever the system's decimal separator is.
+        /// </summary>
+        public static bool TryParseMetadataValue(object value, out double v)
+        {
+            return double.TryParse(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out v);
+        }
+
         public bool TryMetadataVarValueAsDouble(string VarName, out double v)
         {
             v = 0;
             try
             {
-                return double.TryParse(Convert.ToString(currentDataset.Metadata[VarName], System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out v);
+                return TryParseMetadataValue(currentDataset.Metadata[VarName], out v);
             }
             catch
             {

@@ -18,7 +18,6 @@ using Microsoft.Research.Science.Data;
 using TorleNo;
 using System.Linq;
 using System.IO;
-using System.Globalization;
 
 namespace ModestRLib.netCDF
 {
@@ -852,7 +851,7 @@ namespace ModestRLib.netCDF
                     double val;
                     // The parse uses the invariant culture, so a value such as "10.5" is read
                     // the same way whatever the system's decimal separator is.
-                    if (double.TryParse(Convert.ToString(pair.Value, CultureInfo.InvariantCulture), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out val))
+                    if (netCDFFile.TryParseMetadataValue(pair.Value, out val))
                     {
                         if(!first)
                         {
