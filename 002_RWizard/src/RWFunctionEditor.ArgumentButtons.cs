@@ -133,7 +133,8 @@ namespace RWizard
 
                                 if (NothingSelected)
                                 {
-                                    DeleteTempFolders(path, tempDir);
+                                    TorleNo.SystemUtils.DeleteTmpFolder(path);
+                                    TorleNo.SystemUtils.DeleteTmpFolder(tempDir);
                                     HideWait();
                                     return;
                                 }
@@ -152,7 +153,8 @@ namespace RWizard
                                     DialogResult result = ImportShapeFileForm.ShowDialog();
                                     if (result == DialogResult.Cancel)
                                     {
-                                        DeleteTempFolders(path, tempDir);
+                                        TorleNo.SystemUtils.DeleteTmpFolder(path);
+                                        TorleNo.SystemUtils.DeleteTmpFolder(tempDir);
                                         return;
                                     }
 
@@ -189,7 +191,8 @@ namespace RWizard
                                 }
 
                                 Command = newCommand;
-                                DeleteTempFolders(path, tempDir);
+                                TorleNo.SystemUtils.DeleteTmpFolder(path);
+                                TorleNo.SystemUtils.DeleteTmpFolder(tempDir);
 
                             }
 
@@ -236,7 +239,7 @@ namespace RWizard
                       
                         if (NothingSelected2)
                         {
-                            DeleteTempFolders(tempDir2);
+                            TorleNo.SystemUtils.DeleteTmpFolder(tempDir2);
                             HideWait();
                             return;
                         }
@@ -257,7 +260,7 @@ namespace RWizard
                             DialogResult result = ImportShapeFileForm2.ShowDialog();
                             if (result == DialogResult.Cancel)
                             {
-                                DeleteTempFolders(tempDir2);
+                                TorleNo.SystemUtils.DeleteTmpFolder(tempDir2);
                                 return;
                             }
 
@@ -295,7 +298,7 @@ namespace RWizard
                         }
 
                         Command = newCommand2;
-                        DeleteTempFolders(tempDir2);
+                        TorleNo.SystemUtils.DeleteTmpFolder(tempDir2);
                         
                         
             
@@ -697,19 +700,6 @@ namespace RWizard
         }
 
         #region Helper Methods
-
-        private static void DeleteTempFolders(params string[] folders)
-        {
-            foreach (string folder in folders)
-            {
-                try
-                {
-                    if (Directory.Exists(folder)) Directory.Delete(folder, true);
-                }
-                catch (IOException) { }
-                catch (UnauthorizedAccessException) { }
-            }
-        }
 
         public string CurrentCommand(bool VectorVersion)
         {
