@@ -394,7 +394,6 @@ namespace RWizard
                     else
                     {
                         string path = Helper.DoSaveFileDialog(ProgramProperties.Workfolder, "R Scripts(*.R)|*.r|Text Documents(*.txt)|*.txt|All Files(*.*)|*.*", CurrentTab.Text.Trim(new char[] { ' ', '*' }));
-                        if (path == "") return;
                         if (path != "")
                         {
                             string s = CurrentScriptTextBox.Text;
@@ -412,6 +411,7 @@ namespace RWizard
                             CurrentTab.Name = scriptfilename;
                             CurrentTab.Tag = ScriptTag;
                         }
+                        else return;
                     }
 
                 }
