@@ -423,6 +423,7 @@ namespace TorleNo
             ObjRiversLakeRiverIslandsID = m_XuGL.AddGeoObject3D(this.ObjRiversLakesIslands, XuWorldObjectType.WO_Default);
             ObjUnknownID = m_XuGL.AddGeoObject3D(this.ObjUnknown, XuWorldObjectType.WO_Default);
             ObjUnknownLinesID = m_XuGL.AddGeoObject3D(this.ObjUnknownLines, XuWorldObjectType.WO_Default);
+            ObjBordersID = m_XuGL.AddGeoObject3D(this.ObjBorders, XuWorldObjectType.WO_Default);
             EditObjectID = m_XuGL.AddGeoObject3D(this.ObEditObject, XuWorldObjectType.WO_Default);
             ObSelectionRectangleObjectID = m_XuGL.AddGeoObject3D(this.ObSelectionRectangleObject, XuWorldObjectType.WO_Default);
 

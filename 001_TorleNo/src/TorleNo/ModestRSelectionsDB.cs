@@ -1427,7 +1427,6 @@ namespace TorleNo
                             }
                             if (newGroupsCount > 1)
                             {
-                                loopstate.Stop();
                                 continuar = false;
                                 break;
                             }

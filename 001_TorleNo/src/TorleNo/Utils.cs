@@ -593,6 +593,7 @@ namespace TorleNo
             {
                 try
                 {
+                    stream.Position = 0;
                     Bitmap bmp = new Bitmap(stream);
                     return bmp;
                 }
@@ -624,6 +625,7 @@ namespace TorleNo
             {
                 try
                 {
+                    stream.Position = 0;
                     Bitmap bmp = new Bitmap(stream);
                     return bmp;
                 }
@@ -690,6 +692,7 @@ namespace TorleNo
             {
                 try
                 {
+                    stream.Position = 0;
                     Bitmap bmp = new Bitmap(stream);
                     return bmp;
                 }
