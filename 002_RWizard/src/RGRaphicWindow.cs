@@ -468,9 +468,9 @@ namespace RWizard
                         pb.Invalidate();
                         Page.Show(); 
                     }
-                    else // Delete the last plot, only if empty!
+                    else // Delete the chosen plot, only if empty!
                     {
-                        // A blank copy is dropped. The last tab is then removed and PlotNr lowered
+                        // A blank copy is dropped. The chosen tab is then removed and PlotNr lowered
                         // only when the chosen box has no image or its image is blank too, so a
                         // real plot is kept.
                         Bitmap br = null;                        
@@ -478,7 +478,7 @@ namespace RWizard
                             br = new Bitmap(pb.BackgroundImage);
                         if ((br==null)||(!BitmapIsValid(br)))
                         {
-                            tabControlGraphics.TabPages.RemoveAt(tabControlGraphics.TabPages.Count-1);                            
+                            tabControlGraphics.TabPages.Remove(Page);
                             tabControlGraphics.SelectedIndex = tabControlGraphics.TabPages.Count - 1; 
                             PlotNr--;
                         }

@@ -681,7 +681,8 @@ namespace RWizard
 
                 foreach (string s in librariesToInstall2)
                 {
-                    InstallManually(s);
+                    try { InstallManually(s); }
+                    catch (Exception) { } // still missing: named in the message below
                 }
 
                 librariesToInstall2 = new List<string>();

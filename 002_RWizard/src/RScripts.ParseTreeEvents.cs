@@ -233,7 +233,7 @@ namespace RWizard
             // DataHash
             string DT = C[3];
             string key = DT;
-            if (DT.Contains("with("))
+            if (DT.Contains("with(") && DT.Contains("{"))
             {
                 int ix2 = DT.IndexOf('{');
                 int ix3 = DT.LastIndexOf('}');

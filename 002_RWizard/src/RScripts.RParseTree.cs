@@ -232,9 +232,10 @@ namespace RWizard
 
             string C3 = C[3];
             string CName = C3;
-            // For with() calls, the key is the body between the first '{' and the last '}', with
-            // line breaks and braces removed: "with(d, {\n mean(x)\n})" gives "mean(x)".
-            if (C3.Contains("with("))
+            // For with() calls with a braced body, the key is the body between the first '{' and
+            // the last '}', with line breaks and braces removed: "with(d, {\n mean(x)\n})" gives
+            // "mean(x)".
+            if (C3.Contains("with(") && C3.Contains("{"))
             {
                 int start = C3.IndexOf('{');
                 int stop = C3.LastIndexOf('}');

@@ -105,7 +105,7 @@ namespace RWizard
 
             int NewNodeIndex = treeViewFunction.SelectedNode.Index + 1;
             if (NewNodeIndex >= Parent.Nodes.Count)
-                NewNodeIndex = treeViewFunction.Nodes.Count - 1;
+                NewNodeIndex = Parent.Nodes.Count - 1;
 
             Parent.Nodes.RemoveAt(treeViewFunction.SelectedNode.Index);
             Parent.Nodes.Insert(NewNodeIndex, PrevParent);

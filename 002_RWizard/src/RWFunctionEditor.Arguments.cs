@@ -277,7 +277,7 @@ namespace RWizard
                     FilterDataHeader = vNaV1.FilterDataHeader;
                     FilterDataFill = vNaV1.FilterDataFill;
                     FilterLatin = vNaV1.FilterLatin;
-                    FilterDataTxtIsTab = false;
+                    FilterDataTxtIsTab = vNaV1.FilterDataTxtIsTab;
 
                     bool assigned = false;
                     foreach (string dtst in DataArgs)
@@ -309,6 +309,7 @@ namespace RWizard
                     dataGridView111.Size = new System.Drawing.Size(146, 230);
                     dataGridView111.TabIndex = 6;
                     dataGridView111.CellEndEdit += new DataGridViewCellEventHandler(dataGridView1_CellEndEdit);
+                    dataGridView111.ColumnHeaderMouseClick -= new DataGridViewCellMouseEventHandler(dataGridView1_ColumnHeaderMouseClick);
                     dataGridView111.ColumnHeaderMouseClick += new DataGridViewCellMouseEventHandler(dataGridView1_ColumnHeaderMouseClick);
                     dataGridView111.Parent = panelDData;
                     dataGridView111.Dock = DockStyle.Fill;

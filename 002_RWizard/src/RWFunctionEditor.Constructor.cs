@@ -1707,7 +1707,6 @@ namespace RWizard
                                         if (o.ToString().Contains("Multi")) MultiValue = true; else MultiValue = false;
                                         type = -66;
                                         if (o.ToString().Contains("WithoutQuots")) RemoveQutation = true;
-                                        RemoveQutation = true;
                                     }
 
                                     o = RCommandReference.DataColumnValueArgs[fullfunction+
@@ -1717,7 +1716,6 @@ namespace RWizard
                                         if (o.ToString().Contains("Multi")) MultiValue = true; else MultiValue = false;
                                         type = -67;
                                         if (o.ToString().Contains("WithoutQuots")) RemoveQutation = true;
-                                        RemoveQutation = true;
                                     }
 
 

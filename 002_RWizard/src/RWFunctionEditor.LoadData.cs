@@ -89,7 +89,7 @@ namespace RWizard
 				FilterDataHeader=NamesAndValues2.FilterDataHeader;
 				FilterDataFill=NamesAndValues2.FilterDataFill;
 				FilterLatin=NamesAndValues2.FilterLatin ;
-                FilterDataTxtIsTab = false;
+                FilterDataTxtIsTab = NamesAndValues2.FilterDataTxtIsTab;
 				DATAName=NamesAndValues2.DATAName;
 				CVSData=NamesAndValues2.IsCSVData;
 				bool VariableNameFound = false;
@@ -119,6 +119,7 @@ namespace RWizard
 				dataGridView111.Location = new System.Drawing.Point(8, 38);
 				dataGridView111.RowHeadersWidth = 10;
 				dataGridView111.CellEndEdit += new DataGridViewCellEventHandler(dataGridView1_CellEndEdit);
+				dataGridView111.ColumnHeaderMouseClick -= new DataGridViewCellMouseEventHandler(dataGridView1_ColumnHeaderMouseClick);
 				dataGridView111.ColumnHeaderMouseClick += new DataGridViewCellMouseEventHandler(dataGridView1_ColumnHeaderMouseClick);
                 dataGridView111.Parent = panelDData;
                 dataGridView111.Dock = DockStyle.Fill;

@@ -372,6 +372,82 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
         }
 
         [Fact]
+        public void TabSeparatedFileTakenAgainFromTheCacheKeepsItsSeparatorAndSortsOncePerClick()
+        {
+            Fx.Ui(() =>
+            {
+                string file = Path.Combine(Path.GetTempPath(), "fwiz_" + Guid.NewGuid().ToString("N") + ".txt");
+                File.WriteAllText(file, "town\tspeed\nNew York\t4\nOld York\t7\n");
+                int oldLimit = ProgramProperties.DataLimitRows;
+                ProgramProperties.DataLimitRows = 2;   // shown in part: the filter reads the file itself
+                try
+                {
+                    RWFunctionEditor ed = Open(ReadLm(), new Hashtable { { "formula", "speed ~ town" } });
+                    ed.RWizard = Fx.Scripts.Engine;
+                    MethodInfo load = ed.GetType().GetMethod("LoadDataFile", BindingFlags.NonPublic | BindingFlags.Instance);
+                    load.Invoke(ed, new object[] { file, true, false, file, false });
+                    load.Invoke(ed, new object[] { file, true, false, file, false });   // the same file again, from the cache
+
+                    // one click on a column header sorts it ascending
+                    DataGridView grid = Field<DataGridView>(ed, "dataGridView111");
+                    typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(grid, new object[] { new DataGridViewCellMouseEventArgs(0, -1, 1, 1, new MouseEventArgs(MouseButtons.Left, 1, 1, 1, 0)) });
+                    Assert.Equal(SortOrder.Ascending, grid.Columns[0].HeaderCell.SortGlyphDirection);
+
+                    // the filter reads the file's columns split at the tabs
+                    Call(ed, "toolStripButtonFilter_Click", ed, EventArgs.Empty);
+                    Assert.Equal(new[] { "New York", "Old York" }, Field<List<HashSet<string>>>(ed, "ColumnValues")[0].OrderBy(v => v).ToArray());
+                }
+                finally
+                {
+                    ProgramProperties.DataLimitRows = oldLimit;
+                    File.Delete(file);
+                }
+            });
+        }
+
+        [Fact]
+        public void ColumnPickedForAMultiVariantFunctionKeepsItsQuotes()
+        {
+            Fx.Ui(() =>
+            {
+                string file = Path.Combine(Path.GetTempPath(), "fwiz_" + Guid.NewGuid().ToString("N") + ".csv");
+                File.WriteAllText(file, "dist,speed\n2,4\n10,7\n");
+                RCommandReference.DataColumnArguments["stats-lm-lm-subset"] = "Single";
+                Fx.AutoCloseDialogs = false;
+                try
+                {
+                    // lm's page has two usage forms; subset takes a column name picked from the data
+                    RWFunctionEditor ed = Open(ReadLm(), new Hashtable());
+                    bool applied = false, withFilter = false;
+                    ed.GetType().GetMethod("LoadDataFile", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(ed, new object[] { file, true, applied, file, withFilter });
+                    Func<Control, IEnumerable<Control>> all = null;
+                    all = c => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(all(x)));
+                    PictureBox pick = all(ed).OfType<PictureBox>().First(p => p.Tag is object[] && ((object[])p.Tag)[0] is RFunctionArg && ((RFunctionArg)((object[])p.Tag)[0]).Name == "subset");
+                    EventHandler answer = null;
+                    answer = (s, e) =>
+                    {
+                        SelectValueDialog d = Application.OpenForms.OfType<SelectValueDialog>().FirstOrDefault(f => f.Visible);
+                        if (d == null) return;
+                        Application.Idle -= answer;
+                        d.listBox1.SelectedItem = "speed";
+                        d.DialogResult = DialogResult.OK;
+                    };
+                    Application.Idle += answer;
+                    Call(ed, "DataVariable_Click", pick, EventArgs.Empty);
+                    Assert.Equal("\"speed\"", ((TextBox)((object[])pick.Tag)[2]).Text);
+                }
+                finally
+                {
+                    Fx.AutoCloseDialogs = true;
+                    RCommandReference.DataColumnArguments.Remove("stats-lm-lm-subset");
+                    File.Delete(file);
+                }
+            });
+        }
+
+        [Fact]
         public void ManualExtensionItemsStandAfterOkAndResetAssignmentDropsOne()
         {
             Fx.Ui(() =>
@@ -411,6 +487,15 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
                     menu(second, "singular.ok", "Reset assignment");
                     Call(second, "btAccept_Click", second, EventArgs.Empty);
                     Assert.False(RCommandReference.ColorDialogArguments.ContainsKey("stats-lm-lm-singular.ok"));
+
+                    // moving the last argument down leaves it last
+                    RWFunctionEditor third = Open(ReadLm(), new Hashtable());
+                    TreeView tree = Field<TreeView>(third, "treeViewFunction");
+                    TreeNode lmArgs = tree.Nodes[0].Nodes[2].Nodes[0];
+                    string[] order = lmArgs.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
+                    tree.SelectedNode = lmArgs.LastNode;
+                    menu(third, lmArgs.LastNode.Text, "Move Down");
+                    Assert.Equal(order, lmArgs.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray());
                 }
                 finally
                 {

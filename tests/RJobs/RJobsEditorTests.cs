@@ -84,9 +84,13 @@ namespace Tests.RJobs
                 Fx.R("{ if (exists(\"HELP_RETURN99\")) rm(HELP_RETURN99); if (\"package:splines\" %in% search()) detach(\"package:splines\"); \"\" }");
             }
         }
-            // R26: a call of the function list, edited in the wizard, is rewritten in the script
-        [Fact]
-        public void CallEditedInTheWizardIsRewrittenInTheScript()
+            // R26: a call of the function list, edited in the wizard, is rewritten in the script (also with either parser
+        // when an argument holds a with() call without braces)
+        [Theory]
+        [InlineData(false, "rev(x)", "x <- c(4, 5, 6)\nm <- mean(x = rev(x))")]
+        [InlineData(false, "with(list(x = x), rev(x))", "x <- c(4, 5, 6)\nm <- mean(x = with(list(x = x), rev(x)))")]
+        [InlineData(true, "with(list(x = x), rev(x))", "x<-c(4, 5, 6)\nm<-mean(x=with(list(x=x), rev(x)))")]
+        public void CallEditedInTheWizardIsRewrittenInTheScript(bool UseRParser, string NewX, string Expected)
         {
             bool Old = ProgramProperties.UseRParser;
             Fx.AutoCloseDialogs = false;
@@ -94,9 +98,9 @@ namespace Tests.RJobs
             {
                 Fx.Ui(() =>
                 {
-                    ProgramProperties.UseRParser = false;
+                    ProgramProperties.UseRParser = UseRParser;
                     Fx.Scripts.AddNewScript("", "fnedit", "x <- c(4, 5, 6)\nm <- mean(x)\n");
-                    Fx.Scripts.UpdateFnTree();
+                    if (UseRParser) Fx.Scripts.UpdateRParseTree(); else Fx.Scripts.UpdateFnTree();
                 });
                 Fx.Main.BeginInvoke(new Action(() =>
                 {
@@ -116,12 +120,12 @@ namespace Tests.RJobs
                 {
                     // the user changes the argument x of the shown form to rev(x); by hand: mean(x = rev(x))
                     TextBox X = RScriptsFixture.Field<List<TextBox>>(Ed, "TextBoxes").First(t => t.Tag is object[] && ((RFunctionArg)((object[])t.Tag)[0]).Name == "x");
-                    X.Text = "rev(x)";
+                    X.Text = NewX;
                     typeof(RWFunctionEditor).GetMethod("btAccept_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Ed, new object[] { Ed, EventArgs.Empty });
                     if (!Ed.IsDisposed) Ed.Close();
                     return Fx.Scripts.CurrentScriptTextBox.Text;
                 });
-                Assert.Equal("x <- c(4, 5, 6)\nm <- mean(x = rev(x))", Script.Replace("\r", "").TrimEnd('\n'));
+                Assert.Equal(Expected, Script.Replace("\r", "").TrimEnd('\n'));
             }
             finally
             {

@@ -91,6 +91,40 @@ namespace Tests.RJobs
             }
         }
 
+        // R18: a blank copy drops the plain tab it was aimed at, not the newer tab holding a loaded picture
+        [Fact]
+        public void BlankCopyDropsThePlainTabAndKeepsTheLoadedPicture()
+        {
+            RGraphicWindow G = Fx.Main.rGraphicWindow1;
+            TabControl T = G.tabControlGraphics;
+            string Dev = Fx.R("dev.cur()");
+            string Png = Path.Combine(Path.GetTempPath(), "rjobs_" + Guid.NewGuid().ToString("N") + ".png");
+            using (System.Drawing.Bitmap B = new System.Drawing.Bitmap(30, 20)) B.Save(Png, System.Drawing.Imaging.ImageFormat.Png);
+            try
+            {
+                Fx.Ui(() =>
+                {
+                    G.CleanButtonHit = false;
+                    G.NewPlot(Png);
+                    G.NewPlot();
+                    TabPage Plain = T.SelectedTab;
+                    T.SelectedIndex = T.TabPages.Count - 2;
+                    G.NewPlot(Png);
+                    TabPage Loaded = T.SelectedTab;
+                    Fx.Scripts.Engine.EvaluateIntern("pdf(NULL, bg = \"white\"); dev.control(\"enable\"); plot.new()");
+                    G.setProportion();
+                    G.RefreshGraphic();
+                    Assert.Contains(Loaded, T.TabPages.Cast<TabPage>());
+                    Assert.DoesNotContain(Plain, T.TabPages.Cast<TabPage>());
+                });
+            }
+            finally
+            {
+                Fx.R("if (dev.cur() != " + Dev + ") dev.off()");
+                File.Delete(Png);
+            }
+        }
+
         // R11: the working folder becomes R's; a picture written there opens in a new locked plot tab
         [Fact]
         public void PictureWrittenIntoTheWorkingFolderOpensInANewTab()

@@ -181,6 +181,16 @@ namespace Tests.RPackages
         }
 
         [Fact]
+        public void PackageTheRepositoryLacksIsNamedAsNotInstalled()
+        {
+            Fx.AutoCloseDialogs = true;
+            lock (Fx.DialogTexts) Fx.DialogTexts.Clear();
+            bool Cancel = false;
+            Fx.Ui(() => MainForm.RPackages.InstallLibraries(new List<string> { "\"rwnopkg\"" }, false, MainForm, false, ref Cancel, true));
+            lock (Fx.DialogTexts) Assert.Contains(Fx.DialogTexts, t => t.Contains("Failed to install the following packages rwnopkg"));
+        }
+
+        [Fact]
         public void TheDialogForTheScriptsPackagesOffersWhatIsNotInstalled()
         {
             Fx.Ui(() =>
