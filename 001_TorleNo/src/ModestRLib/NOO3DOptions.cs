@@ -1609,10 +1609,6 @@ namespace ModestRLib
         }
 
         /// <summary>
-        /// Runs the same range, custom-value and Z-level checks as CheckValidOptionsForMap, for use
-        /// without a map: no occurrence check runs and no parameters are built.
-        /// </summary>
-        /// <summary>
         /// With a mode that uses a custom Z, the value must read (a date and time when Z is one) and lie
         /// inside the adjusted Z range; otherwise errmsg tells why, shown too when showErrorMessages.
         /// </summary>
@@ -1646,6 +1642,10 @@ namespace ModestRLib
             return true;
         }
 
+        /// <summary>
+        /// Runs the same range, custom-value and Z-level checks as CheckValidOptionsForMap, for use
+        /// without a map: no occurrence check runs and no parameters are built.
+        /// </summary>
         public bool CheckValidRangesWithoutMap(out string errmsg, bool showErrorMessages = true)
         {
             errmsg = "";
