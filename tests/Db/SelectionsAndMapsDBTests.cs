@@ -214,6 +214,12 @@ namespace Tests.Db
             HPDegreeCellSparseMatrix soloLineas = new HPDegreeCellSparseMatrix(2);
             soloLineas.AddOccupiedRangeL(3, 5, PolygonType.RiverLine);
             Assert.Equal(PolygonType.Land, new HPDegreeRasterCell(0, PolygonType.Land, false, soloLineas).DefaultPolyType);
+            // the habitat drawn most becomes the default and leaves the matrix; its points still have that type
+            HPDegreeCellSparseMatrix mar = new HPDegreeCellSparseMatrix(2);
+            mar.AddOccupiedRangeL(3, 5, 20, PolygonType.Sea);
+            HPDegreeRasterCell celda = new HPDegreeRasterCell(0, PolygonType.Land, false, mar);
+            Assert.Equal(PolygonType.Sea, celda.DefaultPolyType);
+            Assert.True(celda.CheckCoordsTypeIs(-179.5f, -89.5f, PolygonType.Sea));
         }
     }
 }

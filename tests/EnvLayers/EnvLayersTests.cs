@@ -146,6 +146,10 @@ namespace Tests.EnvLayers
             Assert.Equal(50, idx.TotalMap1RealOverlapPercent, 9);
             Assert.Equal(15, result.NumPointsInLayer);
             Assert.Empty(result.EmptyMaps);
+            // a point on the upper edge of a range that the tolerance divides evenly lies in the last band
+            NubePuntosOverlap.PuntosSolapadosOptimizado(new List<PointD> { new PointD(0, 0), new PointD(2, 2) }, new List<PointD> { new PointD(2, 2) }, 0, 2, 0, 2, 1,
+                out List<PointD> overlapA, out List<PointD> overlapB);
+            Assert.Equal(new[] { 2.0, 2.0 }, new[] { overlapA.Single().x, overlapB.Single().y });
 
             List<string> csv = EnvOverlappingCalc.GenerateFullCSVReport(result, ";", ".");
             Assert.True(csv.Count >= 2);

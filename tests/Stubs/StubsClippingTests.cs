@@ -37,6 +37,8 @@ namespace Tests.Stubs
             Assert.Single(inter);
             Assert.Single(inter[0].holes);
             Assert.Equal(21, Clipping.GetArea(inter), 6);
+            // a hole of A outside the other square stays out of the intersection: (0,0)-(5,5)
+            Assert.Equal(25, Clipping.GetArea(Clipping.GetIntersection(new List<ExPolygonF> { SquareWithHole() }, new List<ExPolygonF> { new ExPolygonF(Rect(0, 0, 5, 5, true)) })), 6);
 
             var union = Clipping.GetUnion(new List<ExPolygonF> { SquareWithHole(), SquareB()[0] });
             Assert.Single(union);

@@ -228,7 +228,7 @@ namespace TorleNo
             List<List<IntPoint>> SimPg = new List<List<IntPoint>>();
             SimPg.Add(Pg1.outer);
             if (Pg1.holes != null)
-                cp.AddPolygons(Pg1.holes, PolyType.ptClip);
+                cp.AddPolygons(Pg1.holes, PolyType.ptSubject);
             cp.AddPolygons(SimPg, PolyType.ptSubject);
 
             List<List<IntPoint>> SimPg2 = new List<List<IntPoint>>();
@@ -398,7 +398,7 @@ namespace TorleNo
             {
                 SimPg.Add(p.outer);
                 if (p.holes != null && p.holes.Count > 0)
-                    cp.AddPolygons(p.holes, PolyType.ptClip);
+                    cp.AddPolygons(p.holes, PolyType.ptSubject);
             }
 
             cp.AddPolygons(SimPg, PolyType.ptSubject);

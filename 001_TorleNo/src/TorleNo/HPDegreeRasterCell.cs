@@ -109,6 +109,8 @@ namespace TorleNo
         {
             if (Full)
                 return polytype == DefaultPolyType;
+            else if (polytype == DefaultPolyType)
+                return GetPointTypeAt(lon, lat) == polytype;
             else
                 return _SparceMatrix.PointIsOccupiedF(lat, lon, polytype);
         }

@@ -481,6 +481,8 @@ namespace TorleNo
         }
       }
 
+      bmp.Dispose();
+      pt.Image.Dispose();
       pt.Dispose();
       pt = null; 
       return ListaPixels;

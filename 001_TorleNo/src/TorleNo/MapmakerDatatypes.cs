@@ -449,7 +449,7 @@ namespace TorleNo
         {
             int linearSecond = 0; //43200 HP cells a lo largo del mundo
 
-            linearSecond = (int)Math.Truncate(coord * 60 * 60); //lo llevo a segundos
+            linearSecond = (int)Math.Floor(coord * 60 * 60); //lo llevo a segundos
 
             if (coordtype == CoordType.Longitude)
             {

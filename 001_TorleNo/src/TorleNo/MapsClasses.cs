@@ -151,6 +151,7 @@ namespace TorleNo
             mapdata.ReferenceMapVersion = ReferenceMapVersion;
             mapdata.ProcessDate = ProcessDate;
             mapdata.InsertionDate = InsertionDate;
+            mapdata.ConvexHullArea = ConvexHullArea;
             return mapdata;
         }
 

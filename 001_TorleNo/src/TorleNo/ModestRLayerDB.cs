@@ -187,30 +187,39 @@ namespace TorleNo
             SQLiteConnection connection = ndb.OpenTrans();
             string[] gobfiles = Directory.GetFiles(LayerFolder, "*.gob");
             int NCont = 0;
-            foreach (string file in gobfiles)
+            try
             {
-                if (ShowProgress)
+                foreach (string file in gobfiles)
                 {
-                    
-                    ActiveWaitForm.SetPanelProgressBar("Compressing "+LayerFolder, gobfiles.Length, NCont,AllowCancel, true);
-                    Application.DoEvents();
-
-                    if (ActiveWaitForm.Cancel)
+                    if (ShowProgress)
                     {
-                        canceled = true;
-                        return null;
-                    }
-                }
-                NCont++;
-                Xurxo.GeoObject3D go= (Xurxo.GeoObject3D)Utils.FileUnSerializeObject(file);
-                long goid = GetGOBIDFromFileName(file);
-                byte[] data = GeoObject3dPack.Pack(go);
-                /***** This is only for testing ****/
-                GeoObject3dPack.TestEquals(go, GeoObject3dPack.UnPack(data));
-                /************/
-                ndb.InsertGOBObject(connection, goid, data);
+                        
+                        ActiveWaitForm.SetPanelProgressBar("Compressing "+LayerFolder, gobfiles.Length, NCont,AllowCancel, true);
+                        Application.DoEvents();
 
-                Console.WriteLine(" Saving cell "+goid);
+                        if (ActiveWaitForm.Cancel)
+                        {
+                            canceled = true;
+                            ndb.CloseTrans(connection, false);
+                            return null;
+                        }
+                    }
+                    NCont++;
+                    Xurxo.GeoObject3D go= (Xurxo.GeoObject3D)Utils.FileUnSerializeObject(file);
+                    long goid = GetGOBIDFromFileName(file);
+                    byte[] data = GeoObject3dPack.Pack(go);
+                    /***** This is only for testing ****/
+                    GeoObject3dPack.TestEquals(go, GeoObject3dPack.UnPack(data));
+                    /************/
+                    ndb.InsertGOBObject(connection, goid, data);
+
+                    Console.WriteLine(" Saving cell "+goid);
+                }
+            }
+            catch
+            {
+                ndb.CloseTrans(connection, false);
+                throw;
             }
 
             ndb.CloseTrans(connection, true);

@@ -1764,7 +1764,11 @@ namespace TorleNo
             if (externCancel.Cancel) return false;
 
             MRSelectionNode rama = listaCompletaNodos.First(n => n.Clave == clave);
-            long padreTarget = mapclaves[rama.Padre];
+            long padreTarget;
+            lock (mapclaves)
+            {
+                padreTarget = mapclaves[rama.Padre];
+            }
             string finalNameTarget;
             targetDb.InsertSelection(rama.Nombre, rama.Descripcion, padreTarget, rama.GetSelectionData(), rama.GetPreview(), rama.PreviewInitCoords, rama.SelectChildsWhenSelecting, rama.CargarPreviewDeSubs, rama.UseDefaultPreview, true, out finalNameTarget);
             long claveTarget = targetDb.GetKey(finalNameTarget, padreTarget, true);
@@ -1819,7 +1823,11 @@ namespace TorleNo
         {
             if (externCancel.Cancel) return false;
 
-            long padreTarget = mapClaves[nodo.Padre];
+            long padreTarget;
+            lock (mapClaves)
+            {
+                padreTarget = mapClaves[nodo.Padre];
+            }
             string finalname;
             InsertSelection(nodo.Nombre, nodo.Descripcion, padreTarget, nodo.GetSelectionData(), nodo.GetPreview(), nodo.PreviewInitCoords, nodo.SelectChildsWhenSelecting, nodo.CargarPreviewDeSubs, nodo.UseDefaultPreview, true, out finalname);
             long claveTarget = GetKey(finalname, padreTarget, true);

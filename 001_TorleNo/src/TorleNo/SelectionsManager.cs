@@ -1286,10 +1286,11 @@ namespace TorleNo
             // Walks up from hijo through Parent until it meets padre (true) or passes the top
             // (false); null on either side gives false. Example: padre A and hijo A/B/C checks C,
             // B, then A and returns true. For a sibling D it checks D, the root, then null and
-            // returns false.
+            // returns false. A node meets padre also when it stands for the same stored selection
+            // (same Clave), so that a padre whose branch was loaded again is still found.
             if (padre == null || hijo == null)
                 return false;
-            if (padre != hijo)
+            if (padre != hijo && !(padre.Tag is MRSelectionNode && hijo.Tag is MRSelectionNode && ((MRSelectionNode)padre.Tag).Clave == ((MRSelectionNode)hijo.Tag).Clave))
             {
                 return EsIgualoPadreDe(padre, hijo.Parent);
             }

@@ -302,7 +302,7 @@ namespace TorleNo
                 {
                     if (ProcessObj.Responding)
                     {
-                        ProcessObj.CloseMainWindow();
+                        if (!ProcessObj.CloseMainWindow()) ProcessObj.Kill();
                         return false;
                     }
                     else
@@ -356,7 +356,7 @@ namespace TorleNo
             if (!process.HasExited) // Esto es sólo se cumple cuando acabe el timeout o la cancelación del proceso
                 if (process.Responding)
                 {                
-                    process.CloseMainWindow();
+                    if (!process.CloseMainWindow()) process.Kill();
                         return false;
                 }
                 else
@@ -430,7 +430,7 @@ namespace TorleNo
             if (!myProcess.HasExited) // Esto es sólo se cumple cuando acabe el timeout o la cancelación del proceso
                 if (myProcess.Responding)
                 {                
-                    myProcess.CloseMainWindow();
+                    if (!myProcess.CloseMainWindow()) myProcess.Kill();
                         return false;
                 }
                 else

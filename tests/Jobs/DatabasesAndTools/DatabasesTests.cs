@@ -155,6 +155,30 @@ namespace Tests.Jobs.DatabasesAndTools
             string raw = Path.Combine(folder, "raw.DB");
             ModestRLayerDB.CreateLayerDB(raw, false).InsertGOBObject(7, cell);
             Assert.Equal("CellOb-2-3", new ModestRLayerDB(raw).GetGeoObject3D(7, true).m_Name);
+            // a tile that cannot be read stops the compression without leaving the new database open
+            string broken = Path.Combine(folder, "broken");
+            Directory.CreateDirectory(broken);
+            File.WriteAllBytes(Path.Combine(broken, "GOBNr6.gob"), new byte[] { 1, 2, 3 });
+            string brokenDB = Path.Combine(folder, "broken.DB");
+            HashSet<object> open = new HashSet<object>();   // the connections to it opened and not closed again
+            SQLiteConnectionEventHandler track = (sender, e) =>
+            {
+                lock (open)
+                {
+                    if (e.EventType == SQLiteConnectionEventType.Opened && ((SQLiteConnection)sender).FileName == brokenDB) open.Add(sender);
+                    else if (e.EventType == SQLiteConnectionEventType.Closed) open.Remove(sender);
+                }
+            };
+            SQLiteConnection.Changed += track;
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => ModestRLayerDB.CreateLayerDBFromGOBFiles(brokenDB, broken, true, false, false, out bool canceled));
+            }
+            finally
+            {
+                SQLiteConnection.Changed -= track;
+            }
+            Assert.Empty(open);
         }
 
         // T56: maps of two Lynx and one Felis grouped by genus

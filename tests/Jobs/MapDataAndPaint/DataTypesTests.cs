@@ -190,6 +190,8 @@ namespace Tests.Jobs.MapDataAndPaint
             Assert.True(ZoneInMinuteCells.ReadZoneInMinuteCellsFromPack(z1.Pack(), ref index).IsEqualTo(z1));
             // -3.5 deg lon is minute (180 - 3.5) * 60 = 10590
             Assert.Equal(10590, CoordsUtils.CoordToLinearMinute(-3.5, CoordType.Longitude));
+            // a quarter second west of 0 lies in the second before 180 * 3600
+            Assert.Equal(180 * 3600 - 1, CoordsUtils.CoordToLinearSecond(-0.25 / 3600, CoordType.Longitude));
 
             BinaryMatrix m = new BinaryMatrix(4, 6, 1.0);
             m.Set(0, 0);

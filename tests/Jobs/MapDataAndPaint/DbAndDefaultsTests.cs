@@ -47,6 +47,7 @@ namespace Tests.Jobs.MapDataAndPaint
             mapa.Rasterizado = true;
             mapa.RawMacroFile = macro.Pack();
             mapa.AreaOcupada = 10;
+            mapa.ConvexHullArea = 12.5;
             mapa.LatitudMinima = 40; mapa.LatitudMaxima = 40.1; mapa.LongitudMinima = -3.6; mapa.LongitudMaxima = -3.4;
             Assert.True(db.SaveMapToDB(mapa));
 
@@ -66,6 +67,7 @@ namespace Tests.Jobs.MapDataAndPaint
             MapFillSampleOperation sample = Assert.IsType<MapFillSampleOperation>(row.MacroFileAsMap(mp).getList().Single());
             Assert.Equal(new PointF(-3.5f, 40.25f), sample.PointSampleF);
             Assert.Equal(1, back.GetMapMacroFile(mp).Count());
+            Assert.Equal(12.5, row.AsDatosMapaEspecies().ConvexHullArea);
             // 0.2 degrees of longitude at 40N are ~17 km wide, 0.1 degree of latitude ~11 km high
             Assert.True(row.IsLimitedToRect(20, 12));
             Assert.False(row.IsLimitedToRect(12, 20));

@@ -843,6 +843,7 @@ namespace ModestRLib.Contributions3D
             Dictionary<string, List<string>> VarsList;
             TaskUtils.ExternCancelation ExternCancelProcess;
             List<MRSelectionNode> FullBasinsList;
+            int FullBasinsLevel;
             MapProperties mapProperties;
 
             public DataCacheUtil3D(MapProperties mapProperties, bool UseCache, TaskUtils.ExternCancelation ExternCancelProcess)
@@ -862,8 +863,9 @@ namespace ModestRLib.Contributions3D
 
             public List<ExPolygonF> GetOccupiedBassins(MapMacroOperationList operationList, int level, int minimumSamples,bool onlyDistinctSamples = true)
             {
-                if (FullBasinsList == null)
+                if (FullBasinsList == null || FullBasinsLevel != level)
                 {
+                    FullBasinsLevel = level;
                     var preSelectionDB = new ModestRSelectionsDB(mapProperties.ModestRPreSelectionsDB, ModestRSelectionsDB.ModestRSelectionsDBType.IntegratedModestRDB);
                     FullBasinsList =
                         preSelectionDB.GetBasinsOfLevel(level, loadShapes: true);

@@ -40,8 +40,9 @@ namespace ModestRLib.EnvOverlapCalc
             if (map1.PresenceBinaryMatrix == null)
             {
                 map1.RegionEnvLayerMatrix = envLayerMatrix.GetDataMatrixForMapRegion(map1.OverlapMap);
-                map1.PresenceBinaryMatrix = envLayerMatrix.GetPolarPresenceMatrix(map1.RegionEnvLayerMatrix, anchoReticula);
+                // the presence matrix, which the other iterations test, is set last, when the rest is ready
                 map1.ProbabilityMatrix = envLayerMatrix.GetPolarProbabilityMatrix(map1.RegionEnvLayerMatrix, anchoReticula, true);
+                map1.PresenceBinaryMatrix = envLayerMatrix.GetPolarPresenceMatrix(map1.RegionEnvLayerMatrix, anchoReticula);
 
                 lock (resultList.StatsByMap)
                 {

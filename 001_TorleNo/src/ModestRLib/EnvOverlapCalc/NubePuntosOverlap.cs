@@ -310,8 +310,8 @@ namespace ModestRLib.EnvOverlapCalc
 
             try
             {
-                int numBandasX = (int)Math.Ceiling(Math.Abs(Xmax - Xmin) / radioTolerancia);
-                int numBandasY = (int)Math.Ceiling(Math.Abs(Ymax - Ymin) / radioTolerancia);
+                int numBandasX = (int)Math.Floor(Math.Abs(Xmax - Xmin) / radioTolerancia) + 1;
+                int numBandasY = (int)Math.Floor(Math.Abs(Ymax - Ymin) / radioTolerancia) + 1;
                 var ret = new List<PointD>[numBandasX, numBandasY];
                 for (int i = 0; i < nubePuntos.Count(); i++)
                 {
