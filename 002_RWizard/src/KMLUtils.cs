@@ -89,7 +89,7 @@ namespace RWizard
                 if (process.Responding)
                 {
                     //Close resources
-                    process.CloseMainWindow();
+                    if (!process.CloseMainWindow()) process.Kill();
                     return false;
                 }
                 else

@@ -492,7 +492,6 @@ namespace RWizard
                             SaveCurrentManualExtension();
                         }
                     }
-                    CurrentManualExtension = ManEx;
                     string ManualExtensionFile = (string)ht;
                     ManualExtensionClass2 x = new ManualExtensionClass2();
 
@@ -510,6 +509,8 @@ namespace RWizard
                         RCommandReference.ArgumentDescriptions = x.ArgumentDescriptions;
                         RCommandReference.ArgumentValues = x.ArgumentValues;
                         RCommandReference.IncludedArguments = x.IncludedArguments;
+                        // switched only once its file is read, so that a failed load keeps the data and the name together
+                        CurrentManualExtension = ManEx;
 
                         if (x.ManualExtensionEntries != null)
                         {

@@ -223,7 +223,9 @@ namespace RWizard
             tp.Tag = new object[] { C2[0], true, C2[2] };
             tp.Text = C2[0] + "*";
 
-            // Cleared after the new text is set, so the mouse-enter handlers do not reparse it.
+            // The new text is parsed again, so that the function list points at the new call and
+            // not at the removed one; cleared after that, so the mouse-enter handlers do not reparse it.
+            this.UpdateRParseTree();
             this.FnTreeNeedsUpdate = false;
             this.toolStripButtonUndo.Enabled = true;
             CurrentScriptTextBox.VerticalPosition = OldPosition;

@@ -200,6 +200,7 @@ namespace RWizard
                     catch (Exception ex)
                     {
                         MessageBox.Show("Error loading data file.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        HideWait();
                         return;
                     }
                 }
@@ -211,7 +212,11 @@ namespace RWizard
                     of.InitialDirectory = dinit;
                     of.FileName = tocheck;
                     DialogResult rr = of.ShowDialog();
-                    if (rr == System.Windows.Forms.DialogResult.Cancel) return;
+                    if (rr == System.Windows.Forms.DialogResult.Cancel)
+                    {
+                        HideWait();
+                        return;
+                    }
                     string theFile = of.FileName;
                     theFile = theFile.Replace('\\', '/');
                     try
@@ -221,6 +226,7 @@ namespace RWizard
                     catch(Exception ex)
                     {
                         MessageBox.Show("Error loading data file.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        HideWait();
                         return;
                     }
                 }
@@ -361,6 +367,7 @@ namespace RWizard
                     catch (Exception ex)
                     {
                         MessageBox.Show("Error loading data file.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        HideWait();
                         return;
                     }
                     this.toolStripButtonSave.Enabled = false;

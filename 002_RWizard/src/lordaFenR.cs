@@ -815,6 +815,7 @@ namespace RWizard
                         }
                         ROutput.AppendText(EEE, Color.DarkBlue, new System.Drawing.Font("Courier New", ProgramProperties.FontSize, FontStyle.Regular), true);
                     }
+                    ReadyForEvaluation = true;
                     return true;
                 }
 

@@ -345,6 +345,7 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
             {
                 string file = Path.Combine(Path.GetTempPath(), "fwiz_" + Guid.NewGuid().ToString("N") + ".csv");
                 File.WriteAllText(file, "dist,speed\n2,4\n10,7\n");
+                string bad = Path.ChangeExtension(file, ".rdata");
                 string oldDec = ProgramProperties.DecimalSeparator;
                 ProgramProperties.DecimalSeparator = ".";
                 try
@@ -362,11 +363,22 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
                     grid.Rows[1].Cells[0].Value = "12";
                     Call(ed, "toolStripButtonSave_Click", ed, EventArgs.Empty);
                     Assert.Equal(new[] { "dist, speed", "2, 4", "12, 7" }, File.ReadAllLines(file).Where(l => l != "").ToArray());
+
+                    // a data file that cannot be loaded, named in the call, is reported and the wait panel goes away
+                    ed.RWizard = Fx.Scripts.Engine;
+                    ed.Show();
+                    File.WriteAllText(bad, "");
+                    ed.GetType().GetField("DataTmp", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ed, bad);
+                    Call(ed, "DataTimer_Tick", ed, EventArgs.Empty);
+                    Assert.Contains(Fx.DialogTexts, t => t.Contains("Error loading data file."));
+                    Assert.False(Field<Panel>(ed, "panelWait").Visible);
+                    ed.Close();
                 }
                 finally
                 {
                     ProgramProperties.DecimalSeparator = oldDec;
                     File.Delete(file);
+                    File.Delete(bad);
                 }
             });
         }

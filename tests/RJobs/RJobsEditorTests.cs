@@ -84,8 +84,8 @@ namespace Tests.RJobs
                 Fx.R("{ if (exists(\"HELP_RETURN99\")) rm(HELP_RETURN99); if (\"package:splines\" %in% search()) detach(\"package:splines\"); \"\" }");
             }
         }
-            // R26: a call of the function list, edited in the wizard, is rewritten in the script (also with either parser
-        // when an argument holds a with() call without braces)
+        // R26: a call of the function list, edited in the wizard, is rewritten in the script (also with either parser
+        // when an argument holds a with() call without braces), and can be taken from the list and edited again
         [Theory]
         [InlineData(false, "rev(x)", "x <- c(4, 5, 6)\nm <- mean(x = rev(x))")]
         [InlineData(false, "with(list(x = x), rev(x))", "x <- c(4, 5, 6)\nm <- mean(x = with(list(x = x), rev(x)))")]
@@ -102,30 +102,37 @@ namespace Tests.RJobs
                     Fx.Scripts.AddNewScript("", "fnedit", "x <- c(4, 5, 6)\nm <- mean(x)\n");
                     if (UseRParser) Fx.Scripts.UpdateRParseTree(); else Fx.Scripts.UpdateFnTree();
                 });
-                Fx.Main.BeginInvoke(new Action(() =>
+                string Script = null;
+                foreach (string Value in new[] { NewX, "sort(x)" })
                 {
-                    TreeView Fns = RScriptsFixture.Field<TreeView>(Fx.Scripts, "treeViewRParseFns");
-                    typeof(RWizard.RScripts).GetMethod("treeViewRParseFns_NodeMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)
-                        .Invoke(Fx.Scripts, new object[] { Fns, new TreeNodeMouseClickEventArgs(Fns.Nodes[0], MouseButtons.Left, 2, 0, 0) });
-                }));
-                RWFunctionEditor Ed = null;
-                DateTime Until = DateTime.Now.AddSeconds(30);
-                while (Ed == null && DateTime.Now < Until)
-                {
-                    System.Threading.Thread.Sleep(200);
-                    Ed = Fx.Ui(() => Application.OpenForms.OfType<RWFunctionEditor>().FirstOrDefault());
+                    Fx.Main.BeginInvoke(new Action(() =>
+                    {
+                        TreeView Fns = RScriptsFixture.Field<TreeView>(Fx.Scripts, "treeViewRParseFns");
+                        typeof(RWizard.RScripts).GetMethod("treeViewRParseFns_NodeMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                            .Invoke(Fx.Scripts, new object[] { Fns, new TreeNodeMouseClickEventArgs(Fns.Nodes[0], MouseButtons.Left, 2, 0, 0) });
+                    }));
+                    RWFunctionEditor Ed = null;
+                    DateTime Until = DateTime.Now.AddSeconds(30);
+                    while (Ed == null && DateTime.Now < Until)
+                    {
+                        System.Threading.Thread.Sleep(200);
+                        Ed = Fx.Ui(() => Application.OpenForms.OfType<RWFunctionEditor>().FirstOrDefault());
+                    }
+                    Assert.NotNull(Ed);
+                    Script = Fx.Ui(() =>
+                    {
+                        // the user changes the argument x of the shown form to rev(x); by hand: mean(x = rev(x))
+                        TextBox X = RScriptsFixture.Field<List<TextBox>>(Ed, "TextBoxes").First(t => t.Tag is object[] && ((RFunctionArg)((object[])t.Tag)[0]).Name == "x");
+                        X.Text = Value;
+                        typeof(RWFunctionEditor).GetMethod("btAccept_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Ed, new object[] { Ed, EventArgs.Empty });
+                        if (!Ed.IsDisposed) Ed.Close();
+                        return Fx.Scripts.CurrentScriptTextBox.Text;
+                    });
+                    if (Value == NewX) Assert.Equal(Expected, Script.Replace("\r", "").TrimEnd('\n'));
                 }
-                Assert.NotNull(Ed);
-                string Script = Fx.Ui(() =>
-                {
-                    // the user changes the argument x of the shown form to rev(x); by hand: mean(x = rev(x))
-                    TextBox X = RScriptsFixture.Field<List<TextBox>>(Ed, "TextBoxes").First(t => t.Tag is object[] && ((RFunctionArg)((object[])t.Tag)[0]).Name == "x");
-                    X.Text = NewX;
-                    typeof(RWFunctionEditor).GetMethod("btAccept_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Ed, new object[] { Ed, EventArgs.Empty });
-                    if (!Ed.IsDisposed) Ed.Close();
-                    return Fx.Scripts.CurrentScriptTextBox.Text;
-                });
-                Assert.Equal(Expected, Script.Replace("\r", "").TrimEnd('\n'));
+                // the same call, taken again from the function list: the second value replaces the first
+                Assert.Contains("sort(x)", Script);
+                Assert.DoesNotContain("rev(x)", Script);
             }
             finally
             {

@@ -33,6 +33,7 @@ namespace Tests.RJobs
             string OldBase = ProgramProperties._ManualBasePath, OldManEx = ProgramProperties.CurrentManualExtension;
             Hashtable OldDesc = RCommandReference.ArgumentDescriptions;
             string ManExFile = Path.Combine(Path.GetTempPath(), "rjobs_" + Guid.NewGuid().ToString("N") + ".manex");
+            string OldLayoutFile = ManExFile + ".old";
             try
             {
                 ProgramProperties.ManualExtensions["rjobs_manex"] = ManExFile;
@@ -50,6 +51,14 @@ namespace Tests.RJobs
                 Assert.Empty(RCommandReference.ArgumentDescriptions);
                 ProgramProperties.SetUsedManualExtension("rjobs_manex", false);
                 Assert.Equal("model formula", RCommandReference.ArgumentDescriptions["stats-lm-0-formula"]);
+
+                // an extension whose file holds another layout is not taken: the data saved next go to the current one's file
+                Helper.SaveObjectToFile(OldLayoutFile, new Hashtable());
+                byte[] OldLayout = File.ReadAllBytes(OldLayoutFile);
+                ProgramProperties.ManualExtensions["rjobs_old"] = OldLayoutFile;
+                ProgramProperties.SetUsedManualExtension("rjobs_old", true);
+                ProgramProperties.SetUsedManualExtension("_default", true);
+                Assert.Equal(OldLayout, File.ReadAllBytes(OldLayoutFile));
             }
             finally
             {
@@ -59,8 +68,10 @@ namespace Tests.RJobs
                 ProgramProperties._ManualBasePath = OldBase;
                 ProgramProperties.CurrentManualExtension = OldManEx;
                 ProgramProperties.ManualExtensions.Remove("rjobs_manex");
+                ProgramProperties.ManualExtensions.Remove("rjobs_old");
                 RCommandReference.ArgumentDescriptions = OldDesc;
                 File.Delete(ManExFile);
+                File.Delete(OldLayoutFile);
             }
         }
 

@@ -96,6 +96,25 @@ namespace Tests.RScripts
             Assert.Equal("24", Fx.R("rs_f"));
             // the script's printed output reaches the output window
             Assert.Contains("x 24", Fx.Ui(() => S.ROutput.richTextBox1.Text));
+
+            // without its output folder the run gives no output file, and the engine still takes the next command
+            string Out = Path.Combine(ProgramProperties.AppDataPath, "ScriptMode");
+            Directory.Delete(Out, true);
+            try
+            {
+                Fx.Ui(() =>
+                {
+                    S.toolStripComboBoxEvalMethod.SelectedIndex = 3;
+                    Caret(0);
+                    S.Execute_Click(null, EventArgs.Empty);
+                    S.toolStripComboBoxEvalMethod.SelectedIndex = 1;
+                });
+                Assert.True(S.Engine.ReadyForEvaluation);
+            }
+            finally
+            {
+                Directory.CreateDirectory(Out);
+            }
         }
 
         [Fact]
