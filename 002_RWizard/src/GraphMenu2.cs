@@ -187,7 +187,9 @@ namespace RWizard
 
         private void GraphMenu2_MouseLeave(object sender, EventArgs e)
         {
-            this.Close();
+            // The form also gets MouseLeave when the pointer moves onto one of its pictures.
+            if (!this.ClientRectangle.Contains(this.PointToClient(Cursor.Position)))
+                this.Close();
         }
 
         protected override void Dispose(bool disposing)

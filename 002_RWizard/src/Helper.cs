@@ -1271,7 +1271,7 @@ namespace RWizard
                             {
                                 string[] an2 = new string[0];
                                 an2 = lines[n].Split(cSeparator);
-                                X = an2[i];
+                                X = an2.Length > i ? an2[i] : "";
                                 if (X != "")
                                 {
                                     break;

@@ -45,7 +45,7 @@ namespace RWizard
                     }
                 }
 
-                return true;
+                return returnedError == "" || returnedError.StartsWith("Warning");
             }
             catch
             {

@@ -327,9 +327,9 @@ namespace RWizard
             EncoderParameter jpgQualityParam = new EncoderParameter(QualityParam, 100L);
             qualityParams.Param[0] = jpgQualityParam;
 
-             PictureBox pb = (PictureBox)tabControlGraphics.SelectedTab.Tag;
             try
             {
+                PictureBox pb = (PictureBox)tabControlGraphics.SelectedTab.Tag;
                 // Saves a clone, so SaveBMP may dispose its argument without harming the image
                 // still shown in the box.
                 Image bmp = (Image)pb.BackgroundImage.Clone();

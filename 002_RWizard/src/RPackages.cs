@@ -379,6 +379,7 @@ namespace RWizard
                 {
                     if (avaliablepackages[0].Contains("Error"))
                     {
+                        MainForm.HideWait();
                         System.Windows.Forms.MessageBox.Show("It was not possible to download the available package list from the CRAN server.");
                         return false;
                     }

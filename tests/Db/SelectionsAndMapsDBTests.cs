@@ -170,6 +170,33 @@ namespace Tests.Db
         }
 
         [Fact]
+        public void BasinsOfADeeperLevelKeepTheBasinWithoutSubBasins()
+        {
+            string file = TempFile();
+            ModestRSelectionsDB.CreateSelectionsDB(file);
+            ModestRSelectionsDB db = new ModestRSelectionsDB(file, ModestRSelectionsDB.ModestRSelectionsDBType.IntegratedModestRDB);
+            Func<string, long, float, float, long> add = (name, padre, x0, x1) =>
+            {
+                string final;
+                List<ExPolygonF> data = x0 < 0 ? null : new List<ExPolygonF> { new ExPolygonF(new List<PointF> { new PointF(x0, 0), new PointF(x1, 0), new PointF(x1, 1), new PointF(x0, 1) }) };
+                db.InsertSelection(name, "", padre, data, null, null, false, false, false, true, out final);
+                return db.GetKey(final, padre, true);
+            };
+            // each basin level sits two tree levels below the one above it; B2 has no sub-basins
+            long group = add("G", add(ModestRSelectionsDB.ModestRPreselectionsBasinsRootName, -1, -1, -1), -1, -1);
+            long folder = add("F1", add("B1", group, 0, 1), -1, -1);
+            add("B1a", folder, 0, 0.5f);
+            add("B1b", folder, 0.5f, 1);
+            add("B2", group, 2, 3);
+            MapMacroOperationList mapa = new MapMacroOperationList();
+            foreach (PointF p in new[] { new PointF(0.25f, 0.5f), new PointF(0.75f, 0.5f), new PointF(2.5f, 0.5f) })
+                mapa.AddOp(new MapFillSampleOperation(p, new List<PolygonType>(), false, 1, true));
+
+            TaskUtils.ExternCancelation cancel = new TaskUtils.ExternCancelation();
+            Assert.Equal(new[] { "B1a", "B1b", "B2" }, db.GetBasinsOfLevelWithSamples(mapa, 1, 1, ref cancel).Select(n => n.Nombre).OrderBy(n => n).ToArray());
+        }
+
+        [Fact]
         public void TaxonomyTreeCascadesChecksAndCountsOnlySpeciesWithMaps()
         {
             string file = TempFile();

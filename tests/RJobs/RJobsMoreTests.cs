@@ -127,6 +127,27 @@ namespace Tests.RJobs
                     G.RefreshGraphic();
                     Assert.Contains(Loaded, T.TabPages.Cast<TabPage>());
                     Assert.DoesNotContain(Plain, T.TabPages.Cast<TabPage>());
+
+                    // a blank copy removes the only tab; Save then reports the error and switches the file watcher back on
+                    G.Clean();
+                    G.CleanButtonHit = false;
+                    G.NewPlot();
+                    G.RefreshGraphic();
+                    Assert.Equal(0, T.TabPages.Count);
+                    Fx.AutoCloseDialogs = false;
+                    Timer Answer = new Timer { Interval = 200 };
+                    Answer.Tick += (s, e) =>
+                    {
+                        Form D = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.AcceptButton != null);
+                        if (D == null) return;
+                        Answer.Stop();
+                        Fx.AutoCloseDialogs = true;
+                        D.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = Png + ".jpg";
+                        D.AcceptButton.PerformClick();
+                    };
+                    Answer.Start();
+                    typeof(RGraphicWindow).GetMethod("toolStripButtonSaveGraphicAs_Click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(G, new object[] { null, EventArgs.Empty });
+                    Assert.True(G.Engine.FileSystemWatcher.EnableRaisingEvents);
                 });
             }
             finally
@@ -228,6 +249,8 @@ namespace Tests.RJobs
                 Assert.True(KMLUtils.ConvertKMLToShapeFile(Kml, Shp, "ogr2ogr", false));
                 byte[] B = File.ReadAllBytes(Shp);
                 Assert.Equal(new[] { 2.5, 41.25, 2.5, 41.25 }, new[] { BitConverter.ToDouble(B, 36), BitConverter.ToDouble(B, 44), BitConverter.ToDouble(B, 52), BitConverter.ToDouble(B, 60) });
+                // a converter that fails with a message is not taken for a success
+                Assert.False(KMLUtils.ConvertKMLToShapeFile(Path.Combine(Dir, "none.kml"), Path.Combine(Dir, "none.shp"), "ogr2ogr", false));
             }
             finally
             {

@@ -113,6 +113,10 @@ namespace Tests.RMain
                 List<bool> isNumeric;
                 Helper.LoadCSVDataFile(new DataGridView(), file, dec, sep, -1, -1, out names, out values, out isNumeric);
                 Assert.Equal(new List<bool> { true, false }, isNumeric);
+                // a later row with fewer fields is passed over while the first value is looked for
+                File.WriteAllText(file, "a,b\nx,\n1\n2,3\n");
+                Helper.LoadCSVDataFile(new DataGridView(), file, dec, sep, -1, -1, out names, out values, out isNumeric);
+                Assert.Equal(new List<bool> { false, true }, isNumeric);
             }
             finally
             {

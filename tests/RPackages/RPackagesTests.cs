@@ -188,6 +188,10 @@ namespace Tests.RPackages
             bool Cancel = false;
             Fx.Ui(() => MainForm.RPackages.InstallLibraries(new List<string> { "\"rwnopkg\"" }, false, MainForm, false, ref Cancel, true));
             lock (Fx.DialogTexts) Assert.Contains(Fx.DialogTexts, t => t.Contains("Failed to install the following packages rwnopkg"));
+            // a package list that R cannot read hides the wait panel again
+            ProgramProperties.Repository = "C:\\xrw";
+            Fx.Ui(() => Assert.False(MainForm.RPackages.ShowInstallPackagesDialog(MainForm, new List<string> { "rwnopkg" }, new Hashtable())));
+            Assert.False(MainForm.panelWait.Visible);
         }
 
         [Fact]
@@ -243,6 +247,12 @@ namespace Tests.RPackages
                 Assert.Equal(new Point(5, 5), boxes[0].Location);
                 Assert.Equal(new Point(45, 35), boxes[3].Location);
                 Assert.Equal(new Point(5, 65), boxes[4].Location);
+                // the pointer moving from the margin onto a picture leaves the form, not the menu
+                Menu.Location = new Point(100, 100);
+                Menu.Show();
+                Cursor.Position = boxes[0].PointToScreen(new Point(10, 10));
+                typeof(Control).GetMethod("OnMouseLeave", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Menu, new object[] { EventArgs.Empty });
+                Assert.False(Menu.IsDisposed);
 
                 RWFunctionEditor editor = null;
                 string command = null;

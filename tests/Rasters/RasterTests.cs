@@ -92,6 +92,11 @@ namespace Tests.Rasters
                 new System.Drawing.PointF(0.5f, 0.5f), new System.Drawing.PointF(3.5f, 0.5f), new System.Drawing.PointF(3.5f, 3.5f), new System.Drawing.PointF(0.5f, 3.5f) });
             Assert.Single(RasterClipping.GetEnvironmentalVarsForArea(new List<IRaster2D> { small, small }, new List<ExPolygonF> { square },
                 mapProperties, false, ref status).ClippedVarsDict);
+            // a triangle on three corners of its box is clipped, not taken as the rectangle
+            ExPolygonF triangle = new ExPolygonF(new List<System.Drawing.PointF> {
+                new System.Drawing.PointF(0.5f, 0.5f), new System.Drawing.PointF(3.5f, 0.5f), new System.Drawing.PointF(3.5f, 3.5f) });
+            Assert.NotSame(small, RasterClipping.GetEnvironmentalVarsForArea(new List<IRaster2D> { small }, new List<ExPolygonF> { triangle },
+                mapProperties, false, ref status).ClippedVarsDict[small]);
             // cells touched by the L: (row,col) = (0,0..2), (1,0..2), (2,0..1)
             var inside = new List<Tuple<int, int>>();
             for (int r = 0; r < 4; r++)

@@ -187,7 +187,7 @@ namespace TorleNo
 				if (!listafinal.Contains(p))
 					return false;
 			}
-			return true;
+			return listafinal.All(p => plist.Contains(p));
 		}
 		public static bool IsRectangle(ExPolygonF poly)
 		{

@@ -973,6 +973,9 @@ namespace TorleNo
                             {
                                 gImage.FillPath(brushFill, gPoly);
                             }
+                            gImage.Dispose();
+                            brushFill.Dispose();
+                            foreach (GraphicsPath gPoly in gPolys) gPoly.Dispose();
                             ZoneInMinuteCells subMapCells = subMapBounds.ToZoneInMinuteCells();
                             Dictionary<PolygonType, double> UAreas;
                             RasterizeMapPortionToSparseMatrix((Bitmap)image, rasteredMapSparseMatrix,
@@ -993,6 +996,7 @@ namespace TorleNo
                                 pictureBox.Refresh();
                                 Application.DoEvents();
                             }
+                            else image.Dispose();
                             Application.DoEvents();
                         } // for
                     } // for

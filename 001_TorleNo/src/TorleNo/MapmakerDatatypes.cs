@@ -265,8 +265,8 @@ namespace TorleNo
             get
             {
                 int w = Right - Left + 1;
-                if(w > CoordsUtils.MaxLongitudeMinutes) w = CoordsUtils.MaxLongitudeMinutes;
-                return (short) w;
+                if(w > CoordsUtils.MaxLongitudeSeconds) w = CoordsUtils.MaxLongitudeSeconds;
+                return w;
             }
         }
 
@@ -275,8 +275,8 @@ namespace TorleNo
             get
             {
                 int w = Up - Down + 1;
-                if (w > CoordsUtils.MaxLatitudeMinutes) w = CoordsUtils.MaxLatitudeMinutes;
-                return (short) w;
+                if (w > CoordsUtils.MaxLatitudeSeconds) w = CoordsUtils.MaxLatitudeSeconds;
+                return w;
             }
         }
 

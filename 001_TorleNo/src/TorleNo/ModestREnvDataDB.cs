@@ -341,6 +341,7 @@ namespace TorleNo
             varData.MaxLat = GetDoubleField(VarRow["MaxLat"]);
             varData.MinValue = GetDoubleField(VarRow["MinValue"]);
             varData.MaxValue = GetDoubleField(VarRow["MaxValue"]);
+            varData.NODataValue = GetDoubleField(VarRow["NODataValue"]);
             varData.CellsizeMinutes = GetDoubleField(VarRow["CellsizeMinutes"]);
 
             varData.Rows = int.Parse(VarRow["Rows"].ToString());

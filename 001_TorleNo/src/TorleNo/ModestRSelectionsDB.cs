@@ -1295,6 +1295,7 @@ namespace TorleNo
                             List<MRSelectionNode> sublevel = node.DB.GetSubBasinsOf(node.Clave, true);
                             if (sublevel == null || sublevel.Count == 0)
                             {
+                                nextsublevel = null;
                                 break;
                             }
                             nextsublevel.AddRange(sublevel);
@@ -1310,6 +1311,7 @@ namespace TorleNo
                             loopstate.Stop();
                             break;
                         }
+                        if (nextsublevel == null) break;
                         nextsublevel = MRSelectionNode.GetPreselectionsWithSamples(nextsublevel, mapa, minimumSamplesByBassin, true, onlyDistinctSamples, ref lexternCancel);
                         if (lexternCancel.Cancel)
                         {

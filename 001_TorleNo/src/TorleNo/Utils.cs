@@ -202,7 +202,7 @@ namespace TorleNo
 
         public static void SetEnabledSubMenuItems(ToolStripMenuItem menuItem, bool enabled)
         {
-            foreach (ToolStripMenuItem subItem in menuItem.DropDownItems)
+            foreach (ToolStripItem subItem in menuItem.DropDownItems)
             {
                 subItem.Enabled = enabled;
             }

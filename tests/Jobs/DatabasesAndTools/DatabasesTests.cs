@@ -63,6 +63,10 @@ namespace Tests.Jobs.DatabasesAndTools
             Assert.Equal(4, v.getValueAtCoords(-9.5, 40.5));   // south-west cell
             Assert.Equal(2, v.getValueAtCoords(-8.5, 41.5));
             Assert.True(double.IsNaN(v.getValueAtCoords(-7.5, 40.5)));
+            // a variable read back alone keeps its own no-data value
+            File.WriteAllLines(asc, new[] { "ncols 2", "nrows 1", "xllcorner -10", "yllcorner 40", "cellsize 1", "NODATA_value -1", "7 -1" });
+            db.InsertFromESRIASCFile(asc, new EnvVarDataDBRecordData { Name = "t2", TypeID = deepest }, false);
+            Assert.Equal(-1, db.GetEnvVar("t2").NoDataValue);
             Assert.Equal(new[] { "Temperatura", "Mensual" }, db.GetAllDescendentTypes(db.GetTypeData("Clima").TypeID).Select(t => t.TypeName).ToArray());
 
             // a folder goes with all the folders and variables below it, at any depth

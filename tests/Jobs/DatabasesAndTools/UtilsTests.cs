@@ -102,6 +102,13 @@ namespace Tests.Jobs.DatabasesAndTools
 
             // equal points must hash alike (HashSet keeps one)
             Assert.Single(new HashSet<PointD> { new PointD(1.5, 2), new PointD(1.5, 2) });
+
+            // a drop-down that holds a separator has its entries switched off
+            System.Windows.Forms.ToolStripMenuItem menu = new System.Windows.Forms.ToolStripMenuItem("m");
+            menu.DropDownItems.Add("a");
+            menu.DropDownItems.Add(new System.Windows.Forms.ToolStripSeparator());
+            Utils.SetEnabledSubMenuItems(menu, false);
+            Assert.False(menu.DropDownItems[0].Enabled);
         }
 
         // T62

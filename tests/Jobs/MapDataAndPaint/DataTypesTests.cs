@@ -188,6 +188,9 @@ namespace Tests.Jobs.MapDataAndPaint
             Assert.Null(z1.IntersectionWith(new ZoneInMinuteCells(21, 25, 40, 30)));
             int index = 0;
             Assert.True(ZoneInMinuteCells.ReadZoneInMinuteCellsFromPack(z1.Pack(), ref index).IsEqualTo(z1));
+            // a zone of second cells wider and taller than the minutes of the world keeps its size
+            HPZoneInSecondCells hp = new HPZoneInSecondCells(0, 40000, 20000, 0);
+            Assert.Equal(new[] { 40001, 20001 }, new[] { hp.Width, hp.Height });
             // -3.5 deg lon is minute (180 - 3.5) * 60 = 10590
             Assert.Equal(10590, CoordsUtils.CoordToLinearMinute(-3.5, CoordType.Longitude));
             // a quarter second west of 0 lies in the second before 180 * 3600

@@ -242,6 +242,7 @@ namespace ModestRLib.Contributions3D
                 }
                 catch
                 {
+                    absenceMasKedvarsR[i] = null;
                     Interlocked.Increment(ref numAbsencesNull);
                 }
                 scaledVars[i] = null;

@@ -68,7 +68,7 @@ namespace ModestRLib.Geometry
             if (SPg == null) return "";
 
             StringBuilder Kml = new StringBuilder();
-            Kml.Append("<Placemark>" + Environment.NewLine + " <name>" + Fname + "</name>" + Environment.NewLine);
+            Kml.Append("<Placemark>" + Environment.NewLine + " <name>" + System.Security.SecurityElement.Escape(Fname) + "</name>" + Environment.NewLine);
             if (StyleURL != "") Kml.Append("<styleUrl>" + StyleURL + "</styleUrl>" + Environment.NewLine);
             Kml.Append(ExpolygonFToKMLPolygon(SPg, Altitude));
             Kml.Append("</Placemark>" + Environment.NewLine);
@@ -82,7 +82,7 @@ namespace ModestRLib.Geometry
             StringBuilder Kml = new StringBuilder();
             if (addAsPlacemark)
             {
-                Kml.Append("<Placemark>" + Environment.NewLine + " <name>" + Fname + "</name>" + Environment.NewLine);
+                Kml.Append("<Placemark>" + Environment.NewLine + " <name>" + System.Security.SecurityElement.Escape(Fname) + "</name>" + Environment.NewLine);
                 if (StyleURL != "") Kml.Append("<styleUrl>" + StyleURL + "</styleUrl>" + Environment.NewLine);
                 Kml.Append("<MultiGeometry>");
             }
@@ -105,7 +105,7 @@ namespace ModestRLib.Geometry
             StringBuilder Kml = new StringBuilder();
             if (addAsPlacemark)
             {
-                Kml.Append("<Placemark>" + Environment.NewLine + " <name>" + Fname + "</name>" + Environment.NewLine);
+                Kml.Append("<Placemark>" + Environment.NewLine + " <name>" + System.Security.SecurityElement.Escape(Fname) + "</name>" + Environment.NewLine);
                 if (StyleURL != "") Kml.Append("<styleUrl>" + StyleURL + "</styleUrl>" + Environment.NewLine);
                 Kml.Append("<MultiGeometry>");
             }
@@ -138,7 +138,7 @@ namespace ModestRLib.Geometry
             Kml.Append("<Placemark>" + Environment.NewLine);
             if (!string.IsNullOrWhiteSpace(GeometryName))
             {
-                Kml.Append("<name>" + GeometryName + "</name>" + Environment.NewLine);
+                Kml.Append("<name>" + System.Security.SecurityElement.Escape(GeometryName) + "</name>" + Environment.NewLine);
             }
             if (!string.IsNullOrWhiteSpace(StyleURL)) Kml.Append("<styleUrl>" + StyleURL + "</styleUrl>" + Environment.NewLine);
             Kml.Append("<MultiGeometry>");
@@ -197,7 +197,7 @@ namespace ModestRLib.Geometry
                       "<styleUrl>#sh_ylw-pushpin</styleUrl>" + Environment.NewLine +
                     "</Pair>" + Environment.NewLine +
                   "</StyleMap>"
-                + Environment.NewLine + "<Folder>" + Environment.NewLine + "<name>" + DataSetName + "</name>" + Environment.NewLine);
+                + Environment.NewLine + "<Folder>" + Environment.NewLine + "<name>" + System.Security.SecurityElement.Escape(DataSetName) + "</name>" + Environment.NewLine);
 
             StringBuilder data = new StringBuilder();
             foreach (MultiGeometryList MGL in geometries)

@@ -163,7 +163,7 @@ namespace ModestRLib.Geometry
 			foreach (IntPoint p in plist)
 				if (!lp.Contains(p))
 					return false;
-			return true;
+			return lp.All(p => plist.Contains(p));
 		}
 
 		public static bool IsRectangle(ClipperLib.ExPolygon poly)
@@ -407,8 +407,8 @@ namespace ModestRLib.Geometry
 					intersection = rectA.IntersectionWith(rectB);
 					if (intersection != null)
 					{
-						ls1 = segmentsA.Where((s) => { return intersection.Contains(s.A) || intersection.Contains(s.B); }).ToList();
-						ls2 = segmentsB.Where((s) => { return intersection.Contains(s.A) || intersection.Contains(s.B); }).ToList();
+						ls1 = segmentsA.Where((s) => { return intersection.IntersectsWith(CoordsRectangle.From(new List<SegmentF> { s })); }).ToList();
+						ls2 = segmentsB.Where((s) => { return intersection.IntersectsWith(CoordsRectangle.From(new List<SegmentF> { s })); }).ToList();
 					}
 					if (intersection == null || ls1.Count == 0 || ls2.Count == 0)
 					{
