@@ -111,13 +111,7 @@ namespace Tests.RJobs
                         typeof(RWizard.RScripts).GetMethod("treeViewRParseFns_NodeMouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)
                             .Invoke(Fx.Scripts, new object[] { Fns, new TreeNodeMouseClickEventArgs(Fns.Nodes[0], MouseButtons.Left, 2, 0, 0) });
                     }));
-                    RWFunctionEditor Ed = null;
-                    DateTime Until = DateTime.Now.AddSeconds(30);
-                    while (Ed == null && DateTime.Now < Until)
-                    {
-                        System.Threading.Thread.Sleep(200);
-                        Ed = Fx.Ui(() => Application.OpenForms.OfType<RWFunctionEditor>().FirstOrDefault());
-                    }
+                    RWFunctionEditor Ed = Fx.OpenedForm<RWFunctionEditor>(30);
                     Assert.NotNull(Ed);
                     Script = Fx.Ui(() =>
                     {

@@ -205,13 +205,7 @@ namespace Tests.RJobs
                 ProgramProperties.Repository = "file://" + Repo;
                 Fx.AutoCloseDialogs = false;
                 Fx.Main.BeginInvoke(new Action(() => Fx.Main.RPackages.ShowInstallPackagesDialogCRAN(Fx.Main, new List<string>(), new Hashtable())));
-                InstallPackagesFormCRAN D = null;
-                DateTime Until = DateTime.Now.AddSeconds(60);
-                while (D == null && DateTime.Now < Until)
-                {
-                    System.Threading.Thread.Sleep(200);
-                    D = Fx.Ui(() => Application.OpenForms.OfType<InstallPackagesFormCRAN>().FirstOrDefault());
-                }
+                InstallPackagesFormCRAN D = Fx.OpenedForm<InstallPackagesFormCRAN>(60);
                 Assert.NotNull(D);
                 Fx.Ui(() =>
                 {
@@ -221,7 +215,7 @@ namespace Tests.RJobs
                     D.textBoxBaseURL.Text = "file://" + Repo;
                     D.DialogResult = DialogResult.OK;
                 });
-                Until = DateTime.Now.AddSeconds(120);
+                DateTime Until = DateTime.Now.AddSeconds(120);
                 while (Fx.R("'rjobspkg' %in% rownames(installed.packages())") != "TRUE" && DateTime.Now < Until) System.Threading.Thread.Sleep(500);
                 Assert.Equal("0.3", Fx.R("as.character(packageVersion('rjobspkg'))"));
             }

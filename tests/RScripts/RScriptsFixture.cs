@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -95,6 +96,19 @@ namespace Tests.RScripts
         public void Ui(Action A)
         {
             Main.Invoke(A);
+        }
+
+        /// <summary>The first open window of type T, waited for up to Seconds; null if none opens.</summary>
+        public T OpenedForm<T>(int Seconds) where T : Form
+        {
+            T F = null;
+            DateTime Until = DateTime.Now.AddSeconds(Seconds);
+            while (F == null && DateTime.Now < Until)
+            {
+                Thread.Sleep(200);
+                F = Ui(() => Application.OpenForms.OfType<T>().FirstOrDefault());
+            }
+            return F;
         }
 
         /// <summary>Value of an R expression as text (first element), read through the program's engine.</summary>

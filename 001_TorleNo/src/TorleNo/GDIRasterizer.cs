@@ -972,10 +972,10 @@ namespace TorleNo
                             foreach (GraphicsPath gPoly in gPolys)
                             {
                                 gImage.FillPath(brushFill, gPoly);
+                                gPoly.Dispose();
                             }
                             gImage.Dispose();
                             brushFill.Dispose();
-                            foreach (GraphicsPath gPoly in gPolys) gPoly.Dispose();
                             ZoneInMinuteCells subMapCells = subMapBounds.ToZoneInMinuteCells();
                             Dictionary<PolygonType, double> UAreas;
                             RasterizeMapPortionToSparseMatrix((Bitmap)image, rasteredMapSparseMatrix,
