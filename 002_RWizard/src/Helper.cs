@@ -1223,11 +1223,12 @@ namespace RWizard
 
                 int End2 = Subtract2;
 
-                if (End2 == -1) End2 = an.Length;
+                if (End2 == -1 || End2 > an.Length) End2 = an.Length;
                 if (End2 > ProgramProperties.DataLimitColumns)
                 {
                     End2 = ProgramProperties.DataLimitColumns;        
                 }
+                if (End2 > End) End2 = End;
                 
                 for (int i = Subtract; i < End2; i++)
                 {                    

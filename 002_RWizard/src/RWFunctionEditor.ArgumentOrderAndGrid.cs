@@ -265,8 +265,10 @@ namespace RWizard
                     strings = results[i].Split(new char[] { ',' });
 
                 int stop2 = stopCol;
-                if (stop2 == -1)
+                if (stop2 == -1 || stop2 > strings.Length)
                     stop2 = strings.Length;
+                if (stop2 > stop)
+                    stop2 = stop;
 
                 for (int j = startCol; j < stop2; j++)
                 {

@@ -364,6 +364,11 @@ fit <- lm(dist ~ speed, data = cars) # {braces} in a comment
                     Call(ed, "toolStripButtonSave_Click", ed, EventArgs.Empty);
                     Assert.Equal(new[] { "dist, speed", "2, 4", "12, 7" }, File.ReadAllLines(file).Where(l => l != "").ToArray());
 
+                    // the values of each column, from a file whose row ends with a separator
+                    File.WriteAllText(file, "dist,speed\n2,4,\n");
+                    ed.GenerateColumnValues(file);
+                    Assert.True(Field<List<HashSet<string>>>(ed, "ColumnValues")[1].SetEquals(new[] { "4" }));
+
                     // a data file that cannot be loaded, named in the call, is reported and the wait panel goes away
                     ed.RWizard = Fx.Scripts.Engine;
                     ed.Show();

@@ -117,6 +117,12 @@ namespace Tests.RMain
                 File.WriteAllText(file, "a,b\nx,\n1\n2,3\n");
                 Helper.LoadCSVDataFile(new DataGridView(), file, dec, sep, -1, -1, out names, out values, out isNumeric);
                 Assert.Equal(new List<bool> { false, true }, isNumeric);
+                // a trailing separator gives a row one field more than the header; with an end column, a short row stops at its last field
+                File.WriteAllText(file, "a,b\n1,2,\n3\n");
+                Helper.LoadCSVDataFile(new DataGridView(), file, dec, sep, -1, -1, out names, out values, out isNumeric);
+                Assert.True(values[1].SetEquals(new[] { "2" }));
+                Helper.LoadCSVDataFile(new DataGridView(), file, dec, sep, -1, 3, out names, out values, out isNumeric);
+                Assert.Equal(new ArrayList { "a", "b" }, names);
             }
             finally
             {

@@ -43,6 +43,11 @@ namespace Tests.Stubs
             var union = Clipping.GetUnion(new List<ExPolygonF> { SquareWithHole(), SquareB()[0] });
             Assert.Single(union);
             Assert.Equal(175, Clipping.GetArea(union), 6);
+            // the pairwise parallel union gives the same area, and nothing for an empty list
+            Assert.Equal(175, Clipping.GetArea(Clipping.GetUnionV2(new List<ExPolygonF> { SquareWithHole(), SquareB()[0] }, false)), 6);
+            Assert.Empty(Clipping.GetUnionV2(new List<ExPolygonF>(), false));
+            int percent = 0;
+            Assert.Empty(Clipping.GetUnionV4(new List<ClipperLib.ExPolygon>(), ref percent));
 
             Assert.Equal(75, Clipping.GetArea(Clipping.GetDifference(new List<ExPolygonF> { SquareWithHole() }, SquareB())), 6);
             Assert.Equal(79, Clipping.GetArea(Clipping.GetDifference(SquareB(), new List<ExPolygonF> { SquareWithHole() })), 6);

@@ -685,7 +685,7 @@ namespace TorleNo
             }
             while (solution.Length > 1);
 
-            List<ExPolygon> finalres = expolArray[0];
+            List<ExPolygon> finalres = expolArray.Length > 0 ? expolArray[0] : new List<ExPolygon>();
             return finalres;
         }
 
@@ -734,7 +734,7 @@ namespace TorleNo
             }
             while (solution.Length > 1);
 
-            List<ExPolygon> finalres = expolArray[0];
+            List<ExPolygon> finalres = expolArray.Length > 0 ? expolArray[0] : new List<ExPolygon>();
 
             return finalres;
         }

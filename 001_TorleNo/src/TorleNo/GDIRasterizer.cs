@@ -759,7 +759,10 @@ namespace TorleNo
                         foreach (GraphicsPath gPoly in gPolys)
                         {
                             gImage.FillPath(brushFill, gPoly);
+                            gPoly.Dispose();
                         }
+                        gImage.Dispose();
+                        brushFill.Dispose();
                         ZoneInMinuteCells subMapCells = subMapBounds.ToZoneInMinuteCells();
                         Dictionary<PolygonType, double> UAreas;
                         RasterizeMapPortionToSparseMatrix((Bitmap)image, rasteredMapSparseMatrix,
@@ -780,6 +783,7 @@ namespace TorleNo
                             pictureBox.Refresh();
                             Application.DoEvents();
                         }
+                        else image.Dispose();
                         Application.DoEvents();
                     }
                 }

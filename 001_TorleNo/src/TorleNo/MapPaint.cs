@@ -2525,6 +2525,7 @@ namespace TorleNo
                         var GP = new GPolygon("Selection", newjPoly, MainProperties.GetColor(op.OperationType));
                         var gpgob = new GPolygonToGOb3DTask(GP);
                         var GOb3D = gpgob.Run();
+                        if (GOb3D == null) continue;
                         GOb3D.Color = MainProperties.GetColor(op.OperationType);
                         newIndexList.Add(GetPolygonSelectionList(op.OperationType).AddSelectionObject(GOb3D));
                     }
@@ -2580,6 +2581,7 @@ namespace TorleNo
                         var GP = new GPolygon("Selection", newjPoly, MainProperties.GetColor(op.OperationType));
                         var gpgob = new GPolygonToGOb3DTask(GP);
                         var GOb3D = gpgob.Run();
+                        if (GOb3D == null) continue;
                         GOb3D.Color = MainProperties.GetColor(op.OperationType);
                         newIndexList.Add(GetPolygonSelectionList(op.OperationType).AddSelectionObject(GOb3D));
                     }

@@ -584,6 +584,9 @@ namespace TorleNo
             EnvironmentVarsCheckingOptions ret = new EnvironmentVarsCheckingOptions();
             ret.Modified = this.Modified;
             ret.CleanDataWhenMissingValue = this.CleanDataWhenMissingValue;
+            ret.CleanDataIfAllMissing = this.CleanDataIfAllMissing;
+            ret.AllowedOutlierVars = this.AllowedOutlierVars;
+            ret.AllowedMissingVars = this.AllowedMissingVars;
             ret.ValidationRule = this.ValidationRule;
             ret.RequiredVariables = this.RequiredVariables;
             ret.ValidationEffects = this.ValidationEffects;

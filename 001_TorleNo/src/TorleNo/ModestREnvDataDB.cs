@@ -67,7 +67,7 @@ namespace TorleNo
                     var ds = ADOHelper.ExecuteDataSet(Conexion, CadenaComando);
                 }
             }
-            catch
+            catch (SQLiteException ex) when (ex.ResultCode == SQLiteErrorCode.Error || ex.ResultCode == SQLiteErrorCode.NotADb)
             {
                 CreateEnvironmentalVarsDB(DBFileName);
                 ImportFromEnvironmentalVarsXML(mapProperties, this);

@@ -80,6 +80,16 @@ namespace Tests.Jobs.DatabasesAndTools
             int d3 = db.GetTypeData(prof).TypeID;
             db.InsertFromESRIASCFile(asc, new EnvVarDataDBRecordData { Name = "t10", TypeID = d3, ZValue = 10, ZValueType = RasterZValueMeaning.Depth }, false);
             Assert.Equal(RasterZValueMeaning.Depth, db.Type3DZValueType(d3));
+
+            // a database locked by another connection is reported after SQLite's busy wait, not emptied and made again
+            using (SQLiteConnection other = db.ConexionEnvVarDB())
+            using (SQLiteCommand exclusive = new SQLiteCommand("BEGIN EXCLUSIVE", other))
+            {
+                other.Open();
+                exclusive.ExecuteNonQuery();
+                Assert.ThrowsAny<SQLiteException>(() => new ModestREnvDataDB(mp));
+            }
+            Assert.Contains("t10", new ModestREnvDataDB(mp).getVariableNamesList());
         }
 
         [Fact]

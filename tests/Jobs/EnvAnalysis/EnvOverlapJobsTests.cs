@@ -109,6 +109,12 @@ namespace Tests.Jobs.EnvAnalysis
             Assert.Contains(shortCsv, l => l.Contains("Lynx pardinus") && l.Contains("Lynx lynx"));
             Assert.Contains(EnvOverlappingCalc.GenerateTriangularIndicesCSVReport(felids, ";", "."), l => l.StartsWith("\"YuleQ\"") || l.StartsWith("YuleQ"));
             Assert.NotEmpty(EnvOverlappingCalc.GenerateContingencyTablesCSVReport(felids, ";", "."));
+            // a pair stored as (B, A) is labelled in its stored order, whichever order the loop takes it in
+            EnvOverlappingCalcResult stored = new EnvOverlappingCalcResult { Map1 = new EnvOverlappingCalcParam(null, "B"), Map2 = new EnvOverlappingCalcParam(null, "A") };
+            stored.IndicesSimilitudTablaContin2x2.ChiCuadradoResult = new MathUtils.TestsSimilitudTablasContigencia2x2.ChiCuadradoResultClass { Observacion = new double[] { 1, 2, 3, 4 } };
+            List<string> tables = EnvOverlappingCalc.GenerateContingencyTablesCSVReport(new EnvOverlappingCalcResultList { stored }, ";", ".");
+            Assert.Equal(new[] { "Observations", "B=1", "B=0" }, Fields(tables[1]));
+            Assert.Equal(new[] { "A=1", "3", "2" }, Fields(tables[2]));
             Assert.Contains(EnvOverlappingCalc.GenerateCSVReport(grouped, true, ";", "."), l => l.Contains("Felidae"));
             Assert.NotEmpty(EnvOverlappingCalc.GenerateCSVSummaryReport(grouped, ";", "."));
 

@@ -115,6 +115,12 @@ namespace Tests.Jobs.MapsAndRanges
             Assert.Equal("Too many missing values", report.Single(r => r.OtherError != "").OtherError);
             // a placemark marks each invalidated sample
             Assert.Equal(2, map.getList().Count(op => op.OperationType == OperationType.Point));
+            // a copy of the settings keeps the tolerances
+            ranges.CleanSettings.AllowedOutlierVars = 2;
+            ranges.CleanSettings.AllowedMissingVars = 1;
+            ranges.CleanSettings.CleanDataIfAllMissing = true;
+            EnvironmentVarsCheckingOptions copy = ranges.CleanSettings.ShallowCopy();
+            Assert.Equal(new object[] { 2, 1, true }, new object[] { copy.AllowedOutlierVars, copy.AllowedMissingVars, copy.CleanDataIfAllMissing });
         }
 
         // world habitat bit matrices: land only at lon 0..0.5, lat 0..1

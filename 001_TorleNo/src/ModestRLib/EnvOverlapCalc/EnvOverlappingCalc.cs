@@ -742,7 +742,7 @@ namespace ModestRLib.EnvOverlapCalc
 
                     EnvOverlappingCalcResult result = overlapResultList.First(op => op.ContainsMaps(map1, map2));
 
-                    List<string> resultLine = ReportUtils.GenerateContingencyTableCSV(map1.MapName, map2.MapName, result.IndicesSimilitudTablaContin2x2.ChiCuadradoResult, true, true, CSVFieldSeparator, CSVDecimalSeparator);
+                    List<string> resultLine = ReportUtils.GenerateContingencyTableCSV(result.Map1.MapName, result.Map2.MapName, result.IndicesSimilitudTablaContin2x2.ChiCuadradoResult, true, true, CSVFieldSeparator, CSVDecimalSeparator);
                     report.AddRange(resultLine);
                     report.Add(Environment.NewLine);
 

@@ -804,7 +804,7 @@ namespace ModestRLib.GeoOverlapCalc
                     GeoOverlappingCalcResult overlapResult = overlapResultList.First(op => op.ContainsMaps(map1, map2));
 
                     List<string> cur_lines = TorleNo.ReportUtils.GenerateContingencyTableCSV(
-                        map1.MapName, map2.MapName,
+                        overlapResult.Map1.MapName, overlapResult.Map2.MapName,
                         overlapResult.IndicesSimilitud.ChiCuadradoResult,
                         true, true, CSVFieldSeparator, CSVDecimalSeparator);
 
